@@ -1,0 +1,27 @@
+namespace CydaTro.Infrastructure.Networking;
+
+/// <summary>
+/// Status/result of one native AI job attempt. Pure data carrying the wire
+/// outcome.
+/// </summary>
+public sealed record NativeAiJobReply(
+    int Status,
+    string? JobId,
+    string? State,
+    string? Reason,
+    bool Retryable,
+    string? ResultSha256,
+    string? ResultContentType,
+    int ResultWidth,
+    int ResultHeight,
+    byte[]? ResultBytes)
+{
+    /// <summary>
+    /// A "succeeded" state without result bytes is not a success.
+    /// </summary>
+    public bool Succeeded => State == "succeeded" && ResultBytes is { Length: > 0 };
+    /// <summary>
+    /// A retryable reply with no state still counts as pending.
+    /// </summary>
+    public bool Pending => State is "claimed" or "submitted" || (Retryable && State is null);
+}

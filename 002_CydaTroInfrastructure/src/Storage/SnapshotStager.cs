@@ -1,0 +1,26 @@
+namespace CydaTro.Infrastructure.Storage;
+
+/// <summary>
+/// Outcomes of staging a snapshot. A full disk is reported separately from other failures.
+/// </summary>
+public enum SnapshotStageOutcome
+{
+    Activated,
+    AlreadyCurrent,
+    Invalid,
+    Corrupt,
+    DiskFull,
+    Failed
+}
+
+/// <summary>
+/// Business-plane session API client.
+/// </summary>
+public interface INativeSessionApi
+{
+    /// <summary>Claims the session for the given token.</summary>
+    Task<NativeClaimReply> ClaimAsync(NativeSessionToken token, CancellationToken ct);
+
+    /// <summary>Reserves the session for the given token.</summary>
+    Task<NativeShareReply> ReserveAsync(NativeSessionToken token, CancellationToken ct);
+}

@@ -1,0 +1,6 @@
+namespace CydaTro.Core.Templates;
+
+/// <summary>
+/// Per-upload opname-identiteit.
+/// </summary>
+public sealed record CaptureTime(string CaptureId, string CapturedAt);

@@ -1,0 +1,26 @@
+using System.Net.Http;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using CydaTro.Core.Motion;
+using CydaTro.Core.Sessions;
+using CydaTro.Core.Sync;
+using CydaTro.Infrastructure.Networking;
+using CydaTro.Infrastructure.Storage;
+
+namespace CydaTro.App;
+
+public partial class BoothWindow
+{
+    /// <summary>
+    /// Fake session API. Calls lets the test prove that capture and retake make no extra claims.
+    /// The returned session id echoes the requested one, with "-lost" appended when Lose is set.
+    /// </summary>
+    private sealed class SmokeSessionApi : INativeSessionApi
+    {
+        public int Calls;
+        public bool Lose;
+        public Task<string> CreateAsync(NativeSessionScope s,string sid,double p,string q,CancellationToken _)
+        { Calls++; string id=s.EnrollmentId+":"+s.DesiredVersion+":"+s.ConfigFingerprint; string o=Lose?sid+"-lost":sid; if(s.PromoCode is not null)o+="-"+s.PromoCode; return Task.FromResult(JsonSerializer.Serialize(new { sessionId=o,capabilityId=id+":"+o,sequence=1L,state=new{phase="localMedia",mediaReady=true,shareState="notCreated"},share=new{status="available",qrStatus="creating",printStatus="disabled"} })); }
+    }
+}
