@@ -371,7 +371,7 @@ static class Program
                         Core.Tools.OpenRgbPackageVerifier.Verify(
                             openRgbRoot,
                             new Core.Tools.Windows.WindowsPackageFileInspector())
-                            .Verdict != Core.Tools.PackageVerdict.Verified)
+                            .Verdict != Core.Tools.PackageVerdict.Ok)
                         throw new InvalidOperationException(
                             $"{T("openRgbFailed")} Log: {msiLog}");
                     log(T("openRgbInstalled"));

@@ -16,6 +16,6 @@ internal static class SetupVirtualDisplay
 		VirtualDisplayGuardFacts facts = new() { IsWindows = OperatingSystem.IsWindows(), IsX64 = RuntimeInformation.OSArchitecture == Architecture.X64, Role = "booth", PinAuthorized = true, ExplicitConsent = true, MaintenanceLock = true, AllowedByAdmin = true };
 		VirtualDisplayResult result = new VirtualDisplayService(new WindowsVirtualDisplayRunner(), new WindowsPackageFileInspector(), appRoot, ElevatedFileAcl.ProtectedStore(JsonFileOwnershipStore.DefaultPath)).Execute(VirtualDisplayAction.Install, facts);
 		// The restart line is appended on failure too, not just on success.
-		return (result.Status == VirtualDisplayResultStatus.Ready ? t("vddDone") : t("vddFailed") + " " + result.Detail) + (result.RestartRequired ? "\n" + t("vddRestart") : "");
+		return (result.Status == VirtualDisplayResultStatus.Done ? t("vddDone") : t("vddFailed") + " " + result.Detail) + (result.RestartRequired ? "\n" + t("vddRestart") : "");
 	}
 }

@@ -880,15 +880,15 @@ internal sealed class SetupWizard : Form
         return new Program.SetupChoices(
             _lang, _edition, account,
             Kiosk: _kiosk,
-            Vdd: _vdd,
+            VirtualDisplay: _vdd,
             OpenRgb: BuildInfo.IncludesOpenRgb && _openRgb,
-            DigiCamSource: DigiCamAsked && _digiCam && _dccLicense,
-            Ci2Source: Ci2Asked && _ci2 && _ci2License,
-            VcRuntime: _vc,
-            VcRuntimeAccepted: _vc.State == VcRuntimeState.Present || _vcAccept,
+            DigiCam: DigiCamAsked && _digiCam && _dccLicense,
+            Ci2: Ci2Asked && _ci2 && _ci2License,
+            VcBefore: _vc,
+            VcConsent: _vc.State == VcRuntimeState.Present || _vcAccept,
             Autologon: _autologon,
             AutologonPassword: autologonPassword,
-            Greenscreen: _edition == "booth" && _greenscreen,
+            GreenscreenBeta: _edition == "booth" && _greenscreen,
             NativePilot: _edition == "booth" && _nativePilot);
     }
 }

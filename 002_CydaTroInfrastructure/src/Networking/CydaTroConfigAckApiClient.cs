@@ -40,10 +40,10 @@ public sealed class CydaTroConfigAckApiClient
         // The owner is checked before sending and again after the body is read, both without
         // requiring trust. A failure in the second check comes after the server may already have
         // stored the ack.
-        await owner.VerifyAsync(database, requireTrusted: false, cancellationToken);
+        await owner.VerifyAsync(database, active: false, cancellationToken);
         using var response = await _httpClient.SendAsync(request, cancellationToken);
         var body = await response.Content.ReadAsStringAsync(cancellationToken);
-        await owner.VerifyAsync(database, requireTrusted: false, cancellationToken);
+        await owner.VerifyAsync(database, active: false, cancellationToken);
 
         if (!response.IsSuccessStatusCode)
             throw new DeviceApiException((int)response.StatusCode, body);

@@ -48,7 +48,7 @@ public sealed class CydaTroConfigApiClient
         var envelope = JsonSerializer.Deserialize<DeviceConfigResponse>(body, _jsonOptions);
         // Runs before the null check, so a JSON null body still goes through verification before
         // the exception below.
-        await owner.VerifyAsync(database, requireTrusted: true, cancellationToken);
+        await owner.VerifyAsync(database, active: true, cancellationToken);
         return (envelope ?? throw new InvalidOperationException("De Device API gaf geen geldige boothconfiguratie."))
                with { RequestOwner = owner };
     }

@@ -38,7 +38,7 @@ public sealed class CydaTroDeviceApiClient : IDeviceEnrollmentApi
         string platform,
         string installationRole,
         string appVersion,
-        IReadOnlyDictionary<string, object> hardware,
+        IReadOnlyDictionary<string, object?> hardware,
         CancellationToken cancellationToken = default)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(platform);

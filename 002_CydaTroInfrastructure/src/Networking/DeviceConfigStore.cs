@@ -1,6 +1,5 @@
 using System.Text.Json;
 using CydaTro.Infrastructure.Storage;
-using CydaTro.Core.Configuration;
 using Microsoft.Data.Sqlite;
 
 namespace CydaTro.Infrastructure.Networking;

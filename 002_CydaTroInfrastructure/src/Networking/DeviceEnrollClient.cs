@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using CydaTro.Core;
-using CydaTro.Infrastructure.HardwareIdentity;
 
 namespace CydaTro.Infrastructure.Networking;
 

@@ -11,13 +11,3 @@ public interface IDeviceEnrollmentApi
         string platform, string installationRole, string appVersion,
         IReadOnlyDictionary<string, object?> hardware, CancellationToken cancellationToken = default);
 }
-
-/// <summary>
-/// Result of fetching the service PIN: a usable verifier, none set, or unusable.
-/// </summary>
-public enum ServicePinFetchKind
-{
-    Verifier,
-    NotSet,
-    Unusable
-}

@@ -1,7 +1,3 @@
-using CydaTro.Core.Abstractions;
-using CydaTro.Core.Enrollment;
-using CydaTro.Core.Status;
-
 namespace CydaTro.Infrastructure.Networking;
 
 public sealed class DeviceEnrollmentCoordinator
@@ -30,13 +26,13 @@ public sealed class DeviceEnrollmentCoordinator
             // Null here means the save left nothing to read.
             var state = await _store.LoadAsync(cancellationToken)
                 ?? throw new InvalidOperationException("Enrollmentstatus kon lokaal niet worden opgeslagen.");
-            return new DeviceEnrollmentResult(state, IsOnline: true);
+            return new DeviceEnrollmentResult(state, FromServer: true);
         }
         catch (HttpRequestException)
         {
             var local = await _store.LoadAsync(cancellationToken);
             if (local is null) throw;
-            return new DeviceEnrollmentResult(local, IsOnline: false);
+            return new DeviceEnrollmentResult(local, FromServer: false);
         }
     }
 

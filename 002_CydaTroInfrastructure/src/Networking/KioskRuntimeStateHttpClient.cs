@@ -1,7 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using CydaTro.Core.Kiosk;
 
 namespace CydaTro.Infrastructure.Networking;
 

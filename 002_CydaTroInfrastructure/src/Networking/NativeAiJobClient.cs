@@ -5,24 +5,6 @@ using System.Text;
 using System.Text.Json;
 using CydaTro.Infrastructure.Security;
 
-/// <summary>
-/// Source is optional and is sent as base64 in source_b64, or as JSON null when absent.
-/// </summary>
-public sealed record NativeAiJobRequest(string SessionId, string CreditId, int CaptureIndex, string SourceSha256, string? CaptureId, int CaptureRound, string StyleId, string? CaptureUploadKey, byte[]? Source = null);
-public sealed record NativeAiJobReply(
-    int StatusCode, string? JobId, string? State, string? Reason, bool Retryable,
-    string? ResultSha256, string? ResultType, int ResultWidth, int ResultHeight,
-    byte[]? ResultBytes)
-{
-    /// <summary>
-    /// Both State and Reason must be exactly "ready" (ordinal, case-sensitive), and a result hash
-    /// must be present. Bytes are not required.
-    /// </summary>
-    public bool Ready => string.Equals(State, "ready", StringComparison.Ordinal)
-        && string.Equals(Reason, "ready", StringComparison.Ordinal)
-        && ResultSha256 is not null;
-    public bool Accepted => string.Equals(State, "accepted", StringComparison.Ordinal);
-}
 public sealed class NativeAiJobClient : INativeAiJobApi
 {
     public const string Path = "/api/public/booth/device/ai-job";

@@ -24,4 +24,12 @@ public sealed record NativeAiJobReply(
     /// A retryable reply with no state still counts as pending.
     /// </summary>
     public bool Pending => State is "claimed" or "submitted" || (Retryable && State is null);
+    /// <summary>
+    /// Both State and Reason must be exactly "ready" (ordinal, case-sensitive), and a result hash
+    /// must be present. Bytes are not required.
+    /// </summary>
+    public bool Ready => string.Equals(State, "ready", StringComparison.Ordinal)
+        && string.Equals(Reason, "ready", StringComparison.Ordinal)
+        && ResultSha256 is not null;
+    public bool Accepted => string.Equals(State, "accepted", StringComparison.Ordinal);
 }

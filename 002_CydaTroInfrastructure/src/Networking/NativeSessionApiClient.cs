@@ -213,7 +213,7 @@ public sealed class NativeSessionApiClient : INativeSessionApi
                     .ToArray()
                 : null,
             Presentation: Str(x, "presentation"),
-            QrImageSource: x.TryGetProperty("qrImage", out var qr) && qr.ValueKind == JsonValueKind.Object
+            QrImageSrc: x.TryGetProperty("qrImage", out var qr) && qr.ValueKind == JsonValueKind.Object
                 ? Str(qr, "src") : null,
             AmountCents: x.TryGetProperty("amountCents", out var amount) &&
                 amount.ValueKind == JsonValueKind.Number && amount.TryGetInt32(out var cents) && cents > 0

@@ -303,7 +303,7 @@ public sealed class OfflineSetPreparer
                 return await OpenAsync(file, byPath, token);
             },
             ct,
-            progress: done => OfflinePrepareState.Update(s => s with { FilesDone = done }));
+            reportVerified: done => OfflinePrepareState.Update(s => s with { FilesDone = done }));
         // The store's own Failed reason is less specific than the asset error recorded during its
         // callbacks.
         if (result.Outcome == SnapshotStageOutcome.Failed
@@ -521,7 +521,7 @@ public sealed class OfflineSetPreparer
                 return Task.FromResult<Stream>(File.OpenRead(local));
             },
             ct,
-            progress: null);
+            reportVerified: null);
         if (result.Outcome is SnapshotStageOutcome.Staged
             or SnapshotStageOutcome.Activated)
             await WriteOfflineReadyAsync(store, manifest, ct);

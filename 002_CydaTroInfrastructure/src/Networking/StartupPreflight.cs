@@ -24,7 +24,7 @@ public enum StartupPreflightOutcome
 /// `blocked`, `security_refusal`, `server_refusal_<code>`.</param>
 public sealed record StartupPreflightResult(
     StartupPreflightOutcome Outcome,
-    CydaTro.Core.Runtime.LocalEnrollmentState? State,
+    LocalEnrollmentState? State,
     string Reason);
 
 public static class StartupPreflight
@@ -37,7 +37,7 @@ public static class StartupPreflight
     /// the socket.
     /// </summary>
     public static async Task<StartupPreflightResult> RunAsync(
-        Func<CancellationToken, Task<CydaTro.Core.Runtime.DeviceEnrollmentResult>> synchronize,
+        Func<CancellationToken, Task<DeviceEnrollmentResult>> synchronize,
         EnrollmentStateStore store,
         TimeSpan timeout,
         CancellationToken cancellationToken)
@@ -46,7 +46,7 @@ public static class StartupPreflight
         // synchronize call.
         var bounded = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         bounded.CancelAfter(timeout);
-        Task<CydaTro.Core.Runtime.DeviceEnrollmentResult> operation;
+        Task<DeviceEnrollmentResult> operation;
         try
         {
             operation = synchronize(bounded.Token);
@@ -55,7 +55,7 @@ public static class StartupPreflight
         {
             // A synchronous throw becomes a faulted task, so it reaches the same catch blocks as
             // an asynchronous failure.
-            operation = Task.FromException<CydaTro.Core.Runtime.DeviceEnrollmentResult>(error);
+            operation = Task.FromException<DeviceEnrollmentResult>(error);
         }
 
         // A helper that ignores its token could outlive the deadline; on timeout `bounded`
@@ -143,7 +143,7 @@ public static class StartupPreflight
             return new StartupPreflightResult(
                 StartupPreflightOutcome.StartLocalFirstServerRefused,
                 null,
-                kind == CydaTro.Core.Runtime.DeviceRefusalKind.SecurityRefusal
+                kind == DeviceRefusalKind.Security
                     ? "security_refusal"
                     : $"server_refusal_{error.StatusCode}");
         }
@@ -167,6 +167,6 @@ public static class StartupPreflight
     /// <summary>
     /// A fresh unpaired state carrying no identity fields, stamped now.
     /// </summary>
-    private static CydaTro.Core.Runtime.LocalEnrollmentState Unpaired() =>
+    private static LocalEnrollmentState Unpaired() =>
         new("unpaired", null, null, null, null, null, DateTimeOffset.UtcNow);
 }

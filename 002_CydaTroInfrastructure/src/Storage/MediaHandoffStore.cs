@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
-using CydaTro.Core.Settings;
 using CydaTro.Core.Sync;
 namespace CydaTro.Infrastructure.Storage;
 /// <summary>

@@ -38,7 +38,7 @@ public sealed class NativeSessionStore
         tx.Commit();
     }
 
-    public async Task<(string CaptureId, int Round)> AiCaptureIdentityAsync(
+    public async Task<(string captureId, int sequence)> AiCaptureIdentityAsync(
         NativeSessionToken token,
         int slot,
         string source,

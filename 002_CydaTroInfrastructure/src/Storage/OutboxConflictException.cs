@@ -5,5 +5,7 @@ namespace CydaTro.Infrastructure.Storage;
 /// </summary>
 public sealed class OutboxConflictException : Exception
 {
+    public OutboxConflictException(string key) : base($"outbox key '{key}' is already queued with another payload") => Key = key;
+
     public string Key { get; }
 }

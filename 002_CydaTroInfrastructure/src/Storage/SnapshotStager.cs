@@ -1,3 +1,5 @@
+using CydaTro.Infrastructure.Networking;
+
 namespace CydaTro.Infrastructure.Storage;
 
 /// <summary>
@@ -6,6 +8,9 @@ namespace CydaTro.Infrastructure.Storage;
 public enum SnapshotStageOutcome
 {
     Activated,
+    Staged,
+    Downloaded,
+    Unchanged,
     AlreadyCurrent,
     Invalid,
     Corrupt,

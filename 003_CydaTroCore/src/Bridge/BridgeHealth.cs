@@ -50,7 +50,7 @@ public static class BridgeAvailability
         if (!string.Equals(presence.PublicDeviceId, expectedPublicDeviceId, StringComparison.Ordinal)
             || string.IsNullOrWhiteSpace(expectedPublicDeviceId))
             return new BridgeGateVerdict(false, BridgeGateRefusal.WrongBooth);
-        if (LocalInputContract.State(input, localInputRequired: true, presence.HardwareTestPassed)
+        if (LocalInputContract.State(input, devicePresent: true, presence.HardwareTestPassed)
             == LocalInputState.NoGo)
             return new BridgeGateVerdict(false, BridgeGateRefusal.InputNoGo);
         if (input.Type != default && !presence.HardwareTestPassed)

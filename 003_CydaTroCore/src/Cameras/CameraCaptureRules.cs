@@ -16,7 +16,7 @@ public static class CameraCaptureRules
     public static CameraMasterDecision AcceptMaster(
         bool fileExists,
         long bytes,
-        bool fromLiveView) =>
+        bool fromLiveView = false) =>
         fromLiveView
             ? new(false, CameraMasterRefusal.PreviewNotAllowed)
             : !fileExists

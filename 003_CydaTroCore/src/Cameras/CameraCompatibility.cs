@@ -4,8 +4,9 @@ using System.Linq;
 
 namespace CydaTro.Core.Cameras;
 
-/// <summary>Which capture backend the booth should use for a camera.</summary>
-public enum CameraBackend { Uvc, CanonDslr, None }
+/// <summary>Which capture backend the booth should use for a camera. Mac, Native and Android name
+/// where an inspected JPEG came from; Dslr and WindowsWebcam are the App's names.</summary>
+public enum CameraBackend { Uvc, CanonDslr, None, Mac, Native, Android, Dslr = CanonDslr, WindowsWebcam = Uvc }
 
 /// <summary>What the current code can actually do with a camera's device name.</summary>
 public static class CameraCompatibility

@@ -85,7 +85,7 @@ public static class CameraOriginal
         // entry of 6000 × 4000. A catalog match wins over the transport, and with neither the
         // proof is None.
         FullResolutionProof proof = expected is not null &&
-            expected.JpegSizes.Any(s => (s.W == w && s.H == h) || (s.W == h && s.H == w))
+            expected.JpegSizes.Any(s => (s.Width == w && s.Height == h) || (s.Width == h && s.Height == w))
             ? FullResolutionProof.MatchesModelCatalog
             : evidence.Transport == CaptureTransport.CameraFileTransfer
                 ? FullResolutionProof.CameraFileTransfer

@@ -9,7 +9,7 @@ using System.Linq;
 /// </summary>
 public sealed record CaptureClaim(string SessionId, int Step, string CaptureId, DateTimeOffset AtUtc);
 
-public enum CaptureClaimResult { Granted, Replayed, Conflict }
+public enum CaptureClaimResult { Granted, Replayed, Conflict, SameClaim = Replayed, OtherSession = Conflict }
 
 public readonly record struct CaptureClaimVerdict(CaptureClaimResult Result, CaptureClaim Claim);
 

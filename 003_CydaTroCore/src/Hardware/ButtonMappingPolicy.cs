@@ -58,11 +58,11 @@ public static class ButtonMappingPolicy {
         var interactive = panelVisible && grantValid && !desktopPaused;
         // A key arriving in learn or test mode while the panel is hidden, the grant is invalid or
         // the desktop is paused cancels both service modes instead of being captured.
-        if (learning || testing) return interactive ? (learning ? RawKeyRoute.Learn : RawKeyRoute.Test) : RawKeyRoute.CancelServiceModes;
+        if (learning || testing) return interactive ? (learning ? RawKeyRoute.Learn : RawKeyRoute.Test) : RawKeyRoute.CancelModes;
         // Outside service modes, a visible panel or paused desktop keeps presses from triggering
         // capture.
         if (panelVisible || desktopPaused) return RawKeyRoute.Ignore;
-        return RawKeyRoute.Runtime;
+        return RawKeyRoute.Guest;
     }
     // Comparison domain is desiredVersion (long ticks): differing versions supersede the override
     // when either is not numeric or the current version is newer than the one at set time.
@@ -89,4 +89,5 @@ public readonly record struct HidSourceDiagnostic(
     long Sequence,
     string DevicePath);
 
+/// <summary>Geldige puls van het gekozen knop-interface.</summary>
 public sealed record HidPulseObservation(string BridgeSession, long Sequence, int DurationMs, long MonotonicAtMs, string DevicePath, int Button);

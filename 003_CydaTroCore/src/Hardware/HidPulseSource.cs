@@ -4,19 +4,12 @@ using System.Linq;
 
 namespace CydaTro.Core.Hardware;
 
-/// <summary>Geldige puls van het gekozen knop-interface.</summary>
-public sealed record HidPulseObservation(
-    string SessionId, long Sequence, int DurationMs, long ObservedAtMonotonicMs, string DevicePath, int Button);
-
 /// <summary>Diagnostiekcode van de HID-bron - nooit het knopgetal zelf.</summary>
 public enum HidSourceDiagnosticKind
 {
     Pulse, TooShort, TooLong, Cooldown, Stuck,
-    Ambiguous, DeviceArrived, HeldAtStartup, WrongDevice = 9, Interrupted = 10,
+    Ambiguous, DeviceArrived, HeldAtStartup, Heartbeat, WrongDevice = 9, Interrupted = 10,
 }
-
-public sealed record HidSourceDiagnostic(
-    HidSourceDiagnosticKind Kind, int DurationMs, long AtMonotonicMs, long Sequence, string DevicePath);
 
 /// <summary>Vertaalt rapporten van het gekozen knop-interface naar pulsen; bindt aan het exacte apparaatpad.</summary>
 public sealed class HidPulseSource

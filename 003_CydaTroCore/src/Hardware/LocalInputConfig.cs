@@ -61,13 +61,13 @@ public static class LocalInputContract
         string.Equals(config.PulseProtocol?.Trim(), "joystick", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Returns the names of invalid fields. An empty list means complete, and Disabled always
+    /// Returns the names of invalid fields. An empty list means complete, and type None always
     /// returns empty. A name can appear twice, e.g. device_path from both path checks.
     /// </summary>
     public static IReadOnlyList<string> Missing(LocalInputConfig config)
     {
         var missing = new List<string>();
-        if (config.Type == LocalInputType.Disabled) return missing;
+        if (config.Type == LocalInputType.None) return missing;
         var serial = config.Type is LocalInputType.Dtr or LocalInputType.Cts;
         if (!IsValidDevicePath(config.DevicePath)) missing.Add("device_path");
         // Bekabeld-serieel dwingt een protocolkeuze af.
@@ -106,7 +106,7 @@ public static class LocalInputContract
 
     public static LocalInputState State(LocalInputConfig config, bool devicePresent, bool eventSeen)
     {
-        if (config.Type == LocalInputType.Disabled) return LocalInputState.Disabled;
+        if (config.Type == LocalInputType.None) return LocalInputState.Disabled;
         if (Missing(config).Count > 0) return LocalInputState.NoGo;
         // Ready needs both the device present and an event seen. Anything less is Unconfirmed.
         return devicePresent && eventSeen ? LocalInputState.Ready : LocalInputState.Unconfirmed;

@@ -19,7 +19,7 @@ public static class LightServiceTest
             {
                 "probe" => await controller.ProbeAsync(CancellationToken.None),
                 "flash" => await controller.FlashAsync(
-                    nextSequence(), 0, CancellationToken.None, flashCaptureAllowed: false),
+                    nextSequence(), 0, CancellationToken.None, enforceDeadline: false),
                 "idle" => await controller.ApplyCueAsync(LightCue.Idle, CancellationToken.None),
                 _ => new LightResult(false, "Onbekende test.", TimeSpan.Zero),
             };

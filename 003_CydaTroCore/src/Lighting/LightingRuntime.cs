@@ -80,7 +80,7 @@ public sealed class LightingRuntime
             var willEnable = settings.Enabled && LightingValidation.Validate(settings) is null;
             // The old controller is shut down before its adapter is disposed, so it never drives a
             // released port.
-            await previous.ShutdownAsync(ShutdownBound, discardVerificationState: !willEnable).ConfigureAwait(false);
+            await previous.ShutdownAsync(ShutdownBound, restoreIdle: !willEnable).ConfigureAwait(false);
             if (_adapter is IAsyncDisposable asyncDisposable)
             {
                 try
@@ -194,7 +194,7 @@ public sealed class LightingRuntime
                     var until = parameters.TryGetProperty("msUntilShutter", out var up)
                         && up.ValueKind == JsonValueKind.Number && up.TryGetInt32(out var u)
                             ? Math.Clamp(u, 0, 2000) : 0;
-                    var result = await controller.FlashAsync(seq, until, ct, flashCaptureAllowed: true);
+                    var result = await controller.FlashAsync(seq, until, ct, enforceDeadline: true);
                     return new
                     {
                         ok = result.Ok, error = result.Error,

@@ -228,7 +228,7 @@ public sealed class NetworkMaintenance
         var request = new WifiConnectRequest(network.InterfaceId, network.Ssid,
             profile ? network.ProfileName : null,
             profile || network.Kind == WifiSecurity.Open ? null : password, network.Kind,
-            ProfileAllUsers: profile);
+            UseSavedProfile: profile);
         // Checked after building the request because a network may report a saved profile but
         // carry no name.
         if (profile && string.IsNullOrEmpty(request.ProfileName))

@@ -229,6 +229,9 @@ public sealed class Ci2Controller : IAsyncDisposable
         finally { _drain.Release(); }
     }
 
+    /// <summary>Connected and verified: blocked until the booth is ready, or accepting.</summary>
+    public bool ReadyToRelease => State is Ci2State.Blocked or Ci2State.Accepting;
+
     /// <summary>Card units still waiting for a complete group.</summary>
     public long OpenCardBalanceCents
         => Ci2CardAccumulator.OpenBalanceCents(_ledger.PendingCredit, _config.PriceCents);
@@ -277,7 +280,7 @@ public sealed class Ci2Controller : IAsyncDisposable
 /// enrollment epoch.
 /// </summary>
 public sealed record Ci2BlockTarget(
-    Ci2ProcessIdentity? Instance,
+    Ci2ProcessIdentity Instance,
     object? ConfigOwner,
     long EnrollmentEpoch,
     bool Configured);

@@ -8,4 +8,4 @@ public sealed record HidPulseSubmitResult(
     bool Ok,
     string? CreditId,
     string? Reason,
-    string? ExpiresAt);
+    string? ExpiresAt = null);

@@ -142,6 +142,7 @@ public sealed class NayaxPulseOutbox
             {
                 NayaxPulseDisposition.Resolved => NayaxPulseOutboxState.Resolved,
                 NayaxPulseDisposition.Unresolved => NayaxPulseOutboxState.Unresolved,
+                NayaxPulseDisposition.BlockedAtReceipt => NayaxPulseOutboxState.BlockedAtReceipt,
                 // RetryLater en NotRecorded: de entry blijft Pending.
                 _ => NayaxPulseOutboxState.Pending,
             };

@@ -10,7 +10,12 @@ public enum PaymentAvailabilityState
     CreditOpen,
     TerminalActive,
     TerminalPending,
-    FollowThrough
+    FollowThrough,
+    PulseOnly,
+    /// <summary>The gate's name for Active: every check passed and a paid start may begin.</summary>
+    Startable = Active,
+    RecheckRequired,
+    Unavailable
 }
 
 public sealed record PaymentAvailabilityFacts

@@ -25,10 +25,10 @@ public static class PaymentAvailabilityGate
         if (facts.BoothHealth == PaymentBoothHealth.Error) blocks.Add("booth_error");
         if (facts.BoothHealth == PaymentBoothHealth.Degraded) blocks.Add("booth_degraded");
         if (facts.BoothHealth == PaymentBoothHealth.Unknown) blocks.Add("booth_unknown");
-        if (facts.Camera != PaymentCameraState.Available) blocks.Add("camera");
-        if (facts.PrintRequired && facts.Printer != PaymentPrinterState.Available) blocks.Add("printer");
+        if (facts.Camera != PaymentComponentState.Available) blocks.Add("camera");
+        if (facts.PrintRequired && facts.Printer != PaymentComponentState.Available) blocks.Add("printer");
         if (facts.BridgeRequired && !facts.BridgeOnline) blocks.Add("bridge_offline");
-        if (facts.Storage != PaymentStorageState.Available) blocks.Add("storage");
+        if (facts.Storage != PaymentComponentState.Available) blocks.Add("storage");
         // Mismatch gets its own reason; every other non-Ok agreement is reported as unconfirmed.
         if (facts.Config == PaymentConfigAgreement.Mismatch) blocks.Add("config_mismatch");
         else if (facts.Config != PaymentConfigAgreement.Ok) blocks.Add("config_unconfirmed");
@@ -92,13 +92,13 @@ public static class PaymentAvailabilityGate
         var qrStartable = variant == PaymentAvailabilityState.Startable;
         return new PaymentAvailabilityVerdict(
             variant,
-            AllowsQr: qrStartable && !facts.UsbTerminalReceipt,
-            AllowsNayax: qrStartable && facts.Connection == PaymentConnection.Qr,
-            AllowsPayter: qrStartable && !facts.UsbTerminalReceipt,
-            AllowsPendingPaid: qrStartable && connected,
-            PurchasesDisabledConfirmed: qrStartable,
-            LegalStartAllowed: qrStartable,
-            BlockReasons: blocks);
+            AllowPaymentIntent: qrStartable && !facts.UsbTerminalReceipt,
+            AllowQrPresentation: qrStartable && facts.Connection == PaymentConnection.Qr,
+            AllowTerminalActive: qrStartable && !facts.UsbTerminalReceipt,
+            AllowPulseInput: qrStartable && connected,
+            AllowSessionRelease: qrStartable,
+            AllowCreditCreation: qrStartable,
+            Blocks: blocks);
     }
 }
 

@@ -198,7 +198,7 @@ public sealed class PayterTerminal : IAsyncDisposable
             // A transaction lost with the connection returns the terminal to Enabled; the
             // session is replaced, never assumed paid.
             if (State == PayterTerminalState.WaitCard && status.Value.Status == PayterStatus.Enabled
-                && !status.Value.Active)
+                && !status.Value.Ready)
             {
                 State = PayterTerminalState.Enabled;
                 if (_ready) await StartSessionLockedAsync(ct);

@@ -108,7 +108,7 @@ public sealed class PrintJobWatcher : IDisposable
                     read = SpoolerJobRead.Unreadable(new PrintFault("adapter.ReadJob", 0, error.GetType().Name, now));
                 }
                 next = PrintJobMonitor.Observe(current, new PrintJobObservation(now, spoolerRunning,
-                    read.PrinterOffline, read.Kind == SpoolerJobReadKind.Job ? read.Status : null,
+                    read.PrinterOffline, read.Kind == SpoolerJobReadKind.Found ? read.Status : null,
                     read.Kind == SpoolerJobReadKind.Unreadable ? read.Fault : null));
             }
             lock (_gate) _jobs[requestId] = next;

@@ -21,7 +21,7 @@ public static class PrintPlan
 
     /// <summary>How many outputs one template-layout source produces: two for the 2inch
     /// strip routes and duplicated prints, otherwise one.</summary>
-    public static int OutputsPerSheet(string? cutMode, bool duplicateStrip)
+    public static int OutputsPerSheet(string? cutMode, bool duplicateStrip = false)
     {
         // Null counts as empty. Case and surrounding whitespace are ignored.
         bool strip = (cutMode ?? "").Trim().ToLowerInvariant()

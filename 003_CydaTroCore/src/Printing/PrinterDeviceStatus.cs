@@ -23,7 +23,7 @@ public sealed record PrinterDeviceStatus
     /// The remaining count and its source are kept only for a Known reading; any other reading, or
     /// null, clears both.
     /// </summary>
-    public PrinterDeviceStatus WithMedia(PrinterMediaReading? media) => this with { Media=media,RemainingPrints=media is { State:MediaReadingState.Known }?media.Remaining:null,RemainingSource=media is { State:MediaReadingState.Known }?media.Source:null };
+    public PrinterDeviceStatus WithMedia(PrinterMediaReading? media) => this with { Media=media,RemainingPrints=media is { State:PrinterMediaState.Read }?media.Remaining:null,RemainingSource=media is { State:PrinterMediaState.Read }?media.Source:null };
     /// <summary>
     /// Stale only after more than Ttl, so a snapshot exactly 60 seconds old still counts as
     /// current.

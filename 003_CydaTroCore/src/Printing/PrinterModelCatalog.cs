@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using CydaTro.Core.Printing.Models;
 
 namespace CydaTro.Core.Printing;
 

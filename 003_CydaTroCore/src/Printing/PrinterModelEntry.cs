@@ -19,7 +19,7 @@ public sealed record PrinterModelEntry
         string CutNote,
         IReadOnlyList<string> SetupSteps,
         string DriverOsNote,
-        IReadOnlyList<string> Sources)
+        IReadOnlyList<string> SourceUrls)
     {
         this.Id = Id;
         this.Vendor = Vendor;
@@ -31,7 +31,7 @@ public sealed record PrinterModelEntry
         this.CutNote = CutNote;
         this.SetupSteps = SetupSteps;
         this.DriverOsNote = DriverOsNote;
-        this.Sources = Sources;
+        this.Sources = SourceUrls;
     }
 
     public string Id { get; init; }

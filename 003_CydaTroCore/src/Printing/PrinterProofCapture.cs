@@ -25,7 +25,7 @@ public static class PrinterProofCapture
     {
         // Confirmation is checked first, so an unconfirmed job reports its own reason even when
         // other facts are also missing.
-        if (f.JobVerdict.Confirmation != PrintConfirmation.Confirmed)
+        if (f.JobVerdict.Confirmation != TestJobConfirmation.Confirmed)
             return new(null, "not_confirmed:" + f.JobVerdict.Reason);
 
         // A null or non-positive job id yields no proof; the unwrapped id is what the proof

@@ -92,7 +92,7 @@ public sealed class BoothWatchdog(int maxAttemptsPerWindow = 5, TimeSpan? window
         // Alleen status melden, geen herstel.
         WatchdogVerdict StatusOnly(string why) => new(false, faults,
             RecoveryStep.None, TimeSpan.Zero,
-            $"{why} Fouten: {string.Join(", ", faults)}. {context}", diagnosticsReady: true);
+            $"{why} Fouten: {string.Join(", ", faults)}. {context}", BlockPayments: true);
 
         // Only a cycle with no fault at all clears the attempts. A lingering fault such as
         // ClockSkew keeps the backoff growing.
@@ -100,7 +100,7 @@ public sealed class BoothWatchdog(int maxAttemptsPerWindow = 5, TimeSpan? window
         {
             _attempts.Clear();
             return new WatchdogVerdict(true, faults, RecoveryStep.None, TimeSpan.Zero,
-                "De booth is gezond.", diagnosticsReady: false);
+                "De booth is gezond.", BlockPayments: false);
         }
 
         // These guards return before an attempt is recorded, so blocked cycles never use up the
@@ -149,7 +149,7 @@ public sealed class BoothWatchdog(int maxAttemptsPerWindow = 5, TimeSpan? window
             // here.
             return new WatchdogVerdict(false, faults, RecoveryStep.SafeMode, TimeSpan.Zero,
                 $"Te vaak hersteld ({attempts} keer): servicemodus, foutlaag blijft, geen pc-herstart. {context}",
-                diagnosticsReady: true);
+                BlockPayments: true);
         }
 
         // Exponentiële backoff: j = min(j_cap, j_basis * 2^(poging-1))
@@ -158,7 +158,7 @@ public sealed class BoothWatchdog(int maxAttemptsPerWindow = 5, TimeSpan? window
         // matters when more attempts are allowed.
         return new WatchdogVerdict(false, faults, step, TimeSpan.FromSeconds(delay),
             $"Herstelstap {step} na {delay:0} seconden (poging {attempts}). Fouten: {string.Join(", ", faults)}. {context}",
-            diagnosticsReady: true);
+            BlockPayments: true);
     }
 
     private static string Context(WatchdogFacts f) =>

@@ -20,7 +20,7 @@ public static class RecoveryCommandPolicy
         return type switch
         {
             "recovery_app_start" => new(RecoveryAction.StartApp, null),
-            "recovery_app_restart" => new(RecoveryAction.KillAndStartApp, null),
+            "recovery_app_restart" => new(RecoveryAction.RestartApp, null),
             "recovery_os_restart" when responsive && appBusy =>
                 new(RecoveryAction.Reject, "booth_busy"),
             "recovery_os_restart" => new(RecoveryAction.RestartWindows, null),

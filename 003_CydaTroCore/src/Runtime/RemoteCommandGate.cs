@@ -23,7 +23,11 @@ public enum RemoteCommandKind
     Wake,
     Force,
     SessionContinue,
-    SessionReset
+    SessionReset,
+    RestartApp,
+    RestartWindows,
+    Reboot,
+    ShutdownPc
 }
 
 /// <summary>

@@ -72,6 +72,7 @@ public static class StartupPresentation
 
 public sealed class StartupStepException:Exception
 {
+ public StartupStepException(string stage,Exception inner):base("startup_step_failed:"+stage,inner)=>Stage=stage;
  public string Stage{get;}
 }
 

@@ -55,6 +55,9 @@ public static class SerialPortRegistry
 
 public sealed class SerialPortConflictException : InvalidOperationException
 {
+    public SerialPortConflictException(string port, string owner)
+        : base($"serial_port_in_use:{port}:{owner}") { Port = port; Owner = owner; }
+
     public string Port { get; }
     public string Owner { get; }
 }

@@ -86,7 +86,7 @@ public sealed class MaintenanceTicketBroker
             {
                 return TicketRedeemResult.WrongProcess;
             }
-            return TicketRedeemResult.Ok;
+            return TicketRedeemResult.Accepted;
         }
     }
 

@@ -194,7 +194,7 @@ public sealed class OpenRgbSupervisor
                 // refused / no endpoint: never write to an unowned server
                 next = _info with
                 {
-                    State = plan.Action == OpenRgbServerAction.Refuse ? OpenRgbRuntimeState.Refused : OpenRgbRuntimeState.Off,
+                    State = plan.Action == OpenRgbServerAction.Refuse ? OpenRgbRuntimeState.NotAllowed : OpenRgbRuntimeState.Off,
                     OwnProcess = false, SdkProtocol = sdk, ReadySinceUtc = null,
                     LastError = plan.Action == OpenRgbServerAction.Refuse ? plan.Status.LastError ?? plan.Status.Detail : _info.LastError,
                 };

@@ -120,7 +120,7 @@ public static class VcRuntimePolicy
 
         // Reached only with the registry set, a version at or above the minimum, and every listed
         // DLL present at or above it.
-        return new VcRuntimeVerdict(VcRuntimeState.Ok, $"Microsoft VC++ x64-runtime {f.RegistryVersion} aanwezig.", f.RegistryVersion);
+        return new VcRuntimeVerdict(VcRuntimeState.Present, $"Microsoft VC++ x64-runtime {f.RegistryVersion} aanwezig.", f.RegistryVersion);
     }
 }
 

@@ -59,11 +59,11 @@ public sealed class VcRuntimeService
         // The runtime is evaluated before any download, so an already usable runtime needs no
         // network, and the installed version is captured for the downgrade check.
         var before = VcRuntimePolicy.Evaluate(detect());
-        if (before.State == VcRuntimeState.Usable)
+        if (before.State == VcRuntimeState.Present)
             return new VcRedistResult(VcRedistResultStatus.AlreadyOk, false, [], before.Detail);
         // A defective or partial installation is reported rather than overwritten; the lowercased
         // state name becomes the reason code.
-        if (before.State is VcRuntimeState.DefectDisposition or VcRuntimeState.PartiallyInstalled)
+        if (before.State is VcRuntimeState.Inconsistent)
             return new VcRedistResult(
                 VcRedistResultStatus.Blocked, false,
                 new[] { before.State.ToString().ToLowerInvariant() },
@@ -105,9 +105,9 @@ public sealed class VcRuntimeService
             {
                 // 1638: al een nieuwere Redistributable aanwezig; telt als
                 // succes zolang de runtime bruikbaar is.
-                0 or 1638 when after.State == VcRuntimeState.Usable => new VcRedistResult(VcRedistResultStatus.Done, false, [], after.Detail),
+                0 or 1638 when after.State == VcRuntimeState.Present => new VcRedistResult(VcRedistResultStatus.Done, false, [], after.Detail),
                 // 3010/1641: herstart gemeld; nooit automatisch herstarten.
-                3010 or 1641 when after.State == VcRuntimeState.Usable => new VcRedistResult(VcRedistResultStatus.Done, true, [], after.Detail + " Windows meldt: herstart nodig. Herstart zelf op een rustig moment."),
+                3010 or 1641 when after.State == VcRuntimeState.Present => new VcRedistResult(VcRedistResultStatus.Done, true, [], after.Detail + " Windows meldt: herstart nodig. Herstart zelf op een rustig moment."),
                 3010 or 1641 => new VcRedistResult(VcRedistResultStatus.RestartPendingNotUsable, true, ["restart_required", "runtime_not_yet_usable"], after.Detail + " Windows meldt: herstart nodig; runtime nog niet bruikbaar. Herstart zelf op een rustig moment; TORRINIA herstart nooit automatisch."),
                 1602 => new VcRedistResult(VcRedistResultStatus.Failed, false, new[] { "cancelled" }, "Installatie geannuleerd."),
                 _ => new VcRedistResult(VcRedistResultStatus.Failed, false, new[] { $"exit_{exitCode}" }, $"Installatie gaf code {exitCode}; {after.Detail}"),

@@ -1,7 +1,5 @@
 namespace CydaTro.Core.Tools;
 
-using CydaTro.Core.Helpers;
-
 /// <summary>
 /// Virtual Display Driver: detectie en eigendom (Detected vs Owned). Elke
 /// staatsverandering verloopt via de guard + pakket-verifier.

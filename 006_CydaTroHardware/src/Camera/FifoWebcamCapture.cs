@@ -1,6 +1,4 @@
 using System;
-using CydaTro.Core.Events;
-using CydaTro.Core.Services;
 
 namespace CydaTro.Hardware.Camera;
 
@@ -8,8 +6,8 @@ public enum DccOwnerState
 {
     NotInstalled,
     NotRunning,
-    Existing,
-    Managed,
+    ExistingInstance,
+    OwnInstance,
     Conflict,
     NotResponding
 }

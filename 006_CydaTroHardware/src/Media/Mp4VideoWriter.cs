@@ -1,7 +1,6 @@
 using System.Buffers;
 using System.Runtime.Versioning;
 using System.Threading.Channels;
-using SharpGen.Runtime;
 using Vortice.MediaFoundation;
 
 namespace CydaTro.Hardware.Media;

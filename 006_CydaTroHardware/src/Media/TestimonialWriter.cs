@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Threading.Tasks;
-using OpenCvSharp;
 
 namespace CydaTro.Hardware.Media;
 

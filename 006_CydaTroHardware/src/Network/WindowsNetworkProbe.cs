@@ -102,10 +102,10 @@ public sealed class WindowsNetworkProbe : INetworkProbe
                 ? await res.Content.ReadAsStringAsync(cancellationToken) : "";
             ncsi = ClassifyNcsi((int)res.StatusCode, body);
         }
-        catch (HttpRequestException) { ncsi = InternetState.Blocked; }
+        catch (HttpRequestException) { ncsi = InternetState.Unreachable; }
         catch (OperationCanceledException)
             when (!cancellationToken.IsCancellationRequested)
-        { ncsi = InternetState.Blocked; }
+        { ncsi = InternetState.Unreachable; }
 
         if (ncsi != InternetState.Reachable) return ncsi;
 
@@ -126,9 +126,9 @@ public sealed class WindowsNetworkProbe : INetworkProbe
     {
         // The exact body after trimming means Reachable. A 3xx, a 511, or a 200 with any other
         // body means a portal answered. For example, 302 gives CaptivePortal, while 404 or 500
-        // gives Blocked.
+        // gives Unreachable.
         if (status == 200 && body.Trim() == NcsiBody) return InternetState.Reachable;
-        return status is >= 300 and < 400 or 511 or 200 ? InternetState.CaptivePortal : InternetState.Blocked;
+        return status is >= 300 and < 400 or 511 or 200 ? InternetState.CaptivePortal : InternetState.Unreachable;
     }
 
     // status == OK alone would pass for an HTML captive/error page - require the JSON API body.

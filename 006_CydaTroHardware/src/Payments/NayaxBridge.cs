@@ -13,6 +13,7 @@ public interface INayaxBridge : IDisposable
 {
     NayaxBridgeStatus Status { get; }
     event EventHandler<NayaxPulseEventArgs>? PulseObserved;
+    void SeedProcessedKeys(IEnumerable<string> keys);
     /// <summary>
     /// Connect and reset hand back a status when they finish. DisconnectAsync returns none and
     /// takes no token.

@@ -3,16 +3,6 @@ using System.Collections.Generic;
 
 namespace CydaTro.Hardware.Payments;
 
-/// Provider-neutrale bouwsteen: connect/reset/status, de testmodus en de echte Nayax-serial bridge.
-public interface INayaxBridge
-{
-    NayaxBridgeStatus Status { get; }
-    event EventHandler<NayaxPulseEventArgs> PulseObserved;
-    void SeedProcessedKeys(IEnumerable<string> keys);
-    Task<NayaxBridgeStatus> ConnectAsync(NayaxBridgeConfig config, CancellationToken ct);
-    Task DisconnectAsync();
-    Task<NayaxBridgeStatus> ResetAsync(CancellationToken ct);
-}
 public sealed record NayaxBridgeStatus(NayaxBridgeConnection Connection, string Port, string BridgeSession, long? LastEventAtMs, long AcceptedPulses, long RejectedPulses, string? LastRefusal, string? LastError);
 public sealed class NayaxPulseEventArgs : EventArgs
 {

@@ -99,7 +99,7 @@ public sealed class WindowsPhotoPrinter
                 request.Settings.RequireExactMediaName,
                 request.Settings.DriverCut);
             var paper = document.DefaultPageSettings.PaperSize;
-            var preflight = PrintPlan.Preflight(image.Width, image.Height, paper.Width, paper.Height, request.Settings.DoubleStrip ? 2 : 1);
+            var preflight = PrintPlan.Preflight(image.Width, image.Height, paper.Width, paper.Height, request.Settings.DoubleStrip ? 2 : 1, false);
             LastPreflight = preflight.Describe(paper.PaperName,
                 request.Settings.DriverCut is null ? "none" :
                 request.Settings.DriverCut.GetValueOrDefault() ? "driver_cut_on" : "driver_cut_off");

@@ -10,7 +10,7 @@ public sealed record AgentPrinterFacts
     public AgentDriverPaper? DefaultPaper { get; init; }
     public string Status { get; init; } = "Normal";
     public bool WorkOffline { get; init; }
-    public PrinterDeviceStatus Device { get; init; } = new();
+    public PrinterDeviceStatus? Device { get; init; }
     public CutTicketFeature CutTicket { get; init; }
     public required string DriverSignature { get; init; }
     public bool IsVirtual { get; init; }

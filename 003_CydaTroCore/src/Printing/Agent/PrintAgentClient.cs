@@ -128,7 +128,7 @@ public sealed class PrintAgentClient
     /// result. <see cref="SpoolerSubmitOutcome.NotStarted"/> is reported when the agent cannot be
     /// reached or explicitly did not start the job; transport loss after a recorded start is
     /// Uncertain.</summary>
-    public SpoolerSubmitResult Submit(PrintSubmission submission, Action<int> onJobStarted, CancellationToken ct)
+    public SpoolerSubmitResult Submit(PrintSubmission submission, Action<int> onJobStarted, CancellationToken ct = default)
     {
         // A payload of the wrong type is refused before any connection, so the agent never sees
         // the request.

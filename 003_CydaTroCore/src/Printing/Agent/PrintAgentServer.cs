@@ -60,7 +60,7 @@ public sealed class PrintAgentServer
         // A null request gets no reply; the connection just ends.
         if (req == null) return;
         // The protocol version must match exactly. Unknown commands get the same error.
-        if (req.V != PrintAgentProtocol.ProtocolVersion || !AgentCommands.All.Contains(req.Cmd))
+        if (req.V != PrintAgentProtocol.Version || !AgentCommands.All.Contains(req.Cmd))
         {
             await TryWrite(stream, new AgentMessage { Type = "error", Error = "unsupported_command" }, ct).ConfigureAwait(false);
             return;

@@ -2,7 +2,6 @@ namespace CydaTro.Core.Tools.Windows;
 
 using System.Diagnostics;
 using System.Runtime.Versioning;
-using CydaTro.Core.Helpers;
 
 /// <summary>
 /// Eigen OpenRGB-proces opstarten; identiteit via PID + StartTime + exe-pad.

@@ -2,7 +2,6 @@ namespace CydaTro.Core.Tools.Windows;
 
 using System.Diagnostics;
 using System.Runtime.Versioning;
-using CydaTro.Core.Helpers;
 
 /// <summary>
 /// Downloadt één HTTPS-stream, size-afgetopt, naar ProgramData-temp (64 MiB);

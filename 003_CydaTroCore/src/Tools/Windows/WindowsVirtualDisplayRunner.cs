@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text;
-using CydaTro.Core.Session;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 

@@ -1,0 +1,19 @@
+namespace CydaTro.Core.CashBook;
+
+/// <summary>
+/// Kind of a cash ledger entry. Stored by name (CashBookStore), so members are never renamed.
+/// </summary>
+public enum CashEntryKind
+{
+    Opening,
+    CashIn,
+    CashOut,
+    Refund,
+    Correction,
+    Count,
+    Closing,
+    Credit,
+    PaymentCaptured,
+    RefundOut,
+    VoidReceipt,
+}
