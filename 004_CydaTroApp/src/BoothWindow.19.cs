@@ -306,7 +306,7 @@ namespace CydaTro.App
                                     shot,
                                     _nativeRetakes,
                                     capturePath,
-                                    (path, ct) => CaptureNativeFrameAsync(path, displayNumber, ct),
+                                    (path, ct) => TryCaptureAsync(path, displayNumber, ct),
                                     (path, ct) => Task.Run(() =>
                                     {
                                         var bitmap = LoadBitmapFromFile(path, 0);

@@ -117,6 +117,9 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
 
         private void BuildStageContent(WelcomeDesign welcome, FontFamily font, Brush ink, double unit, bool counting)
         {
+            var layout = new WelcomeLayout { font = font, unit = unit, ink = ink, owner = this, welcome = welcome };
+            TextBlock Text(TextBlock source, double size, FontWeight weight, double opacity = 1d) => layout.MirrorText(source, size, weight, opacity);
+            Button ResultActionButton(string label, Button? mirror, RoutedEventHandler click, bool primary) => layout.CreateButton(label, mirror, click, primary);
             var stack = _stageContent;
             stack.Children.Clear();
             // The result grid and the text stack are mutually exclusive: the result phase shows
@@ -229,6 +232,13 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             // Example: unit 10.8 gives 32.4, clamped to 32.
             var frameMargin = Math.Clamp(unit * 3, 8, 32);
             var cameraGap = Math.Clamp(unit * 1.2, 5, 14);
+            var layout = new ResultLayout { font = font, ink = ink, gap = cameraGap, owner = this };
+            TextBlock Text(string text, double size, FontWeight? weight = null)
+            {
+                var block = layout.CreateText(text, size);
+                if (weight is { } w) block.FontWeight = w;
+                return block;
+            }
             var availableWidth = Math.Max(1, rootWidth - frameMargin * 2);
             var availableHeight = Math.Max(1, rootHeight - frameMargin * 2);
             var textPanelWidth = Math.Min(620, portraitResult ? availableWidth : availableWidth * .44);

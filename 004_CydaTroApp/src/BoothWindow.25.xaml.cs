@@ -152,7 +152,7 @@ namespace CydaTro.App
                 };
             }
         }
-        private sealed class SmokeSessionApi : INativeSessionApi
+        private sealed partial class SmokeSessionApi : INativeSessionApi
         {
             public int Calls;
             public bool Lose = true;
@@ -226,7 +226,6 @@ namespace CydaTro.App
                 return Task.FromResult(true);
             }
         }
-        private sealed partial record VbAsset(CydaTro.Core.Looks.VirtualBackgroundOption? Option, string? CatalogId, string? Sha256, BitmapSource? Bitmap);
         private sealed class ProductFlowSpooler : IPrintSpooler
         {
             public readonly List<PrintSubmission> Submitted = new();

@@ -110,7 +110,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
 
         if (!PipeNative.GetNamedPipeClientProcessId(server.SafePipeHandle.DangerousGetHandle(), out uint clientProcessId))
         {
-            await writer.WriteLineAsync(JsonSerializer.Serialize(TicketRefusal("client_unknown")));
+            await writer.WriteLineAsync(JsonSerializer.Serialize(FailedTicket("client_unknown")));
             return;
         }
 
@@ -122,7 +122,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             "install" => VirtualDisplayAction.Install,
             "remove" => VirtualDisplayAction.Remove,
             "repair" => VirtualDisplayAction.Repair,
-            "vc-runtime" => VirtualDisplayAction.InstallRuntime,
+            "vc-runtime" => VirtualDisplayAction.VcRuntimeInstall,
             "spooler-restart" => VirtualDisplayAction.RestartSpooler,
             _ => null,
         };
@@ -131,7 +131,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             : TicketRedeemResult.BadRequest;
         if (ticketRedeemResult != TicketRedeemResult.Accepted)
         {
-            await writer.WriteLineAsync(JsonSerializer.Serialize(TicketRefusal(ticketRedeemResult.ToString())));
+            await writer.WriteLineAsync(JsonSerializer.Serialize(FailedTicket(ticketRedeemResult.ToString())));
             return;
         }
 
@@ -142,7 +142,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
         // Spooler restarts are always allowed. The runtime install follows the OpenRgb admin flag,
         // and display actions follow the virtual display flag.
         var allowed = action == VirtualDisplayAction.RestartSpooler
-            || (action == VirtualDisplayAction.InstallRuntime ? OpenRgbAllowedByAdmin : VirtualDisplayAllowedByAdmin);
+            || (action == VirtualDisplayAction.VcRuntimeInstall ? OpenRgbAllowedByAdmin : VirtualDisplayAllowedByAdmin);
         await writer.WriteLineAsync(JsonSerializer.Serialize(new TicketReply(
             true,
             null,

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Diagnostics;
 using CydaTro.Core.Cameras;
 using CydaTro.Core.Operator;

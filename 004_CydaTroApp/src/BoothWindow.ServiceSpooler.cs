@@ -27,7 +27,7 @@ public partial class BoothWindow
         }
         // The tool lock is held with maintenance and released only after the helper has exited.
         _toolMaintenanceLock = true;
-        var ticket = _ticketBroker.Issue(VirtualDisplayAction.Restart,
+        var ticket = _ticketBroker.Issue(VirtualDisplayAction.RestartSpooler,
             DateTimeOffset.UtcNow, null);
         // Ticket ids must be at least 16 characters, or this range throws.
         var pipeName = "CydaTro.SPL." + ticket.Id[..16];
@@ -35,7 +35,8 @@ public partial class BoothWindow
         ServiceSpoolerStatusText.Text = "Bezig… geen nieuwe sessies tijdens herstart.";
         // The three-minute limit covers the helper's 150-second deadline with margin.
         using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(3));
-        Process? helper = null;
+        // The run relaunches this executable elevated with --spooler-restart (SpoolerRestartHelper).
+        var run = new SpoolerRestartRun(this, fence, ticket, pipeName, cts);
         bool helperOwnsBooth = false;
         try
         {
@@ -49,29 +50,9 @@ public partial class BoothWindow
                 ? File.GetLastWriteTimeUtc(AppPaths.SpoolerRestartResultPath)
                 : DateTime.MinValue;
             using var server = CreateMaintenancePipe(pipeName);
-            // The pipe runs alongside the helper so it can hand over the ticket.
-            Task pipe = ServeTicketAsync(server, ticket, cts.Token);
-            int code = await Task.Run(async () =>
-            {
-                ProcessStartInfo psi = new()
-                {
-                    FileName = _config.Current.VirtualDisplayHelperPath,
-                    ArgumentList =
-                    {
-                        "--pipe", pipeName,
-                        "--deadline-ms", 150_000.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                        "--result-file", AppPaths.SpoolerRestartResultPath
-                    },
-                    UseShellExecute = true,
-                    Verb = "runas",
-                    WindowStyle = ProcessWindowStyle.Hidden
-                };
-                helper = Process.Start(psi) ?? throw new InvalidOperationException("de helper startte niet");
-                // On timeout this throws OperationCanceledException while the helper may still be
-                // running.
-                await helper.WaitForExitAsync(cts.Token).ConfigureAwait(false);
-                return helper.ExitCode;
-            }).ConfigureAwait(true);
+            // The pipe runs alongside the helper so it can redeem the ticket.
+            Task pipe = HandleMaintenanceTicketAsync(server, ticket, cts.Token);
+            int code = await Task.Run(run.RunHelperAsync).ConfigureAwait(true);
             // The helper has exited, so the pipe server is no longer needed.
             cts.Cancel();
             // Pipe cancellation or failure does not change the outcome read from the result file.
@@ -87,7 +68,7 @@ public partial class BoothWindow
                 ? $"Geen resultaat ontvangen (exit {code})."
                 : result.Status switch
                 {
-                    SpoolerRestartStatus.Restarted =>
+                    SpoolerRestartStatus.Succeeded =>
                         "Gelukt: printservice draait weer (door Windows bevestigd). Bestaande opdrachten zijn niet opnieuw verstuurd.",
                     SpoolerRestartStatus.Blocked => $"Geblokkeerd: {result.Reason}",
                     _ => $"Mislukt: {result.Reason} (nu: {SpoolerLabel(result.After)})"
@@ -115,34 +96,18 @@ public partial class BoothWindow
         {
             // The ticket is revoked on every path, so the helper cannot reuse it.
             _ticketBroker.Revoke(ticket.Id);
-            if (helper is not null)
+            // A helper still running keeps the booth locked; release is handed to a background
+            // task that waits for its exit.
+            if (run.Helper is { HasExited: false } pending)
             {
-                Process pending = helper;
-                // A helper still running keeps the booth locked; release is handed to a background
-                // task that waits for its exit.
-                if (!pending.HasExited)
-                {
-                    helperOwnsBooth = true;
-                    _ = Task.Run(async () =>
-                    {
-                        try { await pending.WaitForExitAsync().ConfigureAwait(false); }
-                        catch { }
-                        finally { pending.Dispose(); }
-                        // Runs on the thread pool after exit, not on the UI thread.
-                        _activity.ExitMaintenance();
-                        _toolMaintenanceLock = false;
-                        try { WriteAppStatus(); }
-                        catch (Exception ex) { AppendRuntimeLog("Status-schrijfactie mislukt: " + ex.GetType().Name); }
-                    });
-                }
+                helperOwnsBooth = true;
+                _ = run.WaitForExitAndEndMaintenanceAsync(pending);
             }
             // Without a live helper, maintenance and the tool lock are released here.
             if (!helperOwnsBooth)
             {
-                helper?.Dispose();
-                _activity.ExitMaintenance();
-                _toolMaintenanceLock = false;
-                if (IsCurrentServiceDeviceOperation(fence)) ServiceSpoolerRestartButton.IsEnabled = true;
+                run.Helper?.Dispose();
+                run.EndMaintenance();
             }
             WriteAppStatus();
         }

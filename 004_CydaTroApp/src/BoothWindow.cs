@@ -284,7 +284,7 @@ namespace CydaTro.App
             var settings = CurrentCameraSettings;
             var cameraId = backend == CameraBackend.Dslr ? _dslrReport?.Serial : null;
             var model = backend == CameraBackend.Dslr ? _dslrReport?.DeviceName : null;
-            var (info, refusal, inspectMs) = await Task.Run(() => CameraOriginal.Inspect(path), ct);
+            var (info, refusal, inspectMs) = await Task.Run(() => InspectCapturedOriginal(path, backend, transport), ct);
             if (info is null || refusal != OriginalRefusal.None)
             {
                 _lastOriginalRefusal = CameraOriginal.Describe(refusal);
@@ -308,10 +308,16 @@ namespace CydaTro.App
             }
             if (settings.OutputMode == CameraOutputMode.FixedRelease && settings.RequestedWidth is { } w && settings.RequestedHeight is { } h)
             {
-                var result = await Task.Run(() => CameraDerived.Produce(path, info.Width, info.Height, info.Bytes, w, h), ct);
+                var result = await Task.Run(() => WriteCapturedDerived(path, record, w, h), ct);
                 // Under FixedRelease with both dimensions set, the derived output's outcome
                 // replaces the one computed from the original's size.
                 record = record with { RequestedOutcome = result.Outcome };
+            }
+            // The sidecar record is what a replay verifies later; an original without one is refused.
+            if (!await Task.Run(() => PersistCapturedOriginal(path, record), ct))
+            {
+                _lastOriginalRefusal = CameraOriginal.Describe(OriginalRefusal.PersistFailed);
+                return (Record: null, Refusal: _lastOriginalRefusal);
             }
             // Success clears the last refusal and resets recovery to idle before publishing.
             _lastOriginal = record;

@@ -415,7 +415,7 @@ public partial class BoothWindow
                 {
                     await using var server = CreateRemoteMaintenancePipe();
                     await server.WaitForConnectionAsync(ct);
-                    await ServeRemoteMaintenanceAsync(server, ct);
+                    await HandleRemoteMaintenanceGateAsync(server, ct);
                 }
                 catch (OperationCanceledException)
                 {

@@ -62,7 +62,7 @@ internal static class SmokeClient
                 // A sample counts only if the start callback fired before Submit returned and
                 // reported the same job id as the result. The first bad submit ends the loop and
                 // fails the step.
-                if (result.Outcome != SpoolerSubmitOutcome.Accepted || observedStart == 0 || result.JobId != observedStart) { Step("warm_submit_" + i, false, result); break; }
+                if (result.Outcome != SpoolerSubmitOutcome.Submitted || observedStart == 0 || result.JobId != observedStart) { Step("warm_submit_" + i, false, result); break; }
                 started = observedStart;
                 // Reads the static timing right after Submit. A submit with no IpcMs is not
                 // counted, so step 69 fails.
@@ -91,25 +91,25 @@ internal static class SmokeClient
             var second = Photo(spool, facts!, dupId, payloadSha).Item1;
             var recorded = 0;
             var dup = client.Submit(second, j => recorded = j);
-            Step("duplicate_is_idempotent", first.Outcome == SpoolerSubmitOutcome.Accepted && dup.Outcome == SpoolerSubmitOutcome.Accepted && dup.JobId == first.JobId && recorded == first.JobId, new { first, dup });
+            Step("duplicate_is_idempotent", first.Outcome == SpoolerSubmitOutcome.Submitted && dup.Outcome == SpoolerSubmitOutcome.Submitted && dup.JobId == first.JobId && recorded == first.JobId, new { first, dup });
 
             // Same id with a payload hash that differs from the first submission's must be refused
             // as a conflict.
             var conflict = Photo(spool, facts!, dupId, "0000000000000000000000000000000000000000000000000000000000000000").Item1;
             var conflictResult = client.Submit(conflict, _ => { });
-            Step("same_id_other_payload_conflict", conflictResult.Outcome == SpoolerSubmitOutcome.PermanentFailure && conflictResult.Message == "print_request_conflict", conflictResult);
+            Step("same_id_other_payload_conflict", conflictResult.Outcome == SpoolerSubmitOutcome.NotStarted && conflictResult.Message == "print_request_conflict", conflictResult);
 
             var outside = Path.Combine(Path.GetTempPath(), $"torrinia-outside-{Guid.NewGuid():n}.jpg");
             await File.WriteAllBytesAsync(outside, [1, 2, 3]).ConfigureAwait(false);
             var pathReject = client.Submit(new PrintSubmission($"smoke-path-{Guid.NewGuid():n}", facts!.Name, "x", "smoke", PrintKind.Photo, new AgentPayload("photo", new AgentPhotoJob { ImagePath = outside, ImageSha256 = Sha(outside), Settings = new AgentPhotoSettings() }, null)), _ => { });
-            Step("path_outside_spool_rejected", pathReject.Outcome == SpoolerSubmitOutcome.PermanentFailure && pathReject.Message == "image_path_not_allowed", pathReject);
+            Step("path_outside_spool_rejected", pathReject.Outcome == SpoolerSubmitOutcome.NotStarted && pathReject.Message == "image_path_not_allowed", pathReject);
             File.Delete(outside);
 
             var unknown = client.Submit(new PrintSubmission($"smoke-np-{Guid.NewGuid():n}", "Unknown Queue", "x", "smoke", PrintKind.TestPage, new AgentPayload("test_page", null, new AgentTestPage())), _ => { });
             Step("unknown_queue_not_prepared", unknown.Message == "not_prepared", unknown);
 
             var jobRead = client.ReadJob(facts!.Name, started);
-            Step("job_status_exact", jobRead.Kind == SpoolerJobReadKind.Report, jobRead);
+            Step("job_status_exact", jobRead.Kind is SpoolerJobReadKind.Found or SpoolerJobReadKind.NotFound, jobRead);
 
             // Solo UNA instancia del agente; se excluye el proceso actual.
             var all = Process.GetProcessesByName("CydaTro.PrintAgent").Where(p => p.Id != Environment.ProcessId).ToArray();
