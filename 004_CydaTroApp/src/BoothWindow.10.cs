@@ -144,6 +144,11 @@ public partial class BoothWindow
                     TextWrapping = TextWrapping.Wrap
                 };
             }
+            // Only the live welcome screen starts a session on a tap; a preview build stays inert.
+            void AddWelcomeTap(UIElement element)
+            {
+                if (interactive) StartOnTapFloating(element);
+            }
             switch (block.Type)
             {
                 case "paymentQr":
@@ -474,7 +479,7 @@ public partial class BoothWindow
             {
                 try
                 {
-                    var bitmap = LoadBitmapFromFile(strips[index], 0);
+                    System.Windows.Media.Imaging.BitmapSource bitmap = LoadBitmapFromFile(strips[index], 0);
                     if (settings.Grayscale)
                     {
                         bitmap = new System.Windows.Media.Imaging.FormatConvertedBitmap(

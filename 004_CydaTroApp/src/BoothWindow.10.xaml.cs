@@ -1,40 +1,16 @@
-using System;
 using System.IO;
 
 using System.Diagnostics;
-using System.Linq;
 using System.Net.Http;
 using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
-using System.IO.Ports;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
-using CydaTro.Core.Backend;
-using CydaTro.Core.Configuration;
-using CydaTro.Core.Editor;
-using CydaTro.Core.Keying;
-using CydaTro.Core.Music;
 using CydaTro.Core.Network;
 using CydaTro.Core.Offline;
-using CydaTro.Core.Print;
 using CydaTro.Core.Runtime;
-using CydaTro.Core.Video;
-using CydaTro.Hardware;
-using CydaTro.Hardware.Camera;
-using CydaTro.Hardware.Printing;
-using CydaTro.Infrastructure.Backend;
-using CydaTro.Infrastructure.Configuration;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Storage;
-using CydaTro.Hardware.ScreenCapture;
-using CydaTro.Hardware.Sharing;
-using CydaTro.Core.Sharing;
 
 namespace CydaTro.App;
 
@@ -337,7 +313,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
     /// </summary>
     private void NavigateOnline(CoreWebView2 web, bool navigate = true)
     {
-        var gen = _guestView.BeginOnline(skipFirstNavigation: !navigate);
+        var gen = _guestView.BeginOnline(keepVisible: !navigate);
         _onlineStartup.NavigationStarted(DateTimeOffset.UtcNow);
         AppendRuntimeLog($"Online navigatie gestart (generatie {gen}{(_guestView.SoftReload ? ", zachte herlaad" : "")}).");
         SetGuestNotice(GuestNotice.None);
@@ -349,7 +325,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
         OnlineKioskWebView.Dispatcher.InvokeAsync(async () =>
         {
             await Task.Delay(GuestViewPolicy.OnlineBootTimeout);
-            if (_guestView.OnOnlineReadyTimeout(gen) != GuestFallback.Local)
+            if (_guestView.OnOnlineReadyTimeout(gen) == GuestFallback.None)
             {
                 return;
             }
@@ -386,7 +362,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 await Task.Delay(remaining);
             }
 
-            if (_guestView.OnOnlineAppReadyTimeout(gen) != GuestFallback.Local)
+            if (_guestView.OnOnlineAppReadyTimeout(gen) == GuestFallback.None)
             {
                 return;
             }
@@ -520,7 +496,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             // A ready timeout no longer applies once the page has reported that it is booting
             // (phase OnlineBooting). From then on only the app-ready deadline can force a
             // fallback.
-            if (reason == "ready_timeout" && _guestView.Phase == GuestViewPhase.OnlineBooting)
+            if (reason == "ready_timeout" && _guestView.Phase == GuestViewPhase.OnlineBootstrapping)
             {
                 return;
             }

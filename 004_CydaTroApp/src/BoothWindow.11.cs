@@ -115,8 +115,8 @@ namespace CydaTro.App
             catch { }
             return new SmokeInputs
             {
-                BridgeServiceStatus = GetServiceStatus("CydaTroBridge"),
-                WatchdogServiceStatus = GetServiceStatus("CydaTroWatchdog"),
+                BridgeServiceStatus = ServiceState("CydaTroBridge"),
+                WatchdogServiceStatus = ServiceState("CydaTroWatchdog"),
                 BridgeListening = BridgeServiceListening(BridgePort) || _bridge != null,
                 SpoolerStatus = spoolerStatus,
                 SelectedQueue = queue,
@@ -132,9 +132,8 @@ namespace CydaTro.App
         static (bool MicrophoneAvailable, bool EncoderAvailable, long? FreeBytes) ProbeRecordingPrerequisites(string? microphoneId)
         {
             using var microphone = MediaFoundationMicrophone.Open(out string? error, microphoneId);
-            // The microphone's error text is passed on to the encoder check. Neither message
-            // leaves this method.
-            bool encoderAvailable = Mp4Decoder.EncoderAvailable(ref error);
+            // The encoder check reports into the same text. Neither message leaves this method.
+            bool encoderAvailable = Mp4Decoder.EncoderAvailable(out error);
             long? freeBytes = null;
             // Free space stays null when the data directory's root cannot be read.
             try { freeBytes = new DriveInfo(Path.GetPathRoot(AppPaths.DataDirectory)!).AvailableFreeSpace; } catch { }

@@ -1,37 +1,15 @@
-using System;
 using System.IO;
-using System.Management;
 using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Text;
 using System.Text.Json;
-using System.Linq;
-using System.ServiceProcess;
 using System.Windows;
-using System.Windows.Interop;
-using System.Windows.Media.Imaging;
-using CydaTro.Core.Configuration;
-using CydaTro.Core.Domain;
 using CydaTro.Core.Printing;
 using CydaTro.Core.Runtime;
-using CydaTro.Core.Templates;
-using CydaTro.Core.Validation;
-using CydaTro.Hardware.Cameras;
-using CydaTro.Hardware.Printing;
-using CydaTro.Infrastructure.Content;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Security;
 using CydaTro.Infrastructure.Storage;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
 using QRCoder;
-using BitmapEncoder = System.Windows.Media.Imaging.BitmapEncoder;
-using JpegBitmapEncoder = System.Windows.Media.Imaging.JpegBitmapEncoder;
-using System.Windows.Controls;
 using CydaTro.Core.Offline;
-using System.Collections.Concurrent;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace CydaTro.App;
 
@@ -196,7 +174,7 @@ public partial class BoothWindow
                     // mapping is still active.
                     StopLocalGuest(web);
                     CurrentStartMode = OfflineStartMode.PreferOnline;
-                    NavigateOnline(web, startupReloadGuard: true);
+                    NavigateOnline(web, navigate: true);
                     AppendRuntimeLog("Internetwatchdog: verbinding terug, veilig idle → online gastscherm onder ready-wacht.");
                     return decided;
                 });
@@ -515,7 +493,7 @@ public partial class BoothWindow
         if (DslrConnected)
         {
             NativeHealthSnapshot.ReportCameraWithoutFrame(
-                "ready", nativeHost: "native");
+                "ready", null, "native");
         }
         else if (_browserCameraReportedAtUtc != null)
         {

@@ -11,7 +11,7 @@ namespace CydaTro.App;
 
 public partial class BoothWindow
 {
-    async Task<string?> ForgetServiceNetworkAsync(string n, ServiceOperationFence fence)
+    async Task<string?> ForgetServiceNetworkAsync(WifiNetworkInfo n, ServiceOperationFence fence)
     {
         var result = await Network.ForgetAsync(n, _remoteCommandLifetime.Token);
         // A fence that went stale during the await drops the result: nothing is logged, no UI is
@@ -21,7 +21,7 @@ public partial class BoothWindow
         if (result.Snapshot is { } snapshot) ServiceWifiStatusText.Text = DescribeSnapshot(snapshot);
         if (result.Ok)
         {
-            // Items are removed only when their Tag is the same string instance as n.
+            // Items are removed only when their Tag is the same network instance as n.
             var remaining = (ServiceNetworkList.ItemsSource as IEnumerable<ListBoxItem>)?.Where(i => !ReferenceEquals(i.Tag, n)).ToList();
             ServiceNetworkList.ItemsSource = remaining;
         }

@@ -1,7 +1,5 @@
-using CydaTro.Core.Config;
 using CydaTro.Core.Offline;
 using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.Security;
 using CydaTro.Infrastructure.Storage;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
@@ -71,7 +69,7 @@ public partial class BoothWindow
             string? route = null;
             (RemoteScreenCapture.Shot? shot, string? reason) =
                 await CydaTro.Core.Screenshots.ScreenCaptureSequence.RunAsync(
-                    () => CapturePreflightAsync(out route),
+                    async () => originalTarget ??= await CapturePreflightAsync(out route),
                     () => Dispatcher.InvokeAsync(() =>
                         NativeGuestOwned
                             ? NativeGuestScreenCapture.CaptureAsync(
@@ -373,25 +371,8 @@ public partial class BoothWindow
                 WriteRendererState("starting", null);
             return;
         }
-        try
-        {
-            JsonElement healthy = StringResult(await KioskWebMessages.ExecuteScriptAsync(
-                web,
-                "JSON.stringify(!!(window.CydatroKiosk && typeof window.CydatroKiosk.command === 'function'))",
-                CancellationToken.None));
-            // Only a JSON boolean counts as a probe result. Any other value kind is recorded as a
-            // probe fault, named by that kind.
-            if (healthy.ValueKind == JsonValueKind.True
-                || healthy.ValueKind == JsonValueKind.False)
-                _rendererHealth.Probe(healthy.ValueKind == JsonValueKind.True, "command_bridge");
-            else
-                _rendererHealth.RecordProbeFault(healthy.ValueKind.ToString());
-        }
-        catch (Exception ex)
-        {
-            FreshWebUiState(); // no guest-state consequence; stays observable
-            _rendererHealth.RecordProbeFault(ex.GetType().Name);
-        }
+        // A live WebView gets the nonce probe of the guest page (ProbeRendererHealthAsync).
+        await ProbeRendererHealthAsync();
     }
 
     private void RecoverRenderer(string reason)
@@ -404,7 +385,7 @@ public partial class BoothWindow
         // view is still falling back or recovering, so a second navigation does not race the one
         // already under way.
         if (failedKind is null && !_localGuestActive
-            && _guestView.Phase is GuestViewPhase.FallingBack or GuestViewPhase.Recovering)
+            && _guestView.Phase is GuestViewPhase.LocalNavigating or GuestViewPhase.Recovery)
         {
             WriteRendererState("recovery_waiting", $"{reason}; {_guestView.Phase}");
             return;
@@ -470,13 +451,13 @@ public partial class BoothWindow
         }
         var escalation = CydaTro.Core.Runtime.RendererEscalationPolicy.Decide(
             new(
-                FailedKind: failedKind,
+                ProcessFailedKind: failedKind,
                 Reloads: _rendererReloads,
                 MaxReloads: maxReloads,
-                OutsideRateWindow: windowElapsed,
-                GenerationActive: generationActive,
+                BackoffElapsed: windowElapsed,
+                ActivityBusy: generationActive,
                 ServiceMenuOpen: ServiceMenuOpenAnywhere,
-                MayUseAppRestart: CanEscalateToAppRestart(now)));
+                AppRestartCooldownElapsed: CanEscalateToAppRestart(now)));
 
         switch (escalation.Action)
         {
@@ -533,7 +514,7 @@ public partial class BoothWindow
                 if (_localGuestActive)
                     NavigateLocalGuestWithReadyGuard(web, true);
                 else
-                    NavigateOnline(web, freshThread: true);
+                    NavigateOnline(web, navigate: true);
             }
         }
         catch (Exception ex)
@@ -636,7 +617,8 @@ public partial class BoothWindow
                     () => NativeGuestScreenCapture.CaptureAsync(
                         _screenCaptureOwner,
                         BoothRoot,
-                        TimeSpan.FromSeconds(8)));
+                        TimeSpan.FromSeconds(8),
+                        AppendRuntimeLog));
             check(
                 "native_screenshot_real_wpf_jpeg",
                 shot is not null && shot.Width > 100 && shot.Height > 100

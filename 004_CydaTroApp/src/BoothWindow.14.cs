@@ -10,27 +10,12 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
-using CydaTro.App.Camera;
-using CydaTro.Infrastructure.Imaging;
-using CydaTro.Core.Booth;
-using CydaTro.Core.Access;
 using CydaTro.Core.Cameras;
-using CydaTro.Core.Designs;
-using CydaTro.Core.Events;
-using CydaTro.Core.Installation;
 using CydaTro.Core.Runtime;
 using CydaTro.Core.Sessions;
-using CydaTro.Core.State;
-using CydaTro.Core.Text;
 using CydaTro.Hardware.Camera;
-using CydaTro.Hardware.Gpio;
 using CydaTro.Hardware.Printing;
-using CydaTro.Infrastructure.Cryptography;
-using CydaTro.Infrastructure.Diagnostics;
-using CydaTro.Infrastructure.Events;
 using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.LocalIdentity;
-using CydaTro.Infrastructure.Serial;
 using CydaTro.Infrastructure.Storage;
 #pragma warning disable WPF0041
 #pragma warning disable WPF0106
@@ -64,7 +49,7 @@ public partial class BoothWindow : IRemoteCommandExecutor
             // Only the one field reached through back or editPrior is forced. Later answered
             // fields are skipped again.
             refuse = false;
-            long question = _guestChoices.Begin();
+            var question = _guestChoices.Begin();
             var config = _config;
             var epoch = EnrollmentStateStore.CurrentUnpairEpoch;
             var (root, stack) = GuestChoiceSurface(field.Label, field.Help, question);

@@ -1,44 +1,18 @@
-using System.Collections.Concurrent;
+using System.IO;
 using System.Data;
-using System.IO.Ports;
 using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Drawing;
-using System.Drawing.Printing;
-using System.Printing;
-using System.Net.WebSockets;
 using System.Runtime.InteropServices;
-using System.Management;
-using System.ServiceProcess;
-using System.Security.Principal;
-using Microsoft.Win32;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Interop;
-using System.Windows.Threading;
-using CydaTro.App.Devices;
 using CydaTro.Core.Hardware;
 using CydaTro.Core.Lighting;
 using CydaTro.Hardware.Devices;
-using CydaTro.Infrastructure.Printing;
-using CydaTro.Core.Runtime;
-using CydaTro.Core.Diagnostics;
-using CydaTro.Infrastructure.Diagnostics;
 using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.Security;
 using CydaTro.Infrastructure.Storage;
-using CydaTro.Infrastructure.Windows;
-using WpfBrush = System.Windows.Media.Brush;
-using WpfImage = System.Windows.Controls.Image;
 using WpfRect = System.Windows.Rect;
-using WpfSize = System.Windows.Size;
 using WpfPoint = System.Windows.Point;
 
 namespace CydaTro.App;
@@ -133,7 +107,7 @@ public partial class BoothWindow
                 rendered = await NativeStripRenderer.RenderAsync(template,
                     Enumerable.Repeat(samplePath, Math.Max(1, template.Slots.Length)).ToArray(),
                     0.95, _remoteCommandLifetime.Token, ResolvePreparedDesignAssetAsync,
-                    extraAssetSchemeResolver: null, artworkExportResolver: null, workDir: Path.GetTempPath());
+                    workDir: Path.GetTempPath());
                 // The render awaited; drop the result if a newer selection or a closed panel
                 // superseded it.
                 if (generation != _serviceTemplatePreview || !IsCurrentServiceDeviceOperation(fence, false)) return;

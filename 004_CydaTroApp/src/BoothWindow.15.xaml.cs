@@ -1,47 +1,19 @@
+using System.Windows;
+using System.Windows.Controls;
 using System.IO;
 using System.Net.Http;
-using System.Text;
 using System.Text.Json;
-using Microsoft.Win32;
-using Path = System.IO.Path;
-using Microsoft.Web.WebView2.Core;
-using CydaTro.Core.CallService;
-using CydaTro.Core.Camera;
 using CydaTro.Core.Config;
-using CydaTro.Core.LiveView;
-using CydaTro.Core.LiveView.Delivery;
-using CydaTro.Core.Media;
-using CydaTro.Core.Monitoring;
-using CydaTro.Core.Networking;
-using CydaTro.Core.Payments;
-using CydaTro.Core.Pricing;
 using CydaTro.Core.Printing;
 using CydaTro.Core.Runtime;
-using CydaTro.Core.Security;
-using CydaTro.Core.Sessions;
-using CydaTro.Core.Strips;
-using CydaTro.Core.Templates;
-using CydaTro.Core.Timing;
-using CydaTro.Hardware.Cameras;
 using CydaTro.Hardware.Printing;
-using CydaTro.Hardware.PrinterHealth;
-using CydaTro.Hardware.StatusText;
-using CydaTro.Infrastructure.Diagnostics;
-using CydaTro.Infrastructure.Installation;
-using CydaTro.Infrastructure.Logging;
-using CydaTro.Infrastructure.Media;
 using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.Payments;
-using CydaTro.Infrastructure.Security;
-using CydaTro.Infrastructure.Sharing;
 using CydaTro.Infrastructure.Storage;
 using System.Windows.Automation;
 using System.Windows.Controls.Primitives;
-using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Clipboard = System.Windows.Clipboard;
 using Orientation = System.Windows.Controls.Orientation;
 
 namespace CydaTro.App;
@@ -72,12 +44,12 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             var fetched = await api.FetchAsync(ct);
             // Alleen publiceren als deze aanvraag nog de actuele is — een
             // oudere refresh mag een nieuwere verifier niet terugzetten.
-            await owner.VerifyAsync(db, allowPairingSettling: true, ct);
+            await owner.VerifyAsync(db, active: false, ct);
             if (ServerUnpairPending)
                 throw new OperationCanceledException(ct);
             if (!Equals(scope, await CurrentServicePinScopeAsync(ct)))
                 throw new OperationCanceledException("service_pin_scope_changed", ct);
-            if (fetched.Kind == CydaTro.Infrastructure.Networking.ServicePinFetchKind.Corrupt)
+            if (fetched.Kind == CydaTro.Infrastructure.Networking.ServicePinFetchKind.Unusable)
             {
                 AppendRuntimeLog("Service-PIN-verifier onbruikbaar ontvangen (contract).");
                 return ServicePinRefresh.Failed("verifier_contract");
@@ -87,7 +59,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             // refresh never resets the failed-attempt counter or lockout.
             var (_, state) = PinStore.Load(DateTimeOffset.UtcNow, scope);
             PinStore.Save(fetched.Verifier, state, scope);
-            return fetched.Kind == CydaTro.Infrastructure.Networking.ServicePinFetchKind.NotConfigured
+            return fetched.Kind == CydaTro.Infrastructure.Networking.ServicePinFetchKind.NotSet
                 ? ServicePinRefresh.ServerNotSet
                 : ServicePinRefresh.Fresh;
         }
@@ -159,7 +131,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 throw new OperationCanceledException(linked.Token);
             if (pinOwner != null)
                 await pinOwner.VerifyAsync(
-                    pinDatabase, allowPairingSettling: false,
+                    pinDatabase, active: true,
                     linked.Token);
             if (!_servicePinSkipRefresh &&
                 !Equals(scope, await CurrentServicePinScopeAsync(linked.Token)))
@@ -215,7 +187,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                         // This blocks the UI thread until ownership is confirmed. Any failure,
                         // including the timeout, is reported as "cancelled".
                         pinOwner.VerifyAsync(
-                            pinDatabase, allowPairingSettling: false,
+                            pinDatabase, active: true,
                             linked.Token).GetAwaiter().GetResult();
                     }
                     catch (Exception)
@@ -447,7 +419,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 var ch = (char)('0' + digit);
                 var button = MakeKeypadButton(ch.ToString(), $"Cijfer {ch}");
                 button.Click += (_, _) => ApplyServicePinKeypadResult(
-                    keypad.AddDigit(ch), message, mask);
+                    keypad.Press(ch), message, mask);
                 digitButtons.Add(button);
                 // Digits 1–9 fill a 3×3 grid from the top. For example, 7 goes to row (7-1)/3 = 2,
                 // column (7-1)%3 = 0. Row 3 holds Wis, 0 and backspace.
@@ -457,10 +429,10 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 AddDigit(i);
 
             clearAll.Click += (_, _) =>
-                ApplyServicePinKeypadResult(keypad.Clear(), message, mask);
+                ApplyServicePinKeypadResult(keypad.ClearAll(), message, mask);
             var zeroButton = MakeKeypadButton("0", "Cijfer 0");
             zeroButton.Click += (_, _) => ApplyServicePinKeypadResult(
-                keypad.AddDigit('0'), message, mask);
+                keypad.Press('0'), message, mask);
             digitButtons.Add(zeroButton);
             back.Click += (_, _) => ApplyServicePinKeypadResult(
                 keypad.Backspace(), message, mask);
@@ -525,7 +497,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 foreach (var ch in textArgs.Text)
                 {
                     if (ch is >= '0' and <= '9')
-                        ApplyServicePinKeypadResult(keypad.AddDigit(ch), message, mask);
+                        ApplyServicePinKeypadResult(keypad.Press(ch), message, mask);
                 }
                 if (textArgs.Text.Any(ch => ch is >= '0' and <= '9'))
                     textArgs.Handled = true;
@@ -552,6 +524,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 }
             };
 
+            ApplyServicePinKeypadResult(false, message, mask);
             dialog.Loaded += (_, _) => onVisible?.Invoke();
             // Externe annulering sluit het venster via het gewone sluitpad.
             using var externalStop = externalCancellation.Register(() =>
@@ -571,6 +544,21 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 EndServicePinPrompt(cts);
             }
             await Task.CompletedTask;
+
+            // Redraws the code field, the status line and the keys from the keypad state.
+            void ApplyServicePinKeypadResult(bool changed, TextBlock status, TextBlock digits)
+            {
+                digits.Text = keypad.Mask;
+                status.Text = keypad.Status;
+                status.Foreground = keypad.StatusIsError || keypad.Blocked ? errorBrush : navy;
+                foreach (var key in digitButtons) key.IsEnabled = keypad.CanEdit && !keypad.Blocked;
+                ok.IsEnabled = keypad.CanSubmit;
+            }
+
+            Task OpenServicePinKeypadTargetAsync(Button target, TextBlock status, TextBlock digits,
+                CancellationTokenSource source, Window window)
+                => SubmitServicePinAsync(keypad, window, source, () => closed,
+                    () => ApplyServicePinKeypadResult(true, status, digits));
         }
         catch (Exception ex)
         {

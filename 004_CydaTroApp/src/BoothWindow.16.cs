@@ -157,7 +157,7 @@ public partial class BoothWindow
         List<string> list = array.ToList();
         // A configured printer that Windows no longer lists is put at the top, because a WPF
         // ComboBox ignores a SelectedItem that is not in its items.
-        if (selectionDecision.State == PrinterSelectionState.Missing && selectionDecision.Name != null)
+        if (selectionDecision.State == PrinterSelectionState.NeedsChange && selectionDecision.Name != null)
             list.Insert(0, selectionDecision.Name);
         // This keeps the programmatic changes to the items and selection from being handled as an
         // operator's printer choice. The finally block clears the flag even if setting them

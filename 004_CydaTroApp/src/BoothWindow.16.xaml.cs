@@ -1,59 +1,18 @@
-using System;
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
-using System.ServiceProcess;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Interop;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using Microsoft.Win32.SafeHandles;
-using System.IO.Pipes;
 using Microsoft.Web.WebView2.Core;
-using CydaTro.Core.Tenancy;
-using CydaTro.Core.Config;
-using CydaTro.Core.Products;
 using CydaTro.Core.Payments;
-using CydaTro.Hardware.Payments;
-using CydaTro.Hardware.Printing;
 using CydaTro.Infrastructure.Networking;
 using System.Net.Http;
 using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Windows.Media.Animation;
-using CydaTro.Core.Capture;
-using CydaTro.Core.Auditing;
-using CydaTro.Hardware.Printing.AgFa;
-using System.Net.Sockets;
-using System.Collections.Generic;
-using System.Threading;
-using System.Threading.Tasks;
-using CydaTro.Core.Cameras;
-using CydaTro.Hardware.Camera;
 using CydaTro.Infrastructure.Storage;
 using CydaTro.Core.Lighting;
-using CydaTro.Core.Printing;
 using CydaTro.Core.Runtime;
-using CydaTro.Core.Diagnostics;
-using CydaTro.Core.Sessions;
-using CydaTro.Core.Sessions.Enforcement;
-using CydaTro.Core.Sessions.Licensing;
-using CydaTro.Core.Sessions.Sync;
-using CydaTro.Core.Sync;
-using CydaTro.Core.Updates;
 using CydaTro.Core.Bridge;
-using CydaTro.Hardware.Media;
-using CydaTro.Hardware.Lighting;
-using CydaTro.Infrastructure.Runtime;
-using CydaTro.Infrastructure.Bridge;
-using CydaTro.Infrastructure.Plugins;
-using CydaTro.Infrastructure.Security;
-using Microsoft.Web.WebView2.Wpf;
 
 namespace CydaTro.App;
 
@@ -303,7 +262,7 @@ public partial class BoothWindow : IRemoteCommandExecutor
             payment?.Connection,
             cash2.Enabled,
             lighting.Enabled,
-            lighting.Provider == LightProviderKind.NeewerGl50);
+            lighting.Provider == LightProviderKind.BleGatt);
 
         Show(ServiceNayaxBridgeSection, sections.NayaxBridge);
         Show(ServiceLocalInputSection, sections.CashInterface2);
@@ -311,8 +270,8 @@ public partial class BoothWindow : IRemoteCommandExecutor
         Show(ServiceNavBluetooth, true);
         Show(ServiceLedTestSection, sections.LedTest);
         // With the OpenRgb provider, exactly one of the on and off buttons is visible.
-        Show(ServiceOpenRgbOnButton, lighting.Provider == LightProviderKind.OpenRgb && !lighting.Enabled);
-        Show(ServiceOpenRgbOffButton, lighting.Enabled && lighting.Provider == LightProviderKind.OpenRgb);
+        Show(ServiceOpenRgbOnButton, lighting.Provider == LightProviderKind.OpenRgbSdk && !lighting.Enabled);
+        Show(ServiceOpenRgbOffButton, lighting.Enabled && lighting.Provider == LightProviderKind.OpenRgbSdk);
     }
 
     /// <summary>
@@ -333,44 +292,11 @@ public partial class BoothWindow : IRemoteCommandExecutor
 
         LocalDeviceConfig config = _config;
         // Sample the enrollment epoch when the review starts.
-        string epoch = EnrollmentStateStore.CurrentUnpairEpoch;
-        // Each review bumps the generation, so Release from an older review cannot clear the
-        // session once a newer review has started, even for the same session object.
+        long epoch = EnrollmentStateStore.CurrentUnpairEpoch;
+        // Each review bumps the generation, so a timer from an older review gives up once a newer
+        // review has started, even for the same session object.
         long generation = Interlocked.Increment(ref _reviewTimingGeneration);
-        void Release()
-        {
-            if (ReferenceEquals(_nativeSession, session) &&
-                _reviewTimingGeneration == generation)
-            {
-                _nativeSession = null;
-            }
-        }
-
-        switch (ProductReviewPolicy.LocalRoute(config))
-        {
-            case ProductReviewRoute.Face:
-                // Masking is queued again whenever the upload reports AwaitingPrivacy, always with
-                // the epoch sampled at start.
-                void Privacy3(UploadStage stage)
-                {
-                    if (stage != UploadStage.AwaitingPrivacy)
-                    {
-                        return;
-                    }
-                    _ = MaskFaceReviewForPrivacyAsync(session, config, epoch, Privacy3);
-                }
-                _ = ProductReviewPolicy.MaskAndReleaseAsync(
-                    () => MaskFaceReviewForPrivacyAsync(session, config, epoch, Privacy3),
-                    Release);
-                break;
-            case ProductReviewRoute.Style:
-                _ = ProductReviewPolicy.MaskAndReleaseAsync(() => MaskStyleReview(session.Token.Token), Release);
-                break;
-            default:
-                // Routes other than face and style use a 30-second timer on the transaction value.
-                30.Seconds().Timer(_ => MaskProductValueAtDeadline(session.TransactionId), Release);
-                break;
-        }
+        _ = CompleteReviewWhenDueAsync(generation, session, config, epoch);
     }
 
     private string RecoveryStatusText()
@@ -635,7 +561,7 @@ public partial class BoothWindow : IRemoteCommandExecutor
             {
                 return;
             }
-            await Ci2KeyPressAsync(cfg, keyboardEvent: false);
+            await Ci2KeyPressAsync(cfg);
             return;
         }
         catch (Exception ex)
@@ -649,7 +575,7 @@ public partial class BoothWindow : IRemoteCommandExecutor
         if (_rawSource == null || _ci2KsConfig?.TerminalKeyboardPath is not { } path)
             return false;
         // Case-insensitive, matching the comparison in RouteTerminalKeyboard.
-        return RawKeyboards().Paths.Contains(path, StringComparer.OrdinalIgnoreCase);
+        return RawKeyboards().Keyboards.Contains(path, StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>
@@ -701,8 +627,8 @@ public partial class BoothWindow : IRemoteCommandExecutor
             refusal = CydaTro.Core.Sessions.TestimonialPolicy.Refusal(
                 stream,
                 dslr,
-                probe.dependenciesReady,
                 probe.microphoneReady,
+                probe.dependenciesReady,
                 probe.storageBytes,
                 TestimonialSeconds);
         }

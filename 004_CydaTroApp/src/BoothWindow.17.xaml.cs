@@ -3,22 +3,16 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
+using System.IO;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Automation;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using CydaTro.Core.Cameras;
 using CydaTro.Core.Operator;
-using CydaTro.Core.Screens;
-using CydaTro.Core.Sessions;
-using CydaTro.Core.Looks;
 using CydaTro.Core.Runtime;
-using CydaTro.Core.Lighting;
 using CydaTro.Core.Offline;
 using CydaTro.Core.Tools;
 using CydaTro.Core.Tools.Windows;
-using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Storage;
 
 namespace CydaTro.App;
@@ -88,12 +82,12 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             release.TrySetResult();
             await publisher.WhenIdleAsync().WaitAsync(TimeSpan.FromSeconds(8));
             var first = CameraPreviewImage.Source as BitmapSource ?? throw new Exception("preview_A_missing");
-            var firstPx = Bpo(first);
+            var firstPx = SamplePixel(first);
             SetVirtualPreviewShot(1);
             OfferVirtualPreviewFrame(jpeg);
             await publisher.WhenIdleAsync().WaitAsync(TimeSpan.FromSeconds(8));
             var second = CameraPreviewImage.Source as BitmapSource ?? throw new Exception("preview_B_missing");
-            var secondPx = Bpo(second);
+            var secondPx = SamplePixel(second);
             var finalBackground = CoverBgra(VbBackgroundFor(session, 1).Image, second.PixelWidth, second.PixelHeight);
             // This is the byte offset of pixel (8,8) in a 4-byte-per-pixel buffer. For a width of
             // 640 it is (8*640+8)*4 = 20512.
@@ -212,7 +206,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             var installResult = ReadVirtualDisplayResult();
             // The restart flag is added only when the probe itself reports the driver as
             // installed.
-            if (installResult is not null && installResult.RestartRequired && vdd.State == ToolState.Installed)
+            if (installResult is not null && installResult.RestartRequired && vdd.State == ToolState.Detected)
             {
                 vdd = vdd with { RestartRequired = true };
             }
@@ -254,9 +248,9 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
     {
         var label = s.State switch
         {
-            ToolState.Installed => "Geïnstalleerd",
-            ToolState.PackageAvailable => "Niet geïnstalleerd (pakket aanwezig)",
-            ToolState.PackageMissing => "Niet geïnstalleerd — pakket niet beschikbaar",
+            ToolState.Detected => "Geïnstalleerd",
+            ToolState.Available => "Niet geïnstalleerd (pakket aanwezig)",
+            ToolState.NotInstalled => "Niet geïnstalleerd — pakket niet beschikbaar",
             ToolState.Unsupported => "Niet ondersteund op deze pc",
             _ => "Onbekend"
         };
@@ -309,19 +303,22 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
 
     private async Task ServeTicketAsync(NamedPipeServerStream server, MaintenanceTicket ticket, CancellationToken ct)
     {
-        // While an install is in progress, the reply is "busy" and no PIN prompt is shown.
-        // Otherwise Authorize runs on the dispatcher because it drives UI.
-        var responseText = ReadVirtualDisplayResult() is { Status: VirtualDisplayResultStatus.Installing }
-            ? CreateMaintenanceResponse("busy")
-            : await Dispatcher.InvokeAsync(() => MaintenancePinPrompt.Authorize(ticket, PinAuthenticator.Verify)).Task.ConfigureAwait(false);
-        var bytes = Encoding.UTF8.GetBytes(responseText);
+        // While an install is in progress, the reply is "busy" and the ticket is not redeemed.
+        // Otherwise the helper's request is redeemed like every maintenance ticket.
+        if (ReadVirtualDisplayResult() is not { Status: VirtualDisplayResultStatus.Installing })
+        {
+            await HandleMaintenanceTicketAsync(server, ticket, ct).ConfigureAwait(false);
+            return;
+        }
+        await server.WaitForConnectionAsync(ct).ConfigureAwait(false);
+        var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(FailedTicket("busy")) + "\n");
         // A reply is written only when it fits the 4096-byte buffer given at pipe creation.
         // Otherwise the client is disconnected with no data.
         if (bytes.Length <= 4096)
         {
             await server.WriteAsync(bytes, ct).ConfigureAwait(false);
             // Waiting for drain lets the client read the reply before Disconnect closes the pipe.
-            await server.WaitForPipeDrainAsync(ct).ConfigureAwait(false);
+            await Task.Run(server.WaitForPipeDrain, ct).ConfigureAwait(false);
         }
 
         server.Disconnect();

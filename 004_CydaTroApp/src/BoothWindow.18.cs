@@ -4,25 +4,15 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
-using CydaTro.Core.Commands;
-using CydaTro.Core.Events;
-using CydaTro.Core.Email;
 using CydaTro.Core.Media;
 using CydaTro.Core.Payments;
-using CydaTro.Core.Relevance;
 using CydaTro.Core.Sessions;
 using CydaTro.Core.Sync;
 using CydaTro.Hardware.Camera;
-using CydaTro.Hardware.Diagnostics;
 using CydaTro.Hardware.Media;
-using CydaTro.Hardware.Power;
 using CydaTro.Hardware.Printing;
-using CydaTro.Hardware.Update;
-using CydaTro.Infrastructure.Media;
-using CydaTro.Infrastructure.Diagnostics;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Storage;
-using CydaTro.Infrastructure.Update;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 
@@ -52,9 +42,9 @@ public partial class BoothWindow
             var direct = System.IO.Path.Combine(d, "direct.mp4");
             var sources = new SmokeTestimonialSources(320, 240, TestimonialFps, 48000, 1, 440);
             var recorded = await TestimonialRecorder.RecordAsync(direct, 320, 240, TestimonialFps,
-                sources, TimeSpan.FromSeconds(2));
+                sources, TimeSpan.FromSeconds(2), null, CancellationToken.None);
             var probe = Mp4Probe.Read(File.ReadAllBytes(direct));
-            var facts = await Task.Run(() => WhisperNoSpeechFilter.DecodeVideoFacts(direct, 4000));
+            var facts = await Task.Run(() => Mp4Decoder.Decode(direct, 4000));
             check("testimonial_codec_h264_aac_container", Mp4Probe.TestimonialRefusal(probe, 0.5) == null, new { Video = probe?.Video, Audio = probe?.Audio, MovieSeconds = probe?.MovieSeconds });
             // At least TestimonialFps frames means at least one second of video, and 10 or more
             // distinct frames rules out a frozen picture.
@@ -66,7 +56,7 @@ public partial class BoothWindow
             check("testimonial_codec_audio_present_not_silent", facts.HasAudio && facts.AudioSamples > 48000 && facts.AudioRms > 0.1, new { facts.AudioSamples, facts.AudioRms });
             // All per-session state is cleared so that nothing from an earlier session leaks into
             // this guest flow.
-            _nativeSession = null; _nativeCommitted = false; _session.Reset(); _nativeRetakes = 0; ResetMotionSession(detachCamera: true); _nativeAiReview = null; _aiStripPending = false; _nativeAiResults.Clear(); _nativeFilterResults.Clear(); _nativeShare = null; NativeQrImage.Source = null;
+            _nativeSession = null; _nativeCommitted = false; _session.Reset(); _nativeRetakes = 0; ResetMotionSession(endOfSession: true); _nativeAiReview = null; _aiStripPending = false; _nativeAiResults.Clear(); _nativeFilterResults.Clear(); _nativeShare = null; NativeQrImage.Source = null;
             // _nativeSessions is cleared so that it is not used together with the previous
             // database.
             _nativeDatabase = new LocalDatabase(System.IO.Path.Combine(d, "booth.db")); _nativeSessions = null; await NativeDatabase.InitializeAsync(); await new EnrollmentStateStore(NativeDatabase).SaveAsync(new LocalEnrollmentState("enrolled", "synthetic-enrollment", null, null, "synthetic-booth", "synthetic-tenant", DateTimeOffset.UtcNow));
@@ -97,7 +87,7 @@ public partial class BoothWindow
             _nativeSmokeHandoff = new MediaHandoffStore(outbox, System.IO.Path.Combine(d, "handoff"));
             var nativeApi = new SmokeSessionApi { Lose = false };
             var nativeController = _nativeController = new NativeSessionController(NativeSessions, _nativeSmokeHandoff, nativeApi);
-            var nativeSc = new NativeSessionScope("synthetic-tenant", "synthetic-booth", "synthetic-enrollment", "17", new string('c', 64));
+            var nativeSc = new NativeSessionScope("synthetic-tenant", "synthetic-booth", "synthetic-enrollment", "17", new string('c', 64), null);
             var did2 = Guid.NewGuid().ToString();
             await NativeSessions.PrepareQrAsync(nativeSc, did2);
             var nsession = await nativeController.ClaimQrAsync(nativeSc, did2, NativeStartReady);
@@ -133,7 +123,7 @@ public partial class BoothWindow
                 new { _activeMode, State = _session.State.ToString(), Phases = phase.Select(p => p.ToString()) });
             // Leaving here still runs the finally block, so all state is restored.
             if (first is null) return;
-            var decoded = await Task.Run(() => WhisperNoSpeechFilter.DecodeVideoFacts(first, 4000));
+            var decoded = await Task.Run(() => Mp4Decoder.Decode(first, 4000));
             // With TestimonialSeconds = 5 in the config, the guest clip must decode to between 4
             // and 6.5 seconds.
             check("testimonial_flow_mp4_duration_audio", Mp4Probe.TestimonialRefusal(Mp4Probe.Read(File.ReadAllBytes(first)), 0.5) == null && decoded.VideoSeconds is > 4 and < 6.5 && decoded.HasAudio && decoded.AudioRms > 0.1, decoded);
@@ -179,7 +169,7 @@ public partial class BoothWindow
                 && (await outbox.ListOpenAsync(100)).Count == 4, prepItems.Items.Select(i => $"{i.Role}:{i.ContentType}"));
             check("testimonial_original_bytes_unchanged", MotionCapturePlanStore.Sha256(retakeFirst) == firstSha && MotionCapturePlanStore.Sha256(handoffPath) == firstSha, null);
             check("testimonial_result_qr", _nativeShare?.SessionId == confirmedSession.SessionId && NativeQrImage.Source is not null, null);
-            _session.Complete(); _session.Reset(); ResetMotionSession(detachCamera: true); _nativeSession = null; _nativeCommitted = false; _nativeRetakes = 0; SetGuestPhase(GuestPhase.Idle);
+            _session.Complete(); _session.Reset(); ResetMotionSession(endOfSession: true); _nativeSession = null; _nativeCommitted = false; _nativeRetakes = 0; SetGuestPhase(GuestPhase.Idle);
             check("testimonial_back_to_start_clean", _lastAnimationPath is null && _reviewVideoPath is null && NativeReviewVideo.Source is null && _stageVideo?.Source is null, null);
         }
         finally

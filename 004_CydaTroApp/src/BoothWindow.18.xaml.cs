@@ -1,38 +1,11 @@
-using Microsoft.Win32;
 using System.IO;
-using System.IO.Ports;
-using System.Net.Http;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using CydaTro.Core.Capture;
-using CydaTro.Core.Screens;
-using CydaTro.Core.Sessions;
-using CydaTro.Core.Diagnostics;
 using CydaTro.Core.Runtime;
-using CydaTro.Hardware.Camera;
-using CydaTro.Hardware.Printing;
-using CydaTro.Infrastructure.Media;
-using CydaTro.Infrastructure.Config;
-using CydaTro.Core.PhotoGraphy;
-using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.Payment;
-using CydaTro.Infrastructure.Sync;
-using CydaTro.Infrastructure.Monitoring;
-using CydaTro.Hardware.Peripherals;
-using CydaTro.Hardware.Power;
-using CydaTro.Infrastructure.Recovery;
-using CydaTro.Infrastructure.Session;
-using CydaTro.Core.Printing;
-using CydaTro.Infrastructure.Print;
-using CydaTro.Hardware.Hid;
-using CydaTro.Infrastructure.Support;
-using CydaTro.Infrastructure.Content;
 
-using CydaTro.Infrastructure.GuestApp;
 namespace CydaTro.App;
 
 public partial class BoothWindow

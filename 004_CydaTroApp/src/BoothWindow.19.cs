@@ -174,7 +174,15 @@ namespace CydaTro.App
                     // earlier await may have replaced it.
                     var printOwner = _nativeSession;
                     if (printOwner != null)
+                    {
+                        // The print context is taken before the first capture. A context already
+                        // frozen for this plan stands; without a usable printer the photos are kept
+                        // and a later print is refused rather than sent elsewhere.
+                        try { await SaveNativePrintContextAsync(printOwner.Scope, _config, _nativeGuestPlan?.DescriptorId, _remoteCommandLifetime.Token); }
+                        catch (InvalidOperationException exception) when (exception.Message == "print_context_frozen") { }
+                        catch (IOException exception) { AppendRuntimeLog("Printcontext niet vastgelegd: " + exception.Message); }
                         await NativeSessions.BindPrintContextAsync(printOwner, _remoteCommandLifetime.Token);
+                    }
 
                     var preparationOwner = _nativeSession;
                     var preparation = preparationOwner == null ? null : await NativeSessions.PreparationAsync(preparationOwner, _remoteCommandLifetime.Token);

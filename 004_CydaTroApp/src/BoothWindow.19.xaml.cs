@@ -1,33 +1,14 @@
-using System;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
-using System.Linq;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Text.RegularExpressions;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
-using System.Windows.Markup;
-using CydaTro.Core.Experience;
-using CydaTro.Core.Hardware;
-using CydaTro.Core.Contracts;
-using CydaTro.Core.Layout;
-using CydaTro.Core.Printing;
-using CydaTro.Core.Payments;
 using CydaTro.Core.Screens;
-using CydaTro.Infrastructure.Networking;
-using CydaTro.App.Network;
-using CydaTro.App.Printing;
 using CydaTro.Core.Runtime;
 using System.Windows.Threading;
-using DomainMediaBackend = CydaTro.Core.Hardware.MediaBackend;
-using Microsoft.Web.WebView2.Core;
 
 namespace CydaTro.App;
 
@@ -279,6 +260,14 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
         double numberSize = Math.Max(1, text.FontSize);
         var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
         DoubleAnimation Lin(double a, double e, int ms) => new(a, e, TimeSpan.FromMilliseconds(ms)) { EasingFunction = ease };
+        // Key frames at (fraction of ms, value), eased between neighbours.
+        DoubleAnimationUsingKeyFrames Kf(int ms, params (double At, double Value)[] frames)
+        {
+            var keyed = new DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromMilliseconds(ms) };
+            foreach (var (at, value) in frames)
+                keyed.KeyFrames.Add(new EasingDoubleKeyFrame(value, KeyTime.FromPercent(at), ease));
+            return keyed;
+        }
         void Scale(AnimationTimeline a)
         {
             scale.BeginAnimation(ScaleTransform.ScaleXProperty, a);

@@ -17,40 +17,17 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using CydaTro.Core.CashBook;
-using CydaTro.Core.Consent;
-using CydaTro.Core.Consent.Guest;
-using CydaTro.Core.Consent.ServerContract;
 using CydaTro.Core.Config;
-using CydaTro.Core.Diagnostics;
-using CydaTro.Core.Experience.Checkout;
-using CydaTro.Core.Experience.Render;
-using CydaTro.Core.Experience.SupplyGate;
 using CydaTro.Core.Looks;
-using CydaTro.Core.Output;
 using CydaTro.Core.Payments;
-using CydaTro.Core.Processing;
-using CydaTro.Core.Printing.Governance;
 using CydaTro.Core.Runtime;
 using CydaTro.Core.Serial;
-using CydaTro.Core.Sharing;
-using CydaTro.Core.Telemetry;
 using CydaTro.Core.Tools;
-using CydaTro.Hardware.Abstractions;
 using CydaTro.Hardware.Camera;
 using CydaTro.Hardware.Devices;
 using CydaTro.Hardware.Printing;
-using CydaTro.Infrastructure.Consent;
-using CydaTro.Infrastructure.Consent.Guest;
-using CydaTro.Infrastructure.Consent.Staff;
-using CydaTro.Infrastructure.Consent.Storage;
-using CydaTro.Infrastructure.Launcher;
 using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.Nayax;
-using CydaTro.Infrastructure.Output;
-using CydaTro.Infrastructure.Processing;
-using CydaTro.Infrastructure.Sharing;
 using CydaTro.Infrastructure.Storage;
-using CydaTro.Infrastructure.Telemetry;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using System.Windows.Threading;
@@ -117,11 +94,12 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
         try
         {
             var store = await CashBookAsync();
+            var all = await store.ListAsync();
             // Selected rows whose tag is missing or no longer matches a stored entry are dropped
             // silently.
             var rows = ServiceCashEntriesList.SelectedItems.OfType<ListBoxItem>()
                 .Select(row => row.Tag?.ToString()).Where(id => id is not null)
-                .Select(id => store.All().FirstOrDefault(entry => entry.Id == id)!)
+                .Select(id => all.FirstOrDefault(entry => entry.Id == id)!)
                 .Where(entry => entry is not null).ToArray();
             // An unpaired booth is passed as an empty id.
             await CashBookKiosk.RunAsync(this, store, _nayaxDeviceId ?? "", CashCurrency, rows!);
@@ -352,7 +330,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
         // A missing overlay is reported separately from a missing card, so test failures say which
         // one is absent.
         if (overlay is null) throw new InvalidOperationException("chooser_missing");
-        return FindChoiceCard(overlay, tag) ?? throw new InvalidOperationException("choice_card_missing:" + tag);
+        return FindTaggedBorder(overlay, tag) ?? throw new InvalidOperationException("choice_card_missing:" + tag);
     }
 
     private void ChoiceInput(Border card, bool touch)

@@ -1,59 +1,19 @@
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Linq;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using CydaTro.Core.Collections;
-using CydaTro.Core.Configuration;
-using CydaTro.Core.Diagnostics;
-using CydaTro.Core.Events;
-using CydaTro.Core.Filters;
-using CydaTro.Core.Frames;
-using CydaTro.Core.Gamification;
-using CydaTro.Core.Jobs;
-using CydaTro.Core.Native;
 using CydaTro.Core.Printing;
 using CydaTro.Core.Runtime;
-using CydaTro.Core.Delivery;
 using CydaTro.Core.Payments;
-using CydaTro.Core.Sessions;
-using CydaTro.Core.Theme;
-using CydaTro.Infrastructure.Delivery;
-using CydaTro.Infrastructure.Live.LiveKit;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Storage;
-using CydaTro.Core.Networking;
 using CydaTro.Core.Tools;
-using CydaTro.Hardware.Ble;
-using CydaTro.Hardware.Cameras;
-using CydaTro.Hardware.Payments;
 using CydaTro.Hardware.Printing;
-using CydaTro.Hardware.Relays;
-using CydaTro.Hardware.Telephony;
 using Microsoft.Web.WebView2.Core;
-using Windows.Foundation;
 using Color = System.Windows.Media.Color;
-using ColorConverter = System.Windows.Media.ColorConverter;
-using FontFamily = System.Windows.Media.FontFamily;
 using Media = System.Windows.Media;
-using CydaTro.Core.Studio;
-using CydaTro.Core.Common;
 using CydaTro.Core.Looks;
 using CydaTro.Core.Operator;
-using CydaTro.Core.Sessions.HandDrawn;
-using CydaTro.App.Tools;
-using MessageBox = System.Windows.MessageBox;
-using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
 using Panel = System.Windows.Controls.Panel;
 using Point = System.Windows.Point;
@@ -121,7 +81,7 @@ public partial class BoothWindow
 				PayterRuntime = _payter?.State,
 				PaymentAdapterError = _ci2?.LastError ?? _ci2Error
 			};
-			var report = CydaTro.Core.Runtime.DependencyMatrix.Evaluate(facts, DateTimeOffset.UtcNow);
+			var report = CydaTro.Core.Runtime.DependencyMatrix.Evaluate(facts, DateTimeOffset.UtcNow, "app");
 			// The report is written to a .tmp file and then moved over the real path, so a reader
 			// never sees a half-written file. A write failure is swallowed: the report is still
 			// published to the operator status and returned.
@@ -190,102 +150,9 @@ public partial class BoothWindow
 			report("Rond eerst de huidige activiteit of beurt af voordat je het bureaublad opent.");
 			return false;
 		}
-		// The transition is always disposed in the finally block, whatever path is taken.
-		var transition = BeginServiceTransition();
-		try
-		{
-			await StopPhysicalGuestFlowForServiceAsync(transition).ConfigureAwait(true);
-			// Toetsenbord/accessibility aan, camera/printer/delivery/telemetry uit.
-			SetGuestCapabilitiesLocked("Windows-bureaublad", revokeTouch: true);
-			await WithTimeoutAsync(_pay.EnsureOpenAsync(), "Betaling openen na stoppen klantflow").ConfigureAwait(true);
-			// For the whole pause the booth payment is replaced by a NullPaymentAdapter.
-			_payment = new NullPaymentAdapter().Open();
-			try
-			{
-				// Verberg de kiosk hier expliciet en synchroon; een timeout van de
-				// fysieke lock laat de service-runner beslissen.
-				_nativeQrReady = false;
-				PublishNativeQr(false, 0, retain: preserveRetainedQr);
-				LockPhysicalGuestTouchFailClosed(wpfDeactivate: true);
-				// Hiding only follows once the service stop has completed. If it throws, the catch
-				// below sees ServiceStopped as false and rethrows.
-				await transition.WaitForServiceStopAsync().ConfigureAwait(true);
-				if (Application.Current?.Dispatcher is not null)
-				{
-					await Application.Current.Dispatcher.InvokeAsync(() => base.Hide());
-					// Explorer's shell is only restored when the taskbar is missing, so a working
-					// shell is left alone.
-					if (!TaskbarPresent())
-					{
-						await WithTimeoutAsync(ShellLifecycle.EnsureExplorerShellVisibleAsync(), "taakbalk terugzetten voor bureaublad-pauze");
-					}
-				}
-				_desktopPaused = true;
-				ApplyDesktopPauseShellVisibility();
-				await WithTimeoutAsync(Task.Run(() => RenderDesktopPauseServiceScreens(MachineDisplay.Managed().Screens, StructuredHevc.ServicePortRange(AppPaths.ConfiguredRoot))), "receptie/delivery naar het scherm")
-					.ConfigureAwait(true);
-				DesktopPauseBanner.Visibility = Visibility.Visible;
-				// The operator hold is written last. If any earlier step throws, the catch below
-				// clears it again.
-				CydaTro.Core.Runtime.OperatorHoldStore.Write(
-					AppPaths.OperatorHoldPath,
-					new CydaTro.Core.Runtime.OperatorHold("desktop_pause", DateTimeOffset.UtcNow, "open_desktop"));
-				AppendRuntimeLog("Bureaublad geopend; desktop_pause actief, gastflow en service-I/O excluded.");
-				return true;
-			}
-			catch (Exception ex)
-			{
-				StopDesktopPauseServiceScreens();
-				LockPhysicalGuestTouchFailClosed(wpfDeactivate: true);
-				if (!transition.ServiceStopped)
-				{
-					// Hard runner timeout: no ordinary guest revoke. The physical lock
-					// preserves the independently active service-stop authority.
-					throw new ServiceStopTimeoutException("Het service-bureaublad leidt af", ex);
-				}
-				// Rollback order: lock touch, clear the pause flag and banner, clear the hold
-				// (best effort), then try to resume the guest flow.
-				LockGuestTouchForUnpair();
-				_desktopPaused = false;
-				DesktopPauseBanner.Visibility = Visibility.Collapsed;
-				try { CydaTro.Core.Runtime.OperatorHoldStore.Clear(AppPaths.OperatorHoldPath); } catch { }
-				try
-				{
-					await transition.ResumeAsync();
-					AppendRuntimeLog("Bureaublad-pauze mislukt na stoppen; geïsoleerd herstart omdat Windows-shell intact was.");
-					return false;
-				}
-				catch (Exception resume)
-				{
-					// Event/start is unclear or startup integrity failed. Revoke first and fail closed; never
-					// fail open or start a second state writer.
-					MarkServiceRunnerAuthoritative("Herstart na bureaublad-pauze is niet beslist");
-					AppendRuntimeLog("Bureaublad-pauze en herstart mislukten; grenzen geweigerd, authoritative status behouden: " + resume.GetType().Name + ": " + resume.ProtocolDetail());
-					return false;
-				}
-			}
-		}
-		catch (Exception ex)
-		{
-			// Service-entry is security-sensitive; a close/transition fault is
-			// indeterminate, so revoke frontier before touch and let the runner/watchdog win.
-			if (transition.ServiceStopped)
-			{
-				LockGuestTouchForUnpair();
-			}
-			else
-			{
-				LockPhysicalGuestTouchFailClosed(wpfDeactivate: true);
-				MarkServiceRunnerAuthoritative("Timeout bij bureaublad-pauze");
-			}
-			AppendRuntimeLog("Bureaublad-pauze mislukt; kioskgrenzen bewaard: " + ex.GetType().Name + ": " + ex.ProtocolDetail());
-			report("Bureaublad openen is mislukt (" + ex.GetType().Name + "). De booth blijft in kiosk-stand.");
-			return false;
-		}
-		finally
-		{
-			transition.Dispose();
-		}
+		// The pause itself (policy check, operator hold, explorer shell, minimising the kiosk and
+		// rolling back on failure) is OpenDesktopAsync.
+		return await OpenDesktopAsync(preserveRetainedQr, report);
 	}
 
 	/// <summary>Knop 2e: kioskmodus weer actief uit de pauze.</summary>
@@ -367,6 +234,16 @@ public partial class BoothWindow
 					ExternalDeviceTelemetry.PrintSpooler = PrintSpoolerMaintenance.Telemetry(
 						spoolerState, DateTimeOffset.UtcNow);
 					_spoolerStateText = SpoolerLabel(spoolerState);
+					// The dependency report (webview, print queue and proof, payment adapter) is
+					// rewritten every round on the UI thread, where its inputs live.
+					await Dispatcher.InvokeAsync(() =>
+					{
+						var printRequired = _config.Experience?.Outputs.PrintActive == true;
+						WriteDependencyStatus(printRequired,
+							EvaluateStoredPrinterProof(printRequired).State is CydaTro.Core.Printing.PrinterProofState.Valid
+								or CydaTro.Core.Printing.PrinterProofState.NotRequired,
+							_config.Experience?.Payment.PaymentAdapter ?? "");
+					});
 					// Tuning-status leest traag: hooguit eens per 10 minuten.
 					if (DateTimeOffset.UtcNow - _tuningReadAt > TimeSpan.FromMinutes(10))
 					{
@@ -418,34 +295,6 @@ public partial class BoothWindow
 			SpoolerState.StopPending => "stopt",
 			_ => "onbekend",
 		};
-
-	private async void ServiceSpoolerRestart_Click(object sender, RoutedEventArgs e)
-	{
-		// The writer only exists after the startup check, so nothing can be queued before then.
-		if (_serviceStateWriter == null)
-		{
-			ServiceSpoolerStatusText.Text = "Herstarten kan pas na het start-onderzoek (service niet beschikbaar).";
-			return;
-		}
-		BeginServiceIdle();
-		ServiceSpoolerStatusText.Text = "Printspooler wordt herstart…";
-		// A fresh intent id ties the written command to the commit that WaitForHighCommitAsync
-		// waits for.
-		var spoolerIntent = Guid.NewGuid().ToString("N");
-		await _serviceStateWriter.WriteAsync(new BoothServiceCommand(
-				"restart_print_spooler", DateTimeOffset.UtcNow, spoolerIntent))
-			.ConfigureAwait(true);
-		var spoolerOutcome = await _serviceStateWriter.WaitForHighCommitAsync(
-				spoolerIntent, TimeSpan.FromSeconds(30), CancellationToken.None)
-			.ConfigureAwait(true);
-		// Only an "error" result shows a failure: cap_exhausted gets its own text, other errors
-		// show the raw result. Any other result shows the "requested" text.
-		ServiceSpoolerStatusText.Text = spoolerOutcome.Result == "error"
-			? (spoolerOutcome.Phase == "cap_exhausted"
-				? "Herstart overschreed het bandje-plafond; gastprint blijft dicht."
-				: spoolerOutcome.Result)
-			: "Herstart aangevraagd. De resultaatstatus verschijnt in Service-toestand.";
-	}
 
 	private Button GuestBackPill(NativeChoiceQuestion question)
 	{

@@ -4,51 +4,11 @@ using System.Windows.Media.Imaging;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using System.Windows.Data;
-using System.IO.Pipes;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Runtime.InteropServices;
-using System.Management;
-using System.Net.Sockets;
-using System.Security.Principal;
-using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.RegularExpressions;
-using System.Windows.Documents;
-using System.Printing;
-using Microsoft.Win32;
 using System.IO;
 using System.Windows.Controls;
-using System.Linq;
-using System.Threading.Tasks;
-using System.Xml.Serialization;
-using WpfClipboard = System.Windows.Clipboard;
-using CydaTro.Core;
-using CydaTro.Core.Commands;
-using CydaTro.Core.Compositor;
-using CydaTro.Core.Diagnostics;
-using CydaTro.Core.Events;
-using CydaTro.Core.Inventory;
-using CydaTro.Core.Print;
-using CydaTro.Core.Recovery;
 using CydaTro.Core.Screens;
-using CydaTro.Core.Settings;
-using CydaTro.Core.Slideshow;
-using CydaTro.Core.Logs;
 using CydaTro.Core.Runtime;
-using CydaTro.Core.Sessions;
-using CydaTro.Core.Storage;
-using CydaTro.Core.Templates;
-using CydaTro.Core.Updates;
-using CydaTro.Hardware.Camera;
-using CydaTro.Hardware.Modems;
-using SipSorceryMedia = SIPSorceryMedia.Abstractions;
-using CydaTro.Hardware.Printers;
-using CydaTro.Infrastructure.Hosting;
-using CydaTro.Infrastructure.Networking;
-using System.Windows.Controls.Primitives;
 using TextBlock = System.Windows.Controls.TextBlock;
 
 namespace CydaTro.App;
@@ -345,7 +305,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 (.03, .11, -9), (.97, .18, 8), (.08, .85, -5), (.92, .91, 10)
             };
             // Toegepaste AI-variant gaat voor op het filterresultaat en de ruwe capture.
-            var derivatives = NativeAiDerivatives().ToDictionary(photo => photo.Index, photo => photo.Path);
+            var derivatives = NativeAiDerivatives().ToDictionary(photo => photo.Capture, photo => photo.ResultPath);
             // At most four frames are shown, one per pose; photos after the fourth are skipped.
             for (int i = 0; i < Math.Min(poses.Length, _currentSessionPhotos.Count); i++)
             {

@@ -1,10 +1,9 @@
-using CydaTro.Core.Cameras; using CydaTro.Core.Config; using CydaTro.Core.Printing; using CydaTro.Core.Runtime; using CydaTro.Core.Screens; using CydaTro.Core.Sessions;
-using CydaTro.Hardware.Camera; using CydaTro.Infrastructure.Networking; using CydaTro.Infrastructure.Storage;
+using CydaTro.Core.Cameras; using CydaTro.Core.Printing; using CydaTro.Core.Runtime; using CydaTro.Core.Screens; using CydaTro.Core.Sessions;
+using CydaTro.Infrastructure.Networking;
 using System.Globalization;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 using Wpf = System.Windows.Controls.TextBlock;
 
@@ -362,7 +361,7 @@ namespace CydaTro.App; public partial class BoothWindow : IRemoteCommandExecutor
      RuntimeDescriptionText.Text="Deze booth is op afstand geblokkeerd. Nieuwe fotosessies zijn niet toegestaan totdat de booth opnieuw is gekoppeld.";
      _session.Block();RefreshSessionUi();
  }
- async void StartSession_Click(object sender,RoutedEventArgs e)=>await StartNativeSessionAsync(true);
+ async void StartSession_Click(object sender,RoutedEventArgs e)=>await StartNativeSessionAsync(automatic:false,allowConfigRetry:true);
  void RefreshSessionUi()
  {
      // This runs before the gate, so readiness is queued even when this refresh is skipped.

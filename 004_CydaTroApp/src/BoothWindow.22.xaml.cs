@@ -1,32 +1,15 @@
-using System;
-using System.Linq;
-using System.Collections.Concurrent;
 using System.IO;
-using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using System.Text.Json;
-using Microsoft.Web.WebView2.Core;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Threading;
-using CydaTro.App;
-using CydaTro.Hardware.Payments;
-using CydaTro.Core.Assets;
-using CydaTro.Core.Networking;
 using CydaTro.Core.Payments;
 using CydaTro.Core.Printing;
 using CydaTro.Core.Runtime;
-using CydaTro.Core.Sentinel;
-using CydaTro.Core.Setup;
-using CydaTro.Core.Sessions;
 using CydaTro.Hardware.Camera;
 using CydaTro.Hardware.Printing;
-using CydaTro.Infrastructure.FileSystem;
-using CydaTro.Infrastructure.Networking;
 
 namespace CydaTro.App;
 

@@ -1,9 +1,7 @@
-using System.Collections.Concurrent;
 using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -15,7 +13,6 @@ using CydaTro.Infrastructure.Storage;
 using CydaTro.Core.CashBook;
 using CydaTro.Core.Payments;
 using CydaTro.Core.Sessions;
-using CydaTro.Hardware.Camera;
 using CydaTro.Infrastructure.Networking;
 
 namespace CydaTro.App;
@@ -34,6 +31,9 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
     /// SetWindowPos insert-after values: -2 is HWND_NOTOPMOST, -1 below is HWND_TOPMOST.
     /// </summary>
     private static readonly nint HwndNoTopmost = new(-2);
+
+    /// <summary>SetWindowPos flags: keep size, keep position, do not activate.</summary>
+    private const uint SwpNosize = 0x0001, SwpNomove = 0x0002, SwpNoactivate = 0x0010;
 
     private static readonly Color LogoInk = Color.FromRgb(0xff, 0x00, 0xff);
     private static readonly Color PhotoInk = Color.FromRgb(0xff, 0xff, 0x00);
@@ -314,7 +314,7 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
         }
     }
 
-    private bool ShouldRestartForNativeDesignUpdates()
+    internal bool ShouldRestartForNativeDesignUpdates()
     {
         return RestartsForNativeDesignUpdates;
     }

@@ -1,33 +1,10 @@
-using System.Collections.Concurrent;
-using System.Globalization;
 using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using System.Text.Json;
 using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Threading;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
-using QRCoder;
-using CydaTro.Core.Infrastructure;
 using CydaTro.Core.Payments;
-using CydaTro.Core.Services;
-using CydaTro.Hardware.Cameras;
-using CydaTro.Hardware.Display;
-using CydaTro.Hardware.Printing;
-using CydaTro.Hardware.Sounds;
-using CydaTro.Infrastructure.Branding;
-using CydaTro.Infrastructure.Diagnostics;
-using CydaTro.Infrastructure.Licensing;
+using CydaTro.Core.Printing;
 using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.Payments;
 using CydaTro.Infrastructure.Storage;
 
 namespace CydaTro.App;
@@ -36,6 +13,13 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
 {
     internal readonly partial record struct Ci2WinObservation
     {
+        // Backing fields of the explicit properties, filled from the positional parameters.
+        private readonly int bxw = Pid;
+        private readonly string bxx = ClassName;
+        private readonly bool bxy = Visible;
+        private readonly Ci2WindowKind bxz = Kind;
+        private readonly int bya = Width;
+        private readonly int byb = Height;
         public int Pid { get => bxw; init => bxw = value; }
         public string ClassName { get => bxx; init => bxx = value; }
         public bool Visible { get => bxy; init => bxy = value; }

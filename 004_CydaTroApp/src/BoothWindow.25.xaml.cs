@@ -1,25 +1,9 @@
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.IO;
-using System.IO.Pipes;
-using System.Linq;
 using System.Net.Http;
-using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media.Imaging;
-using Microsoft.Web.WebView2.Core;
-using CydaTro.Core.Hardware;
-using CydaTro.Core.Imaging;
 using CydaTro.Core.Payments;
-using CydaTro.Core.Privacy;
 using CydaTro.Core.Runtime;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Storage;
@@ -222,7 +206,7 @@ namespace CydaTro.App
                 window.EnsureNayaxOutboxLoop();
                 // The send is started without awaiting it, so true means the pulse is recorded,
                 // not delivered.
-                window.SendNayaxPulseAsync(durable ?? entry, immediate: true, includeOutcome: false);
+                window.SendNayaxPulseAsync(durable ?? entry, true, false);
                 return Task.FromResult(true);
             }
         }

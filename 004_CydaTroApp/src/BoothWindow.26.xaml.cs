@@ -1,8 +1,4 @@
-using System;
-using System.Linq;
-using System.Threading.Tasks;
 using System.Windows;
-using CydaTro.Core.Payments;
 using CydaTro.Core.Runtime;
 
 
@@ -21,7 +17,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                     .Where(p => p.Source != "hid")
                     .ToList();
                 foreach (var item in queued)
-                    await SendNayaxPulseAsync(item, true, cashbookCredit: false);
+                    await SendNayaxPulseAsync(item, true, false);
                 // An empty outbox resets the wait to 30 s; pending pulses double it from 15: 30,
                 // 60, 120, 240, then capped at 300.
                 delay = queued.Count == 0 ? TimeSpan.FromSeconds(30) : TimeSpan.FromSeconds(Math.Min(300, delay.TotalSeconds * 2));

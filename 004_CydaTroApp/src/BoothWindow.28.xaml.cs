@@ -1,76 +1,12 @@
-using CydaTro.Core.Printing;
-using CydaTro.Core.Printing.Placement;
-using CydaTro.Core.Paths;
-using CydaTro.Core.Branding;
-using CydaTro.Core.Automation;
-using CydaTro.Core.Configuration;
-using CydaTro.Core.Catalog;
-using CydaTro.Core.Hosting;
-using CydaTro.Core.Models;
-using CydaTro.Core.Operations;
 using CydaTro.Core.Sessions;
-using CydaTro.Core.Capture;
-using CydaTro.Core.Runtime;
-using CydaTro.Core.Storage;
-using CydaTro.Core.Templates;
-using CydaTro.Hardware.Components.Activation;
-using CydaTro.Hardware.Components.Print;
-using CydaTro.Hardware.Print;
-using CydaTro.Infrastructure.Diagnostics;
-using CydaTro.Infrastructure.Configuration;
-using CydaTro.Infrastructure.Display;
-using CydaTro.Infrastructure.Hosting;
-using CydaTro.Infrastructure.Media;
-using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.Reliability;
-using CydaTro.Infrastructure.Runtime;
-using CydaTro.Infrastructure.Serialization;
-using CydaTro.Infrastructure.Telemetry;
-using CydaTro.Infrastructure.Update;
-using CydaTro.Infrastructure.UpdateClient;
-using CydaTro.Infrastructure.SourceRuntime;
-using CydaTro.Core.Events;
-using CydaTro.Core.Analytics;
-using CydaTro.Core.Gallery;
-using CydaTro.Core.Observability;
-using CydaTro.Printing.Hardware;
-using CydaTro.Printing.Tiles;
-using Windows.Data.Pdf;
-using Windows.Storage;
-using Windows.Storage.Streams;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Printing;
-using System.Runtime.InteropServices;
-using QRCoder;
-using System.Threading.Tasks;
-using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using System.Windows.Threading;
 using System.Windows.Media.Imaging;
 using System.Windows.Input;
-using System.Windows.Automation.Peers;
-using Microsoft.Web.WebView2.Core;
-using System.Windows.Media.Effects;
-using CydaTro.Infrastructure.Security;
-using CydaTro.Core.Diagnostics;
-using CydaTro.Core.Capacity;
-using CydaTro.Infrastructure.Gallery;
-using TilePrintShape = CydaTro.Core.Printing.TilePrintShape;
-using ConfigurationPaths = CydaTro.Infrastructure.Configuration.ConfigurationPaths;
-using AutomationNotificationKind = System.Windows.Automation.Peers.AutomationNotificationKind;
-using AutomationNotificationProcessing = System.Windows.Automation.Peers.AutomationNotificationProcessing;
 
 namespace CydaTro.App;
 
@@ -113,7 +49,7 @@ public partial class BoothWindow
                     BoothRoot.UpdateLayout();
                     // The pick is awaited only after the click. Awaiting it first would never
                     // return, because only the click completes it.
-                    var filterTask = PickGuestAsync("Kies je filter", new[] { ("none", "Origineel", (string?)null), ("bw", "Zwart-wit", (string?)null) });
+                    var filterTask = PickGuestAsync("Kies je filter", new[] { ("none", "Origineel", (string?)null), ("bw", "Zwart-wit", (string?)null) }, CancellationToken.None, filterChoices: true);
                     BoothRoot.UpdateLayout();
                     var bw = GuestControl<Button>("guest-option:bw");
                     var image = (bw.Content as StackPanel)?.Children.OfType<Image>().SingleOrDefault();
@@ -145,7 +81,7 @@ public partial class BoothWindow
                 // proves it, and option-31 is the last one.
                 var choices = Enumerable.Range(0, 32)
                     .Select(i => ($"option-{i}", $"Keuze {i}", (string?)null)).ToArray();
-                var task = PickGuestAsync("Kies je fotostrip", choices, showPreview: false);
+                var task = PickGuestAsync("Kies je fotostrip", choices, CancellationToken.None);
                 BoothRoot.UpdateLayout();
                 check($"guest_choices_await_input_{(portrait ? "portrait" : "landscape")}", !task.IsCompleted, null);
                 var thirtyFirst = GuestControl<Button>("guest-option:option-31");
@@ -157,7 +93,7 @@ public partial class BoothWindow
                 check($"guest_choices_click_{(portrait ? "portrait" : "landscape")}", await task == "option-31", null);
                 // A second picker opens while the option-31 button from the first is still
                 // referenced. Clicking that stale button must leave the new task pending.
-                var staleThirtyFirst = PickGuestAsync("Kies je print", choices, showPreview: false);
+                var staleThirtyFirst = PickGuestAsync("Kies je print", choices, CancellationToken.None);
                 thirtyFirst.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 check($"guest_choices_stale_{(portrait ? "portrait" : "landscape")}", !staleThirtyFirst.IsCompleted, null);
                 var first = GuestControl<Button>("guest-option:option-0");
@@ -262,7 +198,7 @@ public partial class BoothWindow
 
             // Cancelling must fault the pending pick with OperationCanceledException and remove
             // the overlay.
-            var cancellable = PickGuestAsync("Toestemming", new[] { ("yes", "Akkoord", (string?)null) }, showPreview: false);
+            var cancellable = PickGuestAsync("Toestemming", new[] { ("yes", "Akkoord", (string?)null) }, CancellationToken.None);
             CancelGuestChoiceFlow();
             var cancelled = false; try { await cancellable; } catch (OperationCanceledException) { cancelled = true; }
             check("guest_cancel_no_choice", cancelled && _guestChoiceOverlay is null, null);

@@ -1,40 +1,9 @@
 using System.IO;
-using System.IO.Pipes;
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
-using CydaTro.Core;
-using CydaTro.Core.Media;
-using CydaTro.Core.Camera;
-using CydaTro.Core.Capture;
-using CydaTro.Core.Config;
-using CydaTro.Core.Printing;
-using CydaTro.Core.Quality;
-using CydaTro.Core.Updates;
 using CydaTro.Core.Runtime;
-using CydaTro.Core.Sync;
-using CydaTro.Core.Diagnostics;
 using CydaTro.Core.Payments;
-using CydaTro.Core.Telemetry;
-using CydaTro.Core.Effects;
-using CydaTro.Infrastructure.Assets;
-using CydaTro.Infrastructure.Camera.Edsdk;
-using CydaTro.Infrastructure.Camera.Mock;
-using CydaTro.Infrastructure.Camera.LiveView;
 using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.Runtime;
-using CydaTro.Infrastructure.Desktop;
-using CydaTro.Infrastructure.Printing.Windows;
-using CydaTro.Infrastructure.Printing.Epson;
-using CydaTro.Infrastructure.Printing.Receipt;
-using CydaTro.Infrastructure.Sync;
-using CydaTro.Infrastructure.Security;
 using CydaTro.Infrastructure.Storage;
-using CydaTro.Infrastructure.Telemetry;
-using CydaTro.Hardware.Finance;
-using System.ServiceProcess;
-using CydaTro.Core.Funnel;
 
 namespace CydaTro.App;
 
@@ -135,9 +104,7 @@ public partial class BoothWindow
             delta,
             debitCents,
             current,
-            (committed, realConnection) => _ci2Serial?.RestampCreditOnSameLink(
-                committed.Current,
-                realConnection));
+            (committed, realConnection) => AssertCurrentCashOwner(localEpoch, committed, realConnection));
         if (await CommitCash2ReceiptAsync(receipt))
             await Cash2Journal.SaveStreamAsync(new Ci2KeystrokeStream(liveStream.Facts, current, null));
         _ci2KsLastTake = DateTimeOffset.UtcNow;

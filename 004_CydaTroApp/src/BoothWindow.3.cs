@@ -7,21 +7,15 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
 using CydaTro.Core.Config;
-using CydaTro.Core.Camera;
 using CydaTro.Core.Payments;
 using CydaTro.Core.Printing;
 using CydaTro.Core.Runtime;
 using CydaTro.Core.Tools;
 using CydaTro.Infrastructure.Storage;
-using CydaTro.Infrastructure.GoPro;
 using CydaTro.Infrastructure.Networking;
 using Microsoft.Data.Sqlite;
-using CydaTro.Infrastructure.Payments;
 using CydaTro.Infrastructure.Printing;
-using CydaTro.Infrastructure.VersionControl;
-using CydaTro.Infrastructure.Windows;
 using Microsoft.Win32;
-using PaymentPricing = CydaTro.Core.Payments.PricingMath;
 using SysPath = System.IO.Path;
 
 namespace CydaTro.App;
@@ -170,7 +164,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 EnsureNayaxOutboxLoop();
                 // Sends the stored entry when one exists, so its recorded fields win over the
                 // rebuilt ones.
-                _ = SendNayaxPulseAsync(existing ?? e, true);
+                _ = SendNayaxPulseAsync(existing ?? e, true, false);
                 return true;
             }, (r, c) =>
             {
@@ -256,7 +250,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
         // running makes this one return at once.
         if (Interlocked.Exchange(ref _ci2KsTicking, 1) == 1) return;
         await _ci2KeyLock.WaitAsync();
-        try { await Ci2KeystrokeTickCoreAsync(); }
+        try { await Cash2KeystrokeContextAsync(); }
         catch (Exception e) { _ci2Error = "Keystroke: " + e.GetType().Name; }
         finally
         {

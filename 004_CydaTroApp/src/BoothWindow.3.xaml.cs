@@ -1,10 +1,5 @@
-using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -13,7 +8,6 @@ using System.Windows.Media.Imaging;
 using CydaTro.Core.Runtime;
 using CydaTro.Core.Sessions;
 using CydaTro.Core.Sync;
-using CydaTro.Hardware.Camera;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Storage;
 

@@ -1,46 +1,12 @@
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Net.NetworkInformation;
-using System.Security.Principal;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Channels;
-using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using System.Windows.Xps;
-using System.Windows.Xps.Packaging;
-using CydaTro.Core;
 using CydaTro.Core.Cameras;
-using CydaTro.Core.Domain;
-using CydaTro.Core.Display;
-using CydaTro.Core.Media;
-using CydaTro.Core.Operations;
-using CydaTro.Core.Printing;
 using CydaTro.Core.Runtime;
-using CydaTro.Core.Services;
-using CydaTro.Core.Tiling;
-using CydaTro.Core.Tools;
-using CydaTro.Core.Touch;
-using CydaTro.Core.Transfer;
-using CydaTro.Hardware;
-using CydaTro.Hardware.Cameras;
-using CydaTro.Infrastructure.Cameras;
-using CydaTro.Infrastructure.Cloud;
-using CydaTro.Infrastructure.Localization;
 using CydaTro.Infrastructure.Security;
-using CydaTro.Infrastructure.Services;
 using CydaTro.Infrastructure.Storage;
-using CydaTro.App;
-using CydaTro.App.Devices;
-using Microsoft.Win32;
 
 #pragma warning disable CA1416
 
@@ -175,7 +141,7 @@ public partial class BoothWindow
                 UpdateOnlineCameraReadiness();
                 return new { accepted = true, cameraReady = _cameraReady };
             case "printImage":
-                return await PrintForOnlineAsync(parameters);
+                return await SubmitGuestPrintCommandAsync(parameters);
             case "printJobStatus":
                 return PrintJobStatusForOnline(Text(parameters, "requestId"));
             case "discoverPrinters":

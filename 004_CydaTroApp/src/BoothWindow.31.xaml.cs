@@ -1,50 +1,12 @@
-using System;
-using System.Collections;
-using System.Collections.Concurrent;
 using System.IO;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Text.Json;
-using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Markup;
-using System.Windows.Media;
-using System.Windows.Media.Effects;
-using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using System.Timers;
-using CydaTro.Core.Blanket;
-using CydaTro.Core.Calibration;
-using CydaTro.Core.Payments;
 using CydaTro.Core.Runtime;
-using CydaTro.Core.Diagnostics;
 using CydaTro.Core.Lighting;
 using CydaTro.Core.Printing;
 using CydaTro.Core.Sessions;
-using CydaTro.Core.Setup;
-using CydaTro.Core.Slideshow;
 using CydaTro.Core.Tools;
-using CydaTro.Core.Updates;
-using CydaTro.Core.Video;
-using CydaTro.Hardware.Audio;
-using CydaTro.Hardware.Backdrop;
-using CydaTro.Hardware.Backdrop.SerialPort;
-using CydaTro.Hardware.Cameras.GPhoto2;
-using CydaTro.Hardware.Cameras.Gvsp;
-using CydaTro.Hardware.Cameras.WebcamMediaCapture;
-using CydaTro.Hardware.Lighting;
 using CydaTro.Hardware.Printing;
-using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.Storage;
-using System.Windows.Controls.Primitives;
-using Microsoft.Win32;
-using QRCoder;
-using WpfDrawingPath = System.Windows.Shapes.Path;
-using WpfWindowStartupLocation = System.Windows.WindowStartupLocation;
-using CoreConfig = CydaTro.Core.Config.CydaTroConfig;
-using FileImage = System.Drawing.Image;
-using IOPath = System.IO.Path;
 
 namespace CydaTro.App;
 
@@ -70,7 +32,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             VcRuntimePresent = _vcRuntime?.State == VcRuntimeState.Present,
             ExternalInstalled = programs?.Any(name => name.Item1.StartsWith("OpenRGB", StringComparison.OrdinalIgnoreCase)),
             ConflictingRgbTool = Core.Tools.Windows.WindowsRgbConflictDetector.Detect(),
-            WledActive = lighting.Enabled && lighting.Provider is LightProviderKind.WledSerial or LightProviderKind.WledTcp
+            WledActive = lighting.Enabled && lighting.Provider is LightProviderKind.WledSerial or LightProviderKind.WledLan
         };
         var (plan, runtimeInfo) = await OpenRgb.TickAsync(facts, LightingConfig.Fingerprint(lighting), ct);
         var runtime = plan.Status with { Runtime = runtimeInfo };
@@ -84,7 +46,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
         // UI updates are queued on the dispatcher rather than run inline from this async
         // continuation.
         Dispatcher.BeginInvoke(RenderOpenRgbStatus);
-        if (runtimeChanged) Dispatcher.BeginInvoke(() => RefreshToolRegistry(confirmUser: true));
+        if (runtimeChanged) Dispatcher.BeginInvoke(() => RefreshToolRegistry(force: true));
     }
 
     private async Task<PrintSubmitReport> PrintGuestStripAsync()
@@ -117,7 +79,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             PhotoActionStatusText.Text = "Bewegende opnames worden niet geprint, net als in de webversie.";
             return NativePrintRefusal("print_not_available");
         }
-        var printerName = GetSelectedPrinterName();
+        var printerName = EffectivePrinterName();
         if (string.IsNullOrWhiteSpace(printerName))
         {
             PhotoActionStatusText.Text = "Geen fysieke printer geselecteerd.";
@@ -188,7 +150,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             var report = await SubmitPrintAsync(commandId, printerName, hash, $"CydaTro {commandId}", PrintKind.PhotoStrip, new PhotoPrintRequest
             {
                 PrinterName = printerName, ImagePath = _lastCapturePath,
-                Settings = new PhotoPrintSettings { Copies = printSettings.Copies, Landscape = template is not null ? template.Width > template.Height : string.Equals(_config.Config.Orientation, "landscape", StringComparison.OrdinalIgnoreCase), ScaleMode = PhotoScaleMode.FillCentre, MarginHundredthsInch = 0,
+                Settings = new PhotoPrintSettings { Copies = printSettings.Copies, Landscape = template is not null ? template.Width > template.Height : string.Equals(_config.Config.Orientation, "landscape", StringComparison.OrdinalIgnoreCase), ScaleMode = PhotoScaleMode.Fill, MarginHundredthsInch = 0,
                     MediaName = product == "single_full_photo_4x6" && printSettings.CutPaperName != null
                         ? null : printSettings.Media?.Label,
                     RequireExactMediaName = product != "single_full_photo_4x6"
@@ -203,6 +165,6 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             return report;
         }
         catch (Exception error) { PhotoActionStatusText.Text = $"Printen mislukt: {error.Message}"; return new PrintSubmitReport("native-print", "uncertain", null, printerName, null, error.Message); }
-        finally { PrintPhotoButton.IsEnabled = !string.IsNullOrWhiteSpace(GetSelectedPrinterName()); }
+        finally { PrintPhotoButton.IsEnabled = !string.IsNullOrWhiteSpace(EffectivePrinterName()); }
     }
 }

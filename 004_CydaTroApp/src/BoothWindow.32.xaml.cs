@@ -1,7 +1,5 @@
-using System;
 using System.IO;
 using System.Text.Json;
-using System.Threading.Tasks;
 using CydaTro.Core.Printing;
 using CydaTro.Core.Runtime;
 using CydaTro.Hardware.Printing;
@@ -205,7 +203,7 @@ public partial class BoothWindow
         if (due != null) { RecoverRenderer(due); return; }
 
         RendererAction skipAction = default;
-        var nonce = RendererProbe.Begin(now, ref skipAction);
+        var nonce = RendererProbe.Begin(now, out skipAction);
         if (skipAction == RendererAction.RecoverContent)
         {
             RecoverRenderer("renderer_unresponsive");

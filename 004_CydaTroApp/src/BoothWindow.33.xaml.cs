@@ -1,38 +1,11 @@
 using System.IO;
-using System.IO.Pipes;
-using System.Linq;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.WebSockets;
-using System.Security.Authentication;
-using System.Security.Cryptography;
 using System.Text.Json;
-using System.Runtime.CompilerServices;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Markup;
-using System.Windows.Resources;
-using System.Windows.Threading;
-using CydaTro.App.Print;
-using CydaTro.Core.Diagnostics;
-using CydaTro.Core.Dsr;
-using CydaTro.Core.Hardware;
-using System.Windows.Media.Animation;
-using CydaTro.Core.Kiosk;
-using CydaTro.Core.Networking;
-using CydaTro.Core.Payments;
 using CydaTro.Core.Printing;
-using CydaTro.Core.Printing.Render;
 using CydaTro.Core.Runtime;
-using CydaTro.Core.Sessions;
 using CydaTro.Core.Sync;
 using CydaTro.Core.Templates;
-using CydaTro.Hardware.Models;
-using CydaTro.Hardware.Printing;
-using CydaTro.Infrastructure.Cloud;
 using CydaTro.Infrastructure.Storage;
-using Microsoft.Win32;
-using WebSocketState = System.Net.WebSockets.WebSocketState;
 namespace CydaTro.App;
 
 public partial class BoothWindow : Window, IRemoteCommandExecutor
@@ -219,7 +192,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
         _lastStripPath ??= await NativeStripRenderer.RenderAsync(NativeChosenTemplate, review.Inputs,
             PrintSourceQuality.JpegQuality(review.Config.Experience?.Outputs.PrintActive == true,
                 review.Config.Experience?.Session.JpegQuality ?? 0.97),
-            remoteGeneration, NativeSessions.PaperComponentAsync, _nativeCaptureTimes,
+            remoteGeneration, (url, ct) => Task.FromResult(review.Assets.TryGetValue(url, out var path) ? path : null), _nativeCaptureTimes,
             review.Config.Experience?.Session.CaptureTimeZone ?? "Europe/Amsterdam");
         _lastCapturePath = _lastStripPath;
         CameraPreviewImage.Source = LoadBitmapFromFile(_lastStripPath);

@@ -1,78 +1,26 @@
 using System.IO;
 using System.Diagnostics;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using CydaTro.Core.Boundaries;
-using CydaTro.Core.QrCode;
 using CydaTro.Core.Runtime;
-using CydaTro.Core.Storage;
-using CydaTro.Core.StateMachine;
-using CydaTro.Core.Diagnostics;
 using CydaTro.Core.Screens;
 using CydaTro.Core.Offline;
-using CydaTro.Presentation.Resources;
 using CydaTro.Hardware.Camera;
 using System.Windows.Media.Imaging;
-using CydaTro.Core.Theming;
-using IoPath = System.IO.Path;
 using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.Diagnostics;
-using CydaTro.Infrastructure.Runtime;
 using CydaTro.Infrastructure.Storage;
 using System.Text.Json;
-using System.Text.Json.Nodes;
-using Microsoft.Win32;
-using System.ServiceProcess;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
 using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Automation.Peers;
-using System.Windows.Automation.Provider;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Shapes;
-using System.Windows.Threading;
 using Path = System.IO.Path;
-using WpfApplication = System.Windows.Application;
 using WpfButton = System.Windows.Controls.Button;
 using WpfColor = System.Windows.Media.Color;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfBrush = System.Windows.Media.Brush;
 using WpfControl = System.Windows.Controls.Control;
 using WpfCanvas = System.Windows.Controls.Canvas;
-using WpfCursors = System.Windows.Input.Cursors;
 using WpfPoint = System.Windows.Point;
 using WpfRect = System.Windows.Rect;
-using WpfSize = System.Windows.Size;
 using WpfImage = System.Windows.Controls.Image;
 using WpfPath = System.Windows.Shapes.Path;
-using WpfPanel = System.Windows.Controls.Panel;
 using WpfBorder = System.Windows.Controls.Border;
-using CydaTro.Hardware.Display;
-using CydaTro.Hardware.Payment;
-using CydaTro.Hardware.Printing;
-using WpfUserControl = System.Windows.Controls.UserControl;
-using WpfStackPanel = System.Windows.Controls.StackPanel;
-using WpfSeparator = System.Windows.Controls.Separator;
-using WpfOrientation = System.Windows.Controls.Orientation;
-using WpfTextBox = System.Windows.Controls.TextBox;
-using WpfPasswordBox = System.Windows.Controls.PasswordBox;
-using WpfEllipse = System.Windows.Shapes.Ellipse;
-using WpfGrid = System.Windows.Controls.Grid;
-using WpfMessageBox = System.Windows.MessageBox;
-using WpfProgressBar = System.Windows.Controls.ProgressBar;
-using WpfScrollViewer = System.Windows.Controls.ScrollViewer;
 using WpfTextBlock = System.Windows.Controls.TextBlock;
-using CydaTro.Presentation.Services;
-using System.Linq;
-using System.Threading.Tasks;
-using System.Threading;
-using System;
-using WpfLine = System.Windows.Shapes.Line;
-using CydaTro.Core.Localization;
 
 namespace CydaTro.App
 {
@@ -441,8 +389,7 @@ namespace CydaTro.App
                         // The frame carries the camera service's current generation, so it is not
                         // an outdated frame. The check is that idle still keeps it off the
                         // preview.
-                        CameraPreviewFrame lateFrame = new CameraPreviewFrame(File.ReadAllBytes(captures[0]), 160, 90, DateTimeOffset.UtcNow);
-                        lateFrame.Generation = _cameraService.FrameGeneration;
+                        CameraPreviewFrame lateFrame = new CameraPreviewFrame(File.ReadAllBytes(captures[0]), 160, 90, DateTimeOffset.UtcNow) { Generation = _cameraService.FrameGeneration };
                         CameraPreviewImage.Source = null;
                         HandleCameraPreviewFrame(lateFrame);
                         await context.Settle();

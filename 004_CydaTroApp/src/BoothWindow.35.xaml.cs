@@ -1,11 +1,8 @@
-using System;
 using System.IO;
-using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -14,7 +11,6 @@ using CydaTro.Core.Printing;
 using CydaTro.Core.Printing.Agent;
 using CydaTro.Core.Runtime;
 using CydaTro.Core.Sessions;
-using CydaTro.Core.Sync;
 using CydaTro.Hardware.Printing;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Security;
@@ -80,8 +76,8 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
 
             // Widths 600 and 1200 at height 1800 are the geometry asserted on the printed bitmap
             // further down.
-            var strip = SyntheticLayout("strip", 600, 1800);
-            var full = SyntheticLayout("full", 1200, 1800);
+            var strip = SingleSlotTemplate("strip", 600, 1800);
+            var full = SingleSlotTemplate("full", 1200, 1800);
             // Both products cost 500 cents, matching Payment.PriceCents and the ServerPriceCents
             // check on the frozen plan.
             var catalog = new NativeGuestCatalog(
@@ -165,8 +161,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                     null,
                     "synthetic-driver",
                     [new AgentDriverPaper("4x6", 400, 600)],
-                    null);
-                facts.DefaultPaper = new AgentDriverPaper("4x6", 400, 600);
+                    new AgentDriverPaper("4x6", 400, 600));
                 _printerFacts.Put(queue, facts);
             }
 

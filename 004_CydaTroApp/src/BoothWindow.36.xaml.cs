@@ -1,39 +1,16 @@
 using System.IO;
-using System.IO.Pipes;
-using System.Buffers.Binary;
-using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Windows.Media.Animation;
-using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.Http.Headers;
 using System.Security.Cryptography;
-using System.Diagnostics.Eventing.Reader;
-using System.ServiceProcess;
-using Microsoft.Web.WebView2.Core;
-using CydaTro.Core.Cloud;
-using CydaTro.Core.Keystroke;
-using CydaTro.Core.Queue;
 using CydaTro.Core.Runtime;
 using CydaTro.Core.Sessions;
 using CydaTro.Core.Sync;
-using CydaTro.Hardware.Camera;
-using CydaTro.Hardware.Cash;
-using CydaTro.Hardware.Terminal;
-using CydaTro.Infrastructure.Images;
-using CydaTro.Infrastructure.Developer;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Storage;
 
@@ -46,11 +23,42 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
         var steps = new List<object>();
         string? failure = null;
         var root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "torrinia-window-connected-" + Guid.NewGuid());
-        void Step(string name, bool ok, object? detail = null) => steps.Add(new { name, ok, detail });
+        void Step(string name, bool ok, object? detail = null)
+        {
+            steps.Add(new { name, ok, detail });
+            // The first failing step names the failure and sets the exit code.
+            if (!ok) failure ??= name;
+        }
+        DeviceConfigResponse? baseResponse = null;
+        // One named feature check: the feature's own smoke runs against the base config and
+        // reports its steps; then the given follow-up runs. A throw fails the feature.
+        async Task check(string feature, Func<Task> then)
+        {
+            try
+            {
+                var config = baseResponse ?? throw new InvalidOperationException("smoke_base_config_missing");
+                await (feature switch
+                {
+                    "greenscreen" => RunGreenscreenSmokeAsync(root, config, Step),
+                    "virtual_background" => SmokeVirtualBackgroundAsync(root, config, Step),
+                    "native_ai" => RunNativeAiSmokeAsync(root, config, Step),
+                    "motion" => RunNativeMotionSmokeAsync(root, config, Step, report),
+                    TestimonialPolicyMode => RunSmokeNativeControllerAsync(root, TestimonialPolicyMode, config, report, Step),
+                    "guest_products" => RunProductFlowSmokeAsync(config, root, Step),
+                    _ => Task.CompletedTask
+                });
+                await then();
+                Step(feature, true);
+            }
+            catch (Exception exception) { Step(feature, false, exception.GetType().Name + ":" + exception.Message); }
+        }
+        Task DrawMockup() => RunDesignSmokeAsync(root, report, Step);
+        Task CaptureWindow() => RunNativeScreenshotSmokeAsync(report, Step);
+        Task SmokeNativeRemoteAsync() => RunNativeRemoteSmokeAsync(Step);
         try
         {
             await CheckHardwareIdentityReadAsync(Step);
-            await CheckNativeGuestChoicesAsync(Step);
+            await RunGuestChoiceSmokeAsync(Step);
             _nativeDatabase = new LocalDatabase(System.IO.Path.Combine(root, "booth.db"));
             await NativeDatabase.InitializeAsync();
             await new EnrollmentStateStore(NativeDatabase).SaveAsync(new("enrolled", "synthetic-enrollment", null, null, "synthetic-booth", "synthetic-tenant", DateTimeOffset.UtcNow));
@@ -76,6 +84,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             };
             await new DeviceConfigStore(NativeDatabase).SaveAsync(response);
             _config = await new DeviceConfigStore(NativeDatabase).LoadAsync() ?? throw new Exception("config_missing");
+            baseResponse = response;
             var outbox = new OutboxStore(NativeDatabase);
             await outbox.InitializeAsync();
             _nativeSmokeHandoff = new MediaHandoffStore(outbox, System.IO.Path.Combine(root, "handoff"));
@@ -83,7 +92,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             _nativeController = new(NativeSessions, _nativeSmokeHandoff, scriptedApi);
             // The version "15" and the 64-character fingerprint repeat the values in the saved
             // config response.
-            var scope = new NativeSessionScope("synthetic-tenant", "synthetic-booth", "synthetic-enrollment", "15", new string('a', 64));
+            var scope = new NativeSessionScope("synthetic-tenant", "synthetic-booth", "synthetic-enrollment", "15", new string('a', 64), null);
             // The first claim is made to fail after the claim is stored locally. The second claim
             // uses the same key, so the step passes only if the API saw exactly two calls carrying
             // one distinct key.
@@ -103,12 +112,13 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             encoder.Frames.Add(BitmapFrame.Create(wpfBitmap));
             using (var stream = File.Create(source)) encoder.Save(stream);
             var exposures = 0;
-            // The simulated camera accepts only the preparation's original path and throws on any
-            // other. It returns a ".part" file, and exposures counts every accepted call for the
+            // The simulated camera accepts only an original path the session planned and throws on
+            // any other. It returns a ".part" file, and exposures counts every accepted call for the
             // later steps.
             _nativeSmokeCamera = async (output, ct) =>
             {
-                if (output != NativePreparationState.OriginalPath)
+                if (_nativeSession is not { } planner
+                    || !(await NativeSessions.CapturesAsync(planner, ct)).Any(planned => planned.Path == output))
                     throw new InvalidOperationException("unexpected_exposure_path");
                 exposures++;
                 var bytes = await File.ReadAllBytesAsync(source, ct);
@@ -125,7 +135,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 Slots = new[] { new DeviceExperienceTemplateSlot { X = 5, Y = 5, Width = 30, Height = 40, Photo = 7 }, new DeviceExperienceTemplateSlot { X = 40, Y = 5, Width = 30, Height = 40, Photo = 7 } },
                 Elements = new[] { JsonDocument.Parse("""{"type":"shape","x":0,"y":0,"w":100,"h":50,"fill":"#112244","layer":"front"}""").RootElement.Clone(), JsonDocument.Parse("""{"type":"text","x":5,"y":60,"w":80,"h":15,"text":"NATIVE STRIP","fontFamily":"Instrument Sans","fontWeight":700,"align":"left","color":"#112244"}""").RootElement.Clone() },
             };
-            _nativeSmokeRender = captures => NativeStripRenderer.RenderAsync(captures, _config, design, root);
+            _nativeSmokeRender = captures => RenderTemplateCollageAsync(captures, design);
             StartSession_Click(this, new());
             while (_nativeStarting) await Task.Delay(20);
             Step("window_capture_review", _session.State == BoothSessionState.Review && exposures == 1 && _currentSessionPhotos.Count == 1, _session.State.ToString());
@@ -212,11 +222,13 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             await new EnrollmentStateStore(NativeDatabase).SaveAsync(new("enrolled", "synthetic-enrollment", null, null, "synthetic-booth", "synthetic-tenant", DateTimeOffset.UtcNow));
             // "with { }" makes a separate instance, and Experience is replaced rather than
             // mutated. response therefore keeps its free QR payment settings.
-            var toggled = response with { };
             // One cent per unit, a COIN1 value of 500 and a 500 cent price make a full payment
             // exactly 500 cents.
-            toggled.CashInterface2 = JsonDocument.Parse("""{"enabled":true,"mode":"keystroke","keystroke_source":"key","keystroke_key":"F13","keystroke_trigger":"session","cents_per_unit":1,"expected_values":{"COIN1":500},"channel_sources":{"1":"nayax"},"price_cents":500,"operator_activated":true}""").RootElement.Clone();
-            toggled.Experience = response.Experience with { Payment = new() { Paid = true, Mode = "paid", Method = "terminal", PriceCents = 500, TestMode = false } };
+            var toggled = response with
+            {
+                CashInterface2 = JsonDocument.Parse("""{"enabled":true,"mode":"keystroke","keystroke_source":"key","keystroke_key":"F13","keystroke_trigger":"session","cents_per_unit":1,"expected_values":{"COIN1":500},"channel_sources":{"1":"nayax"},"price_cents":500,"operator_activated":true}""").RootElement.Clone(),
+                Experience = response.Experience with { Payment = new() { Paid = true, Mode = "paid", Method = "terminal", PriceCents = 500, TestMode = false } }
+            };
             await new DeviceConfigStore(NativeDatabase).SaveAsync(toggled);
             _config = await new DeviceConfigStore(NativeDatabase).LoadAsync() ?? throw new Exception("cash2_config_missing");
             // Restored below so the pilot check runs against this cash config.
@@ -240,12 +252,12 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             var expires = DateTimeOffset.UtcNow.AddMinutes(10).ToUnixTimeMilliseconds();
             // 499 cents is one short of the 500 cent price, so the guest must stay locked and
             // nothing may be exposed.
-            releases.SaveRelease(new("cash2-partial", "ci2:ci2kk:1:0", scope.TenantId, scope.DeviceId, 499, expires), 1);
+            releases.SaveRelease(new("cash2-partial", "ci2:ci2kk:1:0", scope.TenantId, scope.DeviceId, 499, expires, null), 1);
             await TryStartCash2GuestAsync();
             Step("cash2_partial_payment_blocked", _nativeSession is null && exposures == exposuresBeforeCash2 && Cash2GuestLocked);
             // An exact 500 cent release must start a session tied to this credit id, with exactly
             // one exposure.
-            releases.SaveRelease(new("cash2-full", "ci2:ci2kk:2:0", scope.TenantId, scope.DeviceId, 500, expires), 2);
+            releases.SaveRelease(new("cash2-full", "ci2:ci2kk:2:0", scope.TenantId, scope.DeviceId, 500, expires, null), 2);
             await TryStartCash2GuestAsync();
             Step("cash2_full_payment_starts_exact_session", _nativeSession?.CreditId == "cash2-full" && exposures == exposuresBeforeCash2 + 1 && !Cash2GuestLocked && NativeGuestLayer.Visibility == Visibility.Visible);
             // The same release seen again must not start a second session or exposure.

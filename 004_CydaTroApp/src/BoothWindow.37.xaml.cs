@@ -1,11 +1,6 @@
-using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -55,8 +50,8 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                     "synthetic-enrollment", null, null,
                     "synthetic-booth", "synthetic-tenant",
                     DateTimeOffset.UtcNow));
-            var blue = WriteSolidFixture(root, "vb-blue", 20, 40, 220, 640, 480);
-            var orange = WriteSolidFixture(root, "vb-orange", 230, 120, 20, 480, 640);
+            var blue = WriteSolidPng(root, "vb-blue", 20, 40, 220, 640, 480);
+            var orange = WriteSolidPng(root, "vb-orange", 230, 120, 20, 480, 640);
             var urls = new Dictionary<string, string>
             {
                 ["https://synthetic.invalid/vb/blue.png"] = blue,

@@ -1,50 +1,13 @@
 using System.IO;
-using System.IO.Compression;
 using System.IO.Pipes;
-using System.Security.Cryptography;
 using System.Windows;
-using System.Windows.Controls;
 using System.Diagnostics;
-using Forms = System.Windows.Forms;
-using System.Printing;
-using System.ServiceProcess;
-using System.Management;
-using System.Threading;
-using System.Windows.Threading;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
-using CydaTro.Core.Audits;
-using CydaTro.Core.Welcome;
-using CydaTro.Core.Configuration;
-using CydaTro.Core.Events;
-using CydaTro.Core.Hardware;
-using CydaTro.Core.Media;
-using CydaTro.Core.Onboarding;
-using CydaTro.Core.Payments;
-using CydaTro.Core.Print;
 using CydaTro.Core.Runtime;
-using CydaTro.Core.System;
-using CydaTro.Core.State;
 using CydaTro.Core.Tools;
-using CydaTro.Hardware.Camera;
-using CydaTro.Hardware.Payments;
-using CydaTro.Hardware.FileFolder.Usb;
-using CydaTro.Hardware.Lighting.Usb;
-using CydaTro.Hardware.Printing;
 #if HAS_RAPIDRAW
 using CydaTro.Hardware.Printing.RapidRaw;
 #endif
-using CydaTro.Hardware.Touch;
-using CydaTro.Infrastructure.Configuration;
-using CydaTro.Infrastructure.Media;
-using CydaTro.Infrastructure.Microsoft365;
-using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.State;
-using CydaTro.Infrastructure.Events;
 using CydaTro.Infrastructure.Storage;
-using CydaTro.Infrastructure.Sync;
-using CydaTro.Infrastructure.Welcome;
-using CydaTro.Infrastructure.Tools;
 
 namespace CydaTro.App;
 
@@ -64,7 +27,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
 
     private async void ServiceUsbHelperButton_Click(object? sender, RoutedEventArgs e)
     {
-        UsbServiceDeviceFence? fence = CaptureServiceDeviceFence();
+        ServiceOperationFence? fence = CaptureServiceDeviceFence();
         if (fence is null) return;
         VirtualDisplayAction? action = (sender as FrameworkElement)?.Tag switch
         {
@@ -107,7 +70,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
         // Mint the signed, short-lived ticket + pipe name, THEN start
         // listening, THEN start the helper.
         DateTimeOffset ticketNow = DateTimeOffset.UtcNow;
-        SignedMaintenanceTicket ticket = _ticketBroker.Issue(action.Value, ticketNow);
+        MaintenanceTicket ticket = _ticketBroker.Issue(action.Value, ticketNow);
         string pipeName = "CydaTro.VDD." + ticket.Id[..16];
         SetVirtualDisplayButtons(false);
         ServiceVirtualDisplayStatusText.Text = "Bezig… (onderhoudsslot actief, geen nieuwe sessies)";
@@ -121,11 +84,11 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             using NamedPipeServerStream pipe = CreateMaintenancePipe(pipeName);
             Task serving = ServeTicketAsync(pipe, ticket, cts.Token);
             string word = action.Value.ToString().ToLowerInvariant();
-            int exit = await Task.Run(() => VirtualDisplayInstaller.RunAuthorizedHelper(
-                Environment.ProcessPath ?? Process.GetCurrentProcess().MainModule!.FileName!,
-                word,
-                pipeName,
-                ticket.Nonce));
+            // The helper relaunches this executable elevated with --virtual-display.
+            var maintenance = new VirtualDisplayMaintenance { owner = this, fence = fence, ticket = ticket, pipeName = pipeName, cts = cts };
+            int exit;
+            try { exit = await Task.Run(new HelperLaunch { word = word, maintenance = maintenance }.RunAsync); }
+            finally { helper = maintenance.helper; }
             cts.Cancel();
             try { await serving; } catch { }
 
@@ -165,7 +128,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                     _toolMaintenanceLock = false;
                     if (IsCurrentServiceDeviceOperation(fence, requirePanel: false)) SetVirtualDisplayButtons(true);
                     WriteAppStatus();
-                    RefreshToolRegistry(scanDevices: true);
+                    RefreshToolRegistry(force: true);
                 });
             }
             else
@@ -176,7 +139,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 if (IsCurrentServiceDeviceOperation(fence, requirePanel: false)) SetVirtualDisplayButtons(true);
             }
             WriteAppStatus();
-            RefreshToolRegistry(scanDevices: true);
+            RefreshToolRegistry(force: true);
         }
     }
 }

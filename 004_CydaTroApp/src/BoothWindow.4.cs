@@ -127,7 +127,7 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
                 return;
             }
 
-            ServiceInputDevicesText.Text = ex is TimeoutException
+            ServiceInputDevicesText.Text = ex is System.TimeoutException
                 ? "Windows reageerde niet op tijd."
                 : "Zoeken mislukt (" + ex.GetType().Name + ").";
             return;
@@ -308,7 +308,7 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
             try
             {
                 File.WriteAllText(AppPaths.HeartbeatPath, DateTimeOffset.UtcNow.ToString("O"));
-                _watchdog.Healthy(DateTimeOffset.UtcNow);
+                _watchdog.Recovered();
             }
             catch
             {

@@ -1,45 +1,13 @@
-using System;
-using System.Collections.Concurrent;
 using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Runtime.CompilerServices;
-using System.Text;
-using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using CydaTro.App.Devices;
-using CydaTro.Core.Camera;
 using CydaTro.Core.Config;
-using CydaTro.Core.Backup;
-using CydaTro.Core.Cleaning;
-using CydaTro.Core.Hardware;
-using CydaTro.Core.Journey;
 using CydaTro.Core.Lighting;
 using CydaTro.Core.Lighting.UsbPower;
-using CydaTro.Core.Operations;
-using CydaTro.Core.Presentation;
-using CydaTro.Core.Receipt;
-using CydaTro.Core.Recovery;
 using CydaTro.Core.Runtime;
 using CydaTro.Core.Serial;
-using CydaTro.Core.Simulation;
-using CydaTro.Core.State;
-using CydaTro.Core.Storage;
 using CydaTro.Core.Tools;
-using CydaTro.Hardware.Camera;
-using CydaTro.Hardware.Cleaning;
 using CydaTro.Hardware.Devices;
-using CydaTro.Hardware.Payments;
-using CydaTro.Hardware.Printing;
-using CydaTro.Infrastructure.Operations;
-using CydaTro.Infrastructure.Recovery;
-using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.Storage;
-using Microsoft.Web.WebView2.Core;
 
 namespace CydaTro.App;
 
@@ -164,12 +132,12 @@ public partial class BoothWindow : IRemoteCommandExecutor
             new CydaTro.Core.Lighting.WledAdapter(new WledSerialSession(
                 OpenBoundSerial(_config, "wled", s.Address, 115200)),
                 CydaTro.Core.Lighting.LightProviderKind.WledSerial),
-        CydaTro.Core.Lighting.LightProviderKind.Govee => new CydaTro.Core.Lighting.BleGattLightAdapter(
+        CydaTro.Core.Lighting.LightProviderKind.BleGatt => new CydaTro.Core.Lighting.BleGattLightAdapter(
             new WinRtBleGattLink(), s.Ble),
-        CydaTro.Core.Lighting.LightProviderKind.NumatoRelay => new CydaTro.Core.Lighting.NumatoRelayAdapter(
+        CydaTro.Core.Lighting.LightProviderKind.UsbRelay => new CydaTro.Core.Lighting.NumatoRelayAdapter(
             OpenBoundSerial(_config, "relay", s.Address, 9600),
             s.RelayModel, s.RelayChannel),
-        CydaTro.Core.Lighting.LightProviderKind.OpenRgb => new CydaTro.Core.Lighting.OpenRgbAdapter(
+        CydaTro.Core.Lighting.LightProviderKind.OpenRgbSdk => new CydaTro.Core.Lighting.OpenRgbAdapter(
             ct => CydaTro.Core.Lighting.OpenRgbTcpConnection.ConnectAsync(s.Address, s.Port, ct),
             s.DeviceIndex,
             s.LedCount,
@@ -179,8 +147,6 @@ public partial class BoothWindow : IRemoteCommandExecutor
                 HardwareOwner(_config, "rgb") + "|" + s.Address + "|" + s.Port + "|" + s.DeviceIndex)),
         _ => null,
     };
-
-    sealed record LightingSnapshot(string Raw);
 
     /// <summary>
     /// A snapshot is applied only while no tool maintenance lock is held and maintenance can be
@@ -222,7 +188,7 @@ public partial class BoothWindow : IRemoteCommandExecutor
             // booth is busy, or the light is already healthy.
             if (_lightingReconnectBusy || !controller.Enabled || ServiceMenuOpenAnywhere
                 || _activity.Snapshot(DateTimeOffset.UtcNow).Busy
-                || controller.Status.Health == LightHealth.Ok) return;
+                || controller.Status.Health == LightHealth.Ready) return;
             _lightingReconnectBusy = true;
             try
             {
@@ -430,45 +396,23 @@ public partial class BoothWindow : IRemoteCommandExecutor
         ServiceLightStatusText.Text = (light.Health switch
         {
             LightHealth.Disabled => "LED-rand staat uit (Beheer → Booth → Camera & printer).",
-            LightHealth.Configured => $"{light.Provider}: ingesteld, nog niet getest.",
-            LightHealth.Ok => $"{light.Provider}: antwoordt ({light.LastCommandMs:0} ms).",
+            LightHealth.Checking => $"{light.Provider}: ingesteld, nog niet getest.",
+            LightHealth.Ready => $"{light.Provider}: antwoordt ({light.LastCommandMs:0} ms).",
             _ => $"{light.Provider}: storing — {light.LastError ?? "onbekende fout"}",
         }) + "\n" + light.SyncClaim;
         var uw = _usbLight.Status;
         ServiceUsbLightStatusText.Text = uw.Health switch
         {
             CydaTro.Core.Lighting.UsbPower.UsbPowerHealth.Disabled => "Extra USB-lamp: staat uit (Beheer → Booth → Camera & printer).",
-            CydaTro.Core.Lighting.UsbPower.UsbPowerHealth.Configured => "Extra USB-lamp: ingesteld, nog niet bevestigd door de schakelaar.",
-            CydaTro.Core.Lighting.UsbPower.UsbPowerHealth.Ok => "Extra USB-lamp: aan (bevestigd door YKUSH XS).",
-            CydaTro.Core.Lighting.UsbPower.UsbPowerHealth.OffObserved => "Extra USB-lamp: uit (bevestigd door YKUSH XS).",
+            CydaTro.Core.Lighting.UsbPower.UsbPowerHealth.Unknown => "Extra USB-lamp: ingesteld, nog niet bevestigd door de schakelaar.",
+            CydaTro.Core.Lighting.UsbPower.UsbPowerHealth.On => "Extra USB-lamp: aan (bevestigd door YKUSH XS).",
+            CydaTro.Core.Lighting.UsbPower.UsbPowerHealth.Off => "Extra USB-lamp: uit (bevestigd door YKUSH XS).",
             _ => "Extra USB-lamp: storing — " + uw.LastError,
         };
         lock (_captureTimings)
             ServiceCaptureTimingsText.Text = _captureTimings.Count == 0
                 ? "Nog geen opnames gemeten sinds de start."
                 : string.Join("\n", _captureTimings);
-    }
-
-    async void ServiceLightTest_Click(object sender, RoutedEventArgs e)
-    {
-        // Refused while a session or other work holds the booth.
-        if (!_activity.TryEnterMaintenance(DateTimeOffset.UtcNow, out _)) { ServiceLightResultText.Text = "Lopende sessie/busy — niet nu."; return; }
-        try
-        {
-            var before = DateTimeOffset.UtcNow;
-            var controller = _lighting.Controller;
-            var claim = await controller.ApplyCueAsync(LightCue.Probe, _remoteCommandLifetime.Token);
-            ExternalDeviceTelemetry.Lighting = _lighting.StatusPayload();
-            var status = controller.Status;
-            // Only proof dated after the click counts, so an older ack is not shown as success. An
-            // ack without Probe as the last cue means the command was deferred.
-            ServiceLightResultText.Text = claim is not null && claim.ProvenAt >= before
-                ? $"Test-flits gelukt (ack {claim.AckMs:0} ms, "
-                  + (status.LastAppliedCue == LightCue.Probe ? "teruggelezen)." : "commando uitgesteld door opname/sluiter-barrière).")
-                : $"Test-flits niet bevestigd — {status.LastError ?? "geen bewijs"}. "
-                  + "Controleer adres, model/kanaal/poort en of de lamp verbonden is.";
-        }
-        finally { _activity.ExitMaintenance(); }
     }
 
     /// <summary>

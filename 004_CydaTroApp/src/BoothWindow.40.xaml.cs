@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CydaTro.Core.Media;
 using CydaTro.Core.Runtime;
-using CydaTro.Core.Sync;
 using CydaTro.Hardware.Media;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Security;
@@ -55,7 +54,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             _handoff = handoff;
             var worker = new MediaUploadWorker(outbox, transport, null, null, null)
             {
-                ReconcileRemoteAsync = (item, ct) => ReconcileUploadAsync(item, db, outbox, ct),
+                ReconcileRemoteAsync = (item, ct) => ReconcileRemoteItemAsync(item, outbox, db, transport, ct),
                 TransportForItem = item => UploadTransportFor(item, http, transport)
             };
             // Assigned last because the unlocked fast path tests only _uploadWorker, so outbox and

@@ -6,27 +6,18 @@ using System.Windows.Threading;
 using System.Text.Json;
 using System.Text;
 using System.Collections.Concurrent;
-using CydaTro.Core.Calibration;
 using CydaTro.Core.Cameras;
 using CydaTro.Core.Config;
-using CydaTro.Core.Events;
 using CydaTro.Core.Hardware;
 using CydaTro.Core.Offline;
-using CydaTro.Core.Photos;
-using CydaTro.Core.Plugins;
 using CydaTro.Core.Printing;
 using CydaTro.Core.Runtime;
 using CydaTro.Core.Sessions;
-using CydaTro.Hardware.Button;
 using CydaTro.Hardware.Camera;
-using CydaTro.Hardware.Display;
-using CydaTro.Hardware.Lighting;
 using CydaTro.Hardware.Printing;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Security;
 using CydaTro.Infrastructure.Storage;
-using CydaTro.Infrastructure.Updates;
-using CydaTro.Infrastructure.Service;
 using Microsoft.Web.WebView2.Core;
 
 namespace CydaTro.App;
@@ -677,7 +668,7 @@ public partial class BoothWindow : IRemoteCommandExecutor
                     DateTimeOffset.UtcNow);
             // If the original cannot be loaded and persisted, the caller gets
             // original_not_persisted and _lastOriginalPath keeps its previous value.
-            CameraOriginalRecord? original = CameraOriginal.Load(outcome.FilePath, persist: true);
+            CameraOriginalRecord? original = CameraOriginal.Load(outcome.FilePath, verifyHash: true);
             if (original is null)
                 return new { ok = false, reason = "original_not_persisted" };
             // JS mag geen lokaal pad als waarheid lezen: alleen na native

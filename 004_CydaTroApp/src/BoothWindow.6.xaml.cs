@@ -3,28 +3,14 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Input;
-using System.Windows.Threading;
 using System.Net.Http;
-using System.Media;
 using CydaTro.Core.Printing;
-using CydaTro.Core.Runtime;
 using CydaTro.Core.Sessions;
-using CydaTro.Core.Camera;
-using CydaTro.Core.SseApi;
 using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.Payments;
 using CydaTro.Infrastructure.Security;
-using CydaTro.Infrastructure.Sse;
 using CydaTro.Infrastructure.Storage;
-using CydaTro.Infrastructure.Updates;
-using CydaTro.Hardware.Canon;
-using CydaTro.Hardware.Displays;
-using CydaTro.Hardware.Printing;
-using QRCoder;
 using System.Security.Cryptography;
-using System.Management;
 using System.IO;
-using System.Collections.Concurrent;
 
 namespace CydaTro.App;
 
@@ -133,7 +119,7 @@ public partial class BoothWindow
             // RunAiJobAsync can await for a long time, so the session, retake count, config
             // instance and commit state are checked again afterwards. If any of them changed, the
             // method throws instead of writing a result into the wrong strip.
-            if (_nativeSession?.SessionId != token.SessionId || capture != _nativeRetakes || owner is not _config
+            if (_nativeSession?.SessionId != token.SessionId || capture != _nativeRetakes || !ReferenceEquals(owner, _config)
                 || _nativeCommitted)
                 throw new OperationCanceledException("ai_capture_changed");
             if (result.Path is not null) _nativeAiResults[index] = result.Path;
@@ -169,18 +155,18 @@ public partial class BoothWindow
         {
             if (string.IsNullOrWhiteSpace(style.PreviewUrl)) continue;
             var previewPath = await ResolveLookBackgroundAsync(style.PreviewUrl, cancellationToken);
-            if (choiceGeneration != _aiChoiceRequestGeneration || owner is not _config)
+            if (choiceGeneration != _aiChoiceRequestGeneration || !ReferenceEquals(owner, _config))
                 throw new OperationCanceledException("config_owner_changed");
             if (previewPath is null)
                 throw new InvalidOperationException("AI-stijlvoorbeeld ontbreekt in de voorbereide instellingen.");
             var preview = await Task.Run(() => LoadBitmapFromFile(previewPath), cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
-            if (choiceGeneration != _aiChoiceRequestGeneration || owner is not _config)
+            if (choiceGeneration != _aiChoiceRequestGeneration || !ReferenceEquals(owner, _config))
                 throw new OperationCanceledException("config_owner_changed");
             _aiPreparedThumbnails[style.Id] = preview;
         }
         cancellationToken.ThrowIfCancellationRequested();
-        if (choiceGeneration != _aiChoiceRequestGeneration || owner is not _config)
+        if (choiceGeneration != _aiChoiceRequestGeneration || !ReferenceEquals(owner, _config))
             throw new OperationCanceledException("config_owner_changed");
         CloseAiChooser();
         var question = _aiChoices.Begin();
@@ -194,7 +180,7 @@ public partial class BoothWindow
             var selected = await question.WaitAsync(
                 TimeSpan.FromMilliseconds(Math.Clamp(ai.ChoiceMs, 3000, 60000)), cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
-            if (!_aiChoices.IsCurrent(question) || owner is not _config)
+            if (!_aiChoices.IsCurrent(question) || !ReferenceEquals(owner, _config))
                 throw new OperationCanceledException("choice_owner_changed");
             return selected;
         }
@@ -241,6 +227,26 @@ public partial class BoothWindow
             PanningMode = PanningMode.VerticalOnly, Margin = new Thickness(unit * 2) });
         BoothRoot.Children.Add(overlay);
         _aiChooserOverlay = overlay;
+
+        // One style card: the prepared preview (when there is one), the label and the hint. A tap
+        // answers the open question with the style id; null means no style.
+        Button Option(string label, string hint, string tag, string? id)
+        {
+            var content = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center };
+            if (id is not null && _aiPreparedThumbnails.TryGetValue(id, out var preview))
+                content.Children.Add(new Image { Source = preview, Height = 18 * unit, Stretch = Stretch.Uniform,
+                    Margin = new Thickness(0, 0, 0, unit) });
+            content.Children.Add(new TextBlock { Text = label, FontSize = 2.8 * unit, FontWeight = FontWeights.SemiBold,
+                Foreground = Brushes.White, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap });
+            if (hint.Length > 0)
+                content.Children.Add(new TextBlock { Text = hint, FontSize = 2 * unit, Foreground = Brushes.White, Opacity = .75,
+                    TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap });
+            var button = new Button { Content = content, Tag = tag, Margin = new Thickness(unit), Padding = new Thickness(1.5 * unit),
+                MinWidth = 24 * unit, Background = new SolidColorBrush(Color.FromArgb(40, 255, 255, 255)),
+                BorderBrush = accent, BorderThickness = new Thickness(2), Foreground = Brushes.White, Cursor = Cursors.Hand };
+            button.Click += (_, _) => _aiChoices.Choose(question, id);
+            return button;
+        }
     }
 
     private void CloseAiChooser(NativeChoiceQuestion? expected = null)
@@ -281,7 +287,7 @@ public partial class BoothWindow
             || owner.Enrollment != token.Scope.EnrollmentId || ServerUnpairPending)
             throw new InvalidOperationException("native_ai_owner_changed");
         await NativeSessions.VerifyOwnerAsync(token, ct);
-        await owner.VerifyAsync(NativeDatabase, requireComplete: false, ct);
+        await owner.VerifyAsync(NativeDatabase, active: false, ct);
     }
 
     private async Task EnsureAiFreeRightAsync(NativeSessionToken token, CancellationToken ct)
@@ -410,7 +416,7 @@ public partial class BoothWindow
             foreach (var item in pending)
             {
                 await EnsureAiFreeRightAsync(item.Token, ct);
-                var snapshot = await AiRecovery().RunAsync(item.Token, item.Index, item.Original, item.StyleId,
+                var snapshot = await AiRecovery().RunAsync(item.Token, item.Index, item.Source, item.Style,
                     () => VerifyAiOwnerAsync(item.Token, ct), ct);
                 // The guest text is updated only for the current, uncommitted session.
                 if (_nativeSession?.SessionId == item.Token.SessionId && !_nativeCommitted)

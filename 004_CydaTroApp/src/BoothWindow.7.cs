@@ -12,28 +12,19 @@ using System.Management;
 using System.ServiceProcess;
 using System.Text.Json;
 using System.Windows;
-using System.Windows.Forms;
 using System.Windows.Controls;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Animation;
-using CydaTro.Core.Configuration;
-using CydaTro.Core.Contracts;
 using CydaTro.Core.Printing;
 using CydaTro.Core.Runtime;
 using CydaTro.Core.Serial;
-using CydaTro.Core.Services;
-using CydaTro.Core.State;
 using CydaTro.Hardware.Camera;
 using CydaTro.Hardware.Printing;
 using CydaTro.Hardware.Serial;
-using CydaTro.Hardware.Storage;
-using CydaTro.Infrastructure.AiCredits;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Security;
 using CydaTro.Infrastructure.Storage;
-using CydaTro.Infrastructure.Telemetry;
-using CydaTro.Infrastructure.Transfer;
 using Microsoft.Web.WebView2.Core;
 using System.Windows.Threading;
 namespace CydaTro.App;
@@ -213,7 +204,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             if (IsCurrentServiceDeviceOperation(fence, allowDesktopPause: true)) rawReport(text);
         };
         try { await op(grant); }
-        catch (TimeoutException) { report("Windows-printerlijst reageert niet binnen 10 s; niets gedaan."); }
+        catch (System.TimeoutException) { report("Windows-printerlijst reageert niet binnen 10 s; niets gedaan."); }
         catch (OperationCanceledException) { report("Actie afgebroken."); }
         catch (Exception ex) { report("Printeractie mislukt (" + ex.GetType().Name + "); niets gewijzigd."); }
         finally
@@ -274,7 +265,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
         string[] paths;
         try
         {
-            paths = await Task.WhenAll(ResolveDesignBackgroundAsync(input.ScreenBackground), ResolveDesignBackgroundAsync(input.TemplateBackground));
+            paths = await Task.WhenAll(ResolveDesignSourceAsync(input.ScreenBackground), ResolveDesignSourceAsync(input.TemplateBackground));
             input = input with { ScreenBackground = paths[0], TemplateBackground = paths[1] };
         }
         catch (OperationCanceledException) { return; }

@@ -1,63 +1,16 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
-using System.Linq;
 using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CydaTro.Core.Runtime;
-using CydaTro.Core.Advertising;
 using CydaTro.Core.Config;
-using CydaTro.Core.Branding;
-using CydaTro.Core.Photos;
-using CydaTro.Core.Sessions;
-using CydaTro.Core.Labs;
-using CydaTro.Core.Camera;
 using CydaTro.Core.Printing;
-using CydaTro.Core.Quality;
-using CydaTro.Core.Screenshots;
 using CydaTro.Core.Sync;
-using CydaTro.Core.Templates;
-using CydaTro.Core.Validation;
-using CydaTro.Hardware;
-using CydaTro.Hardware.AiRetouch;
-using CydaTro.Hardware.Animation;
-using CydaTro.Hardware.Camera;
-using CydaTro.Hardware.Diagnostics;
-using CydaTro.Hardware.Gfp;
-using CydaTro.Hardware.Kiosk;
-using CydaTro.Hardware.Motion;
-using CydaTro.Hardware.Printing;
-using CydaTro.Hardware.Rendering;
-using CydaTro.Hardware.Video;
-using CydaTro.Infrastructure.Galleries;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Security;
 using CydaTro.Infrastructure.Storage;
-using CydaTro.Infrastructure.Storage.Cash2;
-using CydaTro.Infrastructure.Updates;
-using Microsoft.Web.WebView2.Core;
 using QRCoder;
-using SIPSorcery.Net;
-using SIPSorceryMedia.Abstractions;
-using SIPSorceryMedia.Encoders;
-using IOPath = System.IO.Path;
-using Brush = System.Windows.Media.Brush;
-using Brushes = System.Windows.Media.Brushes;
-using Color = System.Windows.Media.Color;
-using ComboBox = System.Windows.Controls.ComboBox;
-using Cursors = System.Windows.Input.Cursors;
-using FormsScreen = System.Windows.Forms.Screen;
-using ImageSource = System.Windows.Media.ImageSource;
-using MessageBox = System.Windows.MessageBox;
-using Mouse = System.Windows.Input.Mouse;
-using TextBox = System.Windows.Controls.TextBox;
 
 namespace CydaTro.App;
 
@@ -75,9 +28,9 @@ public partial class BoothWindow : IRemoteCommandExecutor
             ServicePanel.Visibility = Visibility.Collapsed;
             SetGuestPhase(GuestPhase.Idle);
             UpdateLayout();
-            var captured = await NativeGuestScreenCapture.CaptureAsync(_screenCaptureOwner, BoothRoot, TimeSpan.FromSeconds(2));
-            var shot = captured.Capture;
-            if (shot is null) { check("remote_native_capture", false, captured.Detail); return; }
+            var captured = await NativeGuestScreenCapture.CaptureAsync(_screenCaptureOwner, BoothRoot, TimeSpan.FromSeconds(2), AppendRuntimeLog);
+            var shot = captured.shot;
+            if (shot is null) { check("remote_native_capture", false, captured.reason); return; }
             var preview = SmallPreviewBase64(shot.Jpeg);
             var wire = new ScreenshotSmokeWire();
 
@@ -106,7 +59,7 @@ public partial class BoothWindow : IRemoteCommandExecutor
             check("remote_native_real_wpf_frame_source", preview is not null && OnlineKioskWebView.CoreWebView2 is null,
                 new { source = "WPF guest surface", browser = "not tested", assets = "not performed" });
             var frame = new { kind = "frame", frameId = Guid.NewGuid().ToString(), seq = 1, screenshotedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), image = preview };
-            var status = await api.SendAsync(frame, _ => Task.CompletedTask);
+            var status = await api.SendAsync(frame, _ => Task.CompletedTask, default);
             // Passes only if the mock wire reports ok and saw exactly one request.
             check("remote_native_real_api_client_mock_transport", status.GetProperty("ok").GetBoolean() && wire.Calls == 1,
                 new { client = nameof(NativeRemoteApiClient), enrollment = "synthetic", wire = nameof(ScreenshotSmokeWire) + " mock", session = "not invoked", upload = "not performed" });
@@ -124,7 +77,7 @@ public partial class BoothWindow : IRemoteCommandExecutor
                 // Synthetic-only boundary fault at the final frame/privacy boundary.
                 if (!ScreenCapturePolicyAllows()) throw new InvalidOperationException("privacy");
                 return Task.CompletedTask;
-            });
+            }, default);
             await gate.Task;
             // The panel opens while the send is paused inside key lookup, so the final boundary
             // callback runs with the menu already showing.

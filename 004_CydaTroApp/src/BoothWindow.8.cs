@@ -73,11 +73,11 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             // dispatcher process it.
             HandleWebUiState(JsonDocument.Parse("{\"serviceMenuOpen\":true}").RootElement);
             await Task.Delay(300);
-            Step("spoofed_ui_state_does_not_open", !IsServiceMenuOpen());
+            Step("spoofed_ui_state_does_not_open", !IsServicePanelOpen());
             // Opening from the web without a PIN must be refused.
             var open = await OpenServiceMenuFromWebAsync(
                 JsonDocument.Parse("{}").RootElement);
-            Step("web_open_without_pin_refused", !IsServiceMenuOpen(),
+            Step("web_open_without_pin_refused", !IsServicePanelOpen(),
                 JsonSerializer.Serialize(open));
             HandleWebUiState(JsonDocument.Parse("{\"serviceMenuOpen\":false}").RootElement);
             using (var cts = new CancellationTokenSource())
@@ -85,7 +85,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 // Picks a wrong PIN that always differs from the generated one.
                 var wrong = await VerifyServicePinAndOpenAsync(pin == "111111" ? "222222" : "111111",
                     "smoke", cts.Token);
-                Step("wrong_pin_refused", wrong.Result != ServicePinResult.Opened && !IsServiceMenuOpen(),
+                Step("wrong_pin_refused", wrong.Result != ServicePinResult.Opened && !IsServicePanelOpen(),
                     wrong.Result.ToString());
             }
             using (var cts = new CancellationTokenSource())
@@ -103,12 +103,12 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 {
                     // expected
                 }
-                Step("cancelled_prompt_never_opens", !opened && !IsServiceMenuOpen());
+                Step("cancelled_prompt_never_opens", !opened && !IsServicePanelOpen());
             }
             using (var cts = new CancellationTokenSource())
             {
                 var ok = await VerifyServicePinAndOpenAsync(pin, "smoke", cts.Token);
-                Step("correct_pin_opens_panel", ok.Result == ServicePinResult.Opened && IsServiceMenuOpen(),
+                Step("correct_pin_opens_panel", ok.Result == ServicePinResult.Opened && IsServicePanelOpen(),
                     ok.Result.ToString());
             }
             await RunServiceStatusFixtureStepsAsync(Step);
@@ -231,7 +231,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 ApplyRemoteConfig(SmokeFixtureConfig("smoke-" + tick));
                 ConfigSync?.Kick();
                 await Task.Delay(TimeSpan.FromSeconds(5));
-                if (!IsServiceMenuOpen())
+                if (!IsServicePanelOpen())
                 {
                     Step("panel_stays_open_through_ticks", false, "closed at tick " + tick);
                     break;
@@ -241,11 +241,11 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             // Recorded only when nothing failed earlier, which also avoids a duplicate after a
             // close during the ticks. A hold under 60 s fails even if the panel stayed open.
             if (failure == null)
-                Step("panel_stays_open_through_ticks", IsServiceMenuOpen() && heldSeconds >= 60,
+                Step("panel_stays_open_through_ticks", IsServicePanelOpen() && heldSeconds >= 60,
                     $"{heldSeconds:F0}s, {tick} ticks");
             CloseService_Click(this, new RoutedEventArgs());
             await Task.Delay(300);
-            Step("explicit_close_closes", !IsServiceMenuOpen());
+            Step("explicit_close_closes", !IsServicePanelOpen());
         }
         catch (Exception ex)
         {
@@ -367,7 +367,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             var owner = await ConfigRequestOwner.CaptureAsync(NativeDatabase, ct);
             if (!IsCurrentServiceDeviceOperation(fence)) return;
             var grant = await GetNativeSessionApi().AuthorizePaymentServiceAsync(pin, ct);
-            await owner.VerifyAsync(NativeDatabase, requireCoherent: true, ct);
+            await owner.VerifyAsync(NativeDatabase, active: true, ct);
             if (!IsCurrentServiceDeviceOperation(fence)) return;
             // Grant and opening are stored together; a null grant replaces any earlier one, so
             // later refreshes stop at the grant check.
@@ -417,13 +417,13 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             if (resumeCredit != null)
             {
                 result = await api.ResumePaymentFromServiceAsync(grant, resumeCredit, ct);
-                await owner.VerifyAsync(NativeDatabase, requireCoherent: true, ct);
+                await owner.VerifyAsync(NativeDatabase, active: true, ct);
                 if (!IsCurrentServiceDeviceOperation(fence)) return;
                 // Only a confirmed "ready" release kicks config sync.
                 if (result == "ready") ConfigSync?.Kick();
             }
             var history = await api.ReadPaymentServiceAsync(grant, ct);
-            await owner.VerifyAsync(NativeDatabase, requireCoherent: true, ct);
+            await owner.VerifyAsync(NativeDatabase, active: true, ct);
             if (!IsCurrentServiceDeviceOperation(fence)) return;
             // A null history is routed to the catch, which shows the retry message.
             if (history == null) throw new InvalidOperationException("payment_history_unavailable");

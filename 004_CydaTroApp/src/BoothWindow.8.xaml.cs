@@ -1,28 +1,12 @@
 using System.IO;
-using System.IO.Pipes;
-using System.Linq;
 using System.Net.Http;
-using CydaTro.App.Diagnostics;
-using CydaTro.Core.Camera;
-using CydaTro.Core.Capture;
-using CydaTro.Core.Models;
-using CydaTro.Core.Sessions;
-using CydaTro.Hardware.Camera;
-using CydaTro.Hardware.Printing;
-using CydaTro.Hardware.UsbMedia;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Security;
 using CydaTro.Infrastructure.Storage;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
-using System.ServiceProcess;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media.Imaging;
-using System.Windows.Shapes;
 using System.Windows.Threading;
-using System.Runtime.InteropServices;
 
 namespace CydaTro.App;
 
@@ -55,7 +39,7 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
     private async void CancelNativeSession_Click(object sender, RoutedEventArgs e)
     {
         // Cancelling is offered only while the session waits for cash. The dialog defaults to No.
-        if (_session.State != BoothState.WaitingForCash) return;
+        if (_session.State != CydaTro.Core.Sessions.BoothSessionState.WaitingForPayment) return;
         var choice = System.Windows.MessageBox.Show(
             "Sluit deze wachtende sessie af na volledige betaling van CASH-Interface2?\n\n" +
             "Alleen kiezen als de klant in deze sessie alle ontvangen bedragen terug heeft gekregen (Imperium-retour): " +
@@ -393,7 +377,7 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
                 NoteCi2ServerResult(transportFailed ? "no_connection" : !response.Ok ? response.Reason ?? "refused" : response.Duplicate ? "duplicate" : "granted");
             long now = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             string key = entry.Key;
-            await owner.VerifyAsync(NativeDatabase, respectCapture: true, _remoteCommandLifetime.Token);
+            await owner.VerifyAsync(NativeDatabase, active: true, _remoteCommandLifetime.Token);
             // If the config object was replaced while the request was in flight, nothing is stored
             // and the outbox entry is left unchanged, so a Pending entry is picked up again by the
             // outbox loop.
@@ -530,7 +514,7 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
         catch { }
     }
 
-    private (string Name, bool Ready, string State, string? Error)? ActiveProtocolController()
+    private (string Name, bool Ready, string Detail, string? LastEvent)? ActiveProtocolController()
     {
         // CASH-Interface2 takes precedence over an enabled Payter configuration.
         if (_ci2 is not null)
@@ -545,7 +529,7 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
     {
         // Returns true when the action was refused because a protocol controller is active.
         if (ActiveProtocolController() is not { } controller) return false;
-        NayaxAudit($"{action} niet uitgevoerd: betaalinvoer loopt via {controller.Name} ({controller.State}); geen tweede poort geopend");
+        NayaxAudit($"{action} niet uitgevoerd: betaalinvoer loopt via {controller.Name} ({controller.Detail}); geen tweede poort geopend");
         RefreshNayaxPanel();
         return true;
     }

@@ -1,31 +1,8 @@
-using System;
 using System.IO;
-using System.Linq;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Threading;
-using System.Threading.Tasks;
-using CydaTro.Hardware.Printing;
-using CydaTro.Hardware.Display;
-using CydaTro.Hardware.Scale;
-using CydaTro.Infrastructure.Printing;
-using CydaTro.Infrastructure.Media;
 using CydaTro.Infrastructure.Storage;
 using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.Scale;
-using CydaTro.Core.Aztec;
-using CydaTro.Core.Logging;
-using CydaTro.Core.Config;
-using CydaTro.Core.Ops;
-using CydaTro.Core.Planner;
-using CydaTro.Core.Runtime;
-using CydaTro.Core.Sessions;
-using CydaTro.Core.Storage;
 using CydaTro.Core.Payments;
-using CydaTro.Core.Printing;
 
 namespace CydaTro.App;
 
@@ -52,7 +29,7 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
             CydaTro.Hardware.Payments.NayaxBridgeConnection.Connected =>
                 _nayaxTestMode ? "verbonden (testmodus)" : "verbonden",
             CydaTro.Hardware.Payments.NayaxBridgeConnection.Connecting => "verbinden...",
-            CydaTro.Hardware.Payments.NayaxBridgeConnection.Fault => "fout",
+            CydaTro.Hardware.Payments.NayaxBridgeConnection.Error => "fout",
             _ => string.IsNullOrWhiteSpace(_config.Experience?.Payment.TerminalSerial)
                 ?"Niet ingesteld" : "niet verbonden",
         };
@@ -158,7 +135,7 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
             NayaxAudit("eerdere betalingen niet gelezen: " + ex.GetType().Name);
         }
 
-        var status = await _nayaxBridge.ConnectAsync(config);
+        var status = await _nayaxBridge.ConnectAsync(config, _remoteCommandLifetime.Token);
         NayaxAudit(status.Connection == CydaTro.Hardware.Payments.NayaxBridgeConnection.Connected
             ? "brug verbonden op " + status.Port
             : "brug niet verbonden: " + (status.LastError ?? status.Connection.ToString()));
@@ -235,7 +212,7 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
             NayaxAudit("geen brug om te resetten");
             return;
         }
-        var status = await _nayaxBridge.ResetAsync();
+        var status = await _nayaxBridge.ResetAsync(_remoteCommandLifetime.Token);
         NayaxAudit($"brug gereset: {status.Connection}");
         RefreshNayaxPanel();
     }
@@ -438,12 +415,12 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
             var snapshot = await Network.SnapshotAsync(_remoteCommandLifetime.Token);
             // The device may have changed during the await. A stale snapshot or error must not
             // overwrite the current status.
-            if (!IsCurrentServiceDeviceOperation(fence, acceptDiscarded: false)) return;
+            if (!IsCurrentServiceDeviceOperation(fence)) return;
             // The last link is remembered only when it has a profile name.
             if (snapshot.Wifi is { } link && link.ProfileName is { Length: > 0 }) _lastWifiLink = link;
             ServiceWifiStatusText.Text = DescribeSnapshot(snapshot);
         } catch (Exception ex) {
-            if (!IsCurrentServiceDeviceOperation(fence, acceptDiscarded: false)) return;
+            if (!IsCurrentServiceDeviceOperation(fence)) return;
             ServiceWifiStatusText.Text = CydaTro.Core.Network.NetworkMaintenance.Describe(ex);
         }
     }
@@ -458,7 +435,7 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
                  : "Niet verbonden";
         var internet = s.Internet switch {
             CydaTro.Core.Network.InternetState.Reachable => "internet bereikbaar",
-            CydaTro.Core.Network.InternetState.PartiallyDegraded => "internet bereikbaar, TORRINIA niet bereikbaar",
+            CydaTro.Core.Network.InternetState.CloudUnreachable => "internet bereikbaar, TORRINIA niet bereikbaar",
             CydaTro.Core.Network.InternetState.CaptivePortal => "inloggen op het netwerk nodig",
             CydaTro.Core.Network.InternetState.Unreachable or CydaTro.Core.Network.InternetState.NotConnected => "internet niet bereikbaar",
             _ => "internet niet gecontroleerd",

@@ -27,30 +27,18 @@ using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using CydaTro.Core.Catalog;
 using CydaTro.Core.Config;
-using CydaTro.Core.Diagnostics;
 using CydaTro.Core.Offline;
 using CydaTro.Core.Payments;
 using CydaTro.Core.Runtime;
 using CydaTro.Core.Sessions;
-using CydaTro.Core.Runtime.Smoke;
-using static CydaTro.App.MenuUi;
 using Diag = System.Diagnostics.Process;
 using Core = CydaTro.Core.Payments;
 using CoreConfig = CydaTro.Core.Config;
-using EmbeddedHtml = CydaTro.App.KioskEmbeddedHtml;
 using CydaTro.Hardware;
-using CydaTro.Hardware.Payter;
-using CydaTro.Infrastructure.Devices;
-using CydaTro.Infrastructure.Media;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Storage;
 using QRCoder;
-using SIPSorcery.Net;
-using SIPSorceryMedia.Abstractions;
-using SIPSorceryMedia.Encoders;
-using Strings = CydaTro.App.KioskStrings;
 
 public partial class BoothWindow
 {
@@ -499,7 +487,7 @@ public partial class BoothWindow
         }
         ConfigSync?.Kick();
         if (NativeGuestOwned && !ServiceMenuOpenAnywhere)
-            ActivateCash2NativeGuestAsync(restart: true);
+            ActivateCash2NativeGuestAsync(refreshCamera: true);
         if (NativeGuestOwned && !ServiceMenuOpenAnywhere && !_desktopPaused)
             ResumeNativeQrAsync();
         _ci2OperatorSettingsOpen = false;

@@ -173,11 +173,11 @@ public partial class BoothWindow
             // Black fills any strip area the image does not reach.
             drawing.DrawRectangle(Brushes.Black, null, new Rect(0, 0, w, h));
             // cover is the crop in background pixels. Only its width sets the scale, so its aspect
-            // ratio must match the strip: a 1000-wide cover at X 500 on a 600-wide strip gives
+            // ratio must match the strip: a 1000-wide cover at SourceX 500 on a 600-wide strip gives
             // scale 0.6 and a left shift of 300.
             var scale = w / cover.Width;
             drawing.PushTransform(new MatrixTransform(
-                scale, 0, 0, scale, -cover.X * scale, -cover.Y * scale));
+                scale, 0, 0, scale, -cover.SourceX * scale, -cover.SourceY * scale));
             drawing.DrawImage(background, new Rect(0, 0, background.PixelWidth, background.PixelHeight));
             drawing.Pop();
         }

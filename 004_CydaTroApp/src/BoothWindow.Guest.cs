@@ -17,7 +17,6 @@ using DWColor = System.Windows.Media.Color;
 using System.Windows.Media.Effects;
 using SWColor = System.Windows.Media.Color;
 using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.Hardware;
 using CydaTro.Core.Motion;
 using CydaTro.Core.Runtime;
 using CydaTro.Core.Sessions;
@@ -65,7 +64,7 @@ public partial class BoothWindow
             _nativeSmokeHandoff=new MediaHandoffStore(boothOutbox,System.IO.Path.Combine(motionRoot,"handoff"));
             var api=new SmokeSessionApi{Lose=false};
             _nativeController=new NativeSessionController(NativeSessions,_nativeSmokeHandoff,api);
-            var scope=new NativeSessionScope("synthetic-tenant","synthetic-booth","synthetic-enrollment","16",new string('b',64));
+            var scope=new NativeSessionScope("synthetic-tenant","synthetic-booth","synthetic-enrollment","16",new string('b',64),null);
             string sid=Guid.NewGuid().ToString();
             await NativeSessions.PrepareQrAsync(scope,sid);
             _nativeSession=await _nativeController.ClaimQrAsync(scope,sid,NativeStartReady);
@@ -124,7 +123,7 @@ public partial class BoothWindow
             // Expects a second recording to a new file under the same mode and owner, with one
             // retake counted and no new claim.
             check("motion_retake_same_owner_mode_no_new_claim",_activeMode=="boomerang"&&_nativeRetakes==1&&api.Calls==calls&&recordings==2&&_lastAnimationPath is not null&&_lastAnimationPath!=priorGif,new{recordings,calls=api.Calls,retakes=_nativeRetakes,state=_session.State.ToString(),phase=_guestPhase.ToString(),status=RuntimeDescriptionText.Text});
-            await CommitNativeMediaAsync();var session=_nativeSession!;string animation=_nativeSmokeHandoff!.PathFor(session.SessionId,MediaRole.Animation,mimeType:"image/gif");
+            await CommitNativeMediaAsync();var session=_nativeSession!;string animation=_nativeSmokeHandoff!.PathFor(session.SessionId,MediaRole.Animation,null,"image/gif");
             string prep=await NativeSessions.PreparationAsync(session);
             var preparation=JsonSerializer.Deserialize<NativePreparation>(prep,new JsonSerializerOptions(JsonSerializerDefaults.Web));
             // After commit, the handoff copy must match the last GIF byte for byte, and the outbox

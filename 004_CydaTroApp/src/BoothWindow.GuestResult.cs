@@ -37,19 +37,19 @@ public partial class BoothWindow
     /// Loads an image fully into memory (the file is not kept open) and freezes it. A positive
     /// decodeWidth decodes at that width; the height keeps the aspect ratio.
     /// </summary>
-    internal static BitmapSource LoadBitmapFromFile(string path, int decodeWidth = 0)
+    internal static BitmapImage LoadBitmapFromFile(string path, int decodeWidth = 0)
     {
         using var stream = File.OpenRead(path);
         return LoadBitmap(stream, decodeWidth);
     }
 
-    internal static BitmapSource LoadBitmapFromBytes(byte[] bytes, int decodeWidth = 0)
+    internal static BitmapImage LoadBitmapFromBytes(byte[] bytes, int decodeWidth = 0)
     {
         using var stream = new MemoryStream(bytes, writable: false);
         return LoadBitmap(stream, decodeWidth);
     }
 
-    private static BitmapSource LoadBitmap(Stream stream, int decodeWidth)
+    private static BitmapImage LoadBitmap(Stream stream, int decodeWidth)
     {
         var bitmap = new BitmapImage();
         bitmap.BeginInit();

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using CydaTro.Core.Photo;
 using CydaTro.Core.Printing;
 using CydaTro.Core.Printing.Agent;
 using CydaTro.Core.Runtime;

@@ -3,14 +3,11 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using CydaTro.Core;
 using CydaTro.Hardware.Camera;
-using CydaTro.Core.Composition;
 using CydaTro.Core.Payments;
 using CydaTro.Core.Runtime;
 using CydaTro.Core.Sessions;
 using CydaTro.Core.Screenshots;
-using CydaTro.Core.State;
 using CydaTro.Hardware.Printing;
-using CydaTro.Infrastructure.Diagnostics;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Printing;
 using CydaTro.Infrastructure.Storage;
@@ -59,7 +56,7 @@ public partial class BoothWindow
         LocalDatabase database, NativeSessionToken? payment,
         (NativeSessionScope Scope, NativeGuestPlan Plan)? checkoutItem, CancellationToken ct)
     {
-        await owner.VerifyAsync(database, requireCurrentEnrollment: true, ct);
+        await owner.VerifyAsync(database, active: true, ct);
         if (!CanReconcileRetainedPayment() || !ReferenceEquals(config, _config))
             return "booth_busy_or_config_changed";
         var api = GetNativeSessionApi();
@@ -125,7 +122,7 @@ public partial class BoothWindow
         // Enrollment and config identity are checked again after the server calls. The booth may
         // have changed during those awaits, and the local retire must not run against a stale
         // config.
-        await owner.VerifyAsync(database, requireCurrentEnrollment: true, ct);
+        await owner.VerifyAsync(database, active: true, ct);
         if (!CanReconcileRetainedPayment() || !ReferenceEquals(config, _config))
             return "booth_busy_or_config_changed";
         _retainedPaymentRetiring = true;
@@ -166,7 +163,7 @@ public partial class BoothWindow
         var label = "checkout " + ShortId(plan.DescriptorId);
         // A QR intent held in memory may still be payable.
         if (_nativeQrIntent is not null) return label + " qr_in_memory";
-        await owner.VerifyAsync(database, requireCurrentEnrollment: true, ct);
+        await owner.VerifyAsync(database, active: true, ct);
         if (!CanReconcileRetainedPayment() || !ReferenceEquals(config, _config))
             return "booth_busy_or_config_changed";
         _retainedPaymentRetiring = true;
@@ -452,7 +449,7 @@ public partial class BoothWindow
                 return;
             // The walk-up code always admits a photo session.
             _activeMode = "photo";
-            await AdmitNativeSessionAsync(forceActivePayment: true);
+            await AdmitNativeSessionAsync(offerQrOnly: true);
             if (ReferenceEquals(config, _config) && _nativeQrIntent is not null)
                 _walkUpQrError = null;
             return;

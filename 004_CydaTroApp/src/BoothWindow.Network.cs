@@ -1,9 +1,6 @@
-using System;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using CydaTro.Core.Network;
-using CydaTro.Core.Runtime;
 
 namespace CydaTro.App;
 

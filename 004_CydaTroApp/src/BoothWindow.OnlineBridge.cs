@@ -1,36 +1,8 @@
-using System;
-using System.IO.Pipes;
-using System.Linq;
 using System.Text.Json;
-using System.Threading.Tasks;
-using System.Management;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Text;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Threading;
-using CydaTro.Core.Nayax;
-using CydaTro.Infrastructure.Api;
-using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.Online;
-using CydaTro.Infrastructure.Printing;
-using CydaTro.Core.Camera;
-using CydaTro.Infrastructure.Storage;
-using CydaTro.Infrastructure.Media;
-using CydaTro.Core.Runtime;
 using CydaTro.Core.Offline;
-using CydaTro.App.Rendering;
-using CydaTro.App.ViewModels;
-using Microsoft.Web.WebView2.Core;
-using System.Runtime.InteropServices;
-using CydaTro.Hardware.Camera;
 using CydaTro.Hardware.Printing;
-using CydaTro.Hardware.Platform;
-using CydaTro.Hardware.Eos;
-using CydaTro.App.Windows;
-using CydaTro.App.Diagnostics;
-using QRCoder;
 
 namespace CydaTro.App;
 
@@ -49,7 +21,7 @@ public partial class BoothWindow
 
         // A bridge reply is passed on as the parsed JsonElement, so the guest screen receives
         // whatever shape the bridge sends.
-        if (FromBridgeService(await CydaTro.Infrastructure.Printing.PrivilegedPrinterClient
+        if (FromBridgeService(await PrivilegedPrinterClient
             .DiscoverAsync(BridgePort, _remoteCommandLifetime.Token)) is { } viaBridge)
         {
             return viaBridge;
@@ -90,7 +62,7 @@ public partial class BoothWindow
             return new { ok = false, error = "unsupported_uri" };
         }
 
-        if (FromBridgeService(await CydaTro.Infrastructure.Printing.PrivilegedPrinterClient
+        if (FromBridgeService(await PrivilegedPrinterClient
             .InstallAsync(BridgePort, uri, Text(parameters, "label"), _remoteCommandLifetime.Token)) is { } viaBridge)
         {
             return viaBridge;
@@ -208,7 +180,7 @@ public partial class BoothWindow
         // only on the first announcement, so repeats are logged and recorded but do not restart
         // the deadline.
         bool firstAnnouncement = _guestView.OnOnlineGuestBooting(marker);
-        if (_guestView.Phase != GuestViewPhase.OnlineKioskBooting)
+        if (_guestView.Phase != GuestViewPhase.OnlineBootstrapping)
         {
             AppendRuntimeLog($"onlineGuestBooting genegeerd in fase {_guestView.Phase}.");
             return new { ok = false, error = "rejected" };
@@ -251,7 +223,7 @@ public partial class BoothWindow
         AppendRuntimeLog($"Online opstartfase: {phase}{(elapsed is null ? "" : $" {elapsed} ms")}{(reason is null ? "" : " (" + LocalGuestReadyPolicy.SafeCode(reason) + ")")}.");
         // Phases still count towards the deadline only while booting. After that they are only
         // recorded.
-        if (_guestView.Phase == GuestViewPhase.OnlineKioskBooting)
+        if (_guestView.Phase == GuestViewPhase.OnlineBootstrapping)
         {
             _onlineAppDeadline.OnPhase(phase, DateTimeOffset.UtcNow);
         }

@@ -1,43 +1,10 @@
-using System;
 using System.IO;
-using System.Linq;
-using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Diagnostics;
-using System.Management;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Reflection;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
-using System.Windows.Threading;
-using CydaTro.Core.Camera;
 using CydaTro.Core.Lighting;
-using CydaTro.Core.Nayax;
-using CydaTro.Hardware.Camera;
-using CydaTro.Hardware.Printing;
-using CydaTro.Hardware.Platform;
-using CydaTro.Hardware.Eos;
-using CydaTro.Infrastructure.Api;
-using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.Online;
-using CydaTro.Infrastructure.Printing;
 using CydaTro.Infrastructure.Storage;
-using CydaTro.Infrastructure.Media;
-using CydaTro.Core.Runtime;
-using CydaTro.Core.Offline;
 using CydaTro.Core.Tools;
 using CydaTro.Core.Tools.Windows;
-using System.Runtime.InteropServices;
-using CydaTro.App.Rendering;
-using CydaTro.App.ViewModels;
-using CydaTro.App.Windows;
-using CydaTro.App.Diagnostics;
-using Microsoft.Web.WebView2.Core;
-using QRCoder;
-using DrawingSize = System.Drawing.Size;
 
 namespace CydaTro.App;
 
@@ -58,7 +25,7 @@ public partial class BoothWindow
             // The address is compared as an exact string. Other spellings of loopback, such as
             // localhost, do not qualify.
             return lighting.Enabled
-                && lighting.Provider == LightProviderKind.OpenRgb
+                && lighting.Provider == LightProviderKind.OpenRgbSdk
                 && lighting.Address == "127.0.0.1";
         }
     }
@@ -97,13 +64,16 @@ public partial class BoothWindow
         // plus 10 s, not by a fixed 10 s period.
         if (_openRgbLoop is not null) { return; }
         _openRgbLoop = new CancellationTokenSource();
+        // Once per run: a VC++ install that was still running when the app restarted keeps the
+        // booth in maintenance until Windows is done.
+        Dispatcher.BeginInvoke(ResumeInflightVcMaintenance);
         var ct = _openRgbLoop.Token;
         _ = Task.Run(async () =>
         {
             while (!ct.IsCancellationRequested)
             {
                 // Tick failures are logged and the loop continues. A cancellation ends it.
-                try { await OpenRgbTickAsync(ct); }
+                try { await RefreshOpenRgbToolAsync(ct); }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     Trace.TraceWarning("OpenRGB-toezicht: " + ex.GetType().Name);
@@ -134,11 +104,9 @@ public partial class BoothWindow
 
     private ToolStatus OpenRgbToolRow()
     {
-        var row = _openRgbRow ?? ToolCatalog.Unmeasured("openrgb") with { };
         // Enabled follows the current admin configuration on every call, not the stored
         // measurement.
-        row.Enabled = OpenRgbAllowedByAdmin;
-        return row;
+        return (_openRgbRow ?? ToolCatalog.Unmeasured("openrgb")) with { Enabled = OpenRgbAllowedByAdmin };
     }
 
     private void RenderOpenRgbStatus()
@@ -153,7 +121,7 @@ public partial class BoothWindow
         var state = t.Runtime?.State switch
         {
             OpenRgbRuntimeState.Ready => "eigen SDK-server klaar (127.0.0.1:6742)",
-            OpenRgbRuntimeState.AdoptedExternal => "bestaande OpenRGB-server van de operator in gebruik",
+            OpenRgbRuntimeState.External => "bestaande OpenRGB-server van de operator in gebruik",
             OpenRgbRuntimeState.Starting => "eigen SDK-server start…",
             OpenRgbRuntimeState.Backoff => "wacht op herstart",
             OpenRgbRuntimeState.GaveUp => "gestopt na herhaalde fouten",
@@ -172,7 +140,7 @@ public partial class BoothWindow
         // De VC++-knop is alleen zichtbaar als er echt iets te doen is.
         if (ServiceVcRuntimeButton is not null)
         {
-            var actionable = _vcRuntime?.State is VcRuntimeState.Missing or VcRuntimeState.Invalid or VcRuntimeState.Corrupt;
+            var actionable = _vcRuntime?.State is VcRuntimeState.Missing or VcRuntimeState.Inconsistent or VcRuntimeState.TooOld;
             ServiceVcRuntimeButton.Visibility = actionable && _openRgbPackage?.Ok == true
                 ? Visibility.Visible : Visibility.Collapsed;
         }

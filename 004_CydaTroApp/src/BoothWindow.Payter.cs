@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 
 using CydaTro.Core.Payments;
 using CydaTro.Core.Printing;
-using CydaTro.Core.Schedule;
 using CydaTro.Core.Serial;
 using CydaTro.Core.Tools;
 using CydaTro.Infrastructure.Networking;

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Windows;
 using CydaTro.Core.Runtime;
 using CydaTro.Core.Tools;
 

@@ -1,23 +1,9 @@
 using CydaTro.Core.Printing;
-using CydaTro.Core.Runtime;
-using System;
 using System.IO;
-using System.Management;
 using CydaTro.Hardware.Printing;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
-using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 
-using CydaTro.Core.Booth;
-using CydaTro.Core.Payments;
-using CydaTro.Core.Serial;
-using CydaTro.Core.Tools;
-using CydaTro.Hardware.Cameras;
-using CydaTro.Infrastructure.Diagnostics;
-using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Storage;
 
 namespace CydaTro.App;
@@ -158,7 +144,7 @@ public partial class BoothWindow
             var fence = CaptureServiceDeviceFence();
             if (fence is null) return;
             var orig = await LoadPrinterQueuesAsync();
-            if (!IsCurrentServiceDeviceOperation(fence, allowPausedDesktop: true)) return;
+            if (!IsCurrentServiceDeviceOperation(fence, allowDesktopPause: true)) return;
             var block = ServiceActionBlock(grant);
             if (block is not null) { ServiceDriverCheckText.Text = DescribeServiceBlock(block); return; }
             var entry = EffectivePrinterIdentity(orig).Item2.HelpEntry;
@@ -182,7 +168,7 @@ public partial class BoothWindow
             var fence = CaptureServiceDeviceFence();
             if (fence is null) return;
             var before = await LoadPrinterQueuesAsync();
-            if (!IsCurrentServiceDeviceOperation(fence, allowPausedDesktop: true)) return;
+            if (!IsCurrentServiceDeviceOperation(fence, allowDesktopPause: true)) return;
             var block = ServiceActionBlock(grant);
             if (block is not null) { ServiceDriverCheckText.Text = DescribeServiceBlock(block); return; }
             // The printui target is what the guest prints to right now.
@@ -190,12 +176,12 @@ public partial class BoothWindow
             // A failed pause returns here; the callback has already written the reason.
             if (!_desktopPaused && !await EnterDesktopPauseAsync(text => ServiceDriverCheckText.Text = text))
                 return;
-            if (!IsCurrentServiceDeviceOperation(fence, allowPausedDesktop: true)) return;
+            if (!IsCurrentServiceDeviceOperation(fence, allowDesktopPause: true)) return;
 
             // Resolve what is installed AFTER the desktop pause, never before,
             // and use only that fresh set for the pick and the printui target.
             var queues = await LoadPrinterQueuesAsync();
-            if (!IsCurrentServiceDeviceOperation(fence, allowPausedDesktop: true)) return;
+            if (!IsCurrentServiceDeviceOperation(fence, allowDesktopPause: true)) return;
             // Re-validate grant authority in the post-pause snapshot rather
             // than reusing the one taken before the desktop pause.
             block = ServiceActionBlock(grant);
@@ -267,7 +253,7 @@ public partial class BoothWindow
             var printerName = selection.Name;
             // Settings come from the guest path with one copy, so the strip uses the same profile,
             // media and double-strip layout as a guest print.
-            var resolved = ResolveGuestPrintSettings(printerName, copies: 1);
+            var resolved = ResolveGuestPrintSettings(printerName, requestedCopies: 1);
             // A non-null refusal stops the print. Any resolver adjustments are appended to explain
             // it.
             var typed = CydaTro.Core.Printing.CalibrationPrintPolicy.Refusal(
@@ -371,9 +357,9 @@ public partial class BoothWindow
             var (name, sig, route) = key.Value;
             var profile = ProfileStore.Get(name);
             var state = PrinterProfileTest.Evaluate(profile, name, sig);
-            // The stored profile is passed to Explain only when the state is not PassedAndNoDrift.
+            // The stored profile is passed to Explain only when the state is not Ready.
             ServiceProfileTestText.Text = PrinterProfileTest.Explain(state,
-                state == PrinterProfileTest.State.PassedAndNoDrift ? null : profile, route);
+                state == PrinterProfileTest.State.Ready ? null : profile, route);
         }
         catch (Exception ex)
         {
@@ -386,8 +372,8 @@ public partial class BoothWindow
     /// and reports them in the panel.
     /// </summary>
     private void ServiceProfileRefresh_Click(object sender, RoutedEventArgs e) => _ = RefreshProfileTestTextAsync();
-    private void ServiceProfileFullOk_Click(object sender, RoutedEventArgs e) => _ = RecordProfileStepAsync(PrinterProfileTest.Step.Full, true);
-    private void ServiceProfileFullBad_Click(object sender, RoutedEventArgs e) => _ = RecordProfileStepAsync(PrinterProfileTest.Step.Full, false);
-    private void ServiceProfileStripsOk_Click(object sender, RoutedEventArgs e) => _ = RecordProfileStepAsync(PrinterProfileTest.Step.Strips, true);
-    private void ServiceProfileStripsBad_Click(object sender, RoutedEventArgs e) => _ = RecordProfileStepAsync(PrinterProfileTest.Step.Strips, false);
+    private void ServiceProfileFullOk_Click(object sender, RoutedEventArgs e) => _ = RecordProfileStepAsync(PrinterProfileTest.Step.FullPhotoNoCut, true);
+    private void ServiceProfileFullBad_Click(object sender, RoutedEventArgs e) => _ = RecordProfileStepAsync(PrinterProfileTest.Step.FullPhotoNoCut, false);
+    private void ServiceProfileStripsOk_Click(object sender, RoutedEventArgs e) => _ = RecordProfileStepAsync(PrinterProfileTest.Step.TwoStripsCut, true);
+    private void ServiceProfileStripsBad_Click(object sender, RoutedEventArgs e) => _ = RecordProfileStepAsync(PrinterProfileTest.Step.TwoStripsCut, false);
 }

@@ -1,35 +1,5 @@
-using System.Runtime.InteropServices;
-using System.Windows;
 
 namespace CydaTro.App;
-
-/// <summary>Helper → kiosk request on a maintenance ticket pipe: the ticket id and the action verb.</summary>
-internal sealed record TicketRequest(string Ticket, string Action);
-
-/// <summary>
-/// Kiosk → helper reply on a maintenance ticket pipe: whether the ticket was redeemed, the refusal
-/// reason, and the booth activity the helper must weigh before it acts.
-/// </summary>
-internal sealed record TicketReply(
-    bool Ok,
-    string? Reason,
-    bool SessionActive,
-    int PendingCapture,
-    int PendingPrint,
-    int PendingPayment,
-    bool Allowed);
-
-/// <summary>Win32 named-pipe peer lookups, used to tie a pipe to the process on its other end.</summary>
-internal static class PipeNative
-{
-    [DllImport("kernel32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    public static extern bool GetNamedPipeClientProcessId(IntPtr pipe, out uint clientProcessId);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    public static extern bool GetNamedPipeServerProcessId(IntPtr pipe, out uint serverProcessId);
-}
 
 public partial class BoothWindow
 {

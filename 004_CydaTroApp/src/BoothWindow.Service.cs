@@ -1,11 +1,10 @@
+using System.Net.Http;
 using System.IO;
 using System.Text.Json;
 using System.Windows;
-using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using CydaTro.Core.Runtime;
-using CydaTro.Core.Config;
 
 namespace CydaTro.App;
 
@@ -59,15 +58,15 @@ public partial class BoothWindow
             }
             var request = JsonSerializer.Serialize(new
             {
-                printer,
-                jpegBase64 = Convert.ToBase64String(bytes),
+                printerName = printer,
+                imageBase64 = Convert.ToBase64String(bytes),
                 requestId,
                 copies,
             });
             // Clone gives an element that stays valid after the document is disposed at the end of
             // this block.
             using var doc = JsonDocument.Parse(request);
-            result = await PrintForOnlineAsync(doc.RootElement.Clone());
+            result = await SubmitGuestPrintCommandAsync(doc.RootElement.Clone());
         }
         catch (Exception ex)
         {

@@ -1,8 +1,4 @@
 using CydaTro.Core.Lighting;
-using CydaTro.Core.Runtime;
-using System;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 
 namespace CydaTro.App;
@@ -26,7 +22,7 @@ public partial class BoothWindow
             var channel = (sender as FrameworkElement)?.Tag as string;
             ServiceLightResultText.Text = "Bezig…";
             var result = await LightServiceTest.RunAsync(
-                _lighting.Controller, channel, () => Interlocked.Increment(ref _serviceTestSequence))
+                _lighting.Controller, channel, NextServiceTestSequence)
                 .ConfigureAwait(true);
             if (!IsCurrentServiceDeviceOperation(fence)) return;
             ServiceLightResultText.Text = result.Ok

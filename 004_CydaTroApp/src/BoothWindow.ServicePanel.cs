@@ -1,36 +1,7 @@
-using System.Runtime.InteropServices;
-using CydaTro.Core.Cameras;
-using CydaTro.Core.Config;
-using CydaTro.Core.Configuration;
-using CydaTro.Core.Offline;
-using CydaTro.Core.Runtime;
-using CydaTro.Core.Security;
-using CydaTro.Core.Tools;
-using CydaTro.Core.Updates;
-using CydaTro.Core.Upgrade;
-using CydaTro.Hardware.Bodies;
-using CydaTro.Hardware.Cameras;
 using CydaTro.Hardware.Media;
-using CydaTro.Infrastructure.Diagnostics;
-using CydaTro.Infrastructure.Health;
-using CydaTro.Infrastructure.Maintenance;
 using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.Update;
-using Microsoft.Win32;
-using SIPSorcery.Net;
 using System.Diagnostics;
-using System.IO.Ports;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.WebSockets;
-using System.Runtime.Serialization.Json;
-using System.Text.Json;
-using System.Timers;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Interop;
-using System.Windows.Threading;
-using SioFolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 
 namespace CydaTro.App;
 

@@ -1,16 +1,12 @@
-using CydaTro.Core.Runtime;
+using System.Windows;
 using CydaTro.Infrastructure.Networking;
 using System.Net.Http;
-using System;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace CydaTro.App;
 
 public partial class BoothWindow
 {
-    private async void SaveServiceScreenDesignAsync()
+    private async void SaveServiceScreenDesignAsync(object sender, RoutedEventArgs e)
     {
         // The fence is taken before any check, so later checks compare against the panel state at
         // the moment of the click.

@@ -1,11 +1,5 @@
-using System;
-using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
-using System.IO.Pipes;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using CydaTro.Core.Printing;
 using CydaTro.Core.Runtime;

@@ -1,38 +1,11 @@
 using System.Runtime.InteropServices;
-using CydaTro.Core.Cameras;
-using CydaTro.Core.Config;
-using CydaTro.Core.Configuration;
 using CydaTro.Core.Offline;
 using CydaTro.Core.Runtime;
-using CydaTro.Core.Security;
 using CydaTro.Core.Storage;
 using CydaTro.Core.Tools;
-using CydaTro.Core.Updates;
-using CydaTro.Core.Upgrade;
-using CydaTro.Hardware.Bodies;
-using CydaTro.Hardware.Cameras;
-using CydaTro.Hardware.Media;
-using CydaTro.Infrastructure.Diagnostics;
-using CydaTro.Infrastructure.Health;
-using CydaTro.Infrastructure.Maintenance;
-using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Storage;
-using CydaTro.Infrastructure.Update;
-using Microsoft.Win32;
-using SIPSorcery.Net;
-using System.IO;
-using System.IO.Ports;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.WebSockets;
-using System.Runtime.Serialization.Json;
-using System.Text.Json;
-using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Interop;
-using System.Windows.Threading;
-using SioFolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 
 namespace CydaTro.App;
 
@@ -62,7 +35,7 @@ public partial class BoothWindow
             // Only raw keyboards carry their path in Tag, which is what makes an item selectable
             // for learning.
             foreach (var id in keyboards)
-                items.Add(new() { Tag = id, Content = $"Toetsenbord/knop · {ShortHardwareId(id)}\n  {CydaTro.Core.Hardware.ButtonMappingPolicy.SupportText(CydaTro.Core.Hardware.InputDeviceSupport.Supported)}\n  id: {id}" });
+                items.Add(new() { Tag = id, Content = $"Toetsenbord/knop · {ShortHardwareId(id)}\n  {CydaTro.Core.Hardware.ButtonMappingPolicy.SupportText(CydaTro.Core.Hardware.InputDeviceSupport.KeyboardLearnable)}\n  id: {id}" });
             // Other devices are listed for information only: Tag stays null, so selecting one
             // reports "not learnable".
             foreach (var d in devices.Where(d => d.Kind != "keyboard"))
@@ -305,7 +278,7 @@ public partial class BoothWindow
         var offline = OfflinePrepareState.Current;
         var lines = new List<string>
         {
-            ServiceGlance.Camera(DslrConnected, _dslrReport?.DeviceName, _cameraReady),
+            ServiceGlance.Camera(DslrConnected, _dslrReport?.DeviceName, _cameraReady, (ServiceCameraComboBox.SelectedItem as CydaTro.Hardware.Camera.CameraDeviceInfo)?.Name),
             ServiceGlance.Offline(offline.OfflineReady, offline.ErrorCode ?? offline.ReadyReason),
             ServiceGlance.Design(design.ScreenName, design.TemplateName),
             LicenseSummary(),

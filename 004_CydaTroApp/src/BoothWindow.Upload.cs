@@ -396,34 +396,11 @@ public partial class BoothWindow
 
     private async Task<(OutboxStore Outbox, MediaHandoffStore Handoff, MediaUploadWorker Worker)> UploaderAsync()
     {
-        // Builds fresh stores each call, so the ledger is initialised and the outbox reconciled on
-        // every loop pass and on every media put or commit.
-        var db = NativeDatabase;
-        var outbox = new OutboxStore(db);
-        var ledger = new SyncLedger(db, _remoteCommandLifetime.Token);
-        await ledger.InitializeAsync(_remoteCommandLifetime.Token).ConfigureAwait(false);
-        await outbox.ReconcileAsync(_remoteCommandLifetime.Token).ConfigureAwait(false);
-        var handoff = new MediaHandoffStore(db, MediaUploader.AttemptsPerRun);
-        var worker = new MediaUploadWorker(
-            async leased =>
-            {
-                // Any exception counts as a failed send, so one bad item cannot end the pass.
-                try { return await ExecuteQueuedItemAsync(leased, _remoteCommandLifetime.Token).ConfigureAwait(false); }
-                catch (Exception exc) { AppendRuntimeLog("Uploaditem: " + DiagnosticLogText.Category(exc)); return false; }
-            },
-            outbox, (state, t) => ledger.MarkSentIfAttemptAsync(state.Item.Id, state.Attempt, t),
-            () => new LiveHealthReporter(ConfigProvisioning, () => _session.State.ToString()).ObserveQueueAsync(outbox),
-            MediaUploader.IsDiskPressure,
-            static (tag, message) => AppendSyncLog($"[{tag}]: " + message),
-            async (leased, t) =>
-            {
-                // Any failure counts as not confirmed on the server.
-                try { return await ReconcileRemoteItemAsync(leased, outbox, db, MediaUploader, t).ConfigureAwait(false); }
-                catch { return false; }
-            },
-            key => ledger.RecordMediaHttpResultAsync(key, _remoteCommandLifetime.Token),
-            RemoteCauseFor);
-        return (outbox, handoff, worker);
+        // One pipeline serves every caller (EnsureUploadPipelineAsync builds it once); each call
+        // still reconciles the outbox, on every loop pass and on every media put or commit.
+        var pipeline = await EnsureUploadPipelineAsync().ConfigureAwait(false);
+        await pipeline.Outbox.ReconcileAsync(_remoteCommandLifetime.Token).ConfigureAwait(false);
+        return pipeline;
     }
 
     private async Task<bool> ReconcileRemoteItemAsync(

@@ -1,19 +1,11 @@
-using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net.Http;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
 using CydaTro.Core.Payments;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Security;
 using CydaTro.Infrastructure.Storage;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 
 namespace CydaTro.App;
 
@@ -90,7 +82,7 @@ public partial class BoothWindow
 
             _ = new System.Windows.Interop.WindowInteropHelper(this).Handle;
             var ownPid = (uint)Environment.ProcessId;
-            var keyBefore = Ci2PagerKeySnapshot();
+            var keyBefore = ReadCi2KeyState();
             var outboxBefore = Ci2OutboxPending();
             var cfg = new Ci2Config
             {
@@ -107,7 +99,7 @@ public partial class BoothWindow
             s_ci2SmokeTrustedExe = exePath;
             // The trusted hash is taken from the copied file itself, so only this exact binary
             // matches.
-            s_ci2SmokeTrustedSha256 = Ci2FileSha256(exePath);
+            s_ci2SmokeTrustedSha256 = Sha256OfFile(exePath);
             s_ci2SmokePaymentAllowed = true;
             s_ci2SmokeVendorAutostart = false;
             s_ci2SmokeAppStartedAt = DateTimeOffset.UtcNow.AddMinutes(-5);
@@ -315,7 +307,7 @@ public partial class BoothWindow
                 // The dot is replaced in the folder name, so "1.5" becomes "dpi1_5".
                 var dir = Path.Combine(root, "dpi" + scale.Replace('.', '_'));
                 var c = await ClassifyFixtureRun(dir, fixtureSource,
-                    p => Ci2FileSha256(p),
+                    p => Sha256OfFile(p),
                     "--scale=" + scale + " --settings-osd-size --main-visible");
                 Step("dpi_" + scale + "_settings_on_osd_size_not_osd",
                     c.Settings && c.Osd, c);
@@ -323,7 +315,7 @@ public partial class BoothWindow
 
             // === onbekend venster wordt niet als OSD herkend ===
             var unknown = await ClassifyFixtureRun(Path.Combine(root, "unknown"), fixtureSource,
-                p => Ci2FileSha256(p), "--no-osd --extra-class=TFormDisplayX");
+                p => Sha256OfFile(p), "--no-osd --extra-class=TFormDisplayX");
             Step("unexpected_window_osd_not_recognized",
                 unknown.Summary == "osd_not_recognized" && !unknown.Osd, unknown);
 
@@ -368,9 +360,9 @@ public partial class BoothWindow
             // The ledger key and outbox must be unchanged. Process or window events must produce
             // no credit.
             Step("no_credit_from_process_or_window",
-                Ci2PagerKeySnapshot() == keyBefore &&
+                ReadCi2KeyState() == keyBefore &&
                 Ci2OutboxPending() == outboxBefore,
-                new { keyBefore, keyAfter = Ci2PagerKeySnapshot(), outboxBefore, outboxAfter = Ci2OutboxPending() });
+                new { keyBefore, keyAfter = ReadCi2KeyState(), outboxBefore, outboxAfter = Ci2OutboxPending() });
             Step("focus_stays_booth_end",
                 PagerWire.FocusBothOnFixtureWindows().Contains(ownPid));
         }

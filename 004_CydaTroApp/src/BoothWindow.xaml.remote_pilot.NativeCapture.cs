@@ -1,11 +1,8 @@
 using System.Text.Json;
-using System.Threading;
-using CydaTro.Core.Runtime;
 using CydaTro.Core.Screenshots;
 using CydaTro.Infrastructure.Security;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Storage;
-using Microsoft.Web.WebView2.Core;
 
 namespace CydaTro.App;
 

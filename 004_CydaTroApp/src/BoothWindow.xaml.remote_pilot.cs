@@ -1,24 +1,14 @@
-using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
-using System.Linq;
-using System.Net.Http;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using System.Text;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CydaTro.Core.Cameras;
 using CydaTro.Core.Printing;
 using CydaTro.Core.Runtime;
-using CydaTro.Core.Screenshots;
-using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.Security;
 using CydaTro.Infrastructure.Storage;
-using CydaTro.Hardware.Camera;
 using CydaTro.Hardware.Printing;
 
 namespace CydaTro.App;

@@ -1,9 +1,9 @@
+using System.Net.Http;
 using System.IO;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Windows.Threading;
 using CydaTro.Core.Config;
 using CydaTro.Core.Runtime;
 using CydaTro.Infrastructure.Networking;
@@ -222,7 +222,7 @@ internal sealed partial class ConfigSync
                 // The response is not retained for the idle recheck because the asset preparation
                 // is what unblocks it. A later fetch brings the response back.
                 SetPending(response, identity, assetReason, retain: false);
-                _window.PrepareCandidateAssetsSoon(response.ConfigFingerprint, reportMissing: true);
+                _window.PrepareCandidateAssetsSoon(response.ConfigFingerprint, refresh: true);
                 await SendPendingAsync(response, assetReason, ct);
                 return Outcome("deferred", trigger, identity, assetReason);
             }

@@ -1,11 +1,4 @@
-using System.Net.Http;
 using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
-using CydaTro.Core.Motion;
-using CydaTro.Core.Sessions;
-using CydaTro.Core.Sync;
-using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Storage;
 
 namespace CydaTro.App;

@@ -1,51 +1,11 @@
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Media;
-using System.Windows.Media.Imaging;
-using CydaTro.Core.Platform;
-using CydaTro.Core.Runtime;
-using CydaTro.Gallery;
-using CydaTro.Hardware.Payments;
 using CydaTro.Hardware.Printing;
-using CydaTro.Infrastructure.Networking;
-using CydaTro.Infrastructure.Storage;
-using CydaTro.Media;
-using WinForms = System.Windows.Forms;
-using Point = System.Windows.Point;
-using Rectangle = System.Windows.Shapes.Rectangle;
-using IoPath = System.IO.Path;
-using CydaTro.Core.Booth;
-using CydaTro.Core.Campaign;
-using CydaTro.Core.Orchestration;
 using CydaTro.Core.Printing;
-using CydaTro.Infrastructure.Diagnostics;
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Ports;
-using System.Linq;
-using System.Net.Http;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
-using System.Threading;
-using System.Threading.Channels;
-using System.Threading.Tasks;
-using System.Windows.Input;
 using System.Windows.Threading;
-using WpfApplication = System.Windows.Application;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfColor = System.Windows.Media.Color;
-using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
-using WpfMediaBitmapFrame = System.Windows.Media.Imaging.BitmapFrame;
-using WpfMediaPixelFormats = System.Windows.Media.PixelFormats;
-using WpfMessageBox = System.Windows.MessageBox;
-using WpfBitmap = System.Windows.Media.Imaging.BitmapImage;
-using WpfDispatcher = System.Windows.Threading.Dispatcher;
-using CydaTro.Core.Operator;
 
 namespace CydaTro.App;
 
@@ -415,14 +375,14 @@ public partial class BoothWindow
     {
         var source = s.Source switch
         {
-            CydaTro.Core.Printing.PrinterSelectionSource.Beheer => "Beheer",
-            CydaTro.Core.Printing.PrinterSelectionSource.LocalService => "lokale servicekeuze (nog niet door Beheer bevestigd)",
+            CydaTro.Core.Printing.PrinterSelectionSource.AdminConfig => "Beheer",
+            CydaTro.Core.Printing.PrinterSelectionSource.LocalPending => "lokale servicekeuze (nog niet door Beheer bevestigd)",
             _ => "niet ingesteld",
         };
         var state = s.State switch
         {
             CydaTro.Core.Printing.PrinterSelectionState.Available => "beschikbaar",
-            CydaTro.Core.Printing.PrinterSelectionState.Missing => "ONTBREEKT — sluit de printer aan of kies bewust een andere",
+            CydaTro.Core.Printing.PrinterSelectionState.NeedsChange => "ONTBREEKT — sluit de printer aan of kies bewust een andere",
             CydaTro.Core.Printing.PrinterSelectionState.Unknown => "status onbekend",
             _ => "niet ingesteld",
         };
@@ -481,7 +441,7 @@ public partial class BoothWindow
         _ = Task.Run(async () =>
         {
             try { EnsurePrintAgentProcess(); } catch { }
-            try { _agentHealth = await PrintAgent.GetHealthAsync(); } catch { _agentHealth = null; }
+            try { _agentHealth = await PrintAgent.HealthAsync(); } catch { _agentHealth = null; }
             var prepared = ConnectionState;
             // The loop makes at most 30 attempts 300 ms apart (about 9 s plus refresh time). It
             // stops early when the agent is ready or needs the operator, or as soon as facts exist

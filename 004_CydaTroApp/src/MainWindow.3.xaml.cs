@@ -9,17 +9,12 @@ using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 
-using CydaTro.Core.Experience;
 using CydaTro.Core.Payments;
-using CydaTro.Core.Infrastructure;
 using CydaTro.Core.Looks;
 using CydaTro.Core.Runtime;
 using CydaTro.Core.Media;
-using CydaTro.Infrastructure.Payments;
-using CydaTro.Infrastructure.Media;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Hardware;
-using CydaTro.Infrastructure.Persistence;
 using CydaTro.Infrastructure.Segmentation;
 using Microsoft.Web.WebView2.Core;
 #pragma warning disable CA1416
@@ -51,7 +46,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
         [property: System.Text.Json.Serialization.JsonPropertyName("mode")] string Mode,
         [property: System.Text.Json.Serialization.JsonPropertyName("pick")] string? Pick,
         [property: System.Text.Json.Serialization.JsonPropertyName("model_sha256")] string ModelSha256,
-        [property: System.Text.Json.Serialization.JsonPropertyName("guest_choice")] string GuestChoice,
+        [property: System.Text.Json.Serialization.JsonPropertyName("guest_choice")] string? Guard,
         [property: System.Text.Json.Serialization.JsonPropertyName("backgrounds")]
         IReadOnlyList<StoredVbBackground> Backgrounds,
         [property: System.Text.Json.Serialization.JsonPropertyName("mask_adjust")] int MaskAdjust,

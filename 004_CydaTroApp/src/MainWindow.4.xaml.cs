@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using CydaTro.Core.Network;
 using CydaTro.Core.Runtime;
@@ -12,7 +11,6 @@ using CydaTro.Hardware.Identity;
 using CydaTro.Hardware.Network;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Storage;
-using Microsoft.Win32;
 
 namespace CydaTro.App;
 
@@ -319,8 +317,8 @@ public partial class MainWindow : Window
 
     private void ApplyEnrollmentState(LocalEnrollmentState state, bool fromServer)
     {
-        // Status is matched case-insensitively. Unknown values show the unpaired view, as revoked
-        // and rejected do.
+        // Status is matched case-insensitively. Revoked and rejected show the blocked view while a
+        // new code is requested; unknown values show the unpaired view.
         switch (state.Status.ToLowerInvariant())
         {
             case "pending":
@@ -331,7 +329,7 @@ public partial class MainWindow : Window
                 break;
             case "revoked":
             case "rejected":
-                ShowUnpaired();
+                ShowBlocked(state.Status);
                 break;
             default:
                 ShowUnpaired();

@@ -225,7 +225,7 @@ public partial class BoothWindow
         IReadOnlyList<string> modes = activeMode is null ? [] : [activeMode];
         var refusal = VirtualBackgroundPolicy.ConfigRefusal(facts, modes);
         if (refusal is not null)
-            return VbRefused(refusal);
+            return VbNotReady(refusal);
         // Hashing runs on the thread pool; the token only stops it before it starts.
         var modelHash = await Task.Run(() => File.Exists(VbModelPath)
             ? Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(VbModelPath))).ToLowerInvariant()
@@ -233,21 +233,21 @@ public partial class BoothWindow
         if (modelHash is null)
         {
             DisposeVbSegmenterIfIdle();
-            return VbRefused("Persoonsmodel ontbreekt op deze booth");
+            return VbNotReady("Persoonsmodel ontbreekt op deze booth");
         }
         // The model must match this pinned SHA-256 before it is loaded; a mismatch also releases
         // an idle loaded segmenter so an unverified file is never kept in use.
         if (modelHash != "c448c8e0ad097efcac87f0569757382ab8a35052b1be0cfdfb53d7afaedfcb9f")
         {
             DisposeVbSegmenterIfIdle();
-            return VbRefused("Persoonsmodel komt niet overeen met de vastgelegde versie (hash)");
+            return VbNotReady("Persoonsmodel komt niet overeen met de vastgelegde versie (hash)");
         }
         // The segmenter is loaded once, after hash verification, and reused by later refreshes.
         if (_vbSegmenter is null)
         {
             var (segmenter, error) = await Task.Run(() => OnnxPersonSegmenter.TryLoad(VbModelPath, null, null), ct);
             if (segmenter is null)
-                return VbRefused(error ?? "Persoonsmodel kon niet worden geladen");
+                return VbNotReady(error ?? "Persoonsmodel kon niet worden geladen");
             _vbSegmenter = segmenter;
         }
         var assets = new Dictionary<string, VbAsset>(StringComparer.Ordinal);
@@ -259,7 +259,7 @@ public partial class BoothWindow
                 ? await _greenscreenSmokeBackground(option.Url, ct)
                 : await ResolveLookBackgroundAsync(option.Url, ct);
             if (path is null)
-                return VbRefused("Achtergrond '" + option.Label + "' is niet lokaal voorbereid");
+                return VbNotReady("Achtergrond '" + option.Label + "' is niet lokaal voorbereid");
             try
             {
                 var (sha, bitmap) = await Task.Run(() => (
@@ -267,13 +267,13 @@ public partial class BoothWindow
                     DecodeBgra(path)), ct);
                 // Backgrounds must be at least 64×64 pixels.
                 if (bitmap.PixelWidth < 64 || bitmap.PixelHeight < 64)
-                    return VbRefused("Achtergrond '" + option.Label + "' is te klein");
+                    return VbNotReady("Achtergrond '" + option.Label + "' is te klein");
                 assets[option.Id] = new VbAsset(option, path, sha, bitmap);
             }
             catch (Exception ex) when (ex is IOException or NotSupportedException or ArgumentException
                                            or InvalidOperationException or FileFormatException)
             {
-                return VbRefused("Achtergrond '" + option.Label + "' is onleesbaar");
+                return VbNotReady("Achtergrond '" + option.Label + "' is onleesbaar");
             }
         }
         // The fingerprint stored here is what PrepareVirtualSessionAsync compares to decide

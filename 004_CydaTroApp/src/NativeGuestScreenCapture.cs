@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CydaTro.Core.Screenshots;
-using RemoteScreenCapture;
+using static CydaTro.App.RemoteScreenCapture;
 
 namespace CydaTro.App;
 

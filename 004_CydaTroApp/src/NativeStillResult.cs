@@ -1,5 +1,4 @@
 using CydaTro.Core.Cameras;
-using CydaTro.Core.Diagnostics;
 
 namespace CydaTro.App;
 

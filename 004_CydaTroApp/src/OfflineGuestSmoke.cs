@@ -111,7 +111,7 @@ internal static class OfflineGuestSmoke
                 // A reload of a non-error page in local mode while visible sends the controller
                 // back to BeginLocal. The page must then finish the ready handshake again before
                 // it is shown.
-                if (!e.IsErrorPage && controller.LocalMode && controller.Phase == GuestViewPhase.Visible)
+                if (!e.IsErrorPage && controller.LocalMode && controller.Phase == GuestViewPhase.Ready)
                 {
                     controller.BeginLocal();
                     Sync("reload");
@@ -163,7 +163,7 @@ internal static class OfflineGuestSmoke
             Sync("online_completed");
             Step(
                 "hard_network_error_falls_back_immediately",
-                fallback == GuestFallback.Local && GuestViewPolicy.FallbackDelay("navigation_" + online.Status) == TimeSpan.Zero,
+                fallback == GuestFallback.Immediate && GuestViewPolicy.FallbackDelay("navigation_" + online.Status) == TimeSpan.Zero,
                 new { fallback = fallback.ToString(), status = online.Status });
             Step("online_error_never_ready", !controller.KioskReady && web.Visibility != Visibility.Visible);
 
@@ -217,7 +217,7 @@ internal static class OfflineGuestSmoke
             var generation = probe.BeginOnline(false);
             probe.OnOnlineNavigationCompleted(true, null);
             Step("online_success_without_handshake_not_ready", !probe.KioskReady && !probe.WebViewVisible);
-            Step("online_ready_timeout_goes_local", probe.OnOnlineReadyTimeout(generation) == GuestFallback.Local);
+            Step("online_ready_timeout_goes_local", probe.OnOnlineReadyTimeout(generation) == GuestFallback.Immediate);
             Step("error_page_never_visible", !errorPageWhileVisible && visibleWhileNotReady.Count == 0, new { visibleWhileNotReady });
 
             trace = controller.Trace.ToList();

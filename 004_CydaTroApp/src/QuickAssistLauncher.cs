@@ -1,7 +1,6 @@
 using System.IO;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Runtime.Versioning;
 
 namespace CydaTro.App;
 

@@ -2,10 +2,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Text.Json;
-using CydaTro.Core.Offline;
 using CydaTro.Core.Operator;
 using CydaTro.Core.Runtime;
-using CydaTro.Infrastructure.Security;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Storage;
 
@@ -215,7 +213,7 @@ public sealed class RemoteCommandService : IDisposable
         {
             try
             {
-                return (await api.FetchAsync(ct)).Select(ToEnvelope).ToList();
+                return (await api.GetCommandsAsync(ct)).Commands.Select(ToEnvelope).ToList();
             }
             catch (DeviceApiException ex) when (
                 (ex.StatusCode is 401 or 403) && ex.ResponseBody != "device_unpaired")
@@ -242,7 +240,13 @@ public sealed class RemoteCommandService : IDisposable
         {
             try
             {
-                await api.AckAsync(ack.CommandId, ack.Status, ack.Error, ack.Result, ct);
+                await api.AckAsync(new DeviceCommandAckRequest
+                {
+                    CommandId = ack.CommandId,
+                    Status = ack.Status!,
+                    Error = ack.Error,
+                    Result = ack.Result is null ? null : new Dictionary<string, object?>(ack.Result)
+                }, ct);
             }
             catch (DeviceApiException ex) when (
                 (ex.StatusCode is 401 or 403) && ex.ResponseBody != "device_unpaired")

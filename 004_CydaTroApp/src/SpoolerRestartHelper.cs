@@ -1,14 +1,10 @@
 using System.Diagnostics;
 using System.IO;
-using System.Net.NetworkInformation;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Microsoft.Win32.SafeHandles;
-using CydaTro.Core;
 using CydaTro.Core.Printing;
-using CydaTro.Hardware.Camera;
 using CydaTro.Infrastructure.Storage;
 
 namespace CydaTro.App;

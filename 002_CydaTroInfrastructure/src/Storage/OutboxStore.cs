@@ -222,6 +222,88 @@ public sealed class OutboxStore
         return await q.ExecuteNonQueryAsync(ct);
     }
 
+    /// <summary>
+    /// Takes up to <paramref name="limit"/> rows that OutboxPolicy says to send now (oldest first)
+    /// and marks them Sending; a row is only taken if no other pass changed it meanwhile. Rows at
+    /// the attempt cap are parked; rows still waiting for their backoff count as deferred.
+    /// </summary>
+    public async Task<(IReadOnlyList<LeasedItem> Leased, int Deferred)> LeaseDueAsync(
+        int limit, string leaseOwner, bool online, DateTimeOffset now, CancellationToken ct = default)
+    {
+        await InitializeAsync(ct);
+        await using var c = await _database.OpenConnectionAsync(ct);
+        var candidates = new List<(OutboxItem Item, string Payload, string State)>();
+        await using (var q = c.CreateCommand())
+        {
+            q.CommandText =
+                """
+                SELECT id, kind, state, attempts, last_error, updated_utc, payload_json
+                FROM outbox_items WHERE state NOT IN ($done1, $done2, $flight1, $flight2, $parked) ORDER BY id;
+                """;
+            AddStates(q);
+            q.Parameters.AddWithValue("$parked", Parked);
+            await using var r = await q.ExecuteReaderAsync(ct);
+            while (await r.ReadAsync(ct))
+            {
+                if (!Enum.TryParse(r.GetString(1), out OutboxItemKind kind)) continue;
+                var state = Enum.TryParse(r.GetString(2), out OutboxState s) ? s : OutboxState.Pending;
+                var attempts = r.GetInt32(3);
+                candidates.Add((new OutboxItem
+                {
+                    Id = r.GetInt64(0), Kind = kind, State = state, Attempts = attempts,
+                    LastError = r.IsDBNull(4) ? null : r.GetString(4),
+                    // The backoff runs from the row's last change, so it survives a restart.
+                    NextAttemptAt = attempts > 0 ? DateTimeOffset.Parse(r.GetString(5)) + OutboxPolicy.Backoff(attempts) : null,
+                }, r.GetString(6), r.GetString(2)));
+            }
+        }
+        var leased = new List<LeasedItem>();
+        var deferred = 0;
+        foreach (var (item, payload, stored) in candidates)
+        {
+            if (leased.Count >= limit) break;
+            var decision = OutboxPolicy.Next(item, online, now);
+            if (!decision.Send && decision.State != OutboxState.Parked)
+            {
+                deferred++;
+                continue;
+            }
+            await using var u = c.CreateCommand();
+            u.CommandText = "UPDATE outbox_items SET state = $next, updated_utc = $now WHERE id = $id AND state = $stored;";
+            u.Parameters.AddWithValue("$next", decision.Send ? OutboxState.Sending.ToString() : Parked);
+            // A parked row keeps its last change time, which the automatic parked retry counts from.
+            u.Parameters.AddWithValue("$now", now.ToString("O"));
+            u.Parameters.AddWithValue("$id", item.Id);
+            u.Parameters.AddWithValue("$stored", stored);
+            if (await u.ExecuteNonQueryAsync(ct) == 1 && decision.Send)
+                leased.Add(new LeasedItem(item with { State = OutboxState.Sending }, payload, leaseOwner));
+        }
+        return (leased, deferred);
+    }
+
+    /// <summary>
+    /// Writes the outcome of one send (state, attempts, error) to a row that is still in flight;
+    /// false when the row was changed meanwhile (reconciled, retried or already marked sent).
+    /// </summary>
+    public async Task<bool> CompleteAsync(OutboxItem after, CancellationToken ct = default)
+    {
+        await InitializeAsync(ct);
+        await using var c = await _database.OpenConnectionAsync(ct);
+        await using var q = c.CreateCommand();
+        q.CommandText =
+            """
+            UPDATE outbox_items SET state = $state, attempts = $attempts, last_error = $error, updated_utc = $now
+            WHERE id = $id AND state IN ($flight1, $flight2);
+            """;
+        AddStates(q);
+        q.Parameters.AddWithValue("$state", after.State.ToString());
+        q.Parameters.AddWithValue("$attempts", after.Attempts);
+        q.Parameters.AddWithValue("$error", (object?)after.LastError ?? DBNull.Value);
+        q.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToString("O"));
+        q.Parameters.AddWithValue("$id", after.Id);
+        return await q.ExecuteNonQueryAsync(ct) == 1;
+    }
+
     /// <summary>True when the session has a strip item queued (MediaHandoffStore's "strip" slot).</summary>
     public async Task<bool> SessionHasStripAsync(string sessionId, CancellationToken ct = default)
     {

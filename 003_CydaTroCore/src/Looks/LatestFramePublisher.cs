@@ -1,5 +1,8 @@
 namespace CydaTro.Core.Looks;
 
+/// <summary>Counters of a <see cref="LatestFramePublisher{TContext, TInput, TOutput}"/> for its current context.</summary>
+public sealed record FramePublisherState(int Waiting, int Stale, int SuperSuppressions, long Accepted, long Done);
+
 /// <summary>
 /// Single-worker latest-wins processor.
 /// Input handoff is non-blocking: a new frame replaces the one not yet
@@ -59,6 +62,25 @@ public sealed class LatestFramePublisher<TContext, TInput, TOutput>
             // A frame still queued for the old context is dropped. Offering the same reference
             // again keeps it.
             this.latest = null;
+            // The counters describe the current context only; frames still in flight stay counted
+            // as in flight.
+            this.accepted = 0;
+            this.delivered = 0;
+            this.maxPending = this.pending;
+        }
+    }
+
+    /// <summary>
+    /// Counters of the current context: Waiting is the frame queued for the worker (0 or 1),
+    /// Stale the outputs handed to the dispatcher and not yet published, SuperSuppressions the most
+    /// of those at once, Accepted the offers taken and Done the frames published.
+    /// </summary>
+    public FramePublisherState State
+    {
+        get
+        {
+            lock (this.gate)
+                return new(this.latest is null ? 0 : 1, this.pending, this.maxPending, this.accepted, this.delivered);
         }
     }
 

@@ -10,6 +10,7 @@ public sealed class PreparedPrinterCache<T> where T : class
     private readonly object _gate = new();
     private readonly Dictionary<string, (T Value,DateTimeOffset CreatedUtc,long Generation)> _items = new(System.StringComparer.OrdinalIgnoreCase);
     private long _generation;
+    private readonly TaskCompletionSource _initialReadiness = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     public PreparedPrinterCache(TimeSpan maxAge, Func<DateTimeOffset>? now = null)
     {
@@ -50,6 +51,12 @@ public sealed class PreparedPrinterCache<T> where T : class
     {
         lock (_gate) _items[key] = (value,_now(),_generation);
     }
+
+    /// <summary>
+    /// Marks the end of the first preparation pass, whether or not it found facts. Only the first
+    /// call counts; later passes change nothing.
+    /// </summary>
+    public void SignalInitialReadiness() => _initialReadiness.TrySetResult();
 
     public void Invalidate()
     {

@@ -22,6 +22,8 @@ public enum OutboxItemKind { Session, Media, Capture, Audit, MetadataUpsert = Se
 /// <summary>One queued upload and its retry bookkeeping.</summary>
 public sealed record OutboxItem
 {
+    /// <summary>The outbox row id; 0 for an item not read from the store.</summary>
+    public long Id { get; init; }
     public required OutboxItemKind Kind { get; init; }
     public OutboxState State { get; init; }
     public int Attempts { get; init; }

@@ -46,6 +46,15 @@ public sealed class MaintenanceTicketBroker
         }
     }
 
+    /// <summary>True once the ticket has been bound to a process; false for an unknown id.</summary>
+    public bool IsBound(string id)
+    {
+        lock (_gate)
+        {
+            return _entries.TryGetValue(id, out var entry) && entry.Pid.HasValue;
+        }
+    }
+
     /// <summary>
     /// An empty or unknown id, or an already used ticket, is rejected without changing state. Any
     /// other attempt uses up the ticket, even when it then fails for time, action or pid.

@@ -1,5 +1,4 @@
 using System.Printing;
-using System.Text;
 using CydaTro.Core.Printing;
 
 namespace CydaTro.App.Printing;

@@ -1,15 +1,13 @@
-using System.IO;
-
-namespace CydaTro.App;
+namespace CydaTro.Core.Screenshots;
 
 /// <summary>Result of one owned capture: the encoded bytes, or the reason there are none.</summary>
-internal sealed record ScreenCaptureOutcome(byte[]? Bytes, string? Reason);
+public sealed record ScreenCaptureOutcome(byte[]? Bytes, string? Reason);
 
 /// <summary>
 /// Lets one screen capture run at a time. A capture acquires the owner, runs through RunAsync and
 /// releases it when the capture has really finished, even after a timeout.
 /// </summary>
-internal sealed class ScreenCaptureOwner
+public sealed class ScreenCaptureOwner
 {
     private int _busy;
 

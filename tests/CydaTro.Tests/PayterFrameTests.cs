@@ -1,0 +1,65 @@
+using CydaTro.Core.Payments;
+using CydaTro.Core.Serial;
+
+namespace CydaTro.Tests;
+
+public sealed class PayterFrameTests
+{
+    /// <summary>The terminal end of the link: answers each booth frame with a reply the test scripts.</summary>
+    private sealed class Terminal : ISerialLink
+    {
+        public string PortName => "tcp:payter";
+        public bool IsOpen => true;
+        public event Action<ReadOnlyMemory<byte>>? Received;
+        public event Action<Exception>? Faulted;
+        public List<PayterMessage> Heard { get; } = [];
+        public Func<PayterMessage, byte[][]> Reply { get; set; } = _ => [];
+        private readonly PayterFrameDecoder _decoder = new();
+
+        public Task WriteAsync(ReadOnlyMemory<byte> data, CancellationToken ct)
+        {
+            foreach (var m in _decoder.Push(data.Span))
+            {
+                Heard.Add(m);
+                foreach (var chunk in Reply(m)) Received?.Invoke(chunk);
+            }
+            return Task.CompletedTask;
+        }
+
+        public void Break() => Faulted?.Invoke(new IOException("reset"));
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
+    private static byte[] FromTerminal(byte header, params byte[] payload) => PayterFrame.Encode(header, payload, PayterFrame.ApolloToHost);
+
+    [Fact]
+    public async Task Get_status_round_trips_through_framed_bytes_split_across_reads()
+    {
+        var terminal = new Terminal();
+        var reply = FromTerminal(0x26, 1, 1);
+        terminal.Reply = _ => [[0x00, 0x13], reply[..3], reply[3..]];
+        await using var client = new PayterPspClient(terminal);
+
+        Assert.Equal((PayterStatus.Enabled, true), await client.GetStatusAsync(TimeSpan.FromSeconds(2), default));
+        var sent = Assert.Single(terminal.Heard);
+        Assert.Equal((PayterFrame.ToTerminal, (byte)0x26), (sent.Preamble, sent.Header));
+    }
+
+    [Fact]
+    public async Task Corrupt_frames_are_skipped_and_a_broken_link_wakes_the_waiter()
+    {
+        var decoder = new PayterFrameDecoder();
+        var bad = FromTerminal(0x00, 0x00);
+        bad[^1] ^= 0xFF;
+        var messages = decoder.Push([.. bad, .. FromTerminal(0x00, 0x05)]);
+        Assert.Equal((byte)0x05, Assert.Single(messages).Payload[0]);
+        Assert.Equal(1, decoder.ChecksumErrors);
+        Assert.False(PayterPspClient.ResultOk(messages[0]));
+
+        var terminal = new Terminal();
+        await using var client = new PayterPspClient(terminal);
+        var pending = client.SimpleAsync(0x01, [], TimeSpan.FromSeconds(30), default);
+        terminal.Break();
+        Assert.Null(await pending.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+}
