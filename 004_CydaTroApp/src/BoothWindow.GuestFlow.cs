@@ -63,11 +63,17 @@ public partial class BoothWindow
                 }
             }
             if (!ReferenceEquals(owner, _nativeSession)) return;
-            if (await NativeSessions.PrintContextAsync(owner, ct) is { Active: true, Auto: true })
+            var print = await NativeSessions.PrintContextAsync(owner, ct);
+            if (print is { Active: true, Auto: true })
                 RecordGuestPrintOutcome(await PrintFrozenNativeAsync());
             if (!ReferenceEquals(owner, _nativeSession)) return;
 
+            // The committed result offers "Print" (again) only with an active print context;
+            // retaking is over once the photos are committed.
             _resultDismissed = false;
+            RetakePhotoButton.Visibility = Visibility.Collapsed;
+            PrintPhotoButton.Visibility = print is { Active: true } ? Visibility.Visible : Visibility.Collapsed;
+            PhotoResultActionsPanel.Visibility = Visibility.Visible;
             SessionTitleText.Text = "Klaar!";
             SessionStateText.Text = "Resultaat";
             SetGuestPhase(GuestPhase.Result, 0, null);
