@@ -229,7 +229,7 @@ public partial class BoothWindow
 						.WaitAsync(TimeSpan.FromSeconds(10))
 						.ConfigureAwait(false))
 						.ToTelemetry(diagnosticsTimestamp);
-					var spoolerState = await Task.Run(() => new WindowsSpoolerControl().Query())
+					var spoolerState = await Task.Run(() => new CydaTro.Infrastructure.Printing.WindowsSpoolerServiceControl().Query())
 						.WaitAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false);
 					ExternalDeviceTelemetry.PrintSpooler = PrintSpoolerMaintenance.Telemetry(
 						spoolerState, DateTimeOffset.UtcNow);

@@ -46,7 +46,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             MessageBoxImage.Warning,
             MessageBoxResult.No) != MessageBoxResult.Yes)
             return;
-        if (!IsCurrentServiceDeviceOperation(fence, requirePanel: false)) return;
+        if (!IsCurrentServiceDeviceOperation(fence)) return;
 
         // Re-validate right before minting the ticket.
         if (ServiceActionBlock(_serviceGrant) is not null) return;
@@ -92,7 +92,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             cts.Cancel();
             try { await serving; } catch { }
 
-            if (!IsCurrentServiceDeviceOperation(fence, requirePanel: false)) return;
+            if (!IsCurrentServiceDeviceOperation(fence)) return;
             VirtualDisplayResult? result = ReadVirtualDisplayResult();
             ServiceVirtualDisplayStatusText.Text = result is null
                 ? $"Geen resultaat ontvangen (exit {exit})."
@@ -102,15 +102,15 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
         }
         catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
         {
-            if (IsCurrentServiceDeviceOperation(fence, requirePanel: false)) ServiceVirtualDisplayStatusText.Text = "Geannuleerd: geen beheerdersrechten gegeven.";
+            if (IsCurrentServiceDeviceOperation(fence)) ServiceVirtualDisplayStatusText.Text = "Geannuleerd: geen beheerdersrechten gegeven.";
         }
         catch (OperationCanceledException)
         {
-            if (IsCurrentServiceDeviceOperation(fence, requirePanel: false)) ServiceVirtualDisplayStatusText.Text = "Onderhoudsticket verlopen; booth blijft bezet zolang de helper loopt.";
+            if (IsCurrentServiceDeviceOperation(fence)) ServiceVirtualDisplayStatusText.Text = "Onderhoudsticket verlopen; booth blijft bezet zolang de helper loopt.";
         }
         catch (Exception ex)
         {
-            if (IsCurrentServiceDeviceOperation(fence, requirePanel: false)) ServiceVirtualDisplayStatusText.Text = $"Mislukt: {ex.Message}";
+            if (IsCurrentServiceDeviceOperation(fence)) ServiceVirtualDisplayStatusText.Text = $"Mislukt: {ex.Message}";
         }
         finally
         {
@@ -126,7 +126,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                     pending.Dispose();
                     _activity.ExitMaintenance();
                     _toolMaintenanceLock = false;
-                    if (IsCurrentServiceDeviceOperation(fence, requirePanel: false)) SetVirtualDisplayButtons(true);
+                    if (IsCurrentServiceDeviceOperation(fence)) SetVirtualDisplayButtons(true);
                     WriteAppStatus();
                     RefreshToolRegistry(force: true);
                 });
@@ -136,7 +136,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 helper?.Dispose();
                 _activity.ExitMaintenance();
                 _toolMaintenanceLock = false;
-                if (IsCurrentServiceDeviceOperation(fence, requirePanel: false)) SetVirtualDisplayButtons(true);
+                if (IsCurrentServiceDeviceOperation(fence)) SetVirtualDisplayButtons(true);
             }
             WriteAppStatus();
             RefreshToolRegistry(force: true);

@@ -22,7 +22,7 @@ public partial class BoothWindow
     private static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint processId);
 
     [DllImport("user32.dll", EntryPoint = "GetClassNameW", CharSet = CharSet.Unicode)]
-    private static extern int GetClassNameW(IntPtr hwnd, char[] className, int maxCount);
+    private static extern int GetClassNameW(IntPtr hwnd, [Out] char[] className, int maxCount);
 
     [DllImport("user32.dll")]
     private static extern IntPtr GetWindow(IntPtr hwnd, uint command);

@@ -19,6 +19,7 @@ using CydaTro.Core.Printing;
 using CydaTro.Core.Printing.Agent;
 using CydaTro.Core.Runtime;
 using CydaTro.Core.Screens;
+using CydaTro.Core.Screenshots;
 using CydaTro.Core.Sessions;
 using CydaTro.Core.Templates;
 using CydaTro.Core.Tools;

@@ -122,6 +122,8 @@ public partial class BoothWindow
         _lastAnimationPath = null;
         NativeQrImage.Source = null;
         PhotoResultActionsPanel.Visibility = Visibility.Collapsed;
+        RetakePhotoButton.Visibility = Visibility.Visible;
+        PrintPhotoButton.Visibility = Visibility.Visible;
         EndVirtualSession();
         SetGuestPhase(GuestPhase.Idle, 0, null);
         RefreshSessionUi();

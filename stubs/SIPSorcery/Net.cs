@@ -8,10 +8,10 @@ using SIPSorceryMedia.Abstractions;
 namespace SIPSorcery.Net;
 
 /// <summary>The direction a track is sent in.</summary>
-public enum MediaStreamStatusEnum { SendRecv, SendOnly, RecvOnly, Inactive }
+public enum MediaStreamStatusEnum { SendOnly, RecvOnly, Inactive }
 
 /// <summary>Connection states of a peer.</summary>
-public enum RTCPeerConnectionState { @new, connecting, connected, disconnected, failed, closed }
+public enum RTCPeerConnectionState { @new, connecting, connected, failed, closed }
 
 /// <summary>Offer or answer.</summary>
 public enum RTCSdpType { offer, answer }

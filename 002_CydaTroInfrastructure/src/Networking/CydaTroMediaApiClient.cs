@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using CydaTro.Core.Sync;
 using CydaTro.Infrastructure.Security;
+using CydaTro.Infrastructure.Storage;
 
 namespace CydaTro.Infrastructure.Networking;
 
@@ -84,7 +85,7 @@ public sealed class CydaTroMediaApiClient : IMediaUploadTransport
     {
         var key = await _deviceKey(ct);
         var signed = _signer.Sign(key, method, path, signedBody);
-        using var request = new HttpRequestMessage(method, new Uri(_http.BaseAddress ?? new Uri("https://app.kiosk-service.example"), path + query));
+        using var request = new HttpRequestMessage(method, new Uri(_http.BaseAddress ?? new Uri(RecoveryPaths.DefaultApiBase), path + query));
         request.Headers.TryAddWithoutValidation("x-torrinia-device", signed.DeviceKey);
         request.Headers.TryAddWithoutValidation("x-torrinia-timestamp", signed.Timestamp);
         request.Headers.TryAddWithoutValidation("x-torrinia-nonce", signed.Nonce);

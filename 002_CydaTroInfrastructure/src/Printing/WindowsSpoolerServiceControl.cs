@@ -9,11 +9,10 @@ public sealed record SpoolerQueueJobs(int TotalJobs, int Printers, DateTimeOffse
 
 /// <summary>
 /// The Windows print spooler service ("Spooler") and read-only facts about its queues, for the
-/// watchdog's remote spooler restart.
+/// app's elevated spooler-restart helper and the watchdog's remote spooler restart.
 /// </summary>
 public sealed class WindowsSpoolerServiceControl : ISpoolerServiceControl
 {
-    private const string ServiceName = "Spooler";
     private const uint PrinterEnumLocal = 0x2;
     private const uint PrinterEnumConnections = 0x4;
 
@@ -21,8 +20,9 @@ public sealed class WindowsSpoolerServiceControl : ISpoolerServiceControl
     {
         try
         {
-            using var controller = new ServiceController(ServiceName);
-            // Status throws InvalidOperationException when the service does not exist.
+            using var controller = new ServiceController("Spooler");
+            // Status throws InvalidOperationException when the service does not exist, which maps
+            // to Missing.
             return controller.Status switch
             {
                 ServiceControllerStatus.Running => SpoolerState.Running,
@@ -36,16 +36,18 @@ public sealed class WindowsSpoolerServiceControl : ISpoolerServiceControl
         catch (InvalidOperationException) { return SpoolerState.Missing; }
     }
 
-    /// <summary>Only issues the request; it does not wait for the status to change.</summary>
+    /// <summary>
+    /// Only issues the request; it does not wait for the status to change.
+    /// </summary>
     public void RequestStop()
     {
-        using var controller = new ServiceController(ServiceName);
+        using var controller = new ServiceController("Spooler");
         controller.Stop();
     }
 
     public void RequestStart()
     {
-        using var controller = new ServiceController(ServiceName);
+        using var controller = new ServiceController("Spooler");
         controller.Start();
     }
 

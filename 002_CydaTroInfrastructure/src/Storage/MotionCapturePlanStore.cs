@@ -108,9 +108,5 @@ public sealed class MotionCapturePlanStore(string directory)
            && string.Equals(Sha256(path), plan.FileSha256, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Lower-case hex SHA-256 of the file.</summary>
-    public static string Sha256(string path)
-    {
-        using var stream = File.OpenRead(path);
-        return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
-    }
+    public static string Sha256(string path) => EventMediaArchive.HashFile(path);
 }

@@ -96,7 +96,7 @@ public sealed class OutboxStore
             q.Parameters.AddWithValue("$key", entry.Key);
             q.Parameters.AddWithValue("$payload", entry.PayloadJson);
             q.Parameters.AddWithValue("$file", (object?)entry.FilePath ?? DBNull.Value);
-            q.Parameters.AddWithValue("$sha", (object?)(entry.FilePath is { } path && File.Exists(path) ? HashFile(path) : null) ?? DBNull.Value);
+            q.Parameters.AddWithValue("$sha", (object?)(entry.FilePath is { } path && File.Exists(path) ? EventMediaArchive.HashFile(path) : null) ?? DBNull.Value);
             q.Parameters.AddWithValue("$session", (object?)entry.SessionId ?? DBNull.Value);
             q.Parameters.AddWithValue("$slot", (object?)entry.Slot ?? DBNull.Value);
             q.Parameters.AddWithValue("$state", Pending);
@@ -310,8 +310,9 @@ public sealed class OutboxStore
         await InitializeAsync(ct);
         await using var c = await _database.OpenConnectionAsync(ct);
         await using var q = c.CreateCommand();
-        q.CommandText = "SELECT COUNT(*) FROM outbox_items WHERE session_id = $session AND slot = 'strip';";
+        q.CommandText = "SELECT COUNT(*) FROM outbox_items WHERE session_id = $session AND slot = $slot;";
         q.Parameters.AddWithValue("$session", sessionId);
+        q.Parameters.AddWithValue("$slot", "strip");
         return Convert.ToInt64(await q.ExecuteScalarAsync(ct)) > 0;
     }
 
@@ -322,11 +323,5 @@ public sealed class OutboxStore
         q.Parameters.AddWithValue("$done2", Done[1]);
         q.Parameters.AddWithValue("$flight1", InFlight[0]);
         q.Parameters.AddWithValue("$flight2", InFlight[1]);
-    }
-
-    private static string HashFile(string path)
-    {
-        using var stream = File.OpenRead(path);
-        return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream)).ToLowerInvariant();
     }
 }

@@ -51,11 +51,11 @@ public sealed class PrintSubmissionCoordinator(PrintRequestLedger ledger, IPrint
 
         switch (result.Outcome)
         {
-            case SpoolerSubmitOutcome.Submitted or SpoolerSubmitOutcome.Started or SpoolerSubmitOutcome.Accepted
+            case SpoolerSubmitOutcome.Submitted or SpoolerSubmitOutcome.Started
                 when result.JobId is { } jobId:
                 return Report("submitted", jobId, result.Message, result.Fault,
                     persisted: ledger.MarkSubmitted(s.RequestId, s.JobName, jobId, s.Printer));
-            case SpoolerSubmitOutcome.NotStarted or SpoolerSubmitOutcome.NotSubmitted or SpoolerSubmitOutcome.PermanentFailure
+            case SpoolerSubmitOutcome.NotStarted or SpoolerSubmitOutcome.NotSubmitted
                 when started is null && result.JobId is null:
                 var reason = result.Message ?? "print_not_submitted";
                 ledger.MarkRejected(s.RequestId, reason, fault: result.Fault);

@@ -20,9 +20,7 @@ public enum SpoolerSubmitOutcome
     NotStarted,
     Started,
     Submitted,
-    Accepted,
     NotSubmitted,
-    PermanentFailure,
     Uncertain
 }
 
@@ -31,8 +29,7 @@ public enum SpoolerJobReadKind
 {
     Found,
     NotFound,
-    Unreadable,
-    Report
+    Unreadable
 }
 
 /// <summary>JOB_STATUS_* flags (WINSPOOL.H) of one spooler job.</summary>
@@ -253,5 +250,6 @@ public enum SpoolerRestartStatus
     Blocked,
     Rejected,
     Succeeded,
-    Restarted
+    /// <summary>The App's name for Succeeded.</summary>
+    Restarted = Succeeded
 }
