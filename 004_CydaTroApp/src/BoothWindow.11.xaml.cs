@@ -62,9 +62,9 @@ public partial class BoothWindow
     {
         LastLocalGuestFailure = code;
         AppendRuntimeLog("Lokale booth fout: " + code);
-        // Only the Soldout phase switches to the error notice; other phases keep their current
+        // Only the Recovery phase switches to the error notice; other phases keep their current
         // screen.
-        if (_guestView.Phase == GuestViewPhase.Soldout)
+        if (_guestView.Phase == GuestViewPhase.Recovery)
             SetGuestNotice(GuestNotice.Error);
     }
 
@@ -266,32 +266,9 @@ public partial class BoothWindow
         });
     }
 
-    // Serialiseert alle voorbereidingen; een overlappende aanroep krijgt hetzelfde resultaat.
+    // Serialiseert alle voorbereidingen; een overlappende aanroep krijgt null (PrepareOfflineSetAsync).
     internal Task<SnapshotStageResult?> RunOfflinePrepareAsync(string trigger, bool manual = false)
-        => Task.Run(() => OfflinePrepareState.RunExclusive(
-            () => PrepareOfflineSetOnceAsync(_remoteCommandLifetime.Token),
-            trigger, manual, stage =>
-            {
-                var config = _config;
-                // A device that is not in online mode, or lacks a tenant or device id, fails with
-                // not_enrolled without contacting the server.
-                var configOk = config != null
-                    && string.Equals(config.Mode, "online", StringComparison.OrdinalIgnoreCase)
-                    && !string.IsNullOrWhiteSpace(config.TenantId)
-                    && !string.IsNullOrWhiteSpace(config.DeviceId)
-                    && Uri.TryCreate(BoothWindow.OnlineBoothUri.GetLeftPart(System.UriPartial.Authority), UriKind.Absolute, out _);
-                if (!configOk)
-                    return Task.FromResult(new SnapshotStageResult(SnapshotStageOutcome.Failed, "not_enrolled"));
-                // On a LocalBooth installation, a previous failure limited to applying the guest
-                // bundle is reported as guest_bundle_update_failed instead of starting another
-                // preparation.
-                var bundleOnly = InstallationRole.Resolve() == InstallationRole.LocalBooth
-                    && new OfflineSetPreparer(new HttpClient(), _ => Task.FromResult(string.Empty), new DeviceRequestSigner(AppPaths.DevicePrivateKeyPath, null), "", OfflineStore)
-                        .IsGuestBundleOnlyApplyFailure(stage);
-                if (bundleOnly)
-                    return Task.FromResult(new SnapshotStageResult(SnapshotStageOutcome.Failed, "guest_bundle_update_failed"));
-                return PrepareOfflineSetOnceAsync(_remoteCommandLifetime.Token);
-            }))!;
+        => Task.Run(() => PrepareOfflineSetAsync(trigger, manual));
 
     private async Task<bool> PeriodicPrepareNeededAsync(CancellationToken ct)
     {

@@ -1,11 +1,13 @@
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using CydaTro.Core.Runtime;
 using CydaTro.Core.Config;
 using CydaTro.Core.Printing;
+using CydaTro.Core.Sessions;
 using CydaTro.Core.Sync;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Security;
@@ -257,100 +259,87 @@ public partial class BoothWindow : IRemoteCommandExecutor
     }
     private async Task<bool> AdmitNativeSessionCoreAsync(bool offerQrOnly)
     {
-        // Config and connection blocks apply only to new starts. An existing session or intent
-        // returns true without creating anything.
+        // Config and connection blocks apply only to new starts. An existing session or QR intent
+        // returns true without creating anything; a held terminal or cash2 release is claimed below.
         if (!RetainedGuestStart && GuestConfigUpdateBlocksStart) throw new InvalidOperationException("config_update_pending");
         if (!RetainedGuestStart && GuestConnectionBlocksStart) throw new InvalidOperationException("booth_offline");
-        if (_nativeSession is not null || _nativeQrIntent is not null || _cash2StartIntent is not null || _nativeTerminalIntent is not null) return true;
-        var repair = NativeRepairCredits.AcquireOrRepair(NativeDatabase);
-        var cash2 = GetCash2();
-        // Outstanding cash2 repair debt blocks a start unless a repair credit was acquired.
-        if (repair is null && cash2 is not null && GetCash2CreditService(cash2).HasRepairDebt)
-            throw new InvalidOperationException("native_credit_repair_required");
+        if (_nativeSession is not null || _nativeQrIntent is not null) return true;
         var gate = CurrentConfigGate();
-        // Only a printer reported not ready blocks here, because null passes. For QR-capable or
-        // paid offers the block applies when the run is free or uses a repair credit.
-        if ((gate.CanUseNativeQr || (offerQrOnly && gate.Paid)) && Printer.Ready == false && (!gate.Paid || repair is not null))
+        var payment = _config.Experience?.Payment;
+        // Only a printer reported not ready blocks here, because null passes. For QR-method or
+        // paid offers the block applies when the run is free.
+        if ((payment?.Method == "qr" || (offerQrOnly && payment?.Paid == true)) && _agentHealth?.Ready == false && payment?.Paid != true)
             throw new InvalidOperationException("printer_not_ready");
         if (gate.PaymentPending) throw new InvalidOperationException("payment_pending");
-        var plan = gate.CanUseNativeQr ? _nativeGuestPlan : null;
-        var clientToken = IPaymentTransport.NewClientToken();
-        // The assignment is attached only when it is active and the product offer has no second or
-        // third part.
-        var assignment = _assignment?.Active == true && _nativeProductOffer is (_, null, null) ? _assignment : null;
-        // A repair credit always goes through the server API, even when cash2 is configured.
-        var intentResult = repair is null && cash2 is not null
-            ? await cash2.PrepareRetainedStartAsync(clientToken, plan?.SelectedMode, plan?.SelectedFilter, _activeTemplateId, _config.TemplateRevision,
-                assignment?.AssignmentId, assignment?.ExecutionRevision, _remoteCommandLifetime.Token)
-            : await GetNativeSessionApi().CreateQrIntentAsync(clientToken, plan?.SelectedMode, plan?.SelectedFilter, _activeTemplateId, _config.TemplateRevision,
-                assignment?.AssignmentId, assignment?.ExecutionRevision, _remoteCommandLifetime.Token, repair?.CreditSetIdentifier, repair?.RequestIdentifier);
-        var intent = intentResult.Intent;
-        _nativeQrIntent = intent.IntentId;
-        _nativeQrOwnerToken = clientToken;
-        _nativeQrRequestId = intent.RequestId;
-        _nativeQrAmountNetCents = intent.AmountNetCents;
-        _nativeQrAmountVatCents = intent.AmountVatCents;
-        _nativeQrAmountCents = intent.AmountCents;
-        _nativeQrPricingFingerprint = intent.PricingFingerprint;
-        // The pricing revision is kept only for ideal intents whose policy method carries one.
-        _nativeQrPricingRevision = string.Equals(intent.PaymentMethod, "ideal", StringComparison.OrdinalIgnoreCase) &&
-            _config.PricingPolicy is { Method: { } method, Revision: true } ? method.Revision : null;
-        // A repair intent needs a credential fingerprint and an expiry still in the future. An
-        // expiry equal to now is rejected.
-        if (repair is not null && (string.IsNullOrWhiteSpace(intent.RedemptionCredentialFingerprint) || intent.RedemptionExpiresAt <= DateTimeOffset.UtcNow))
-            throw new InvalidOperationException("native_redemption_credential_missing");
-        if (repair is not null) repair.RegisterAttempt(intent.IntentId, intent.RequestId ?? "", intent.RedemptionCredentialFingerprint);
-        if (repair is not null) NativeRedemption = (intent.IntentId, repair, intent.RedemptionCredentialFingerprint);
-        // Cash2 intents must carry an unpair epoch. Without one the start is refused rather than
-        // stored half-formed.
-        if (cash2 is not null && intent.Protocol == Cash2Rules.Protocol)
-            _cash2StartIntent = intentResult.UnpairEpoch is { } unpairEpoch ? (intent, unpairEpoch) : throw new InvalidOperationException("cash2_intent_unpair_missing");
-        if (intent.Free)
+        var ct = _remoteCommandLifetime.Token;
+        var config = _config;
+        var owner = await ConfigRequestOwner.CaptureAsync(NativeDatabase, ct);
+        var scope = await NativePaymentScopeAsync(config, ct) ?? throw new InvalidOperationException("booth_not_enrolled");
+        // A release found by TryStartNativeTerminalAsync or TryStartCash2GuestAsync is claimed at
+        // the price it was found with; without a settled claim no session begins.
+        if ((_cash2StartIntent ?? _nativeTerminalIntent) is { } release)
+        {
+            var price = _cash2StartIntent is null ? payment?.PriceCents ?? 0
+                : CydaTro.Core.Payments.Ci2ConfigParser.Parse(config.CashInterface2) is { TerminalKeyboardPath: null } ci2 ? ci2.PriceCents : 0;
+            _nativeSession = await (await NativeControllerAsync()).ClaimTerminalAsync(scope, release, price, NativeStartReady, ct);
+            return _nativeSession is not null;
+        }
+        if (!NativeGuestPaymentRequired)
         {
             HideNativePaymentQr();
-            // The "free_run_" + intent id key ties the consumption to this intent. The local cash2
-            // credit uses the same key.
-            var consumed = await GetNativeSessionApi().ConsumePaymentAsync(intent, "free_run_" + intent.IntentId, default);
-            if (intent.Protocol == Cash2Rules.Protocol) await ConsumeCash2LocalCreditAsync(cash2!, intent, consumed, "free_run_" + intent.IntentId);
-            BeginNativeSession(consumed);
+            _nativeSession = await NativeSessions.AdmitAsync(scope, paid: false, ct: ct);
             return true;
         }
-        if (intent.RequiresCash)
+        // A paid run outside QR starts only by consuming a stored payment credit of the exact price.
+        if (payment?.Method != "qr")
         {
-            HideNativePaymentQr();
-            NativeQrStatusText.Text = "";
-            _skipNativeOnce = true;
-            EnterNativeLivePayment();
-            string? paymentRequest = null;
-            // The cash2 request is written to the activity ledger before any cash is committed, so
-            // the ledger already holds it if the commit fails.
-            if (repair is null && cash2 is not null && intent.Protocol == Cash2Rules.Protocol)
-            {
-                paymentRequest = Cash2Worker.NewPaymentRequestId();
-                await Cash2ActivityLedger.RecordSessionRequestedAsync(AppPaths.Root, intent, paymentRequest);
-            }
-            else paymentRequest = Guid.NewGuid().ToString("N");
-            var accepted = await CommitNativeCashAsync(paymentRequest, gate.Dispenser);
-            // A refused cash commit still returns true. The intent fields above stay set and no
-            // session begins.
-            if (!accepted.Accepted) return true;
-            var consumed = await GetNativeSessionApi().ConsumePaymentAsync(intent, null, default);
-            if (cash2 is not null && intent.Protocol == Cash2Rules.Protocol) await ConsumeCash2LocalCreditAsync(cash2, intent, consumed, paymentRequest);
-            BeginNativeSession(consumed);
-            return true;
+            _nativeSession = await NativeSessions.AdmitAsync(scope, paid: true, ct: ct, exactAmountCents: payment?.PriceCents ?? 0);
+            return _nativeSession is not null;
         }
-        else
+        // A QR is shown only when the printer is not known to be unready.
+        if (_agentHealth?.Ready == false) throw new InvalidOperationException("native_payment_required");
+        // The guest plan is priced by the server and marked as an open checkout before its payment
+        // intent exists, so ResumeNativeQrAsync can find the same payment after a restart.
+        var api = GetNativeSessionApi();
+        var plan = _nativeGuestPlan ?? await NativeSessions.GuestPlanAsync(scope, ct) ?? await WalkUpGuestPlanAsync(scope, config, ct);
+        if (plan.ServerHash is null)
         {
-            // A QR is shown only when the printer is not known to be unready. Otherwise this falls
-            // through to native_payment_required.
-            if (gate.CanUseNativeQr && Printer.Ready != false)
-            {
-                ShowNativePaymentQr(intent);
-                EnsureNativeQrPoll(GetNativeSessionApi().CreateScope(intent), _config, _expectedConfigOwner!, intent.IntentId);
-                return true;
-            }
+            await NativeSessions.SaveGuestPlanAsync(scope, plan, ct);
+            var (planHash, priceCents) = await api.PrepareGuestAsync(plan, ct);
+            plan = plan with { ServerHash = planHash, ServerPriceCents = priceCents };
+            await NativeSessions.SaveGuestPlanAsync(scope, plan, ct);
         }
-        throw new InvalidOperationException("native_payment_required");
+        api.SetGuestDescriptor(plan.StartKey, plan.DescriptorId, plan.ServerHash);
+        await NativeSessions.MarkGuestCheckoutPendingAsync(scope, plan, ct);
+        var intent = await api.GuestIntentAsync(plan.DescriptorId, ct);
+        if (intent is not { Ok: true, IntentId: { } intentId })
+            throw new InvalidOperationException(intent.Reason ?? "native_payment_required");
+        await NativeSessions.BindGuestPlanAsync(scope, plan, intentId, null, ct);
+        _nativeGuestPlan = plan;
+        _nativeQrIntent = intentId;
+        _nativeQrOwner = owner;
+        ShowNativePaymentQr(intent);
+        EnsureNativeQrPoll(scope, config, owner, intentId);
+        return true;
+    }
+    /// <summary>
+    /// A fresh draft plan for a catalog whose single product needs no guest choice
+    /// (AllowsWalkUpQr), its template picked by the store. Any other catalog needs the guest's
+    /// choices first.
+    /// </summary>
+    private async Task<NativeGuestPlan> WalkUpGuestPlanAsync(NativeSessionScope scope, LocalDeviceConfig config, CancellationToken ct)
+    {
+        var catalog = NativeGuestCatalog.Parse(config.GuestJson);
+        if (catalog is not { AllowsWalkUpQr: true }) throw new InvalidOperationException("native_guest_choices_required");
+        var product = catalog.Products[0];
+        var plan = new NativeGuestPlan(
+            Guid.NewGuid().ToString(), Guid.NewGuid().ToString(), Guid.NewGuid().ToString(),
+            scope.TenantId, scope.DeviceId, scope.EnrollmentId, scope.ConfigVersion, scope.ConfigHash,
+            config.GuestSha256 ?? "", _activeMode,
+            new NativeGuestSelection(product.Id, null!, "", "", null, null, new Dictionary<string, JsonElement>()),
+            catalog.Templates[0], catalog, 0, DateTimeOffset.UtcNow.ToString("O"));
+        await NativeSessions.SaveGuestPlanAsync(scope, plan, ct);
+        return await NativeSessions.SelectAutomaticTemplateAsync(scope, plan, catalog.TemplatesFor(product).Select(NativeGuestCatalog.Id).ToArray(), ct);
     }
     private async Task CommitNativeMediaAsync()
     {
@@ -409,13 +398,14 @@ public partial class BoothWindow : IRemoteCommandExecutor
             {
                 try
                 {
-                    var api = GetNativeSessionApi();
-                    var qrScope = api.CreateScope(owner);
-                    var qr = await api.CreateQrAsync(qrScope, _remoteCommandLifetime.Token);
+                    // The share link is reserved for the committed session; its code becomes the QR.
+                    var share = await controller.ResultAsync(owner, _remoteCommandLifetime.Token);
+                    var qr = NativeShareBaseUrl + (share.Code ?? throw new InvalidOperationException("native_share_code_missing"));
                     if (epoch != EnrollmentStateStore.CurrentUnpairEpoch || _remoteCommandLifetime.IsCancellationRequested || !ReferenceEquals(owner, _nativeSession)) return;
                     await Dispatcher.InvokeAsync(() =>
                     {
                         if (epoch != EnrollmentStateStore.CurrentUnpairEpoch || _remoteCommandLifetime.IsCancellationRequested || !ReferenceEquals(owner, _nativeSession)) return;
+                        _nativeShare = share;
                         ShowNativeQr(qr);
                         NativeQrStatusText.Text = "Scan deze QR-code met je telefoon.";
                     });
@@ -428,12 +418,14 @@ public partial class BoothWindow : IRemoteCommandExecutor
                     await Dispatcher.InvokeAsync(() =>
                     {
                         if (epoch != EnrollmentStateStore.CurrentUnpairEpoch || _remoteCommandLifetime.IsCancellationRequested || !ReferenceEquals(owner, _nativeSession)) return;
-                        ShowNativePaymentQr(QrWarmupFailureText(exception));
+                        NativeQrStatusText.Text = "De QR-code is nu niet beschikbaar.";
                     });
                 }
             });
         }
     }
+    /// <summary>Guest page of a reserved share code.</summary>
+    private const string NativeShareBaseUrl = "https://app.cydatro.example/f/";
     private void StopNativeQrPoll()
     {
         // Every increment invalidates running poll loops, because they compare against the
@@ -464,74 +456,48 @@ public partial class BoothWindow : IRemoteCommandExecutor
         _nativeQrPoll = lifetime;
         var generation = unchecked(++_nativeQrGeneration);
         var unpairEpoch = EnrollmentStateStore.CurrentUnpairEpoch;
-        var paidDelayed = false;
         var startAttempted = false;
-        _ = Task.Run(async () =>
-        {
-            var poll = TimeSpan.FromSeconds(1);
-            var orderMinimum = TimeSpan.FromSeconds(_nativeQrGeneration == 0 ? 21 : 3);
-            while (!lifetime.IsCancellationRequested && generation == _nativeQrGeneration)
+        var api = GetNativeSessionApi();
+        // NativeQrMonitor reads the intent, retires a cancelled, expired or reviewed one and reports
+        // a claimable payment. Reads stop for an older generation or after an unpair, and a paid
+        // result is not acted on while a start or admission is running.
+        _ = Task.Run(() => new NativeQrMonitor(api.IntentAsync, Task.Delay).RunAsync(
+            intentId,
+            _ => Task.FromResult(generation == _nativeQrGeneration && !lifetime.IsCancellationRequested && unpairEpoch == EnrollmentStateStore.CurrentUnpairEpoch),
+            () => !_nativeStarting && !_nativeQrOffering,
+            () => config.Experience?.Payment.AutoStartAfterQrPayment == true,
+            (_, autoStart) => Dispatcher.InvokeAsync(async () =>
             {
+                if (startAttempted || generation != _nativeQrGeneration || _nativeQrIntent != intentId || _nativeStarting) return;
+                startAttempted = true;
                 try
                 {
-                    await Task.Delay(poll, lifetime.Token);
-                    if (generation != _nativeQrGeneration || lifetime.IsCancellationRequested) break;
-                    var status = await GetNativeSessionApi().GetScopedStatusAsync(scope, lifetime.Token);
-                    await Dispatcher.InvokeAsync(() =>
-                    {
-                        // Results are dropped if they belong to an older generation, arrive after
-                        // an unpair, or arrive while a start or admission is running.
-                        if (generation != _nativeQrGeneration || lifetime.IsCancellationRequested || unpairEpoch != EnrollmentStateStore.CurrentUnpairEpoch || _nativeStarting || _nativeQrOffering) return;
-                        if (status.ChangedFields is { } changed && changed.Concat(status.RecoveryFields ?? []).Contains("config_revision", StringComparer.Ordinal) && IsCurrentConfigOwner(owner))
-                        {
-                            lifetime.Cancel();
-                            StopNativeQrPoll();
-                            HideNativePaymentQr();
-                            // Reapplies the config captured when polling began, with its desired
-                            // version one higher, e.g. 7 becomes 8. This happens only when the
-                            // owner is still current.
-                            ApplyConfig(config with { DesiredVersion = config.DesiredVersion + 1 }, true);
-                            return;
-                        }
-                        if (status.State is "expired" or "failed" || status.Stage is "missing_session" or "welcome")
-                        {
-                            lifetime.Cancel();
-                            StopNativeQrPoll();
-                            TerminateNativeIntent(intentId, status.State is "expired" or "failed" ? status.State : "missing_session");
-                        }
-                        else if (status.Stage == "paid_transferring" && _nativeQrIntent == intentId)
-                        {
-                            // The paid fence starts once per poll loop, and only for the expected
-                            // config owner.
-                            if (!paidDelayed && ReferenceEquals(owner, _expectedConfigOwner)) { paidDelayed = true; StartPaidPaymentFence(); }
-                            NativeQrStatusText.Text = "Betaling klaar. Je foto's komen aan.";
-                        }
-                        else if (status.State == "paid" && _nativeQrIntent == intentId && !_nativeStarting && !startAttempted && (_nativeStartEpoch != _exitEpoch || _cash2StartIntent is { } pendingStart && status.SessionId == pendingStart.Intent.SessionId))
-                        {
-                            startAttempted = true;
-                            lifetime.Cancel();
-                            StopNativeQrPoll();
-                            HideNativePaymentQr();
-                            // The intent is cleared before the start, so later statuses no longer
-                            // match intentId.
-                            _nativeQrIntent = null;
-                            _ = BeginNativeStartAsync(status.SessionId);
-                        }
-                    });
-                    // A positive server hint wins, e.g. 2500 ms waits 2.5 s. Zero or a missing
-                    // value falls back to orderMinimum.
-                    poll = status.PollAfterMs is { } milliseconds && milliseconds > 0 ? TimeSpan.FromMilliseconds(milliseconds) : orderMinimum;
+                    // The paid intent is claimed into a session of this scope; only a settled claim
+                    // (a credit id) grants access.
+                    await owner.VerifyAsync(NativeDatabase, true, lifetime.Token);
+                    _nativeSession = await (await NativeControllerAsync()).ClaimQrAsync(scope, intentId, NativeStartReady, lifetime.Token);
                 }
-                catch (OperationCanceledException) { break; }
-                catch (Exception exception)
-                {
-                    AppendRuntimeLog("Native QR-poll fout: " + exception.GetType().Name);
-                    // Only the exception type is logged. The loop keeps polling at the minimum
-                    // interval.
-                    poll = orderMinimum;
-                }
-            }
-        });
+                catch (Exception exception) { AppendRuntimeLog("Betaalde QR nog niet geclaimd: " + exception.GetType().Name); }
+                // Without a session the intent stays held, so ResumeNativeQrAsync polls it again.
+                if (_nativeSession is null) { StopNativeQrPoll(); return; }
+                StopNativeQrPoll();
+                HideNativePaymentQr();
+                // The intent is cleared before the start, so later statuses no longer match
+                // intentId.
+                _nativeQrIntent = null;
+                if (autoStart) await StartNativeSessionAsync(automatic: true, allowConfigRetry: false);
+                else RefreshSessionUi();
+            }),
+            waiting => Dispatcher.InvokeAsync(() => NativeQrStatusText.Text = waiting),
+            lifetime.Token,
+            retired: async (status, ct) =>
+            {
+                if (await NativeSessions.RetireQrAsync(scope, status, ct))
+                    await Dispatcher.InvokeAsync(() => OnRetainedQrRetired(status.IntentId, status.Paid));
+            },
+            reviewStalled: api.ReviewStalledIntentAsync,
+            paidDelayed: () => Dispatcher.InvokeAsync(() => NativeQrStatusText.Text = "Betaling klaar. Je foto's komen aan."),
+            wasStartAttempted: () => startAttempted));
     }
     private System.ValueTuple<string, int>? _nativePaymentDisplayAmount;
     /// <summary>

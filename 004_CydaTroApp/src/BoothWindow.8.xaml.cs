@@ -36,7 +36,7 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
             : _nativeCommitted ? "Foto's worden klaargezet" : "Scan om te betalen";
     }
 
-    private async void CancelNativeSession_Click(object sender, RoutedEventArgs e)
+    private void CancelNativeSession_Click(object sender, RoutedEventArgs e)
     {
         // Cancelling is offered only while the session waits for cash. The dialog defaults to No.
         if (_session.State != CydaTro.Core.Sessions.BoothSessionState.WaitingForPayment) return;
@@ -50,10 +50,7 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
             MessageBoxResult.No);
         if (choice != MessageBoxResult.Yes) return;
 
-        var outcome = await _pipeline.CancelAsync(CancellationToken.None);
-        // The session is marked as likely refunded only when the pipeline cancel succeeded.
-        if (outcome.Succeeded)
-            PersistAddCreditsSession(AddCreditsSessionOutcomes.LikelyRefunded);
+        CancelActiveFlow();
     }
 
     // --- Native startvideo (room signage asset on the idle signage panel) ------

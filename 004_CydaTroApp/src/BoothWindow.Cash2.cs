@@ -525,68 +525,18 @@ public partial class BoothWindow
 
     internal bool RestartsForNativeDesignUpdates => NativeGuestOwned && NativeConnectedSmokeReport is null;
 
-    internal async Task<(CandidateAssetState Assets, string Failure)> CandidateAssetsAsync(DeviceConfigResponse response, CancellationToken ct)
+    /// <summary>
+    /// Whether the candidate config's guest assets are in place: the offline set marked ready for its
+    /// fingerprint must still resolve and verify on disk; otherwise they are being prepared or the
+    /// last prepare's error says why not (CandidateAssetPolicy). PrepareCandidateAssetsSoon prepares.
+    /// </summary>
+    internal async Task<(CandidateAssetState Assets, string? Failure)> CandidateAssetsAsync(DeviceConfigResponse response, CancellationToken ct)
     {
-        var desired = response.DesiredConfig;
-        var result = await GuestAssetCache.LoadOrStageAsync(
-            response.Guest, AssetPrefetchStore, SetPrefetchStore,
-            new HttpClient(new SocketsHttpHandler(), true) { Timeout = TimeSpan.FromMinutes(10) },
-            desired.Version, desired.ConfigSha256, ct);
-        // A tenant network outcome yields no assets but keeps the error text.
-        if (result.Outcome == GuestAssetPrepareOutcome.TenantNetwork)
-            return (CandidateAssetState.Empty, result.Error ?? "");
-        var staging = result.Outcome == GuestAssetPrepareOutcome.Ready ? result.Staging : null;
-        var prefetch = result.Outcome == GuestAssetPrepareOutcome.Ready ? AssetPrefetchStore.Load() : null;
-        // Staged assets are used only when the prefetch is ready, holds at least one asset, and
-        // matches the desired version and SHA-256; otherwise staging is disposed.
-        if (prefetch is not { Ready: true, ConfigVersion: var version, ConfigSha256: var sha, Root: var root, Manifest.AssetCount: > 0 } ||
-            version != desired.Version || sha != desired.ConfigSha256)
-        {
-            staging?.Dispose();
-            return (CandidateAssetState.Empty, result.Error ?? "");
-        }
-        var offlineActive = OfflineStore.Load() is var current && current is not null &&
-                            OfflineStore.Resolve(current)?.ConfigSha256 == sha;
-        var promoted = false;
-        try
-        {
-            // Assets volgen de geboekte offline-set en wijzigen niet bij fouten.
-            if (staging is null || offlineActive || staging.IsCommitted())
-                return (new CandidateAssetState(root, prefetch, staging,
-                    staging is not null && !offlineActive), "");
-        }
-        catch (Exception ex)
-        {
-            staging?.Dispose();
-            return (CandidateAssetState.Empty, $"Nieuwe designassets niet veilig gereed: {ex.GetType().Name}");
-        }
-        // When the staged manifest keeps the current offline content, the staging is discarded and
-        // the existing prefetch stays.
-        if (BoothOfflineSet.OfflineContentRetained(prefetch, staging!.Manifest))
-        {
-            staging.Dispose();
-            return (new CandidateAssetState(root, prefetch, null), "");
-        }
-        try
-        {
-            // Order matters: the prefetch record is saved first, then the hash is added to the
-            // cache root, then staging is marked committed. On failure after the save, the
-            // previous prefetch record is restored on a best-effort basis.
-            AssetPrefetchStore.Save(staging.Active);
-            promoted = true;
-            CacheRoot.Add(staging.Active.Hash);
-            staging.MarkCommitted();
-            return (new CandidateAssetState(root, prefetch, null, StagedRetainsLiveOffline: true), "");
-        }
-        catch (Exception ex)
-        {
-            if (promoted)
-            {
-                try { AssetPrefetchStore.Save(prefetch!); } catch { }
-            }
-            staging.Dispose();
-            return (CandidateAssetState.Empty, $"Nieuwe designassets niet veilig activeerbaar: {ex.GetType().Name}");
-        }
+        var ready = OfflineSetPreparer.ReadOfflineReady(OfflineStore);
+        var (snapshot, reason) = await OfflineStore.ResolveStartableAsync(ct, response.ConfigFingerprint);
+        var prepare = OfflinePrepareState.Current;
+        return CandidateAssetPolicy.Evaluate(response.ConfigFingerprint, ready?.ConfigFingerprint,
+            snapshot is not null, snapshot is null ? reason : null, prepare.Running, prepare.ErrorCode);
     }
 
     internal void PrepareCandidateAssetsSoon(string? fingerprint, bool refresh = true)

@@ -20,8 +20,8 @@ public partial class BoothWindow
             ? null : ServiceNetworkPasswordBox.Password;
         // The typed password is cleared before the blocking connect starts.
         ServiceNetworkPasswordBox.Clear();
-        // ConnectWifi blocks, so it runs on the thread pool.
-        await RunNetworkUiAsync(fence => Task.Run(() => _nw.ConnectWifi(network, useSaved, password)));
+        await RunNetworkUiAsync(async fence =>
+            (await Network.ConnectAsync(network, password, useSaved, _remoteCommandLifetime.Token)).Message);
     }
 
     private async void ServiceNetworkConnectWired_Click(object sender, RoutedEventArgs e)
@@ -32,6 +32,7 @@ public partial class BoothWindow
             return;
         }
         // This path always uses the saved profile and never sends a password.
-        await RunNetworkUiAsync(fence => Task.Run(() => _nw.ConnectWifi(network, true, null)));
+        await RunNetworkUiAsync(async fence =>
+            (await Network.ConnectAsync(network, null, true, _remoteCommandLifetime.Token)).Message);
     }
 }

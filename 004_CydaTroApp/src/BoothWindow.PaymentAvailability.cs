@@ -26,7 +26,7 @@ public partial class BoothWindow
             : GuestConnectionBlocksStart ? PaymentBoothHealth.Offline
             : _runtimeBlocked || PrintFaultBlocked ? PaymentBoothHealth.Error
             : _noPhysicalGuestScreen ? PaymentBoothHealth.Degraded
-            : default;
+            : PaymentBoothHealth.Ready;
         long freeBytes;
         try { freeBytes = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(AppPaths.Root))!).AvailableFreeSpace; }
         catch (Exception) { freeBytes = 0; }

@@ -104,6 +104,8 @@ public enum PaymentBoothHealth
     Offline,
     Error,
     Degraded,
+    /// <summary>None of the blocking states: the booth's own checks passed.</summary>
+    Ready,
 }
 
 /// <summary>Camera, printer and storage state as the availability gate reads it.</summary>
