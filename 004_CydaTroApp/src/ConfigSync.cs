@@ -206,7 +206,7 @@ internal sealed partial class ConfigSync
         if (!_window.HasPreparedGuestIndex(response.ConfigFingerprint))
         {
             var (assetState, assetCode) = await _window.CandidateAssetsAsync(response, ct);
-            if (assetState == CandidateAssetState.Unknown &&
+            if (assetState is CandidateAssetState.Unknown or CandidateAssetState.Ready &&
                 response.RequestOwner?.Tenant is { } ownerTenant &&
                 response.RequestOwner.Device is { } ownerDevice)
             {
@@ -216,7 +216,7 @@ internal sealed partial class ConfigSync
             // may have produced the prepared index.
             if (!_window.HasPreparedGuestIndex(response.ConfigFingerprint))
             {
-                string assetReason = assetState == CandidateAssetState.Unknown
+                string assetReason = assetState is CandidateAssetState.Unknown or CandidateAssetState.Ready
                     ? "preparing_assets"
                     : CandidateAssetPolicy.AckError(assetState, assetCode);
                 // The response is not retained for the idle recheck because the asset preparation
