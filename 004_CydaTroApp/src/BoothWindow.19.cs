@@ -106,6 +106,8 @@ namespace CydaTro.App
                     // flag.
                     if (automatic && (_config.Experience?.Payment.AutoStartAfterQrPayment != true || NativeGuestRefusal(_config) != null))
                         return;
+                    // The guest's choices come first, so admission prices and binds the chosen plan.
+                    await ChooseNativeGuestPlanAsync(startConfig);
 
                     CameraPreviewImage.Source = null;
                     _suppressCameraPreview = needsPayment;
@@ -459,6 +461,20 @@ namespace CydaTro.App
                 catch (StaleGuestPreparationException exception)
                 {
                     stale = exception;
+                }
+                catch (DeviceApiException exception) when (IsStaleGuestPreparation(exception))
+                {
+                    // The server refused the plan as prepared under an older config: its unpriced
+                    // draft is discarded (a changed owner no longer sees it) and the config refreshed below.
+                    try
+                    {
+                        if (await NativePaymentScopeAsync(startConfig, _remoteCommandLifetime.Token) is { } staleScope
+                            && await NativeSessions.GuestPlanAsync(staleScope, _remoteCommandLifetime.Token) is { ServerHash: null } stalePlan)
+                            await NativeSessions.DiscardGuestDraftAsync(staleScope, stalePlan.DescriptorId, _remoteCommandLifetime.Token);
+                    }
+                    catch (InvalidOperationException) { }
+                    _nativeGuestPlan = null;
+                    stale = new StaleGuestPreparationException(startConfig, exception);
                 }
                 catch (OperationCanceledException) when (_remoteCommandLifetime.IsCancellationRequested)
                 {

@@ -503,38 +503,18 @@ public partial class BoothWindow
 		BoothRoot.Children.Add(overlay);
 		_guestChoiceOverlay = overlay;
 		ApplyCash2GuestLock();
-		byte[]? shown = null;
 		int tick = 0;
-		// 66 ms is about 15 Hz. Every 8th tick (about 528 ms) refreshes the camera surface instead
-		// of decoding a frame.
+		// 66 ms is about 15 Hz. The preview tick shows each new frame live and refreshes the
+		// thumbnails; every 8th tick (about 528 ms) also refreshes the camera surface.
 		var timer = new System.Windows.Threading.DispatcherTimer(
 			System.Windows.Threading.DispatcherPriority.Render)
 		{
 			Interval = TimeSpan.FromMilliseconds(66)
 		};
-		timer.Tick += (_, _) =>
-		{
-			if (++tick % 8 != 0)
-			{
-				var frame = Volatile.Read(ref _latestGuestCameraJpeg);
-				// The same array reference means no new frame arrived. A generation mismatch means
-				// the frame belongs to an older camera state.
-				if (frame == null || ReferenceEquals(frame, shown) ||
-					_latestGuestCameraGeneration != _cameraService.FrameGeneration)
-				{
-					return;
-				}
-				shown = frame;
-				// The decode width follows the root width, clamped to 640–1600.
-				live.Source = DecodePreview(frame,
-					(int)Math.Clamp(BoothRoot.ActualWidth, 640, 1600));
-				return;
-			}
-			_ = RefreshGuestCameraSurfaceAsync();
-		};
+		timer.Tick += CreateGuestFilterPreviewTick(config, epoch, question, live, thumbs);
+		timer.Tick += (_, _) => { if (++tick % 8 == 0) _ = RefreshGuestCameraSurfaceAsync(); };
 		if (latestLook != null)
 		{
-			shown = latestLook;
 			live.Source = DecodePreview(latestLook,
 				(int)Math.Clamp(BoothRoot.ActualWidth, 640, 1600));
 		}

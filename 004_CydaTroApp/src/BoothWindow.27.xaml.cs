@@ -226,7 +226,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             Plan = plan;
         }
 
-        public NativeGuestPlan Plan { get; private set; }
+        public NativeGuestPlan Plan { get; set; }
 
         public async Task VerifyOwnerAsync()
         {

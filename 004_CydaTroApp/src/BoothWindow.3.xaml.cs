@@ -198,15 +198,11 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 button.BorderBrush = ChoiceBrush("TorriniaBorderBrush");
                 button.Padding = new Thickness(12);
             }
-            // Click and TouchUp both call TryComplete with the same question and value. TouchUp is
+            // Click and TouchUp both pick the same value through the same currency check. TouchUp is
             // marked handled so it does not route further.
-            button.Click += (_, _) => _guestChoices.TryComplete(question, option.Value);
+            button.Click += GuestChoiceClickHandler(config, epoch, question, option!, options!);
             grid.Children.Add(button);
-            button.TouchUp += (_, e) =>
-            {
-                _guestChoices.TryComplete(question, option.Value);
-                e.Handled = true;
-            };
+            button.TouchUp += GuestChoiceTouchHandler(config, epoch, question, option!, options!);
         }
         // Resolving option images awaits, so the config may have changed before the question is
         // shown.
@@ -337,10 +333,17 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             var button = ChoiceButton(key == ' ' ? "Spatie" : key.ToString());
             button.Padding = new Thickness(2); button.Margin = new Thickness(2);
             button.Tag = "guest-key:" + key;
-            // Keys always append at the end, whatever the caret position. Moving the caret to the
-            // end keeps it after the new character.
-            button.Click += (_, _) => { input.Text += key; input.CaretIndex = input.Text.Length; };
-            button.TouchUp += (_, e) => { input.Text += key; input.CaretIndex = input.Text.Length; e.Handled = true; };
+            // A key replaces selected text in place; without a selection it appends at the end,
+            // whatever the caret position. The caret ends after the new character.
+            void Type()
+            {
+                var length = input.SelectionLength;
+                var at = length > 0 ? input.SelectionStart : input.Text.Length;
+                input.Text = input.Text.Remove(at, length).Insert(at, key.ToString());
+                input.CaretIndex = at + 1;
+            }
+            button.Click += (_, _) => Type();
+            button.TouchUp += (_, e) => { Type(); e.Handled = true; };
             keys.Children.Add(button);
         }
         var back = ChoiceButton("⌫");

@@ -52,7 +52,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 new DeviceRequestSigner(AppPaths.DevicePrivateKeyPath, null));
             _uploadOutbox = outbox;
             _handoff = handoff;
-            var worker = new MediaUploadWorker(outbox, transport, null, null, null)
+            var worker = new MediaUploadWorker(outbox, transport, null, (tag, message) => AppendRuntimeLog($"[{tag}]: " + message), null)
             {
                 ReconcileRemoteAsync = (item, ct) => ReconcileRemoteItemAsync(item, outbox, db, transport, ct),
                 TransportForItem = item => UploadTransportFor(item, http, transport)

@@ -287,7 +287,10 @@ public partial class BoothWindow : IRemoteCommandExecutor
         if (!NativeGuestPaymentRequired)
         {
             HideNativePaymentQr();
-            _nativeSession = await NativeSessions.AdmitAsync(scope, paid: false, ct: ct);
+            // A free run binds the guest's chosen plan, so the session carries its choices and answers.
+            _nativeSession = _nativeGuestPlan is { } chosen
+                ? await NativeSessions.BindGuestPlanAsync(scope, chosen, null, null, ct)
+                : await NativeSessions.AdmitAsync(scope, paid: false, ct: ct);
             return true;
         }
         // A paid run outside QR starts only by consuming a stored payment credit of the exact price.

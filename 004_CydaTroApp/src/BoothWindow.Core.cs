@@ -63,8 +63,6 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
     private string? _lastConfigPaymentHold;
     private DateTimeOffset _lastCandidatePrepareAt;
     private string? _lastCandidatePrepareFingerprint;
-    private ConfigRequestOwner? _expectedConfigOwner;
-    private string? _activeTemplateId;
     private int _heartbeatSeconds;
     private System.Threading.Timer? _heartbeatTimer;
     private readonly SemaphoreSlim _heartbeatWake = new(0, 1);
@@ -136,7 +134,6 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
     private long _previewPhaseGeneration;
     private long _guestNavigationGeneration;
     private long _guestViewLifetime;
-    private bool _skipNativeOnce;
     private string? _guestPrintReadinessError;
     private string? _celebratedPaymentSession;
 
@@ -153,8 +150,6 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
     private bool _nativeCommitted;
     private bool _nativeStartConfigRefreshing;
     private bool _nativeAdmissionDeferred;
-    private long _nativeStartEpoch;
-    private long _exitEpoch;
     private int _nativeRetakes;
     private NativeAiReview? _nativeAiReview;
     private readonly Dictionary<int, string> _nativeAiResults = new();
@@ -170,18 +165,10 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
     private readonly Dictionary<string, ImageSource> _aiPreparedThumbnails = new();
     private NativeShareReply? _nativeShare;
     private string? _nativeQrIntent;
-    private string? _nativeQrOwnerToken;
-    private string? _nativeQrRequestId;
-    private long? _nativeQrAmountCents;
-    private long? _nativeQrAmountNetCents;
-    private long? _nativeQrAmountVatCents;
-    private string? _nativeQrPricingFingerprint;
-    private string? _nativeQrPricingRevision;
     private ConfigRequestOwner? _nativeQrOwner;
     private int _nativeQrGeneration;
     private bool _nativeQrOffering;
     private bool _nativeQrPaused;
-    private bool _nativeQrReady;
     private bool _nativeQrResuming;
     private bool _nativeQrCancelRequested;
     private CancellationTokenSource? _nativeQrPoll;

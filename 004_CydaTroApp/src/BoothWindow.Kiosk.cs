@@ -247,7 +247,7 @@ public partial class BoothWindow
                 if (reply.TryGetProperty("view", out var view) && view.ValueKind == JsonValueKind.Object
                     && view.TryGetProperty("kind", out var kind) && kind.GetString() is "camera" or "screen"
                     && view.TryGetProperty("endsAt", out var ends) && ends.TryGetInt64(out var endsMs))
-                    await StreamNativeRemoteAsync(api, kind.GetString()!, DateTimeOffset.FromUnixTimeMilliseconds(endsMs), ct);
+                    await StreamNativeRemoteAsync(api, kind.GetString()!, DateTimeOffset.FromUnixTimeMilliseconds(endsMs), view, ct);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { return; }
             catch (OperationCanceledException) { }
@@ -261,7 +261,7 @@ public partial class BoothWindow
         }
     }
 
-    private async Task StreamNativeRemoteAsync(NativeRemoteApiClient api, string kind, DateTimeOffset endsAt, CancellationToken ct)
+    private async Task StreamNativeRemoteAsync(NativeRemoteApiClient api, string kind, DateTimeOffset endsAt, JsonElement view, CancellationToken ct)
     {
         if (!NativeRemotePolicy.LeaseValid(endsAt, DateTimeOffset.UtcNow) || !NativeRemoteAllowed(kind)) return;
         var lifetime = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -271,11 +271,22 @@ public partial class BoothWindow
         long seq = 0;
         try
         {
+            // A camera view that names a WHIP endpoint and viewer token gets the live video, which
+            // ends with the view; without them the camera goes as stills like the screen.
+            var endpoint = kind == "camera" && view.TryGetProperty("endpoint", out var url) ? url.GetString() : null;
+            var token = view.TryGetProperty("token", out var bearer) ? bearer.GetString() : null;
+            using var video = endpoint is null || token is null ? null : new NativeCameraVideoPublisher(token);
+            if (video is not null) await video.StartAsync(endpoint!, lifetime.Token);
             // Leaving the start screen or opening the service menu cancels the lifetime (StopNativeRemoteLocal).
             while (!lifetime.IsCancellationRequested && DateTimeOffset.UtcNow < endsAt && NativeRemoteAllowed(kind))
             {
                 string? image;
-                if (kind == "camera")
+                if (video is not null)
+                {
+                    if (Volatile.Read(ref _nativeRemoteFrame) is { } live) video.Send(live.Jpeg, 1000);
+                    image = null;
+                }
+                else if (kind == "camera")
                     image = Volatile.Read(ref _nativeRemoteFrame) is { } frame ? SmallPreviewBase64(frame.Jpeg) : null;
                 else
                 {

@@ -44,7 +44,8 @@ public partial class BoothWindow
             Storage = freeBytes >= PaymentMinimumFreeBytes ? PaymentComponentState.Available : PaymentComponentState.Unknown,
             Config = _configConfirmedAtUtc != default ? PaymentConfigAgreement.Ok : PaymentConfigAgreement.Unconfirmed,
             PaymentConfigProductionActive = _config.Experience?.Payment.Paid == true,
-            Connection = connection,
+            // The gate weighs the line's state, not its kind: a ready controller is connected.
+            Connection = hopperReady switch { true => PaymentConnection.Connected, false => PaymentConnection.Error, null => PaymentConnection.Untested },
             InhibitCapability = provider ? PaymentInhibitCapability.ProviderCommand : PaymentInhibitCapability.Unknown,
             InhibitProven = hopperReady == true,
             ControllerInhibitAcknowledged = hopperReady == true,

@@ -3,40 +3,37 @@ namespace CydaTro.App;
 
 public partial class BoothWindow
 {
-    /// <summary>Lease id of the remote maintenance hold in effect, or null.</summary>
-    private string? _remoteMaintenanceLease;
-
     /// <summary>
-    /// Takes the booth's maintenance slot for a remote spooler restart. Returns the lease id, or
-    /// null with the reason when a hold is active already or the booth is busy.
+    /// Takes the booth's maintenance slot for a remote spooler restart through the lease state
+    /// (<see cref="_remoteMaintenance"/>). Returns the lease id, or null with the reason when a hold
+    /// is active already or the booth is busy.
     /// </summary>
     private string? TryLockForRemoteMaintenance(TimeSpan ttl, out string? reason)
     {
-        if (_remoteMaintenanceLease is not null || _toolMaintenanceLock)
+        string? busy = null;
+        var lease = _remoteMaintenance.TryGrant(DateTimeOffset.UtcNow, ttl,
+            () => !_toolMaintenanceLock && _activity.TryEnterMaintenance(DateTimeOffset.UtcNow, out busy));
+        if (lease is null)
         {
-            reason = "maintenance_active";
-            return null;
-        }
-        if (!_activity.TryEnterMaintenance(DateTimeOffset.UtcNow, out var busy))
-        {
-            reason = busy;
+            reason = busy ?? "maintenance_active";
             return null;
         }
         _toolMaintenanceLock = true;
-        _remoteMaintenanceLease = Guid.NewGuid().ToString("N");
         reason = null;
         AppendRuntimeLog($"Onderhoudspoort: booth vergrendeld (max {ttl.TotalSeconds:0}s)");
         WriteAppStatus();
-        return _remoteMaintenanceLease;
+        return lease;
     }
 
     /// <summary>Releases the hold taken by <see cref="TryLockForRemoteMaintenance"/>; another lease is left alone.</summary>
     private void UnlockAfterRemoteMaintenance(string lease)
     {
-        if (!string.Equals(_remoteMaintenanceLease, lease, StringComparison.Ordinal)) return;
-        _remoteMaintenanceLease = null;
-        _activity.ExitMaintenance();
-        _toolMaintenanceLock = false;
+        if (!_remoteMaintenance.Release(lease, () =>
+            {
+                _activity.ExitMaintenance();
+                _toolMaintenanceLock = false;
+            }))
+            return;
         AppendRuntimeLog("Onderhoudspoort: booth vrijgegeven");
         WriteAppStatus();
     }

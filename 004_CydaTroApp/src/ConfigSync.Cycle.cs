@@ -48,6 +48,9 @@ internal sealed partial class ConfigSync
         _failures = 0;
         _transportUnavailable = false;
         _connectionObserved = true;
+        // Every fresh answer carries the licence state the booth enforces.
+        if (response.License is { } license)
+            await _window.Dispatcher.InvokeAsync(() => _window.ObserveLicense(license));
         await _cycle.WaitAsync(ct);
         try
         {
