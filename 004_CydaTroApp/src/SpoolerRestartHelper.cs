@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Security.Principal;
-using System.ServiceProcess;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using CydaTro.Core.Printing;
@@ -9,45 +8,6 @@ using CydaTro.Infrastructure.Printing;
 using CydaTro.Infrastructure.Storage;
 
 namespace CydaTro.App;
-
-/// <summary>Official Windows service adapter used only by the elevated helper.</summary>
-internal sealed class WindowsSpoolerControl : ISpoolerServiceControl
-{
-    public SpoolerState Query()
-    {
-        try
-        {
-            using var controller = new ServiceController("Spooler");
-            // Status throws InvalidOperationException when the service does not exist, which maps
-            // to Missing.
-            return controller.Status switch
-            {
-                ServiceControllerStatus.Running => SpoolerState.Running,
-                ServiceControllerStatus.Stopped => SpoolerState.Stopped,
-                ServiceControllerStatus.Paused => SpoolerState.Paused,
-                ServiceControllerStatus.StartPending => SpoolerState.StartPending,
-                ServiceControllerStatus.StopPending => SpoolerState.StopPending,
-                _ => SpoolerState.Unknown,
-            };
-        }
-        catch (InvalidOperationException) { return SpoolerState.Missing; }
-    }
-
-    /// <summary>
-    /// Only issues the request; it does not wait for the status to change.
-    /// </summary>
-    public void RequestStop()
-    {
-        using var controller = new ServiceController("Spooler");
-        controller.Stop();
-    }
-
-    public void RequestStart()
-    {
-        using var controller = new ServiceController("Spooler");
-        controller.Start();
-    }
-}
 
 /// <summary>Entry point and pipe contract for the scoped elevated helper.</summary>
 internal static class SpoolerRestartHelper
