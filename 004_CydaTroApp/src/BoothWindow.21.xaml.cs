@@ -292,6 +292,7 @@ namespace CydaTro.App; public partial class BoothWindow : IRemoteCommandExecutor
      _remoteCommandService.RunAsync(_remoteCommandLifetime.Token);
      await StartLocalRuntimeAsync(_remoteCommandLifetime.Token);
      await StartOnlineKioskAsync();
+     ApplyRemoteConfig(_config);
      Focus();
      try
      {
