@@ -43,14 +43,15 @@ public partial class App : Application
         var args = e.Args;
         // Helper, self-test and smoke modes end the process themselves (ShutdownMode is explicit
         // in App.xaml, so closing one of their windows does not replace their exit code).
+        // The elevated helpers block on async work, so they run off the dispatcher thread.
         if (SpoolerRestartHelper.IsHelperInvocation(args))
         {
-            Shutdown(SpoolerRestartHelper.Run(args));
+            Shutdown(Task.Run(() => SpoolerRestartHelper.Run(args)).GetAwaiter().GetResult());
             return;
         }
         if (ElevatedToolHelper.IsHelperInvocation(args))
         {
-            Shutdown(ElevatedToolHelper.Run(args));
+            Shutdown(Task.Run(() => ElevatedToolHelper.Run(args)).GetAwaiter().GetResult());
             return;
         }
         if (CryptoRuntimeProbe.TryRunSelfTest(args) is { } selfTest)
