@@ -67,4 +67,9 @@ public sealed class OfflineSnapshotTests
         await store.StageAndActivateAsync(v1.Manifest, v1.Fetch);
         Assert.Equal((null, "config_fingerprint_mismatch"), await store.ResolveStartableAsync(expectedFingerprint: "other"));
     }
+
+    /// <summary>The online page the local bundle stands in for is on the host the booth's WebView allows.</summary>
+    [Fact]
+    public void The_online_guest_page_is_built_on_the_allowed_host() =>
+        Assert.Equal("https://app.kiosk-vendor.example/share-station/", InstallationRole.OnlineUri("share_station").AbsoluteUri);
 }

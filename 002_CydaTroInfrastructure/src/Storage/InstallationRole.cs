@@ -18,9 +18,9 @@ public static class InstallationRole
         return key?.GetValue("InstallationRole") is string { Length: > 0 } role ? role.Trim().ToLowerInvariant() : LocalBooth;
     }
 
-    /// <summary>The web booth page of a role on the kiosk service: /booth/ for a booth.</summary>
+    /// <summary>The web booth page of a role on the kiosk web host the booth allows: /booth/ for a booth.</summary>
     public static Uri OnlineUri(string role) =>
-        new(new Uri(RecoveryPaths.DefaultApiBase), "/" + role.Replace('_', '-') + "/");
+        new(new Uri("https://app.kiosk-vendor.example"), "/" + role.Replace('_', '-') + "/");
 }
 
 /// <summary>Managed install choice for the greenscreen beta (default off).</summary>
