@@ -37,7 +37,7 @@ public partial class BoothWindow
                 await owner.VerifyAsync(NativeDatabase, true, _remoteCommandLifetime.Token);
                 if (!ReferenceEquals(config, _config))
                     return;
-                await CaptureScreenForOnlineAsync(JsonSerializer.SerializeToElement(new { id }), owner);
+                await CaptureScreenForOnlineAsync(JsonSerializer.SerializeToElement(new { requestId = id }), owner);
             }
         }
         catch (OperationCanceledException)
