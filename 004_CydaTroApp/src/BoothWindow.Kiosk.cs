@@ -272,7 +272,7 @@ public partial class BoothWindow
         try
         {
             // A camera view that names a WHIP endpoint and viewer token gets the live video, which
-            // ends with the view; without them the camera goes as stills like the screen.
+            // ends with the view; without them, or while it is not connected, the camera goes as stills.
             var endpoint = kind == "camera" && view.TryGetProperty("endpoint", out var url) ? url.GetString() : null;
             var token = view.TryGetProperty("token", out var bearer) ? bearer.GetString() : null;
             using var video = endpoint is null || token is null ? null : new NativeCameraVideoPublisher(token);
@@ -281,7 +281,7 @@ public partial class BoothWindow
             while (!lifetime.IsCancellationRequested && DateTimeOffset.UtcNow < endsAt && NativeRemoteAllowed(kind))
             {
                 string? image;
-                if (video is not null)
+                if (video is { Connected: true })
                 {
                     if (Volatile.Read(ref _nativeRemoteFrame) is { } live) video.Send(live.Jpeg, 1000);
                     image = null;
