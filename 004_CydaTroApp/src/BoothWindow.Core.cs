@@ -119,10 +119,10 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
     private string? _lastOriginalRefusal;
     private long _captureSequence;
     private long? _lastStartedCaptureSequence;
-    private bool _sessionRunning;
-    private bool _studioCompositionActive;
-    private bool _cashStepRunning;
-    private DateTimeOffset _startBusyUntil;
+    private bool _sessionRunning => _nativeSession is not null;
+    private bool _studioCompositionActive => _guestPhase == GuestPhase.Processing;
+    private bool _cashStepRunning => _cash2GuestChecking;
+    private DateTimeOffset _startBusyUntil => _nativeStarting ? DateTimeOffset.MaxValue : default;
     private int _guestCount;
     private int? _animatedCountdown;
     private string _guestProgress = "";
