@@ -12,13 +12,17 @@ public partial class BoothWindow
     /// <summary>
     /// The purchase gate for a local payment line: the booth's own facts go through
     /// <see cref="PaymentAvailabilityGate"/>. <paramref name="hopperReady"/> is the line's controller
-    /// state (null = not known); with <paramref name="diagnosticKeystrokeProgramRunning"/> a
-    /// controller that is not ready blocks the line.
+    /// state (null = not known; an HID line has no controller, its state is its listener and route);
+    /// with <paramref name="diagnosticKeystrokeProgramRunning"/> a controller that is not ready blocks
+    /// the line.
     /// </summary>
     private PaymentAvailabilityVerdict EvaluateLocalPaymentAvailability(
         PaymentConnection connection, bool? hopperReady = null, bool diagnosticKeystrokeProgramRunning = false)
     {
         var now = DateTimeOffset.UtcNow;
+        if (connection == PaymentConnection.Hid)
+            hopperReady = LocalPaymentInputs.PaymentInputOnline(connection, false,
+                _localInput?.PaymentInputConnected == true, _hidPayment is not null);
         var dependencies = new List<string>();
         if (diagnosticKeystrokeProgramRunning && hopperReady != true) dependencies.Add("controller_not_ready");
         if (!LicenseDecision.Allowed) dependencies.Add("license");
@@ -42,7 +46,9 @@ public partial class BoothWindow
             BridgeRequired = connection == PaymentConnection.Nayax,
             BridgeOnline = connection == PaymentConnection.Nayax && hopperReady != false,
             Storage = freeBytes >= PaymentMinimumFreeBytes ? PaymentComponentState.Available : PaymentComponentState.Unknown,
-            Config = _configConfirmedAtUtc != default ? PaymentConfigAgreement.Ok : PaymentConfigAgreement.Unconfirmed,
+            // Only a server answer sets the confirmation time (heartbeat, applied server config).
+            Config = LocalPaymentInputs.ConfigAgrees(_configConfirmedAtUtc is not null, _configConfirmedAtUtc, _heartbeatSeconds, now)
+                ? PaymentConfigAgreement.Ok : PaymentConfigAgreement.Unconfirmed,
             PaymentConfigProductionActive = _config.Experience?.Payment.Paid == true,
             // The gate weighs the line's state, not its kind: a ready controller is connected.
             Connection = hopperReady switch { true => PaymentConnection.Connected, false => PaymentConnection.Error, null => PaymentConnection.Untested },
@@ -56,6 +62,7 @@ public partial class BoothWindow
             TestMode = connection == PaymentConnection.Nayax && _nayaxTestMode,
             OfflineUnsafe = GuestConnectionBlocksStart,
             RecheckAfterRecoveryPassed = true,
+            WatchdogBlockPayments = CydaTro.Core.Bridge.WatchdogStatusFile.PaymentsBlocked(ReadWatchdogStatusForPayment(), now),
             AdminBlocked = AdminBlock.Blocked || ServerUnpairPending || _config.Config.SessionsBlocked,
             DependencyBlocks = dependencies,
         });
