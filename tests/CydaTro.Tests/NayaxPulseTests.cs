@@ -31,6 +31,26 @@ public sealed class NayaxPulseTests
 
     private static HidPulseObservation Pulse(long seq, string? path = null) => new("bridge-1", seq, 120, seq * 1000, path ?? Binding.DevicePath, 1);
 
+    /// <summary>
+    /// The HID line's gate as BoothWindow.EvaluateLocalPaymentAvailability joins it on a healthy booth:
+    /// the line is ready while its listener is connected and its route runs, and a ready line counts
+    /// as a connected controller that acknowledges the disable.
+    /// </summary>
+    private static PaymentGateSnapshot HidGate(bool listenerConnected, bool routeActive)
+    {
+        var ready = LocalPaymentInputs.PaymentInputOnline(PaymentConnection.Hid, false, listenerConnected, routeActive);
+        var verdict = PaymentAvailabilityGate.Evaluate(new PaymentAvailabilityFacts
+        {
+            BoothHealth = PaymentBoothHealth.Ready, Camera = PaymentComponentState.Available, Storage = PaymentComponentState.Available,
+            Config = PaymentConfigAgreement.Ok, PaymentConfigProductionActive = true, HeartbeatAge = TimeSpan.Zero,
+            SoftwareVersionAllowed = true, RecheckAfterRecoveryPassed = true,
+            Connection = ready ? PaymentConnection.Connected : PaymentConnection.Error,
+            InhibitProven = ready, ControllerInhibitAcknowledged = ready,
+            DependencyBlocks = ready ? [] : ["controller_not_ready"],
+        });
+        return new(verdict.AllowPulseInput, verdict.AllowCreditCreation, verdict.Blocks);
+    }
+
     [Fact]
     public async Task A_pulse_for_an_armed_intent_becomes_one_redeemable_credit()
     {
@@ -48,6 +68,19 @@ public sealed class NayaxPulseTests
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         Assert.True(booth.Releases.MarkConsumed("credit-1", now));
         Assert.False(booth.Releases.MarkConsumed("credit-1", now));
+    }
+
+    [Fact]
+    public async Task A_connected_routed_HID_line_arms_an_intent_and_credits_its_pulse_and_a_lost_listener_closes_it()
+    {
+        using var dir = new TempDir();
+        var booth = new Booth(dir) { Gate = HidGate(listenerConnected: true, routeActive: true) };
+        var pipeline = booth.Pipeline();
+        Assert.NotNull(pipeline.EnsureIntent(500, TimeSpan.FromMinutes(2)));
+        Assert.Equal(HidPulseOutcome.CreditGranted, await pipeline.HandlePulseAsync(Pulse(1)));
+
+        booth.Gate = HidGate(listenerConnected: false, routeActive: true);
+        Assert.Null(pipeline.EnsureIntent(500, TimeSpan.FromMinutes(2)));
     }
 
     [Fact]
