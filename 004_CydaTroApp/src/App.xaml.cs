@@ -262,8 +262,8 @@ public partial class App : Application
         var credentials = new DeviceCredentialService(database, identity);
         var signer = new DeviceRequestSigner();
         var coordinator = new DeviceEnrollmentCoordinator(
-            new CydaTroDeviceApiClient(new HttpClient(), credentials, signer), store);
-        var configApi = new CydaTroConfigApiClient(new HttpClient(), credentials, signer);
+            new CydaTroDeviceApiClient(new HttpClient { BaseAddress = CloudApiBase.Resolve() }, credentials, signer), store);
+        var configApi = new CydaTroConfigApiClient(new HttpClient { BaseAddress = CloudApiBase.Resolve() }, credentials, signer);
         var role = InstallationRole.Resolve();
         IReadOnlyDictionary<string, object?> facts = new Dictionary<string, object?>
         {
@@ -408,7 +408,7 @@ public partial class App : Application
         var ct = _lifetime.Token;
         var booth = new BoothWindow(config);
         var sync = new ConfigSync(booth, configApi,
-            new CydaTroConfigAckApiClient(new HttpClient(), credentials, signer), configStore);
+            new CydaTroConfigAckApiClient(new HttpClient { BaseAddress = CloudApiBase.Resolve() }, credentials, signer), configStore);
         sync.RecordStartupApplied(config, fromServer);
         booth.ConfigSync = sync;
         booth.Closed += (_, _) => _lifetime.Cancel();
@@ -421,7 +421,7 @@ public partial class App : Application
         if (fromServer?.Block is { } block)
             booth.ObserveAdminBlock(new BoothBlockObservation(block.Blocked, block.Scope, block.CheckedAt));
         _ = Task.Run(() => sync.RunAsync(ct));
-        var heartbeat = new CydaTroHeartbeatApiClient(new HttpClient(), credentials, signer);
+        var heartbeat = new CydaTroHeartbeatApiClient(new HttpClient { BaseAddress = CloudApiBase.Resolve() }, credentials, signer);
         _ = Task.Run(() => RunHeartbeatAsync(booth, sync, heartbeat, database, ct));
     }
 

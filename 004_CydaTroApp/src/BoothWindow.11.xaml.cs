@@ -410,7 +410,7 @@ public partial class BoothWindow
         var identity = new DeviceIdentityService(db, AppPaths.DevicePrivateKeyPath, null);
         var credentials = new DeviceCredentialService(db, identity);
         var preparer = new OfflineSetPreparer(
-            new HttpClient { Timeout = TimeSpan.FromMinutes(5) },
+            new HttpClient { BaseAddress = CloudApiBase.Resolve(), Timeout = TimeSpan.FromMinutes(5) },
             async c => (await credentials.GetOrCreateAsync(c)).DeviceKey,
             new DeviceRequestSigner(AppPaths.DevicePrivateKeyPath, null), GuestBundleDirectory, OfflineStore);
         var result = await preparer.PrepareAsync(tenantId, deviceId, ct);

@@ -405,7 +405,7 @@ public partial class BoothWindow
 
             using var http = new HttpClient
             {
-                BaseAddress = new Uri("https://app.kiosk-backend.example"),
+                BaseAddress = CloudApiBase.Resolve() ?? new Uri("https://app.kiosk-backend.example"),
                 Timeout = TimeSpan.FromSeconds(10)
             };
             using var request = new HttpRequestMessage(HttpMethod.Post, "/api/public/booth/device/recovery-key");

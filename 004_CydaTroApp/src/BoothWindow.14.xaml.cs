@@ -30,7 +30,7 @@ public partial class BoothWindow
         ServiceDesignStatus.Text = "Ontwerpen uit Beheer laden...";
         try
         {
-            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+            using var http = new HttpClient { BaseAddress = CloudApiBase.Resolve(), Timeout = TimeSpan.FromSeconds(20) };
             var design = CreateServiceDesignApi(http);
             var library = await design.LoadAsync(_remoteCommandLifetime.Token);
             // Management answered after an await. If the panel or device operation is no longer
@@ -163,7 +163,7 @@ public partial class BoothWindow
         ServiceQuickNameBox.IsEnabled = ServiceQuickTitleBox.IsEnabled = false;
         try
         {
-            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+            using var http = new HttpClient { BaseAddress = CloudApiBase.Resolve(), Timeout = TimeSpan.FromSeconds(20) };
             // The grant is checked again just before sending, so a save never goes out after the
             // grant lapsed.
             if (!IsCurrentServiceDeviceOperation(fence, false) || ServiceActionBlock(_serviceGrant) is not null) return;

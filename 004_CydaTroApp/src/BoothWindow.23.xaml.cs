@@ -81,7 +81,7 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
     /// <summary>
     /// One shared client, so the timeout covers every screenshot request.
     /// </summary>
-    private static readonly HttpClient ScreenshotHttp = new() { Timeout = TimeSpan.FromSeconds(20) };
+    private static readonly HttpClient ScreenshotHttp = new() { BaseAddress = CloudApiBase.Resolve(), Timeout = TimeSpan.FromSeconds(20) };
     private static readonly TimeSpan RendererGrace = TimeSpan.FromSeconds(60);
 
     private static readonly TimeSpan RendererBaseBackoff = TimeSpan.FromSeconds(30);
@@ -98,7 +98,7 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
     internal static int ServicePanelSmokeHoldSeconds { get; set; } = 65;
 
     private static readonly HttpClient ServicePinHttp =
-        new() { Timeout = TimeSpan.FromSeconds(6) };
+        new() { BaseAddress = CloudApiBase.Resolve(), Timeout = TimeSpan.FromSeconds(6) };
 
     /// <summary>A review clip counts as lost only when no video.start event
     /// arrives within this time.</summary>

@@ -24,6 +24,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
         DeviceCredentialService credentialService = new DeviceCredentialService(database, identityService);
         using HttpClient httpClient = new HttpClient
         {
+            BaseAddress = CloudApiBase.Resolve(),
             Timeout = TimeSpan.FromSeconds(10.0)
         };
         CydaTroConfigPatchApiClient cydaTroConfigPatchApiClient = new CydaTroConfigPatchApiClient(httpClient, credentialService, new DeviceRequestSigner(AppPaths.DevicePrivateKeyPath));

@@ -45,7 +45,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             handoff.CleanupPartials();
             var identity = new DeviceIdentityService(db, AppPaths.DevicePrivateKeyPath, null);
             var credentials = new DeviceCredentialService(db, identity);
-            var http = new HttpClient();
+            var http = new HttpClient { BaseAddress = CloudApiBase.Resolve() };
             var transport = new CydaTroMediaApiClient(
                 http,
                 ct => UploadAccessTokenAsync(credentials, ct),

@@ -41,7 +41,7 @@ public partial class BoothWindow
         // The HttpClient has no timeout, so only the cancellation token ends a request. The device
         // key is fetched through the delegate each time it is needed.
         return _nativeAiApi = new NativeAiJobClient(
-            new HttpClient { Timeout = Timeout.InfiniteTimeSpan },
+            new HttpClient { BaseAddress = CloudApiBase.Resolve(), Timeout = Timeout.InfiniteTimeSpan },
             async cancellationToken => (await credentials.GetOrCreateAsync(cancellationToken)).DeviceKey,
             new DeviceRequestSigner(AppPaths.DevicePrivateKeyPath));
     }

@@ -131,7 +131,7 @@ public partial class BoothWindow : IRemoteCommandExecutor
         var identity = new CydaTro.Infrastructure.Security.DeviceIdentityService(db, AppPaths.DevicePrivateKeyPath);
         var credentials = new CydaTro.Infrastructure.Security.DeviceCredentialService(db, identity);
         return _nativeApi = new CydaTro.Infrastructure.Networking.NativeSessionApiClient(
-            new HttpClient(),
+            new HttpClient { BaseAddress = CloudApiBase.Resolve() },
             async ct => (await credentials.GetOrCreateAsync(ct)).DeviceKey,
             new CydaTro.Infrastructure.Security.DeviceRequestSigner(AppPaths.DevicePrivateKeyPath));
     }

@@ -208,7 +208,7 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
         var credentials = new DeviceCredentialService(database, identity);
         var signer = new DeviceRequestSigner(AppPaths.DevicePrivateKeyPath);
         _nayaxApi = new CydaTro.Infrastructure.Networking.CydaTroNayaxApiClient(
-            new HttpClient { Timeout = TimeSpan.FromSeconds(15) }, credentials, signer);
+            new HttpClient { BaseAddress = CloudApiBase.Resolve(), Timeout = TimeSpan.FromSeconds(15) }, credentials, signer);
         return _nayaxApi;
     }
 

@@ -401,7 +401,7 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
     private CydaTro.Core.Network.NetworkMaintenance Network =>
         _network ??= new CydaTro.Core.Network.NetworkMaintenance(
             new CydaTro.Hardware.Network.NativeWifiBackend(),
-            new CydaTro.Hardware.Network.WindowsNetworkProbe("connectivity.kiosk.example"),
+            new CydaTro.Hardware.Network.WindowsNetworkProbe("connectivity.kiosk.example", CloudApiBase.Resolve()),
             () => _activity.TryEnterMaintenance(DateTimeOffset.UtcNow, out var reason)
                 ? (true, (string?)null) : (false, reason),
             () => _activity.ExitMaintenance());

@@ -223,7 +223,7 @@ public partial class BoothWindow
     private async void StartNativeRemote()
     {
         var ct = _remoteCommandLifetime.Token;
-        using var http = new HttpClient { BaseAddress = new Uri(RecoveryPaths.DefaultApiBase), Timeout = TimeSpan.FromSeconds(20) };
+        using var http = new HttpClient { BaseAddress = CloudApiBase.Resolve() ?? new Uri(RecoveryPaths.DefaultApiBase), Timeout = TimeSpan.FromSeconds(20) };
         var identity = new DeviceIdentityService(NativeDatabase, AppPaths.DevicePrivateKeyPath);
         var credentials = new DeviceCredentialService(NativeDatabase, identity);
         var signer = new DeviceRequestSigner(AppPaths.DevicePrivateKeyPath);

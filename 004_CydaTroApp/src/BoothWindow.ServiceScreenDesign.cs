@@ -35,7 +35,7 @@ public partial class BoothWindow
         ServiceDesignStatus.Text = "Ontwerpkeuze opslaan...";
         try
         {
-            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+            using var http = new HttpClient { BaseAddress = CydaTro.Infrastructure.Storage.CloudApiBase.Resolve(), Timeout = TimeSpan.FromSeconds(20) };
             // Checked again just before sending, in case the panel closed or the grant was
             // blocked.
             if (!IsCurrentServiceDeviceOperation(fence) || ServiceActionBlock(_serviceGrant) is not null) return;

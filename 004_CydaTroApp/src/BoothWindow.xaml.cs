@@ -485,7 +485,7 @@ public partial class BoothWindow
         var identity = new DeviceIdentityService(db, AppPaths.DevicePrivateKeyPath, null);
         var credentials = new DeviceCredentialService(db, identity);
         var uploader = new CydaTro.Infrastructure.Storage.CashLedgerUploader(db, store,
-            new CydaTroCashLedgerApiClient(new HttpClient(),
+            new CydaTroCashLedgerApiClient(new HttpClient { BaseAddress = CloudApiBase.Resolve() },
                 async ct => (await credentials.GetOrCreateAsync(ct)).DeviceKey,
                 new DeviceRequestSigner(AppPaths.DevicePrivateKeyPath, null)),
             null);

@@ -31,7 +31,7 @@ public sealed class RemoteCommandService : IDisposable
         // APIs, and Dispose releases it for all three.
         _httpClient = new HttpClient
         {
-            BaseAddress = new Uri("https://app.devicehub.example"),
+            BaseAddress = CloudApiBase.Resolve() ?? new Uri("https://app.devicehub.example"),
             Timeout = TimeSpan.FromSeconds(15)
         };
         _api = new CydaTro.Infrastructure.Networking.CydaTroCommandsApiClient(_httpClient, credentials, signer);

@@ -15,13 +15,16 @@ public sealed class WindowsNetworkProbe : INetworkProbe
     private static readonly HttpClient Http = new(new HttpClientHandler
     { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(6) };
     private readonly string _cloudHost;
+    private readonly Uri _cloudBase;
 
     public const string NcsiUrl = "http://www.msftconnecttest.com/connecttest.txt";
     public const string NcsiBody = "Microsoft Connect Test";
 
-    public WindowsNetworkProbe(string cloudHost = "app.kiosk-cloud.example")
+    /// <summary>An API base, when given, replaces the host and its https scheme (e.g. a local stand-in).</summary>
+    public WindowsNetworkProbe(string cloudHost = "app.kiosk-cloud.example", Uri? cloudBase = null)
     {
-        _cloudHost = cloudHost;
+        _cloudHost = cloudBase?.DnsSafeHost ?? cloudHost;
+        _cloudBase = cloudBase ?? new Uri($"https://{cloudHost}");
     }
 
     // Filter drivers and virtual LAN taps (WFP, QoS, virtual adapters, loopback)
@@ -112,7 +115,7 @@ public sealed class WindowsNetworkProbe : INetworkProbe
         try
         {
             using var res = await Http.GetAsync(
-                $"https://{_cloudHost}/api/public/app-version", cancellationToken);
+                new Uri(_cloudBase, "/api/public/app-version"), cancellationToken);
             return ClassifyCloud((int)res.StatusCode,
                 res.Content.Headers.ContentType?.MediaType);
         }
