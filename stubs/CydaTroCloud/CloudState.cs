@@ -31,6 +31,8 @@ public sealed class Credit(string id, string source, int amountCents, DateTimeOf
     public string? SessionId { get; set; }
 }
 
+public sealed record RemoteView(string Kind, DateTimeOffset EndsAt, string? Endpoint, string? Token);
+
 public sealed record Offer(string Descriptor, string SessionId, string PlanHash, int AmountCents);
 
 public sealed class Intent(string id, Offer offer)
@@ -76,8 +78,8 @@ public sealed class Device(string deviceKey, byte[] publicKey)
     // Config: the operator's document, its version and what the booth acked.
     public int Version { get; private set; } = 1;
     public JsonObject Config { get; set; } = new();
+    /// <summary>The config reply's other top-level fields (printer, experience, lighting, …); patches and design assignments land here.</summary>
     public JsonObject Extras { get; } = new();
-    public JsonObject Settings { get; } = new();
     public string Fingerprint { get; private set; } = "";
     public string? AppliedVersion { get; set; }
     public string? AckStatus { get; set; }
@@ -99,7 +101,15 @@ public sealed class Device(string deviceKey, byte[] publicKey)
     public Dictionary<string, string> Sessions { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, string> Shares { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, string> AiJobs { get; } = new(StringComparer.Ordinal);
-    public long LastFrameSeq { get; set; } = -1;
+    /// <summary>The operator's view lease the remote poll hands out while it lasts, and the commands it hands out once.</summary>
+    public RemoteView? View { get; set; }
+    public Queue<string> RemoteCommands { get; } = new();
+    public string? RemoteRuntime { get; set; }
+    /// <summary>Per view (camera, screen): the last frame's seq, which the booth restarts at 1 for each stream.</summary>
+    public Dictionary<string, JsonObject> Frames { get; } = new(StringComparer.Ordinal);
+    /// <summary>The admin block an operator call sets and lifts.</summary>
+    public bool Blocked { get; set; }
+    public string? BlockScope { get; set; }
     public List<string> ScreenshotRequests { get; } = [];
     public Dictionary<string, JsonObject> Screenshots { get; } = new(StringComparer.Ordinal);
     public JsonArray Templates { get; set; } = [];
@@ -113,7 +123,7 @@ public sealed class Device(string deviceKey, byte[] publicKey)
     public void Touch(bool raise = true)
     {
         if (raise) Version++;
-        var doc = new JsonObject { ["config"] = Config.DeepClone(), ["extras"] = Extras.DeepClone(), ["settings"] = Settings.DeepClone() };
+        var doc = new JsonObject { ["config"] = Config.DeepClone(), ["extras"] = Extras.DeepClone() };
         Fingerprint = Json.Sha256Hex(doc.ToJsonString());
     }
 
@@ -147,9 +157,6 @@ public static class Json
     public static string Sha256Hex(string text) =>
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
 
-    public static string Code(int length)
-    {
-        const string alphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
-        return string.Concat(Enumerable.Range(0, length).Select(_ => alphabet[RandomNumberGenerator.GetInt32(alphabet.Length)]));
-    }
+    public static string Code(int length, string alphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789") =>
+        string.Concat(Enumerable.Range(0, length).Select(_ => alphabet[RandomNumberGenerator.GetInt32(alphabet.Length)]));
 }

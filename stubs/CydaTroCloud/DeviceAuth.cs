@@ -41,7 +41,7 @@ public sealed record DeviceHeaders(string DeviceKey, string Timestamp, string No
     public string Canonical(string method, string path, byte[] body) =>
         string.Join("\n", method.ToUpperInvariant(), path, Timestamp, Nonce, BodySha256(body));
 
-    /// <summary>True when the signature verifies for the request's path, with its query when it has one.</summary>
+    /// <summary>True when the signature verifies over the request's path without its query, as every client signs it.</summary>
     public bool Verify(byte[] publicKey, HttpRequest request, byte[] body)
     {
         byte[] signature;
@@ -52,10 +52,8 @@ public sealed record DeviceHeaders(string DeviceKey, string Timestamp, string No
             key = PublicKey.Import(SignatureAlgorithm.Ed25519, publicKey, KeyBlobFormat.RawPublicKey);
         }
         catch (Exception e) when (e is FormatException or ArgumentException) { return false; }
-        bool Check(string path) => SignatureAlgorithm.Ed25519.Verify(
-            key, Encoding.UTF8.GetBytes(Canonical(request.Method, path, body)), signature);
-        var path = request.Path.Value ?? "";
-        return request.QueryString.HasValue && Check(path + request.QueryString.Value) || Check(path);
+        return SignatureAlgorithm.Ed25519.Verify(
+            key, Encoding.UTF8.GetBytes(Canonical(request.Method, request.Path.Value ?? "", body)), signature);
     }
 
     /// <summary>A 32-byte raw public key from base64url or base64 text, else null.</summary>

@@ -1,6 +1,6 @@
 // A plain stand-in for the CydaTro cloud backend, for local runs and tests: enrollment, the
-// signature check every device call passes, and the config, command, heartbeat, cash-ledger and
-// screen calls. Every reply is computed from what was sent and from the operator calls.
+// signature check every device call passes, and the config, command, heartbeat, cash-ledger,
+// remote and screen calls. Every reply is computed from what was sent and from the operator calls.
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
@@ -111,7 +111,9 @@ public sealed partial class Cloud
         device.AppVersion = Json.Str(body, "app_version")!;
         if (device.Status == "pending" && (device.PairingCode.Length == 0 || now >= device.PairingExpiresAt))
         {
-            device.PairingCode = Json.Code(8);
+            // Six digits, as the pairing screen shows and its QR encodes them; unique among pending booths.
+            do device.PairingCode = Json.Code(6, "0123456789");
+            while (_devices.Values.Any(x => x != device && x.Status == "pending" && x.PairingCode == device.PairingCode));
             device.PairingExpiresAt = now + PairingTtl;
         }
         var pending = device.Status == "pending";
@@ -128,8 +130,8 @@ public sealed partial class Cloud
         });
     }
 
-    private static JsonObject Block(DateTimeOffset now) =>
-        new() { ["blocked"] = false, ["scope"] = null, ["checked_at"] = now };
+    private static JsonObject Block(Device d, DateTimeOffset now) =>
+        new() { ["blocked"] = d.Blocked, ["scope"] = d.Blocked ? d.BlockScope : null, ["checked_at"] = now };
 
     public IResult Heartbeat(Call c)
     {
@@ -142,10 +144,10 @@ public sealed partial class Cloud
         {
             ["ok"] = true,
             ["heartbeat_seconds"] = 30,
-            ["desired_version"] = null,
+            ["desired_version"] = d.Version.ToString(CultureInfo.InvariantCulture),
             ["config_stale"] = applied != d.Version.ToString(CultureInfo.InvariantCulture),
             ["server_time"] = c.Now,
-            ["block"] = Block(c.Now),
+            ["block"] = Block(d, c.Now),
         });
     }
 
@@ -160,8 +162,7 @@ public sealed partial class Cloud
             ["config_fingerprint"] = d.Fingerprint,
             ["apply_status"] = d.AppliedVersion == version ? "applied" : "pending",
             ["issued_at"] = c.Now,
-            ["block"] = Block(c.Now),
-            ["settings"] = d.Settings.DeepClone(),
+            ["block"] = Block(d, c.Now),
         };
         foreach (var (name, value) in d.Extras)
             if (name != "event_id") o[name] = value?.DeepClone();
@@ -214,11 +215,37 @@ public sealed partial class Cloud
         var current = d.Version.ToString(CultureInfo.InvariantCulture);
         if (Json.Str(c.Body, "base_version") != current)
             return Reply(new { status = "conflict", desired_version = current }, 409);
+        if (changes.FirstOrDefault(p => !PatchTargets.ContainsKey(p.Key)) is { Key: { } unknown })
+            return Error(400, "unknown_change", new JsonObject { ["change"] = unknown });
         foreach (var (name, value) in changes)
-            d.Settings[name] = value?.DeepClone();
+        {
+            SetPath(d.Extras, PatchTargets[name], value?.DeepClone());
+            if (name == "lighting_openrgb" && Json.Flag(changes, name)) SetPath(d.Extras, ["lighting", "provider"], "openrgb_sdk");
+        }
         d.Touch();
         d.Patches[changeId] = d.Version.ToString(CultureInfo.InvariantCulture);
         return Reply(new { status = "stored", desired_version = d.Patches[changeId] });
+    }
+
+    /// <summary>Where each change the booth's service menu sends lands in the config reply it reads.</summary>
+    private static readonly Dictionary<string, string[]> PatchTargets = new(StringComparer.Ordinal)
+    {
+        ["print_copies"] = ["printer", "copies"],
+        ["print_cut_mode"] = ["printer", "cut_mode"],
+        ["printer_name"] = ["printer", "selected_name"],
+        ["pay_mode"] = ["experience", "payment", "mode"],
+        ["lighting_openrgb"] = ["lighting", "enabled"],
+    };
+
+    /// <summary>Sets root.a.b.c = value, making the objects on the way.</summary>
+    private static void SetPath(JsonObject root, string[] path, JsonNode? value)
+    {
+        foreach (var name in path[..^1])
+        {
+            if (root[name] is not JsonObject next) root[name] = next = new JsonObject();
+            root = next;
+        }
+        root[path[^1]] = value;
     }
 
     public IResult Commands(Call c)
@@ -348,13 +375,44 @@ public sealed partial class Cloud
         return Reply(new { ok = true, result = error is null ? "stored" : "error_recorded" });
     }
 
+    /// <summary>
+    /// A poll gets the command an operator queued (once) and the view lease while it lasts; a frame
+    /// is taken only for the leased view, numbered from 1 per stream as the booth numbers it.
+    /// </summary>
     public IResult Remote(Call c)
     {
-        if (Json.Str(c.Body, "kind") != "frame") return Error(400, "unsupported_kind");
-        if (Json.Long(c.Body, "seq") is not { } seq || Json.Str(c.Body, "image") is null) return Error(400, "invalid_frame");
-        if (seq <= c.Device.LastFrameSeq) return Reply(new { ok = false, reason = "stale_frame", seq = c.Device.LastFrameSeq });
-        c.Device.LastFrameSeq = seq;
-        return Reply(new { ok = true, frameId = Json.Str(c.Body, "frameId"), seq });
+        var d = c.Device;
+        var view = d.View is { } v && c.Now < v.EndsAt ? v : null;
+        switch (Json.Str(c.Body, "kind"))
+        {
+            case "poll":
+                d.RemoteRuntime = Json.Get(c.Body, "runtime")?.ToJsonString();
+                return Reply(new Dictionary<string, object?>
+                {
+                    ["ok"] = true,
+                    ["command"] = d.RemoteCommands.TryDequeue(out var command) ? command : null,
+                    ["view"] = view is null ? null : new Dictionary<string, object?>
+                    {
+                        ["kind"] = view.Kind, ["endsAt"] = view.EndsAt.ToUnixTimeMilliseconds(),
+                        ["endpoint"] = view.Endpoint, ["token"] = view.Token,
+                    },
+                });
+            case "frame":
+                var kind = Json.Str(c.Body, "view");
+                if (Json.Long(c.Body, "seq") is not { } seq || seq < 1 || Json.Str(c.Body, "image") is not { } image)
+                    return Error(400, "invalid_frame");
+                if (view is null || view.Kind != kind) return Error(409, "no_view");
+                var last = Json.Long(d.Frames.GetValueOrDefault(kind), "seq") ?? 0;
+                if (seq != 1 && seq <= last) return Reply(new { ok = false, reason = "stale_frame", seq = last });
+                d.Frames[kind] = new JsonObject
+                {
+                    ["seq"] = seq, ["frameId"] = Json.Str(c.Body, "frameId"), ["bytes"] = image.Length / 4 * 3,
+                    ["screenshotedAt"] = Json.Long(c.Body, "screenshotedAt"), ["at"] = c.Now,
+                };
+                return Reply(new { ok = true, frameId = Json.Str(c.Body, "frameId"), seq });
+            default:
+                return Error(400, "unsupported_kind");
+        }
     }
 
     public IResult DesignsGet(Call c) => Reply(new JsonObject
@@ -370,7 +428,9 @@ public sealed partial class Cloud
         if (Json.Str(c.Body, "kind") == "assign")
         {
             if (template is null || d.Screens.All(s => Id(s) != Json.Str(c.Body, "screenId"))) return Error(404, "unknown_design");
-            d.Extras["design_assignment"] = new JsonObject { ["screen_id"] = Json.Str(c.Body, "screenId"), ["template_id"] = Id(template) };
+            // The booth reads its start screen and strip from the config's experience.
+            SetPath(d.Extras, ["experience", "screen"], d.Screens.First(s => Id(s) == Json.Str(c.Body, "screenId"))!.DeepClone());
+            SetPath(d.Extras, ["experience", "template"], template.DeepClone());
             d.Touch();
             return Reply(new { status = "stored", desired_version = d.Version.ToString(CultureInfo.InvariantCulture) });
         }
@@ -390,14 +450,28 @@ public sealed partial class Cloud
         return Error(400, "invalid_design_payload");
     }
 
-    /// <summary>The event set holds the current config document as event/config.json, inline since this server speaks plain http.</summary>
+    /// <summary>
+    /// The event set: event/config.json (the booth's identity, config fingerprint and asset_map,
+    /// with the config document) and the tenant's assets under event/assets/. Every file also comes
+    /// inline, since this server speaks plain http and the booth fetches relative asset URLs over https only.
+    /// </summary>
     public IResult OfflineSet(Call c)
     {
         var d = c.Device;
+        var assets = TenantAssets(d.TenantId).DistinctBy(a => a.LocalPath).ToList();
+        var assetMap = new JsonObject();
+        foreach (var asset in TenantAssets(d.TenantId)) assetMap[asset.Source] = "/" + asset.LocalPath;
         var config = Encoding.UTF8.GetBytes(new JsonObject
         {
-            ["config"] = d.Config.DeepClone(), ["extras"] = d.Extras.DeepClone(), ["settings"] = d.Settings.DeepClone(),
+            ["tenant_id"] = d.TenantId, ["device_id"] = d.DeviceId, ["config_fingerprint"] = d.Fingerprint,
+            ["asset_map"] = assetMap, ["config"] = d.Config.DeepClone(), ["extras"] = d.Extras.DeepClone(),
         }.ToJsonString());
+        static Dictionary<string, object?> File(string path, byte[] bytes, string? url) => new()
+        {
+            ["path"] = path, ["size"] = bytes.Length,
+            ["sha256"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)).ToLowerInvariant(),
+            ["url"] = url, ["inline_base64"] = Convert.ToBase64String(bytes),
+        };
         var version = d.Version.ToString(CultureInfo.InvariantCulture);
         return Reply(new Dictionary<string, object?>
         {
@@ -405,15 +479,8 @@ public sealed partial class Cloud
             ["tenant_id"] = d.TenantId, ["device_id"] = d.DeviceId,
             ["event_id"] = Json.Str(d.Extras, "event_id") ?? "event-" + version,
             ["config_fingerprint"] = d.Fingerprint,
-            ["files"] = new[]
-            {
-                new Dictionary<string, object?>
-                {
-                    ["path"] = "event/config.json", ["size"] = config.Length,
-                    ["sha256"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(config)).ToLowerInvariant(),
-                    ["url"] = null, ["inline_base64"] = Convert.ToBase64String(config),
-                },
-            },
+            ["files"] = assets.Select(a => File(a.LocalPath, a.Bytes, a.Source.StartsWith("/api/public/booth/", StringComparison.Ordinal) ? a.Source : null))
+                .Prepend(File("event/config.json", config, null)).ToList(),
         });
     }
 

@@ -1,6 +1,6 @@
 // A plain stand-in for the CydaTro cloud backend, for local runs and tests: the operator calls a
-// test or a developer makes in place of the back office (pairing, config, commands, service PIN,
-// payments) and a read-out of the state. They are unsigned and listen on 127.0.0.1 only.
+// test or a developer makes in place of the back office (pairing, config, commands, remote view,
+// admin block, assets, service PIN, payments) and a read-out of the state. They are unsigned and listen on 127.0.0.1 only.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -47,13 +47,14 @@ public sealed partial class Cloud
 
     public IResult Pair(JsonNode? body)
     {
-        var code = Json.Str(body, "pairing_code")?.Trim().ToUpperInvariant();
+        var code = new string((Json.Str(body, "pairing_code") ?? "").Where(char.IsDigit).ToArray());
         var device = _devices.Values.FirstOrDefault(d => d.Status == "pending" && d.PairingCode == code);
         if (device is null) return Error(404, "unknown_pairing_code");
         if (DateTimeOffset.UtcNow >= device.PairingExpiresAt) return Error(410, "pairing_code_expired");
         device.Status = "enrolled";
         device.DeviceId = Guid.NewGuid().ToString("D");
-        device.TenantId = Json.Str(body, "tenant_id") ?? "tenant-local";
+        // A GUID, as the booth's screen-asset and branding paths name their tenant.
+        device.TenantId = Json.Str(body, "tenant_id") ?? Guid.NewGuid().ToString("D");
         return Reply(new { device_id = device.DeviceId, tenant_id = device.TenantId, enrollment_id = device.EnrollmentId });
     }
 
@@ -154,6 +155,34 @@ public sealed partial class Cloud
         return new { device_id = d.DeviceId, templates = d.Templates.Count, screens = d.Screens.Count };
     });
 
+    /// <summary>
+    /// Queues a command for the booth's remote poll and/or leases a view: view "camera" or "screen"
+    /// for seconds (default 60), with an optional WHIP endpoint and token; end:true ends the lease.
+    /// </summary>
+    public IResult QueueRemote(JsonNode? body)
+    {
+        var command = Json.Str(body, "command");
+        var kind = Json.Str(body, "view");
+        if (command is { Length: 0 } || kind is not (null or "camera" or "screen")) return Error(400, "invalid_remote");
+        return ForTargets(body, d =>
+        {
+            if (command is not null) d.RemoteCommands.Enqueue(command);
+            if (Json.Flag(body, "end")) d.View = null;
+            if (kind is not null)
+                d.View = new RemoteView(kind, DateTimeOffset.UtcNow.AddSeconds(Json.Long(body, "seconds") ?? 60),
+                    Json.Str(body, "endpoint"), Json.Str(body, "token"));
+            return new { device_id = d.DeviceId, queued = d.RemoteCommands.Count, view = d.View?.Kind, ends_at = d.View?.EndsAt };
+        });
+    }
+
+    /// <summary>Sets (blocked:true, with a scope) or lifts the admin block the heartbeat and config replies carry.</summary>
+    public IResult SetBlock(JsonNode? body) => ForTargets(body, d =>
+    {
+        d.Blocked = Json.Flag(body, "blocked");
+        d.BlockScope = d.Blocked ? Json.Str(body, "scope") : null;
+        return new { device_id = d.DeviceId, blocked = d.Blocked, scope = d.BlockScope };
+    });
+
     public IResult State() => Reply(new
     {
         devices = _devices.Values.Select(d => new Dictionary<string, object?>
@@ -163,7 +192,10 @@ public sealed partial class Cloud
             ["device_id"] = d.DeviceId, ["tenant_id"] = d.TenantId, ["app_version"] = d.AppVersion,
             ["last_heartbeat_at"] = d.LastHeartbeatAt,
             ["desired_version"] = d.Version.ToString(CultureInfo.InvariantCulture), ["applied_version"] = d.AppliedVersion,
-            ["ack_status"] = d.AckStatus, ["ack_error"] = d.AckError, ["settings"] = d.Settings.DeepClone(),
+            ["ack_status"] = d.AckStatus, ["ack_error"] = d.AckError, ["extras"] = d.Extras.DeepClone(),
+            ["blocked"] = d.Blocked, ["block_scope"] = d.BlockScope, ["remote_runtime"] = d.RemoteRuntime,
+            ["view"] = d.View is { } v ? new { kind = v.Kind, ends_at = v.EndsAt } : null,
+            ["remote_commands"] = d.RemoteCommands.ToList(), ["frames"] = d.Frames.ToDictionary(f => f.Key, f => f.Value.DeepClone()),
             ["commands"] = d.Commands.Select(x => new { command_id = x.Id, type = x.Type, status = x.StatusAt(DateTimeOffset.UtcNow), error = x.Error, result = x.Result?.DeepClone() }).ToList(),
             ["cash_receipts"] = d.Ledger.Values.Select(r => r.Receipt.DeepClone()).ToList(),
             ["pulses"] = d.Pulses.ToDictionary(p => p.Key, p => p.Value.DeepClone()),

@@ -45,6 +45,9 @@ app.MapGet(device + "offline-set", cloud.Signed(cloud.OfflineSet));
 app.MapPost(device + "recovery-key", cloud.Signed(cloud.RecoveryKey));
 app.MapPost(device + "browser-session", cloud.Signed(cloud.BrowserSession));
 app.MapGet("/checkout/{id}", (string id) => cloud.Checkout(id));
+app.MapGet("/api/public/app-version", cloud.AppVersion);
+app.MapGet("/api/public/booth/screen-asset/{tenant}/{file}", (HttpRequest request, string tenant) => cloud.GetAsset(request, tenant));
+app.MapGet("/api/public/branding/{tenant}", (HttpRequest request, string tenant) => cloud.GetAsset(request, tenant));
 
 app.MapPost("/operator/pair", cloud.Operator(cloud.Pair));
 app.MapPost("/operator/config", cloud.Operator(cloud.SetConfig));
@@ -55,6 +58,9 @@ app.MapPost("/operator/intent-paid", cloud.Operator(cloud.MarkIntentPaid));
 app.MapPost("/operator/nayax", cloud.Operator(cloud.AcceptPulses));
 app.MapPost("/operator/screenshot", cloud.Operator(cloud.RequestScreenshot));
 app.MapPost("/operator/designs", cloud.Operator(cloud.SetDesigns));
+app.MapPost("/operator/remote", cloud.Operator(cloud.QueueRemote));
+app.MapPost("/operator/block", cloud.Operator(cloud.SetBlock));
+app.MapPost("/operator/assets", cloud.Operator(cloud.SetAsset));
 app.MapGet("/operator/state", cloud.Operator(_ => cloud.State()));
 
 app.Run();
