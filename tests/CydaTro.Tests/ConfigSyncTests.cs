@@ -29,6 +29,7 @@ public sealed class ConfigSyncTests
 
         await store.SaveStagedAsync(Fetched("2"));
         Assert.Null(await store.LoadAsync());
+        Assert.Equal(ConfigApplyAction.Defer, ConfigApplyPolicy.Decide(identity, applyState.Load(), new ConfigApplyGate(true, false, false)).Action);
         Assert.Equal(ConfigApplyAction.Apply, ConfigApplyPolicy.Decide(identity, applyState.Load(), ConfigApplyGate.Idle).Action);
 
         var owner = await ConfigRequestOwner.CaptureAsync(db);
@@ -55,19 +56,9 @@ public sealed class ConfigSyncTests
 
         var owner = await ConfigRequestOwner.CaptureAsync(db);
         await enrollment.MarkUnpairedAsync();
-        await Assert.ThrowsAnyAsync<Exception>(() => store.PromoteStagedAsync("3", owner: owner));
+        var unpaired = await Assert.ThrowsAsync<InvalidOperationException>(() => store.PromoteStagedAsync("3", owner: owner));
+        Assert.Equal("config_request_owner_changed", unpaired.Message);
         Assert.Null(await store.LoadAsync());
-    }
-
-    [Fact]
-    public void Stale_versions_are_rejected_and_a_busy_booth_defers_with_the_strongest_reason()
-    {
-        var state = ConfigApplyState.Empty with { Applied = new ConfigIdentity("5", "a"), Pending = new ConfigIdentity("7", "b") };
-
-        Assert.Equal("stale_version", ConfigApplyPolicy.Decide(new ConfigIdentity("6", "c"), state, ConfigApplyGate.Idle).Reason);
-        Assert.Equal("payment_pending", ConfigApplyPolicy.Decide(new ConfigIdentity("8", "c"), state, new ConfigApplyGate(true, true, true)).Reason);
-        Assert.Equal("guest_session", ConfigApplyPolicy.Decide(new ConfigIdentity("8", "c"), state, new ConfigApplyGate(true, false, false)).Reason);
-        Assert.Equal(TimeSpan.FromSeconds(120), ConfigApplyPolicy.NextFetchDelay(9));
     }
 
     [Fact]

@@ -29,9 +29,10 @@ public sealed class RemoteCommandTests
         public Task SaveAsync(RemoteCommandEnvelope c, CancellationToken ct) { Queue[c.CommandId] = c; return Task.CompletedTask; }
         public Task<IReadOnlyList<RemoteCommandEnvelope>> LoadPendingAsync(CancellationToken ct) => Task.FromResult<IReadOnlyList<RemoteCommandEnvelope>>(Queue.Values.ToList());
         public Task RemoveAsync(string id, CancellationToken ct) { Queue.Remove(id); return Task.CompletedTask; }
+        /// <summary>The booth's own classes for these types (BoothWindow.Classify).</summary>
         public RemoteCommandClass Classify(string type) => type switch
         {
-            "screenshot" => RemoteCommandClass.ReadOnly, "printer_test" => RemoteCommandClass.WhenIdle,
+            "camera_recheck" => RemoteCommandClass.Immediate, "print_test" => RemoteCommandClass.WhenIdle,
             "app_restart" or "app_force_restart" => RemoteCommandClass.AppRestart, _ => RemoteCommandClass.Unsupported,
         };
         public Task<RemoteCommandOutcome> ExecuteAsync(RemoteCommandEnvelope c, CancellationToken ct)
@@ -64,7 +65,7 @@ public sealed class RemoteCommandTests
     {
         using var dir = new TempDir();
         var booth = new Booth();
-        booth.Send("c1", "screenshot");
+        booth.Send("c1", "camera_recheck");
         var processor = Processor(booth, dir, Idle);
 
         Assert.Equal(RemoteCycleResult.Processed, await processor.RunOnceAsync(default));
@@ -72,7 +73,7 @@ public sealed class RemoteCommandTests
 
         Assert.Equal(["c1"], booth.Executed);
         var ack = Assert.Single(booth.Acks);
-        Assert.Equal(("done", "screenshot"), (ack.Status, ack.Result!["ran"]?.ToString()));
+        Assert.Equal(("done", "camera_recheck"), (ack.Status, ack.Result!["ran"]?.ToString()));
         Assert.Empty(booth.Queue);
     }
 
@@ -81,10 +82,10 @@ public sealed class RemoteCommandTests
     {
         using var dir = new TempDir();
         var booth = new Booth();
-        booth.Send("w", "screenshot", status: "cancelled");
-        booth.Send("x", "screenshot", ttl: TimeSpan.FromMinutes(-0.5));
-        booth.Send("u", "format_disk");
-        booth.Send("p", "printer_test");
+        booth.Send("w", "camera_recheck", status: "cancelled");
+        booth.Send("x", "camera_recheck", ttl: TimeSpan.FromMinutes(-0.5));
+        booth.Send("u", "screenshot");
+        booth.Send("p", "print_test");
         var processor = Processor(booth, dir, Printing);
 
         await processor.RunOnceAsync(default);
@@ -93,8 +94,8 @@ public sealed class RemoteCommandTests
         var acks = booth.Acks.ToDictionary(a => a.CommandId, a => (a.Status, a.Error));
         Assert.Equal(("failed", "withdrawn_by_server:cancelled"), acks["w"]);
         Assert.Equal(("expired", "command_expired"), acks["x"]);
-        Assert.Equal(("failed", "unsupported:format_disk"), acks["u"]);
-        Assert.Equal("printer_test:print", processor.LastDeferral);
+        Assert.Equal(("failed", "unsupported:screenshot"), acks["u"]);
+        Assert.Equal("print_test:print", processor.LastDeferral);
         Assert.True(booth.Queue.ContainsKey("p"));
     }
 
@@ -103,7 +104,7 @@ public sealed class RemoteCommandTests
     {
         using var dir = new TempDir();
         var booth = new Booth { AckFails = true };
-        booth.Send("c1", "screenshot");
+        booth.Send("c1", "camera_recheck");
         var processor = Processor(booth, dir, Idle);
 
         await processor.RunOnceAsync(default);
