@@ -190,11 +190,11 @@ namespace CydaTro.App
                 if (owner == null)
                 {
                     using var payload = JsonDocument.Parse(item.PayloadJson);
-                    // "session" is checked before "item". GetProperty throws if the chosen element
+                    // "session" is checked before "media". GetProperty throws if the chosen element
                     // has no sessionId.
                     string? sessionId = payload.RootElement.TryGetProperty("session", out var session)
                         ? session.GetProperty("sessionId").GetString()
-                        : payload.RootElement.TryGetProperty("item", out var entry)
+                        : payload.RootElement.TryGetProperty("media", out var entry)
                             ? entry.GetProperty("sessionId").GetString()
                             : null;
                     if (sessionId != null) owner = await new NativeSessionStore(db).UploadOwnerAsync(sessionId, ct);

@@ -413,10 +413,10 @@ public partial class BoothWindow
             ownerElement.ValueKind == System.Text.Json.JsonValueKind.Object
             ? System.Text.Json.JsonSerializer.Deserialize<MediaUploadOwner>(ownerElement, new JsonSerializerOptions(JsonSerializerDefaults.Web))
             : null;
-        // Session payloads carry "session" and media payloads "item"; a present element without
-        // sessionId throws and the caller's catch turns that into false.
+        // Session payloads carry "session", media payloads "media" (MediaHandoffStore's names); a
+        // present element without sessionId throws, and the worker counts that attempt as failed.
         var sessionId = root.TryGetProperty("session", out var compact) ? compact.GetProperty("sessionId").GetString()
-            : root.TryGetProperty("item", out var itemElement) ? itemElement.GetProperty("sessionId").GetString() : null;
+            : root.TryGetProperty("media", out var itemElement) ? itemElement.GetProperty("sessionId").GetString() : null;
         owner ??= sessionId is null ? null
             : await new NativeSessionStore(db).UploadOwnerAsync(sessionId, cancellationToken);
         var enrollment = await new EnrollmentStateStore(db).LoadAsync(cancellationToken);
@@ -436,7 +436,7 @@ public partial class BoothWindow
         {
             return false;
         }
-        var schema = root.TryGetProperty("schema", out var value) ? value.GetString() : null;
+        var schema = root.TryGetProperty("v", out var value) ? value.GetString() : null;
         if (leased.Item.Kind == OutboxItemKind.Session && schema == "session-v1")
         {
             var session = System.Text.Json.JsonSerializer.Deserialize<SessionPayload>(root.GetProperty("session"), new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
@@ -445,7 +445,7 @@ public partial class BoothWindow
         }
         if (leased.Item.Kind == OutboxItemKind.Media && schema == "media-v1")
         {
-            var item = System.Text.Json.JsonSerializer.Deserialize<MediaItemPayload>(root.GetProperty("item"), new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
+            var item = System.Text.Json.JsonSerializer.Deserialize<MediaItemPayload>(root.GetProperty("media"), new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
             var key = MediaHandoffRules.ItemKey(item.SessionId, item.Role, item.Index);
             var remote = await transport.StatusAsync(key, cancellationToken);
             // An upload the server has not finished is never reported as done.
