@@ -48,14 +48,14 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             var http = new HttpClient();
             var transport = new CydaTroMediaApiClient(
                 http,
-                ct => UploadAccessTokenAsync(credentials, ct),
+                ct => LoadDeviceKeyAsync(credentials, ct),
                 new DeviceRequestSigner(AppPaths.DevicePrivateKeyPath, null));
             _uploadOutbox = outbox;
             _handoff = handoff;
             var worker = new MediaUploadWorker(outbox, transport, null, (tag, message) => AppendRuntimeLog($"[{tag}]: " + message), null)
             {
                 ReconcileRemoteAsync = (item, ct) => ReconcileRemoteItemAsync(item, outbox, db, transport, ct),
-                TransportForItem = item => UploadTransportFor(item, http, transport)
+                TransportForItem = item => CreateOwnerBoundTransport(item, credentials, db, http)
             };
             // Assigned last because the unlocked fast path tests only _uploadWorker, so outbox and
             // handoff must already be set when another caller sees it non-null.

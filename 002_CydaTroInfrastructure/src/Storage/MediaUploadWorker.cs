@@ -3,28 +3,20 @@ using CydaTro.Core.Sync;
 
 namespace CydaTro.Infrastructure.Storage;
 
-/// <summary>One send of a leased outbox item: the item as leased and the attempt number it is.</summary>
-public sealed record UploadAttempt(OutboxItem Item, int Attempt);
-
 /// <summary>
 /// Drains the upload outbox. Each pass leases the due rows, confirms rows the server already holds
 /// (reconcile), sends the rest, and records every outcome with OutboxPolicy's retry and park rules.
-/// Items are sent either by a send callback or by the worker itself: session metadata as one post,
-/// media files with the resumable chunk upload.
+/// Session metadata goes as one post, media files with the resumable chunk upload.
 /// </summary>
 public sealed class MediaUploadWorker
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     private readonly OutboxStore _outbox;
-    private readonly IMediaUploadTransport? _transport;
-    private readonly Func<LeasedItem, Task<bool>>? _send;
-    private readonly Func<UploadAttempt, CancellationToken, Task<bool>>? _markSent;
+    private readonly IMediaUploadTransport _transport;
     private readonly Func<Task>? _observeQueue;
     private readonly Func<bool>? _isDiskPressure;
     private readonly Action<string, string>? _log;
-    private readonly Func<string, Task>? _recordHttpResult;
-    private readonly Func<Exception, string>? _remoteCause;
     private readonly SemaphoreSlim _pass = new(1, 1);
     private readonly string _leaseOwner = "upload-" + Guid.NewGuid().ToString("N")[..8];
 
@@ -37,24 +29,6 @@ public sealed class MediaUploadWorker
         _isDiskPressure = isDiskPressure;
         _log = log;
         _observeQueue = observeQueue;
-    }
-
-    /// <summary>The caller sends each item; a confirmed send is marked through <paramref name="markSent"/>.</summary>
-    public MediaUploadWorker(Func<LeasedItem, Task<bool>> send, OutboxStore outbox,
-        Func<UploadAttempt, CancellationToken, Task<bool>> markSent, Func<Task>? observeQueue,
-        Func<bool>? isDiskPressure, Action<string, string>? log,
-        Func<LeasedItem, CancellationToken, Task<bool>>? reconcileRemote, Func<string, Task>? recordHttpResult,
-        Func<Exception, string>? remoteCause)
-    {
-        _send = send;
-        _outbox = outbox;
-        _markSent = markSent;
-        _observeQueue = observeQueue;
-        _isDiskPressure = isDiskPressure;
-        _log = log;
-        ReconcileRemoteAsync = reconcileRemote;
-        _recordHttpResult = recordHttpResult;
-        _remoteCause = remoteCause;
     }
 
     /// <summary>True when the server already holds the item, so it is marked sent without sending.</summary>
@@ -88,9 +62,7 @@ public sealed class MediaUploadWorker
                 var after = OutboxPolicy.AfterAttempt(item.Item, ok, error, DateTimeOffset.UtcNow);
                 // A refusal that retrying cannot change is parked at once; the data stays queued.
                 if (permanent && !ok) after = after with { State = OutboxState.Parked, NextAttemptAt = null };
-                var recorded = ok && _markSent is not null
-                    ? await _markSent(new UploadAttempt(item.Item, after.Attempts), ct)
-                    : await _outbox.CompleteAsync(after, ct);
+                var recorded = await _outbox.CompleteAsync(after, ct);
                 if (ok)
                 {
                     sent++;
@@ -119,12 +91,6 @@ public sealed class MediaUploadWorker
         {
             if (ReconcileRemoteAsync is not null && await ReconcileRemoteAsync(item, ct))
                 return (true, false, null);
-            if (_send is not null)
-            {
-                var ok = await _send(item);
-                await RecordHttpAsync(item);
-                return (ok, false, ok ? null : "send_failed");
-            }
             return await SendAsync(item, ct);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -133,15 +99,16 @@ public sealed class MediaUploadWorker
         }
         catch (Exception ex)
         {
-            return (false, false, _remoteCause?.Invoke(ex) ?? ex.GetType().Name);
+            // The owner-bound transport's refusal keeps its code, which OutboxPolicy reads.
+            return (false, false, ex.Message is OutboxPolicy.MediaOwnerUnavailable or OutboxPolicy.MediaOwnerChanged
+                ? ex.Message : ex.GetType().Name);
         }
     }
 
     /// <summary>Sends the outbox payload: "session-v1" as metadata, "media-v1" as a resumable file upload.</summary>
     private async Task<(bool Ok, bool Permanent, string? Error)> SendAsync(LeasedItem item, CancellationToken ct)
     {
-        var transport = TransportForItem?.Invoke(item) ?? _transport
-            ?? throw new InvalidOperationException("upload_transport_missing");
+        var transport = TransportForItem?.Invoke(item) ?? _transport;
         using var document = JsonDocument.Parse(item.PayloadJson);
         var root = document.RootElement;
         var schema = root.TryGetProperty("v", out var v) ? v.GetString() : null;
@@ -163,18 +130,8 @@ public sealed class MediaUploadWorker
             if (index is null) return (false, true, "no_cloud_slot_for_role");
             var outcome = await ResumableMediaUploader.UploadAsync(media, index,
                 MediaHandoffRules.IsPrimary(media.Role, hasStrip), File.OpenRead, transport, ct);
-            await RecordHttpAsync(item);
             return (outcome.Complete, outcome.Permanent, outcome.Error);
         }
         return (false, true, "not_an_upload_item");
-    }
-
-    /// <summary>Media sends are counted per item key in the sync ledger.</summary>
-    private async Task RecordHttpAsync(LeasedItem item)
-    {
-        if (_recordHttpResult is null || item.Item.Kind != OutboxItemKind.Media) return;
-        using var document = JsonDocument.Parse(item.PayloadJson);
-        if (document.RootElement.TryGetProperty("media", out var m) && m.Deserialize<MediaItemPayload>(Json) is { } media)
-            await _recordHttpResult(MediaHandoffRules.ItemKey(media.SessionId, media.Role, media.Index));
     }
 }
