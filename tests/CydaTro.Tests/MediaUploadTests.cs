@@ -1,4 +1,5 @@
 using CydaTro.Core.Sync;
+using CydaTro.Infrastructure.Storage;
 
 namespace CydaTro.Tests;
 
@@ -8,6 +9,7 @@ public sealed class MediaUploadTests
     private sealed class MediaCloud : IMediaUploadTransport
     {
         public Dictionary<string, MemoryStream> Held { get; } = [];
+        public Dictionary<string, UploadReceipt> Done { get; } = [];
         public List<long> Offsets { get; } = [];
         public int CutAfterChunks { get; set; } = int.MaxValue;
         public Func<MediaChunk, UploadReceipt, UploadReceipt> Receipt { get; set; } = (_, r) => r;
@@ -15,7 +17,8 @@ public sealed class MediaUploadTests
         public bool StatusLost { get; set; }
 
         public Task<RemoteUploadStatus?> StatusAsync(string key, CancellationToken ct) =>
-            Task.FromResult<RemoteUploadStatus?>(new(StatusLost ? 0 : Held.GetValueOrDefault(key)?.Length ?? 0, false));
+            Task.FromResult<RemoteUploadStatus?>(new(StatusLost ? 0 : Held.GetValueOrDefault(key)?.Length ?? 0,
+                Done.TryGetValue(key, out var done), done));
 
         public Task<ChunkResponse> PostChunkAsync(MediaChunk c, CancellationToken ct)
         {
@@ -27,11 +30,12 @@ public sealed class MediaUploadTests
             held.Write(c.Bytes.Span);
             if (held.Length < c.Total) return Task.FromResult(new ChunkResponse(200, held.Length, false, null));
             var sha = MediaHandoffRules.Sha256Hex(held.ToArray());
-            var receipt = Receipt(c, new UploadReceipt(c.Key, c.SessionId, c.Role, int.TryParse(c.Index, out var i) ? i : null, sha, c.Total, c.Primary, null));
+            var receipt = Done[c.Key] = Receipt(c, new UploadReceipt(c.Key, c.SessionId, c.Role, int.TryParse(c.Index, out var i) ? i : null, sha, c.Total, c.Primary, null));
             return Task.FromResult(new ChunkResponse(200, held.Length, true, null, receipt));
         }
 
-        public Task<ChunkResponse> PostSessionAsync(SessionPayload session, CancellationToken ct) => throw new NotSupportedException();
+        public Task<ChunkResponse> PostSessionAsync(SessionPayload session, CancellationToken ct) =>
+            Task.FromResult(new ChunkResponse(200, 0, true, null));
     }
 
     private static (MediaItemPayload Item, byte[] Bytes) Photo(TempDir dir, int size = 5000)
@@ -86,6 +90,31 @@ public sealed class MediaUploadTests
         Assert.Equal((false, "busy"), Permanence(await Upload(item, new MediaCloud { Refuse = _ => new(503, 0, false, "busy") })));
         Assert.Equal((false, "status_429"), Permanence(await Upload(item, new MediaCloud { Refuse = _ => new(429, 0, false, null) })));
         Assert.Equal((true, "local_size_changed"), Permanence(await Upload(item with { Bytes = 4999 }, new MediaCloud())));
+    }
+
+    [Fact]
+    public async Task Rows_the_app_commits_that_the_cloud_already_holds_are_confirmed_without_sending_again()
+    {
+        using var dir = new TempDir();
+        var (item, bytes) = Photo(dir);
+        var cloud = new MediaCloud();
+        await Upload(item, cloud);
+        var sent = cloud.Offsets.Count;
+
+        var outbox = new OutboxStore(new LocalDatabase(dir.File("booth.db")));
+        var handoff = new MediaHandoffStore(outbox, dir.File("sessions"));
+        await handoff.StageAsync("sess-0001", MediaRole.Original, 0, "image/jpeg", bytes, item.Sha256, false);
+        var session = new SessionPayload("sess-0001", "2026-01-01T10:00:00Z", null, 1, 0, "t1", "Strip", 1, "s1", "Plain", "1", "photo");
+        Assert.True((await handoff.CommitAsync(session, [new HandoffItemRef(MediaRole.Original, 0, "image/jpeg", bytes.Length, item.Sha256)],
+            "ABC123", false, default, null, new MediaUploadOwner("tenant-1", "device-1", "enrollment-1"))).Ok);
+        await outbox.EnqueueAsync(OutboxItemKind.Capture, "photo:shot-1", "{}", null);
+
+        var pass = await new MediaUploadWorker(outbox, cloud, null, null, null).RunPassAsync(true);
+
+        Assert.Equal(new UploadPassResult(2, 0, 0, false), pass);
+        Assert.Equal(sent, cloud.Offsets.Count);
+        // The capture row has no sender: it stays queued, untried.
+        Assert.Equal(("Capture", "Pending", 0), (await outbox.ListOpenAsync(10)) is [var open] ? (open.Kind, open.State, open.Attempts) : default);
     }
 
     private static (bool, string?) Permanence(UploadOutcome o) => (o.Permanent, o.Error);

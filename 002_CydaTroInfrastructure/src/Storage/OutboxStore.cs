@@ -246,6 +246,8 @@ public sealed class OutboxStore
             while (await r.ReadAsync(ct))
             {
                 if (!Enum.TryParse(r.GetString(1), out OutboxItemKind kind)) continue;
+                // Capture and audit rows have no sender, so they stay queued outside this (media) lease.
+                if (kind is OutboxItemKind.Capture or OutboxItemKind.Audit) continue;
                 var state = Enum.TryParse(r.GetString(2), out OutboxState s) ? s : OutboxState.Pending;
                 var attempts = r.GetInt32(3);
                 candidates.Add((new OutboxItem
