@@ -113,11 +113,15 @@ namespace CydaTro.App
                 }
             }
             catch { }
+            using var http = new HttpClient();
+            // The app's own bridge counts only when it answers the signed status probe on loopback.
+            bool appBridgeAnswers = _bridge is { } bridge && _bridgeToken is { } token
+                && LocalBridgeStatusProbe.ReadAsync(http, bridge.Port, token, CancellationToken.None).GetAwaiter().GetResult();
             return new SmokeInputs
             {
                 BridgeServiceStatus = ServiceState("CydaTroBridge"),
                 WatchdogServiceStatus = ServiceState("CydaTroWatchdog"),
-                BridgeListening = BridgeServiceListening(BridgePort) || _bridge != null,
+                BridgeListening = BridgeServiceListening(BridgePort) || appBridgeAnswers,
                 SpoolerStatus = spoolerStatus,
                 SelectedQueue = queue,
                 SelectedQueueInstalled = queueInstalled,

@@ -117,6 +117,7 @@ public partial class BoothWindow : IRemoteCommandExecutor
             if (owner.IsCurrentServiceDeviceOperation(fence, false))
                 owner.SetVirtualDisplayButtons(true);
             owner.WriteAppStatus();
+            owner.RefreshToolRegistry(force: true);
         }
     }
 

@@ -76,6 +76,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
         ServiceVirtualDisplayStatusText.Text = "Bezig… (onderhoudsslot actief, geen nieuwe sessies)";
         using CancellationTokenSource cts = new(MaintenanceTicketBroker.DefaultTtl);
         Process? helper = null;
+        var maintenance = new VirtualDisplayMaintenance { owner = this, fence = fence, ticket = ticket, pipeName = pipeName, cts = cts };
         try
         {
             WriteAppStatus();
@@ -85,7 +86,6 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             Task serving = ServeTicketAsync(pipe, ticket, cts.Token);
             string word = action.Value.ToString().ToLowerInvariant();
             // The helper relaunches this executable elevated with --virtual-display.
-            var maintenance = new VirtualDisplayMaintenance { owner = this, fence = fence, ticket = ticket, pipeName = pipeName, cts = cts };
             int exit;
             try { exit = await Task.Run(new HelperLaunch { word = word, maintenance = maintenance }.RunAsync); }
             finally { helper = maintenance.helper; }
@@ -120,16 +120,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             Process? pending = helper;
             if (pending is not null && !pending.HasExited)
             {
-                _ = Task.Run(async () =>
-                {
-                    try { await pending.WaitForExitAsync(); } catch { }
-                    pending.Dispose();
-                    _activity.ExitMaintenance();
-                    _toolMaintenanceLock = false;
-                    if (IsCurrentServiceDeviceOperation(fence)) SetVirtualDisplayButtons(true);
-                    WriteAppStatus();
-                    RefreshToolRegistry(force: true);
-                });
+                _ = new HelperExitWatch { pending = pending, maintenance = maintenance }.WatchAsync();
             }
             else
             {

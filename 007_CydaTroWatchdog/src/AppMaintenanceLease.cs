@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.IO.Pipes;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using CydaTro.Core.Runtime;
 
@@ -24,6 +26,14 @@ internal sealed class AppMaintenanceLease : IDisposable
         try
         {
             await pipe.ConnectAsync(ConnectTimeout, ct);
+            // The pipe server must be the installed app image, not another process serving this pipe name.
+            if (!GetNamedPipeServerProcessId(pipe.SafePipeHandle.DangerousGetHandle(), out var serverPid)
+                || !RemoteMaintenanceGate.IsTrustedAppPath(ImagePath((int)serverPid), AppContext.BaseDirectory,
+                    Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)))
+            {
+                await pipe.DisposeAsync();
+                return (null, "app_untrusted");
+            }
             var request = new RemoteMaintenanceGate.Request(
                 "enter", RemoteMaintenanceGate.PurposeSpoolerRestart, commandId, (int)ttl.TotalSeconds);
             await WriteLineAsync(pipe, RemoteMaintenanceGate.Serialize(request), ct);
@@ -59,6 +69,17 @@ internal sealed class AppMaintenanceLease : IDisposable
         }
         _pipe.Dispose();
     }
+
+    /// <summary>The executable of the process, or null when it is gone or unreadable.</summary>
+    private static string? ImagePath(int pid)
+    {
+        try { using var process = Process.GetProcessById(pid); return process.MainModule?.FileName; }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception) { return null; }
+    }
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool GetNamedPipeServerProcessId(IntPtr pipe, out uint serverProcessId);
 
     /// <summary>One UTF-8 line ended by exactly one "\n".</summary>
     private static async Task WriteLineAsync(Stream pipe, string line, CancellationToken ct)
