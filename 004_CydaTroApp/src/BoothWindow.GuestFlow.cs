@@ -78,7 +78,7 @@ public partial class BoothWindow
             SessionStateText.Text = "Resultaat";
             SetGuestPhase(GuestPhase.Result, 0, null);
             var session = (_nativeAiReview?.Config ?? _config).Experience?.Session;
-            var until = DateTimeOffset.UtcNow.AddMilliseconds(Math.Max(0, session?.CompleteWaitMs ?? session?.CompleteMs ?? 10000));
+            var until = DateTimeOffset.UtcNow.AddMilliseconds(CompletionTiming.Resolve(session?.CompleteWaitMs ?? session?.CompleteMs));
             // The result stays until its time is up or the guest taps "Bewaren"; a new owner ends the wait.
             while (!_resultDismissed && DateTimeOffset.UtcNow < until && ReferenceEquals(owner, _nativeSession))
                 await Task.Delay(100, ct);
