@@ -461,10 +461,12 @@ public partial class BoothWindow : IRemoteCommandExecutor
         var unpairEpoch = EnrollmentStateStore.CurrentUnpairEpoch;
         var startAttempted = false;
         var api = GetNativeSessionApi();
-        // NativeQrMonitor reads the intent, retires a cancelled, expired or reviewed one and reports
-        // a claimable payment. Reads stop for an older generation or after an unpair, and a paid
-        // result is not acted on while a start or admission is running.
-        _ = Task.Run(() => new NativeQrMonitor(api.IntentAsync, Task.Delay).RunAsync(
+        // NativeQrMonitor reads the intent (asking the server to cancel it once the guest has
+        // cancelled), retires a cancelled, expired or reviewed one and reports a claimable payment.
+        // Reads stop for an older generation or after an unpair, and a paid result is not acted on
+        // while a start or admission is running.
+        _ = Task.Run(() => new NativeQrMonitor((intent, ct) => _nativeQrCancelRequested
+            ? api.CancelIntentAsync(intent, ct) : api.IntentAsync(intent, ct), Task.Delay).RunAsync(
             intentId,
             _ => Task.FromResult(generation == _nativeQrGeneration && !lifetime.IsCancellationRequested && unpairEpoch == EnrollmentStateStore.CurrentUnpairEpoch),
             () => !_nativeStarting && !_nativeQrOffering,
