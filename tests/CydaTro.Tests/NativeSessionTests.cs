@@ -1,3 +1,4 @@
+using CydaTro.Core.Sessions;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Storage;
 
@@ -53,6 +54,10 @@ public sealed class NativeSessionTests
         Assert.Equal(("capturing", "credit-1"), (token!.State, token.CreditId));
         var capture = await Shoot(controller, token, dir.File("shot-1.jpg"));
         Assert.Equal(Jpeg.Length, capture.Bytes);
+        // The booth's state machine rests after the capture in the state that "Bewaren" and "Opnieuw" read.
+        var machine = new BoothSessionStateMachine();
+        machine.Start(true); machine.BeginCapture(); machine.CaptureCompleted();
+        Assert.Equal(BoothSessionState.Review, machine.State);
 
         var committed = await Commit(controller, token, capture.Path, dir.File("strip.jpg"));
         Assert.Equal((true, 3), (committed.Ok, committed.Added));

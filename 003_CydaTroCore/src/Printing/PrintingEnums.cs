@@ -248,7 +248,8 @@ public enum SpoolerRestartStatus
 {
     Failed,
     Blocked,
-    Rejected,
+    /// <summary>The watchdog's name for Blocked: the restart was refused before it ran.</summary>
+    Rejected = Blocked,
     Succeeded,
     /// <summary>The App's name for Succeeded.</summary>
     Restarted = Succeeded

@@ -97,14 +97,17 @@ public enum ServiceAction
     ButtonTest, CameraReconnect, DisplaySelect
 }
 
-/// <summary>How the service menu was reached.</summary>
-public enum ServiceMenuAccessOrigin { Local, Kiosk, WebDesktopLocalPin, PinVerified }
+/// <summary>
+/// How the service menu was reached. FromPin grants PinVerified for the keypad and the web kiosk
+/// alike; Local, Kiosk and WebDesktopLocalPin are the App's names for it.
+/// </summary>
+public enum ServiceMenuAccessOrigin { PinVerified, Local = PinVerified, Kiosk = PinVerified, WebDesktopLocalPin = PinVerified }
 
 /// <summary>The idle decision for an open service menu.</summary>
 public enum ServiceMenuIdleAction { Keep, Warn, Close }
 
-/// <summary>Outcome of a service PIN attempt.</summary>
-public enum ServicePinResult { NotConfigured, WrongPin, Locked, Busy, Ok, Open, Opened }
+/// <summary>Outcome of a service PIN attempt. Open and Opened are the App's names for Ok.</summary>
+public enum ServicePinResult { NotConfigured, WrongPin, Locked, Busy, Ok, Open = Ok, Opened = Ok }
 
 /// <summary>A normalized service action outcome.</summary>
 public enum ServiceResultState { Unknown, Pass, Fail, NoGo }

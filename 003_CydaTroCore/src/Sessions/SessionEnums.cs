@@ -2,12 +2,14 @@ namespace CydaTro.Core.Sessions;
 
 /// <summary>
 /// The booth session's state. The state machine runs Idle, Countdown, Capturing, Reviewing and
-/// Completed; the App's guest flow names the paid and review states.
+/// Completed; the App's guest flow names the paid and review states. Review, ReviewReady and
+/// AiReview are the App's names for Reviewing.
 /// </summary>
 public enum BoothSessionState
 {
-    Idle, Countdown, Capturing, Reviewing, Completed, Blocked, Error,
-    CreditSelected, Paying, PayComplete, WaitingForPayment, Paid, Shot, Review, ReviewReady, AiReview,
+    Idle, Countdown, Capturing, Reviewing, Review = Reviewing, ReviewReady = Reviewing, AiReview = Reviewing,
+    Completed, Blocked, Error,
+    CreditSelected, Paying, PayComplete, WaitingForPayment, Paid, Shot,
     Printing, Printed, ShareReady
 }
 
