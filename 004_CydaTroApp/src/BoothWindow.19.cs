@@ -207,7 +207,7 @@ namespace CydaTro.App
                             .OrderBy(i => i.Index)
                             .Select(i => handoff.PathFor(recoverOwner.SessionId, i.Role, i.Index, i.ContentType)));
                         _nativeFilterResults.Clear();
-                        foreach (var item in recovered.Items.Where(i => i.Role == MediaRole.FilterResult && i.Index.HasValue))
+                        foreach (var item in recovered.Items.Where(i => i.Role == MediaRole.Filtered && i.Index.HasValue))
                             _nativeFilterResults[item.Index.Value] = handoff.PathFor(recoverOwner.SessionId, item.Role, item.Index, item.ContentType);
                         // Single throws when the saved items hold no strip or more than one, which
                         // lands in the general catch and shows the start-failure screen.

@@ -326,10 +326,10 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
         {
             AppPaths.EnsureSharedCreated();
             var counts = _outbox?.CountsAsync(CancellationToken.None).GetAwaiter().GetResult();
-            // Failed items count as pending along with Pending, Uploading and Retrying. For
+            // Failed items count as pending along with Pending, Sending and Retrying. For
             // example, 2 pending, 1 retrying and 3 failed gives 6. With no outbox the count is 0.
             _pendingOutboxItems = counts?
-                .Where(item => item.Key is OutboxState.Pending or OutboxState.Uploading
+                .Where(item => item.Key is OutboxState.Pending or OutboxState.Sending
                     or OutboxState.Retrying or OutboxState.Failed)
                 .Sum(item => item.Value) ?? 0;
             if (OnlineEditionOwnsWebcam)

@@ -383,7 +383,7 @@ public partial class BoothWindow : IRemoteCommandExecutor
         if (prepJson is not null)
         {
             var prep = System.Text.Json.JsonSerializer.Deserialize<CydaTro.Infrastructure.Storage.NativePreparation>(prepJson, new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web));
-            if (prep is not null) { var gif = prep.Items.FirstOrDefault(i => i.Role == CydaTro.Core.Sync.MediaRole.AnimationGif); _sessionGifPath = gif is null ? null : handoff.PathFor(owner.SessionId, gif.Role, gif.Index, gif.ContentType); }
+            if (prep is not null) { var gif = prep.Items.FirstOrDefault(i => i.Role == CydaTro.Core.Sync.MediaRole.SessionGif); _sessionGifPath = gif is null ? null : handoff.PathFor(owner.SessionId, gif.Role, gif.Index, gif.ContentType); }
             // Archiving and uploading run only for real sessions, not while a connected smoke
             // report is being collected.
             if (prep is not null && NativeConnectedSmokeReport is null) ArchiveSessionInBackground(handoff, prep.Session, prep.Items, prep.Session.TemplateName);

@@ -31,7 +31,7 @@ public partial class BoothWindow
 
         // Refunds and voids cannot be erased, so they need an explicit Yes; No is the default
         // button.
-        if ((request.Kind == CashEntryKind.RefundOut || request.Kind == CashEntryKind.VoidReceipt) &&
+        if ((request.Kind == CashEntryKind.Refund || request.Kind == CashEntryKind.VoidReceipt) &&
             MessageBox.Show(this,
                 $"{CashBookRules.KindLabel(request.Kind)}: {CashBookRules.FormatMinor(request.AmountMinor, request.Currency)}. " +
                 "Boekingen kunnen niet worden gewist. Doorgaan?",

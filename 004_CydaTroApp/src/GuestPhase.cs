@@ -5,8 +5,9 @@ internal enum GuestPhase
 {
     Idle,
     Attract,
-    Welcome,
     Start,
+    /// <summary>The App's name for Start, the welcome screen.</summary>
+    Welcome = Start,
     Warning,
     Activation,
     WaitingOffline,

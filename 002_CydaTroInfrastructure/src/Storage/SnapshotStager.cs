@@ -4,14 +4,15 @@ namespace CydaTro.Infrastructure.Storage;
 
 /// <summary>
 /// Outcomes of staging a snapshot. A full disk is reported separately from other failures.
+/// Staged and Downloaded are the App's names for Activated, Unchanged for AlreadyCurrent.
 /// </summary>
 public enum SnapshotStageOutcome
 {
     Activated,
-    Staged,
-    Downloaded,
-    Unchanged,
+    Staged = Activated,
+    Downloaded = Activated,
     AlreadyCurrent,
+    Unchanged = AlreadyCurrent,
     Invalid,
     Corrupt,
     DiskFull,

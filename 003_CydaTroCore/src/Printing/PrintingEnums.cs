@@ -100,7 +100,8 @@ public enum PrintJobState
     NoJobCreated,
     Submitted,
     SpooledToWindowsQueue,
-    Queued,
+    /// <summary>PrintQueueRecovery's name for SpooledToWindowsQueue.</summary>
+    Queued = SpooledToWindowsQueue,
     Printing,
     Completed,
     PaperProblem,
@@ -162,23 +163,27 @@ public enum CutRoute
     PrintTicket,
     DriverPaper,
     ManualDriverCut,
-    DriverToggle,
-    TicketInjection,
     Hardware3W7,
     AskPerSession,
     PerJob,
-    Blocked
+    Blocked,
+    /// <summary>The App's names for ManualDriverCut and PrintTicket.</summary>
+    DriverToggle = ManualDriverCut,
+    TicketInjection = PrintTicket
 }
 
-/// <summary>How a model's Windows driver is told to cut.</summary>
+/// <summary>
+/// How a model's Windows driver is told to cut. GuiSelect, ModelPath and None are the service
+/// page's names for DriverAdvancedSetting, DriverPaperName and UnknownDriverMethod.
+/// </summary>
 public enum CutMethod
 {
-    None,
     DriverPaperName,
     DriverAdvancedSetting,
     UnknownDriverMethod,
-    GuiSelect,
-    ModelPath
+    GuiSelect = DriverAdvancedSetting,
+    ModelPath = DriverPaperName,
+    None = UnknownDriverMethod
 }
 
 public enum StripCutEvidence
@@ -241,7 +246,8 @@ public enum SpoolerState
     StartPending,
     StopPending,
     Missing,
-    NotFound
+    /// <summary>The App's name for Missing: no spooler service on this machine.</summary>
+    NotFound = Missing
 }
 
 public enum SpoolerRestartStatus

@@ -1,7 +1,7 @@
 namespace CydaTro.Core.Runtime;
 
-/// <summary>Where a design asset stands locally.</summary>
-public enum AssetState { None, LocalPresent, LocalMissing, RemoteUnchecked, Missing }
+/// <summary>Where a design asset stands locally. Missing is the App's name for LocalMissing.</summary>
+public enum AssetState { None, LocalPresent, LocalMissing, RemoteUnchecked, Missing = LocalMissing }
 
 /// <summary>Preparation state of a candidate design's assets.</summary>
 public enum CandidateAssetState { Unknown, Empty, Preparing, Ready, Failed }
@@ -17,11 +17,14 @@ public enum DependencyState { Unknown, Present, Missing, NotApplicable, Hardware
 /// </summary>
 public enum DeviceRefusalKind { Other, Security, AdminUnpaired, EnrollmentRejected, SecurityRefusal = Security }
 
-/// <summary>What the guest screen shows while the booth starts.</summary>
+/// <summary>
+/// What the guest screen shows while the booth starts. DesignMissing is the App's name for
+/// MissingScreen.
+/// </summary>
 public enum GuestStartupState
 {
     Idle, Hidden, Starting, Preparing, Updating, WaitingForAgent, Ready, ReadyToStart, Temporary,
-    Degraded, DesignMissing, MissingScreen, Unavailable, OutOfService
+    Degraded, MissingScreen, DesignMissing = MissingScreen, Unavailable, OutOfService
 }
 
 /// <summary>The zero value Off does not own the guest.</summary>
@@ -64,8 +67,8 @@ public enum RemoteCycleResult
     Success = Processed, ServerUnpaired = CredentialRevoked, AuthPaused = CredentialRetryable
 }
 
-/// <summary>What the renderer health tracker asks for.</summary>
-public enum RendererAction { None, Recover, RecoverContent }
+/// <summary>What the renderer health tracker asks for. RecoverContent is the App's name for Recover.</summary>
+public enum RendererAction { None, Recover, RecoverContent = Recover }
 
 /// <summary>
 /// The renderer escalation step. DeferReload, KeepErrorLayer and AppRestart are the App's names
@@ -80,8 +83,8 @@ public enum RendererEscalation
 /// <summary>How one renderer probe reply reads.</summary>
 public enum RendererProbeKind { Healthy, Stale, Blank, Malformed, Ignored }
 
-/// <summary>What a probe result led to.</summary>
-public enum RendererProbeOutcome { Ignored, Healthy, Unhealthy, Stale, Recover, RecoverContent }
+/// <summary>What a probe result led to. RecoverContent is the App's name for Recover.</summary>
+public enum RendererProbeOutcome { Ignored, Healthy, Unhealthy, Stale, Recover, RecoverContent = Recover }
 
 /// <summary>A platform capability a service action relies on.</summary>
 public enum BoothCapability { None, LocalBridge, OrientationLock, CameraCapture, CameraLiveView, Printing, PaymentPulse }
