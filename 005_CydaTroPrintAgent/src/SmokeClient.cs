@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO.Pipes;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using CydaTro.App;
 using CydaTro.Core.Printing;
 using CydaTro.Core.Printing.Agent;
@@ -109,7 +110,7 @@ internal static class SmokeClient
             Step("unknown_queue_not_prepared", unknown.Message == "not_prepared", unknown);
 
             var jobRead = client.ReadJob(facts!.Name, started);
-            Step("job_status_exact", jobRead.Kind is SpoolerJobReadKind.Found or SpoolerJobReadKind.NotFound, jobRead);
+            Step("job_status_exact", jobRead.Kind == SpoolerJobReadKind.Found, jobRead);
 
             // Solo UNA instancia del agente; se excluye el proceso actual.
             var all = Process.GetProcessesByName("CydaTro.PrintAgent").Where(p => p.Id != Environment.ProcessId).ToArray();
@@ -122,7 +123,7 @@ internal static class SmokeClient
         // The report is written even after an exception, so the caller always gets a file.
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(reportPath))!);
         await File.WriteAllTextAsync(reportPath,
-            JsonSerializer.Serialize(new { failure, steps }, new JsonSerializerOptions { WriteIndented = true })).ConfigureAwait(false);
+            JsonSerializer.Serialize(new { failure, steps }, new JsonSerializerOptions { WriteIndented = true, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals })).ConfigureAwait(false);
         // The exit code is 0 only when no step failed.
         return failure is null ? 0 : 1;
     }
