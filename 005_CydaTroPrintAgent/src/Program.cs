@@ -36,6 +36,7 @@ internal static class Program
             Spooler = new WindowsPrintSpooler(new WindowsPhotoPrinter()),
             Paths = new AgentSpoolPaths(AppPaths.PrintSpoolDirectory),
             PayloadFactory = PrintAgentPayloads.FromAgent,
+            Log = Log,
         });
         _ = facts.RefreshInBackground();
 
@@ -46,6 +47,19 @@ internal static class Program
             catch (IOException) { await pipe.DisposeAsync().ConfigureAwait(false); continue; }
             // Each connection is served on its own, so health and prepare answer during a print.
             _ = ServeAsync(server, pipe);
+        }
+    }
+
+    /// <summary>Appends to the agent's log beside the app's; a failed write never stops a print.</summary>
+    private static void Log(string message)
+    {
+        try
+        {
+            Directory.CreateDirectory(AppPaths.LogsDirectory);
+            File.AppendAllText(Path.Combine(AppPaths.LogsDirectory, "print-agent.log"), $"{DateTimeOffset.UtcNow:O} {message}{Environment.NewLine}");
+        }
+        catch
+        {
         }
     }
 
