@@ -41,7 +41,7 @@ internal static class PinnedInstaller
                 }
                 return true;
             }
-            catch (Exception ex) when (ex is HttpRequestException or IOException or TaskCanceledException)
+            catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidDataException or TaskCanceledException)
             {
                 log($"  {url}: {ex.Message}");
             }
