@@ -4,7 +4,12 @@ using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Windows;
+using CydaTro.Core.Cameras;
+using CydaTro.Core.CashBook;
+using CydaTro.Core.Offline;
+using CydaTro.Core.Operator;
 using CydaTro.Core.Runtime;
+using CydaTro.Core.Tools;
 using CydaTro.Hardware.Identity;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Security;
@@ -290,7 +295,7 @@ public partial class App : Application
         }
         if (preflight?.Outcome is StartupPreflightOutcome.StartLocalFirstOffline or StartupPreflightOutcome.StartLocalFirstServerRefused)
         {
-            var local = preflight!.State ?? await store.LoadAsync(ct);
+            var local = preflight!.State ?? await coordinator.LoadLocalAsync(ct);
             var cached = await configStore.LoadAsync(ct);
             if (cached is not null && StartupConfigPolicy.StartLocalFirst(local?.Status, true))
             {
@@ -316,7 +321,7 @@ public partial class App : Application
                 {
                     // The server went away after the preflight: an enrolled booth with a cached
                     // configuration still starts local-first.
-                    if (StartupConfigPolicy.StartLocalFirst(state.Status, true) && await configStore.LoadAsync(ct) is { } cached)
+                    if (ServerUnpairPolicy.MayStartLocalFirst(state.Status) && await configStore.LoadAsync(ct) is { } cached)
                     {
                         HandOver(pairing, cached, null, configApi, credentials, signer, configStore, database);
                         return;
@@ -350,7 +355,7 @@ public partial class App : Application
             catch (Exception error) when (!ct.IsCancellationRequested)
             {
                 trace.Fail("enrollment_retry", error);
-                pairing.ShowOffline(await store.LoadAsync(ct));
+                pairing.ShowOffline(await coordinator.LoadLocalAsync(ct));
             }
             await Task.WhenAny(pairing.WaitForRetryRequestAsync(ct), Task.Delay(delay, ct));
         }
@@ -448,8 +453,10 @@ public partial class App : Application
                     AppVersion = GetAppVersion(),
                     UptimeSeconds = (long)(DateTimeOffset.UtcNow - started).TotalSeconds,
                     Network = { ["transport_unavailable"] = sync.TransportUnavailable },
-                    Hardware = { ["camera"] = camera },
-                    Storage = { ["local_guest"] = localGuest },
+                    Hardware = { ["camera"] = camera, ["camera_telemetry"] = CameraTelemetry.Current?.ToTelemetry(),
+                        ["external_devices"] = ExternalDeviceTelemetry.ToTelemetry(), ["operator"] = BoothOperatorStatus.Current?.ToTelemetry() },
+                    Storage = { ["local_guest"] = localGuest, ["cash_sync"] = CashSyncStatus.Current?.ToTelemetry(),
+                        ["offline_prepare"] = OfflinePrepareState.Heartbeat() },
                     Queue = new DeviceHeartbeatQueue { Pending = nayax.Pending, Parked = nayax.Unresolved },
                     Errors = nayax.BlockedReason is { } blocked ? [blocked] : [],
                     Config = new DeviceHeartbeatConfig
