@@ -220,7 +220,7 @@ public partial class BoothWindow
         {
             var pixels = new byte[width * height * 4];
             foreground.CopyPixels(pixels, width * 4, 0);
-            var mask = PersonMask.AlphaAt(session.Snapshot.Segmenter.Run(PersonMask.BuildInput(pixels, width, height, false), false),
+            var mask = PersonMask.FullAlpha(session.Snapshot.Segmenter.Run(PersonMask.BuildInput(pixels, width, height, false), false),
                 width, height, session.Choice.MaskAdjust, session.Choice.EdgeRefine);
             var composed = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null,
                 PersonMask.Composite(pixels, background, mask, width, height), width * 4);

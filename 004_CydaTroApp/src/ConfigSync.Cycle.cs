@@ -95,6 +95,8 @@ internal sealed partial class ConfigSync
         var previous = await _store.LoadAsync(ct);
         var payload = PayloadOf(response);
         var stateBefore = State;
+        // The fence holds new starts and payment recovery ("config_switching") while the switch is staged.
+        _window.ConfigFence.Begin();
         try
         {
             await _store.SaveStagedAsync(response, ct);
@@ -108,7 +110,8 @@ internal sealed partial class ConfigSync
                 PendingReason = null,
                 LastError = null
             });
-            await _window.Dispatcher.InvokeAsync(() => _window.ApplyRemoteConfig(applied));
+            // The fence opens in the same UI turn that applies the config, so the refresh it runs sees it open.
+            await _window.Dispatcher.InvokeAsync(() => { _window.ConfigFence.End(); _window.ApplyRemoteConfig(applied); });
             if (EventRestartPolicy.RestartForGuestContent(previous?.GuestJson, applied.GuestJson))
             {
                 // A native guest picks up a new event or design only through a restart; the online
@@ -129,6 +132,7 @@ internal sealed partial class ConfigSync
             await SendPendingAsync(response, "apply_failed", ct);
             return Outcome("failed", trigger, identity, "apply_failed");
         }
+        finally { _window.ConfigFence.End(); }
         return await FinishAppliedAsync(response, identity, trigger, ct);
     }
 }
