@@ -401,8 +401,10 @@ public partial class BoothWindow : IRemoteCommandExecutor
             {
                 try
                 {
-                    // The share link is reserved for the committed session; its code becomes the QR.
-                    var share = await controller.ResultAsync(owner, _remoteCommandLifetime.Token);
+                    // The share link is reserved for the committed session, with the shared retry policy; its code becomes the QR.
+                    var share = await NativeResultReservation.RunAsync(ct => controller.ResultAsync(owner, ct), () => ReferenceEquals(owner, _nativeSession),
+                        error => AppendRuntimeLog($"Sessie-QR reserveren mislukt: {error.GetType().Name}"), _remoteCommandLifetime.Token)
+                        ?? throw new InvalidOperationException("native_share_unreserved");
                     var qr = NativeShareBaseUrl + (share.Code ?? throw new InvalidOperationException("native_share_code_missing"));
                     if (epoch != EnrollmentStateStore.CurrentUnpairEpoch || _remoteCommandLifetime.IsCancellationRequested || !ReferenceEquals(owner, _nativeSession)) return;
                     await Dispatcher.InvokeAsync(() =>
