@@ -364,7 +364,8 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
     // Virtual background.
     private VbSnapshot? _vbReady;
     private VbSession? _vbSession;
-    private VbSession? _vbCoverSession;
+    // The live preview composes over the current session's background, so its errors go to that session.
+    private VbSession? _vbCoverSession => _vbSession;
     private VbPreviewContext? _vbPreviewContext;
     private LatestFramePublisher<VbPreviewContext, byte[], BitmapSource>? _vbFramePublisher;
     private readonly Dictionary<string, string> _vbDerivatives = new();
