@@ -65,6 +65,9 @@ public sealed class NativeSessionTests
         Assert.True((await Commit(controller, token, capture.Path, dir.File("strip.jpg"))).Duplicate);
 
         Assert.Equal("ABC123", (await controller.ResultAsync(token)).Code);
+        // A free session still capturing is handed back; the check reads the outbox table OutboxStore writes.
+        var sessions = new NativeSessionStore(new LocalDatabase(dir.File("booth.db")));
+        Assert.True(await sessions.RestoreOwnedUncommittedAsync(await sessions.AdmitAsync(Scope, paid: false)));
     }
 
     [Fact]

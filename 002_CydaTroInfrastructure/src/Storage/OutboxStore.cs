@@ -38,7 +38,7 @@ public sealed class OutboxStore
         await using var q = c.CreateCommand();
         q.CommandText =
             """
-            CREATE TABLE IF NOT EXISTS outbox_items
+            CREATE TABLE IF NOT EXISTS outbox
             (
                 id INTEGER PRIMARY KEY AUTOINCREMENT,
                 kind TEXT NOT NULL,
@@ -54,7 +54,7 @@ public sealed class OutboxStore
                 created_utc TEXT NOT NULL,
                 updated_utc TEXT NOT NULL
             );
-            CREATE INDEX IF NOT EXISTS ix_outbox_items_state ON outbox_items(state);
+            CREATE INDEX IF NOT EXISTS ix_outbox_items_state ON outbox(state);
             """;
         await q.ExecuteNonQueryAsync(ct);
     }
@@ -89,7 +89,7 @@ public sealed class OutboxStore
             q.Transaction = tx;
             q.CommandText =
                 """
-                INSERT INTO outbox_items (kind, key, payload_json, file_path, file_sha256, session_id, slot, state, attempts, created_utc, updated_utc)
+                INSERT INTO outbox (kind, key, payload_json, file_path, file_sha256, session_id, slot, state, attempts, created_utc, updated_utc)
                 VALUES ($kind, $key, $payload, $file, $sha, $session, $slot, $state, 0, $now, $now);
                 """;
             q.Parameters.AddWithValue("$kind", entry.Kind.ToString());
@@ -119,7 +119,7 @@ public sealed class OutboxStore
     {
         await using var q = c.CreateCommand();
         q.Transaction = tx;
-        q.CommandText = "SELECT payload_json FROM outbox_items WHERE key = $key;";
+        q.CommandText = "SELECT payload_json FROM outbox WHERE key = $key;";
         q.Parameters.AddWithValue("$key", key);
         return await q.ExecuteScalarAsync(ct) as string;
     }
@@ -130,7 +130,7 @@ public sealed class OutboxStore
         await InitializeAsync(ct);
         await using var c = await _database.OpenConnectionAsync(ct);
         await using var q = c.CreateCommand();
-        q.CommandText = "SELECT state, COUNT(*) FROM outbox_items GROUP BY state;";
+        q.CommandText = "SELECT state, COUNT(*) FROM outbox GROUP BY state;";
         var counts = new Dictionary<OutboxState, int>();
         await using var r = await q.ExecuteReaderAsync(ct);
         while (await r.ReadAsync(ct))
@@ -147,7 +147,7 @@ public sealed class OutboxStore
         q.CommandText =
             """
             SELECT id, kind, key, state, attempts, last_error, created_utc, session_id, slot
-            FROM outbox_items WHERE state NOT IN ($done1, $done2) ORDER BY id LIMIT $limit;
+            FROM outbox WHERE state NOT IN ($done1, $done2) ORDER BY id LIMIT $limit;
             """;
         q.Parameters.AddWithValue("$done1", Done[0]);
         q.Parameters.AddWithValue("$done2", Done[1]);
@@ -169,7 +169,7 @@ public sealed class OutboxStore
         await using var q = c.CreateCommand();
         q.CommandText =
             """
-            UPDATE outbox_items SET state = $pending, attempts = 0, updated_utc = $now
+            UPDATE outbox SET state = $pending, attempts = 0, updated_utc = $now
             WHERE state NOT IN ($pending, $done1, $done2, $flight1, $flight2);
             """;
         AddStates(q);
@@ -188,7 +188,7 @@ public sealed class OutboxStore
         var due = new List<long>();
         await using (var q = c.CreateCommand())
         {
-            q.CommandText = "SELECT id, last_error, updated_utc FROM outbox_items WHERE state = $parked;";
+            q.CommandText = "SELECT id, last_error, updated_utc FROM outbox WHERE state = $parked;";
             q.Parameters.AddWithValue("$parked", Parked);
             await using var r = await q.ExecuteReaderAsync(ct);
             while (await r.ReadAsync(ct))
@@ -200,7 +200,7 @@ public sealed class OutboxStore
         foreach (var id in due)
         {
             await using var u = c.CreateCommand();
-            u.CommandText = "UPDATE outbox_items SET state = $pending, attempts = 0, updated_utc = $now WHERE id = $id AND state = $parked;";
+            u.CommandText = "UPDATE outbox SET state = $pending, attempts = 0, updated_utc = $now WHERE id = $id AND state = $parked;";
             u.Parameters.AddWithValue("$pending", Pending);
             u.Parameters.AddWithValue("$parked", Parked);
             u.Parameters.AddWithValue("$now", now.ToString("O"));
@@ -216,7 +216,7 @@ public sealed class OutboxStore
         await InitializeAsync(ct);
         await using var c = await _database.OpenConnectionAsync(ct);
         await using var q = c.CreateCommand();
-        q.CommandText = "UPDATE outbox_items SET state = $pending, updated_utc = $now WHERE state IN ($flight1, $flight2);";
+        q.CommandText = "UPDATE outbox SET state = $pending, updated_utc = $now WHERE state IN ($flight1, $flight2);";
         AddStates(q);
         q.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToString("O"));
         return await q.ExecuteNonQueryAsync(ct);
@@ -238,7 +238,7 @@ public sealed class OutboxStore
             q.CommandText =
                 """
                 SELECT id, kind, state, attempts, last_error, updated_utc, payload_json
-                FROM outbox_items WHERE state NOT IN ($done1, $done2, $flight1, $flight2, $parked) ORDER BY id;
+                FROM outbox WHERE state NOT IN ($done1, $done2, $flight1, $flight2, $parked) ORDER BY id;
                 """;
             AddStates(q);
             q.Parameters.AddWithValue("$parked", Parked);
@@ -271,7 +271,7 @@ public sealed class OutboxStore
                 continue;
             }
             await using var u = c.CreateCommand();
-            u.CommandText = "UPDATE outbox_items SET state = $next, updated_utc = $now WHERE id = $id AND state = $stored;";
+            u.CommandText = "UPDATE outbox SET state = $next, updated_utc = $now WHERE id = $id AND state = $stored;";
             u.Parameters.AddWithValue("$next", decision.Send ? OutboxState.Sending.ToString() : Parked);
             // A parked row keeps its last change time, which the automatic parked retry counts from.
             u.Parameters.AddWithValue("$now", now.ToString("O"));
@@ -294,7 +294,7 @@ public sealed class OutboxStore
         await using var q = c.CreateCommand();
         q.CommandText =
             """
-            UPDATE outbox_items SET state = $state, attempts = $attempts, last_error = $error, updated_utc = $now
+            UPDATE outbox SET state = $state, attempts = $attempts, last_error = $error, updated_utc = $now
             WHERE id = $id AND state IN ($flight1, $flight2);
             """;
         AddStates(q);
@@ -312,7 +312,7 @@ public sealed class OutboxStore
         await InitializeAsync(ct);
         await using var c = await _database.OpenConnectionAsync(ct);
         await using var q = c.CreateCommand();
-        q.CommandText = "SELECT COUNT(*) FROM outbox_items WHERE session_id = $session AND slot = $slot;";
+        q.CommandText = "SELECT COUNT(*) FROM outbox WHERE session_id = $session AND slot = $slot;";
         q.Parameters.AddWithValue("$session", sessionId);
         q.Parameters.AddWithValue("$slot", "strip");
         return Convert.ToInt64(await q.ExecuteScalarAsync(ct)) > 0;
