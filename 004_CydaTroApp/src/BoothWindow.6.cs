@@ -217,7 +217,7 @@ public partial class BoothWindow : IRemoteCommandExecutor
   window.chrome.webview.addEventListener('message', event => {
     const data = event.data || {};
     const resolve = pending.get(data.id);
-    if (resolve) { pending.delete(data.id); resolve(data.payload || {}); }
+    if (resolve) { pending.delete(data.id); resolve(data.result || {}); }
   });
   const call = (method, params) => new Promise(resolve => {
     const id = (crypto.randomUUID && crypto.randomUUID()) || String(Math.random());
@@ -290,8 +290,8 @@ public partial class BoothWindow : IRemoteCommandExecutor
       const result = await call('devices');
       const camera = dslrOf(result);
       return camera
-        ? { ok: true, model: camera.name, backend: 'digicamcontrol', hardwareState: result.hardwareState || null }
-        : { ok: false, backend: null, hardwareState: result.hardwareState || null,
+        ? { ok: true, model: camera.name, backend: 'digicamcontrol', hardwareState: result.fastDslrHardwareState || null }
+        : { ok: false, backend: null, hardwareState: result.fastDslrHardwareState || null,
             error: result.reason || 'Geen bevestigde spiegelreflex gevonden' };
     },
     capture: async options => {
@@ -307,7 +307,7 @@ public partial class BoothWindow : IRemoteCommandExecutor
         supported: Boolean(camera),
         backend: camera ? 'digicamcontrol' : null,
         busy: false,
-        hardwareState: result.hardwareState || null,
+        hardwareState: result.fastDslrHardwareState || null,
         lastOkAt: camera ? (camera.detectedAt || null) : null,
         lastError: camera ? null : (result.reason || 'dslr_not_found')
       };
@@ -317,7 +317,7 @@ public partial class BoothWindow : IRemoteCommandExecutor
         ready: Boolean(state && state.ready),
         label: (state && state.label) || ''
       });
-      return result.ok === true;
+      return result.accepted === true;
     }
   };
   window.photodesk.printers = async () => {
@@ -354,9 +354,9 @@ public partial class BoothWindow : IRemoteCommandExecutor
     // door de spooler, geen bewijs van een fysieke afdruk.
     const state = result.state
       || (result.reason === 'bridge_timeout' ? 'uncertain' : (result.ok === true ? 'submitted' : 'rejected'));
-    return result.ok === true
+    return result.success === true
       ? { ok: true, jobId: result.jobId == null ? null : String(result.jobId), state,
-          printerName: result.printerName || null, duplicate: result.duplicate === true }
+          printerName: result.printer || null, duplicate: result.duplicate === true }
       : { ok: false, error: result.reason || 'print_failed', state, duplicate: result.duplicate === true };
   };
   window.cydatro = window.cydatro || {};
@@ -368,10 +368,10 @@ public partial class BoothWindow : IRemoteCommandExecutor
         installed: result.ok === true,
         // Softwareversie van de app (buildmetadata), los van het confignummer.
         agent_version: result.appVersion || null,
-        config_version: result.configVersion || null,
+        config_version: result.currentVersion || null,
         last_heartbeat_at_ms: Date.parse(result.at || '') || null,
-        public_device_id: result.publicDeviceId || null,
-        hardware_test_passed: result.hardwareTestPassed === true,
+        public_device_id: result.deviceId || null,
+        hardware_test_passed: result.hardwareTestedPassed === true,
         camera_ready: result.cameraReady === true,
         printer_ready: result.printerReady === true,
         last_event: result.lastEvent || null,
@@ -403,7 +403,7 @@ public partial class BoothWindow : IRemoteCommandExecutor
      try {
        const result = await call('status');
        const proof = result.browserSession;
-       if (!result.publicDeviceId) return { ok: false, status: null, reason: 'not_enrolled' };
+       if (!result.deviceId) return { ok: false, status: null, reason: 'not_enrolled' };
        if (!proof || !proof.signature) return { ok: false, status: null, reason: 'no_proof' };
        const response = await fetch(proof.path, {
          method: 'POST',
@@ -426,10 +426,10 @@ public partial class BoothWindow : IRemoteCommandExecutor
        // De app kent uit enrollment de interne rij-ID; de server geeft
        // het publieke ID (device_id) en dezelfde rij-ID (device_row_id),
        // beide afgeleid van onze ondertekende sleutel.
-       if (session.device_id !== result.publicDeviceId && session.device_row_id !== result.publicDeviceId)
+       if (session.device_id !== result.deviceId && session.device_row_id !== result.deviceId)
          return { ok: false, status: 409, reason: 'device_mismatch' };
        localStorage.setItem('booth:device-id', session.device_id);
-       localStorage.setItem('booth:hardware-id', `native:${result.publicDeviceId}`);
+       localStorage.setItem('booth:hardware-id', `native:${result.deviceId}`);
        return { ok: true, status: response.status, deviceId: session.device_id };
      } catch (e) {
        return { ok: false, status: null, reason: 'network' };
