@@ -364,8 +364,8 @@ public partial class BoothWindow : IRemoteCommandExecutor
     status: async () => {
       const result = await call('status');
       return {
-        ok: result.ok === true,
-        installed: result.ok === true,
+        ok: result.authorized === true,
+        installed: result.authorized === true,
         // Softwareversie van de app (buildmetadata), los van het confignummer.
         agent_version: result.appVersion || null,
         config_version: result.currentVersion || null,
