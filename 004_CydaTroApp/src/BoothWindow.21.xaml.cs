@@ -292,7 +292,8 @@ namespace CydaTro.App; public partial class BoothWindow : IRemoteCommandExecutor
      _remoteCommandService.RunAsync(_remoteCommandLifetime.Token);
      await StartLocalRuntimeAsync(_remoteCommandLifetime.Token);
      await StartOnlineKioskAsync();
-     ApplyRemoteConfig(_config);
+     // Applied once as a synced config is; only a server answer marks it confirmed, so the start keeps the confirmation it had.
+     var confirmed=_configConfirmedAtUtc;ApplyRemoteConfig(_config);_configConfirmedAtUtc=confirmed;
      Focus();
      try
      {

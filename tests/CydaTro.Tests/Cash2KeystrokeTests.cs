@@ -7,7 +7,7 @@ namespace CydaTro.Tests;
 public sealed class Cash2KeystrokeTests
 {
     [Fact]
-    public async Task The_vendor_program_starts_and_a_key_on_a_ready_booth_books_one_receipt_at_the_price_for_its_owner()
+    public async Task The_vendor_exe_is_picked_and_a_key_on_a_ready_booth_books_one_receipt_at_the_price_for_its_owner()
     {
         Assert.Equal("/ci2/ci2.exe", Ci2KeystrokeProgram.PickExecutable(["/ci2/keystroke_setup.exe", "/ci2/ci2.exe"]));
         Assert.False(Ci2KeystrokeProgram.ShouldLaunchPinned(true, false, "/ci2/ci2.exe", false, null, DateTimeOffset.UtcNow, 0));

@@ -41,6 +41,7 @@ public sealed class ConfigSyncTests
         Assert.Equal(ConfigApplyAction.AckOnly, ConfigApplyPolicy.Decide(identity, applyState.Load(), ConfigApplyGate.Idle).Action);
         applyState.Save(applyState.Load() with { Acked = identity });
         Assert.Equal(ConfigApplyAction.None, ConfigApplyPolicy.Decide(identity, applyState.Load(), new ConfigApplyGate(true, true, true)).Action);
+        Assert.Equal("stale_version", ConfigApplyPolicy.Decide(new ConfigIdentity("1", "fp1"), applyState.Load(), ConfigApplyGate.Idle).Reason);
     }
 
     [Fact]

@@ -17,5 +17,7 @@ public sealed class PrintSettingsTests
         string[] papers = ["(6x4)", "(6x8)"];
         Assert.Equal(CutCapabilityResolver.ReasonSettingUnconfirmed, CutCapabilityResolver.Resolve(model, papers, "split", true, null, false).BlockReason);
         Assert.Equal(CutRoute.ManualDriverCut, CutCapabilityResolver.Resolve(model, papers, "split", true, null, true).Route);
+        Assert.Equal(CutCapabilityResolver.ReasonCutPaperMissing, CutCapabilityResolver.Resolve(model, ["(6x4)"], "split", false, "2x6 cut", true).BlockReason);
+        Assert.Equal(CutCapabilityResolver.ReasonUnknownPrinter, CutCapabilityResolver.Resolve(null, ["A4"], "split", false, null, true).BlockReason);
     }
 }

@@ -54,7 +54,7 @@ public sealed class OutboxStore
                 created_utc TEXT NOT NULL,
                 updated_utc TEXT NOT NULL
             );
-            CREATE INDEX IF NOT EXISTS ix_outbox_items_state ON outbox(state);
+            CREATE INDEX IF NOT EXISTS ix_outbox_state ON outbox(state);
             """;
         await q.ExecuteNonQueryAsync(ct);
     }
