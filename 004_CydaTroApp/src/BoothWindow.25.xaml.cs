@@ -36,7 +36,7 @@ namespace CydaTro.App
                     // The first claim reports "recorded" and every repeat reports "replayed". Both
                     // return the same Credit and 500 cents, so a retried claim looks idempotent to
                     // the caller.
-                    reply = new { ok = true, credit_id = Credit, status = Claims == 1 ? "recorded" : "replayed", amount_cents = 500 };
+                    reply = new { ok = true, credit_id = Credit, start_idempotency = Claims == 1 ? "recorded" : "replayed", amount_cents = 500 };
                 }
                 else if (path == "/api/public/booth/device/payment/intent/")
                 {
@@ -44,19 +44,19 @@ namespace CydaTro.App
                     reply = new
                     {
                         ok = true,
-                        intent_id = Intent,
+                        intentId = Intent,
                         paid = !PaymentOpen,
-                        claim = PaymentOpen ? "none" : PaymentHeld ? "held" : "claimable",
+                        creditState = PaymentOpen ? "none" : PaymentHeld ? "held" : "claimable",
                         status = PaymentOpen ? "open" : "paid",
-                        amount_cents = 500,
-                        checkout_url = "https://synthetic.invalid/checkout"
+                        amountCents = 500,
+                        checkoutUrl = "https://synthetic.invalid/checkout"
                     };
                 }
                 else if (path == "/api/public/booth/device/session")
                 {
                     using JsonDocument doc = JsonDocument.Parse(body);
                     JsonElement root = doc.RootElement;
-                    if (root.TryGetProperty("prepare_guest", out _))
+                    if (!root.TryGetProperty("start_key", out _) && root.TryGetProperty("plan", out JsonElement plan))
                     {
                         Preparations++;
                         // The flag is one-shot: only the next preparation gets a 409 and the retry
@@ -69,7 +69,7 @@ namespace CydaTro.App
                                 Content = new StringContent("{\"error\":\"native_choice_config_changed\"}", Encoding.UTF8, "application/json")
                             };
                         }
-                        reply = new { ok = true, descriptor_id = root.GetProperty("guest_plan").GetProperty("descriptorId").GetString(), config_hash = new string('c', 64), amount_cents = 500 };
+                        reply = new { ok = true, descriptor_id = plan.GetProperty("descriptorId").GetString(), plan_hash = new string('c', 64), amount_cents = 500 };
                     }
                     else
                     {
@@ -79,7 +79,7 @@ namespace CydaTro.App
                 else if (path == "/api/public/booth/device/share-reserve")
                 {
                     using JsonDocument doc = JsonDocument.Parse(body);
-                    reply = new { status = "reserved", session_id = doc.RootElement.GetProperty("session_id").GetString() };
+                    reply = new { status = "reserved", linkId = doc.RootElement.GetProperty("session_id").GetString() };
                 }
                 else if (req.Method == HttpMethod.Get)
                 {
@@ -121,6 +121,7 @@ namespace CydaTro.App
                         index,
                         sha256 = Header(req, "x-upload-sha256"),
                         size = total,
+                        share_published = Header(req, "x-upload-primary") == "1",
                         owned = true,
                         owner = "synthetic-owned"
                     };
