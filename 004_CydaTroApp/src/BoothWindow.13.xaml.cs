@@ -69,7 +69,15 @@ public partial class BoothWindow
             string? route = null;
             (RemoteScreenCapture.Shot? shot, string? reason) =
                 await CydaTro.Core.Screenshots.ScreenCaptureSequence.RunAsync(
-                    async () => originalTarget ??= await CapturePreflightAsync(out route),
+                    // Each call reads the screen again, so the after-capture check compares it with
+                    // the first target; the first target and route are kept for the send-time check.
+                    async () =>
+                    {
+                        var now = await CapturePreflightAsync(out var path);
+                        route ??= path;
+                        originalTarget ??= now;
+                        return now;
+                    },
                     () => Dispatcher.InvokeAsync(() =>
                         NativeGuestOwned
                             ? NativeGuestScreenCapture.CaptureAsync(

@@ -357,7 +357,7 @@ public partial class BoothWindow : IRemoteCommandExecutor
     return result.success === true
       ? { ok: true, jobId: result.jobId == null ? null : String(result.jobId), state,
           printerName: result.printer || null, duplicate: result.duplicate === true }
-      : { ok: false, error: result.reason || 'print_failed', state, duplicate: result.duplicate === true };
+      : { ok: false, error: result.error || result.reason || 'print_failed', state, duplicate: result.duplicate === true };
   };
   window.cydatro = window.cydatro || {};
   window.cydatro.bridge = {
@@ -382,7 +382,7 @@ public partial class BoothWindow : IRemoteCommandExecutor
       const result = await call('discoverPrinters');
       return result.ok === true
         ? { ok: true, printers: result.printers || [] }
-        : { ok: false, reason: result.reason || 'discovery_failed' };
+        : { ok: false, reason: result.error || result.reason || 'discovery_failed' };
     },
     installPrinter: async params => {
       const result = await call('installPrinter', {
@@ -392,7 +392,7 @@ public partial class BoothWindow : IRemoteCommandExecutor
       });
       return result.ok === true
         ? { ok: true, queueName: result.queueName }
-        : { ok: false, reason: result.reason || 'install_failed' };
+        : { ok: false, reason: result.error || result.reason || 'install_failed' };
     }
   };
    // Ondertekende overdracht van de native koppeling naar de webbooth.

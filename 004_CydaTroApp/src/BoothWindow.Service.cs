@@ -76,11 +76,13 @@ public partial class BoothWindow
         }
         // The result comes either from the print path or from the fallback below, in unknown
         // shapes, so both are read through one JSON round-trip. A missing "state" becomes
-        // "unknown", and a "reason" that isn't a string is dropped.
+        // "unknown". The cause is "reason", else "error" (the print path's refusals); one that
+        // isn't a string is dropped.
         using var outcome = JsonDocument.Parse(JsonSerializer.Serialize(result));
         var isolated = outcome.RootElement;
         var state = isolated.TryGetProperty("state", out var s) ? s.GetString() ?? "unknown" : "unknown";
-        var failure = isolated.TryGetProperty("reason", out var reason) && reason.ValueKind == JsonValueKind.String
+        var failure = (isolated.TryGetProperty("reason", out var reason) && reason.ValueKind == JsonValueKind.String)
+            || (isolated.TryGetProperty("error", out reason) && reason.ValueKind == JsonValueKind.String)
             ? reason.GetString() : null;
         AppendRuntimeLog(Core.Printing.ReprintCenter.AuditLine(item.Session.SessionId,
             requestId, copies, DateTimeOffset.UtcNow, state, failure));
