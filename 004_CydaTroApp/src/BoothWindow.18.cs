@@ -161,11 +161,11 @@ public partial class BoothWindow
             var firstSha = MotionCapturePlanStore.Sha256(retakeFirst);
             await CommitNativeMediaAsync();
             var confirmedSession = _nativeSession!;
-            string handoffPath = _nativeSmokeHandoff!.PathFor(confirmedSession.SessionId, MediaRole.ReviewVideo, null, "video/mp4");
+            string handoffPath = _nativeSmokeHandoff!.PathFor(confirmedSession.SessionId, MediaRole.Video, null, "video/mp4");
             string prepDoc = await NativeSessions.PreparationAsync(confirmedSession);
             var prepItems = JsonSerializer.Deserialize<NativePreparation>(prepDoc, new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
-            var videoItem = prepItems.Items.FirstOrDefault(i => i.Role == MediaRole.ReviewVideo);
-            check("testimonial_commit_video_mp4_handoff_outbox", _nativeCommitted && File.Exists(handoffPath) && handoffPath.EndsWith(".mp4") && videoItem?.ContentType == "video/mp4" && prepItems.Session.Kind == TestimonialPolicyMode && prepItems.Items.Any(i => i.Role == MediaRole.Original) && prepItems.Items.Any(i => i.Role == MediaRole.Capture)
+            var videoItem = prepItems.Items.FirstOrDefault(i => i.Role == MediaRole.Video);
+            check("testimonial_commit_video_mp4_handoff_outbox", _nativeCommitted && File.Exists(handoffPath) && handoffPath.EndsWith(".mp4") && videoItem?.ContentType == "video/mp4" && prepItems.Session.Kind == TestimonialPolicyMode && prepItems.Items.Any(i => i.Role == MediaRole.Original) && prepItems.Items.Any(i => i.Role == MediaRole.Strip)
                 && (await outbox.ListOpenAsync(100)).Count == 4, prepItems.Items.Select(i => $"{i.Role}:{i.ContentType}"));
             check("testimonial_original_bytes_unchanged", MotionCapturePlanStore.Sha256(retakeFirst) == firstSha && MotionCapturePlanStore.Sha256(handoffPath) == firstSha, null);
             check("testimonial_result_qr", _nativeShare?.SessionId == confirmedSession.SessionId && NativeQrImage.Source is not null, null);

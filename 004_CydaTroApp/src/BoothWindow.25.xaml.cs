@@ -156,7 +156,7 @@ namespace CydaTro.App
                 }
                 return Task.FromResult(new NativeClaimReply(true, token.CreditId ?? "synthetic-credit", "replayed", null, 500));
             }
-            public Task<NativeShareReply> ReserveAsync(NativeSessionToken token, CancellationToken ct) => Task.FromResult(new NativeShareReply("reserved", token.SessionId, null));
+            public Task<NativeShareReply> ReserveAsync(NativeSessionToken token, CancellationToken ct) => Task.FromResult(new NativeShareReply("reserved", token.SessionId, "smoke-share"));
         }
         private sealed record LightingSnapshot(JsonElement? Raw);
         private sealed record CameraPreviewFrameHolder(byte[] Jpeg, DateTimeOffset At, long Generation);

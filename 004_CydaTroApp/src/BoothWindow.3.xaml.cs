@@ -97,12 +97,12 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             check("greenscreen_subject_intact", samR > 170 && samG < 70 && samB < 70, new { samR, samG, samB });
             await CommitNativeMediaAsync();
             var token = _nativeSession ?? throw new Exception("greenscreen_token_missing");
-            check("greenscreen_original_bytes_unchanged", File.ReadAllBytes(_nativeSmokeHandoff!.PathFor(token.SessionId, MediaRole.OriginalCapture, 0, "image/jpeg")).SequenceEqual(originalBytes), null);
-            // The print-ready file may be JPEG or PNG. The PNG path is used when the JPEG path is
+            check("greenscreen_original_bytes_unchanged", File.ReadAllBytes(_nativeSmokeHandoff!.PathFor(token.SessionId, MediaRole.Original, 0, "image/jpeg")).SequenceEqual(originalBytes), null);
+            // The handed-off strip may be JPEG or PNG. The PNG path is used when the JPEG path is
             // null or has no file.
-            var derivative = _nativeSmokeHandoff.PathFor(token.SessionId, MediaRole.PrintReady, null, "image/jpeg") is { } derivativeJpeg && File.Exists(derivativeJpeg)
+            var derivative = _nativeSmokeHandoff.PathFor(token.SessionId, MediaRole.Strip, null, "image/jpeg") is { } derivativeJpeg && File.Exists(derivativeJpeg)
                 ? derivativeJpeg
-                : _nativeSmokeHandoff.PathFor(token.SessionId, MediaRole.PrintReady, null, "image/png")!;
+                : _nativeSmokeHandoff.PathFor(token.SessionId, MediaRole.Strip, null, "image/png")!;
             var (dr, dg, db) = Pixel(derivative, 20, 20);
             check("greenscreen_derivative_is_handoff_strip", _nativeCommitted && db > 180 && dg < 90, new { dr, dg, db });
             // Overwrites any earlier copy. The file sits beside root for inspection after the run.

@@ -113,8 +113,8 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             using (var stream = File.Create(source)) encoder.Save(stream);
             var exposures = 0;
             // The simulated camera accepts only an original path the session planned and throws on
-            // any other. It returns a ".part" file, and exposures counts every accepted call for the
-            // later steps.
+            // any other. It writes a ".part" file and moves it onto the planned path, which the
+            // controller requires back, and exposures counts every accepted call for the later steps.
             _nativeSmokeCamera = async (output, ct) =>
             {
                 if (_nativeSession is not { } planner
@@ -124,7 +124,8 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 var bytes = await File.ReadAllBytesAsync(source, ct);
                 var temporary = output + ".part";
                 await File.WriteAllBytesAsync(temporary, bytes, ct);
-                return temporary;
+                File.Move(temporary, output);
+                return output;
             };
             var design = new DeviceExperienceTemplate
             {
@@ -191,7 +192,8 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 var bytes = await File.ReadAllBytesAsync(source, ct);
                 var temporary = output + ".part";
                 await File.WriteAllBytesAsync(temporary, bytes, ct);
-                return temporary;
+                File.Move(temporary, output);
+                return output;
             }, (path, ct) => Task.FromResult(true));
             var callsBeforeHistorical = scriptedApi.Calls;
             var exposuresBeforeHistorical = exposures;

@@ -76,10 +76,11 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
             var exposures = 0;
             // Counts camera exposures, so the refusal checks can require that no capture happened
             // before admission failed.
-            _nativeSmokeCamera = (_, _) =>
+            _nativeSmokeCamera = (path, _) =>
             {
                 exposures++;
-                return Task.FromResult(source);
+                File.Copy(source, path);
+                return Task.FromResult(path);
             };
             var design = new DeviceExperienceTemplate
             {

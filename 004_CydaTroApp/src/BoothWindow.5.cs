@@ -167,9 +167,9 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 await CommitNativeMediaAsync();
                 var rtoken = _nativeSession ?? throw new Exception("ai_token_missing");
                 check("ai_original_bytes_unchanged",
-                    File.ReadAllBytes(_nativeSmokeHandoff.PathFor(rtoken.SessionId, MediaRole.Photo, 0, "image/jpeg")).SequenceEqual(originalBytes), null);
+                    File.ReadAllBytes(_nativeSmokeHandoff.PathFor(rtoken.SessionId, MediaRole.Original, 0, "image/jpeg")).SequenceEqual(originalBytes), null);
                 check("ai_derivative_in_same_handoff",
-                    File.ReadAllBytes(_nativeSmokeHandoff.PathFor(rtoken.SessionId, MediaRole.AiResult, 0, "image/png")).SequenceEqual(aiPng), null);
+                    File.ReadAllBytes(_nativeSmokeHandoff.PathFor(rtoken.SessionId, MediaRole.Ai, 0, "image/png")).SequenceEqual(aiPng), null);
                 // Single demands exactly one AI record for the session.
                 var record = (await NativeSessions.AiRecordsAsync(rtoken)).Single();
                 check("ai_record_durable_succeeded",

@@ -412,7 +412,6 @@ public partial class BoothWindow : IRemoteCommandExecutor
                         if (epoch != EnrollmentStateStore.CurrentUnpairEpoch || _remoteCommandLifetime.IsCancellationRequested || !ReferenceEquals(owner, _nativeSession)) return;
                         _nativeShare = share;
                         ShowNativeQr(qr);
-                        NativeQrStatusText.Text = "Scan deze QR-code met je telefoon.";
                     });
                 }
                 catch (OperationCanceledException) when (_remoteCommandLifetime.IsCancellationRequested) { }

@@ -123,12 +123,12 @@ public partial class BoothWindow
             // Expects a second recording to a new file under the same mode and owner, with one
             // retake counted and no new claim.
             check("motion_retake_same_owner_mode_no_new_claim",_activeMode=="boomerang"&&_nativeRetakes==1&&api.Calls==calls&&recordings==2&&_lastAnimationPath is not null&&_lastAnimationPath!=priorGif,new{recordings,calls=api.Calls,retakes=_nativeRetakes,state=_session.State.ToString(),phase=_guestPhase.ToString(),status=RuntimeDescriptionText.Text});
-            await CommitNativeMediaAsync();var session=_nativeSession!;string animation=_nativeSmokeHandoff!.PathFor(session.SessionId,MediaRole.Animation,null,"image/gif");
+            await CommitNativeMediaAsync();var session=_nativeSession!;string animation=_nativeSmokeHandoff!.PathFor(session.SessionId,MediaRole.Boomerang,null,"image/gif");
             string prep=await NativeSessions.PreparationAsync(session);
             var preparation=JsonSerializer.Deserialize<NativePreparation>(prep,new JsonSerializerOptions(JsonSerializerDefaults.Web));
             // After commit, the handoff copy must match the last GIF byte for byte, and the outbox
             // must hold exactly four open items.
-            check("motion_commit_animation_role_kind_outbox",_nativeCommitted&&File.Exists(animation)&&Enumerable.SequenceEqual(File.ReadAllBytes(animation),File.ReadAllBytes(_lastAnimationPath!))&&preparation!.Session.Kind=="boomerang"&&preparation.Items.Any(i=>i.Role==MediaRole.Gif)&&preparation.Items.Any(i=>i.Role==MediaRole.Original)&&(await boothOutbox.ListOpenAsync(100)).Count==4,preparation!.Items.Select(i=>i.Role.ToString()));
+            check("motion_commit_animation_role_kind_outbox",_nativeCommitted&&File.Exists(animation)&&Enumerable.SequenceEqual(File.ReadAllBytes(animation),File.ReadAllBytes(_lastAnimationPath!))&&preparation!.Session.Kind=="boomerang"&&preparation.Items.Any(i=>i.Role==MediaRole.Boomerang)&&preparation.Items.Any(i=>i.Role==MediaRole.Original)&&(await boothOutbox.ListOpenAsync(100)).Count==4,preparation!.Items.Select(i=>i.Role.ToString()));
             check("motion_result_qr",_nativeShare?.SessionId==session.SessionId&&NativeQrImage.Source is not null,null);
             // Clears session and motion state the way a finished guest would, so the next check
             // can confirm that no start mode lingers.

@@ -31,6 +31,7 @@ public partial class BoothWindow
     /// </summary>
     private async Task<string> CaptureWhenReadyWithRetriesAsync(string path, bool mirror, int rotation, CancellationToken ct)
     {
+        if (_nativeSmokeCamera is { } smokeCamera) return await smokeCamera(path, ct);
         string? reason = null;
         for (var attempt = 1; attempt <= 3; attempt++)
         {
@@ -49,6 +50,7 @@ public partial class BoothWindow
     /// </summary>
     private async Task<MotionRecording> CaptureMotionFramesAsync(int frames, double intervalMs, double seconds, CancellationToken ct)
     {
+        if (_nativeSmokeMotion is { } smokeMotion) return await smokeMotion(frames, (int)Math.Round(seconds), ct);
         var owner = _nativeSession;
         var config = _config;
         bool OwnerCurrent() => ReferenceEquals(owner, _nativeSession) && ReferenceEquals(config, _config);
