@@ -114,11 +114,12 @@ namespace CydaTro.App
                 }
                 WpfColor actual = WpfColor.FromRgb((byte)WmInput, 140, 25);
                 string fourthCapture = WriteSolidPng(Path.Combine(captureSet.Context.assets, "capture-4.png"), actual, 160, 90);
-                // The buffer holds 64 × 64 pixels × 4 bytes = 16384. Only the leftmost 5 columns
-                // of each row get ink; every other pixel keeps alpha 0, so the rest of the frame
-                // is fully transparent.
-                byte[] framePixels = new byte[16384];
-                for (int y = 0; y < 64; y++)
+                // The buffer holds 64 × 192 pixels × 4 bytes = 49152: the strip's 1:3 shape, so the
+                // fitted frame covers the whole strip. Only the leftmost 5 columns of each row get
+                // ink; every other pixel keeps alpha 0, so the rest of the frame is fully
+                // transparent.
+                byte[] framePixels = new byte[49152];
+                for (int y = 0; y < 192; y++)
                 {
                     for (int x = 0; x < 5; x++)
                     {
@@ -131,7 +132,7 @@ namespace CydaTro.App
                     }
                 }
                 // The stride is 256 = 64 px × 4 bytes, and it must match the buffer layout above.
-                BitmapSource bitmapSource = BitmapSource.Create(64, 64, 96.0, 96.0, PixelFormats.Bgra32, null, framePixels, 256);
+                BitmapSource bitmapSource = BitmapSource.Create(64, 192, 96.0, 96.0, PixelFormats.Bgra32, null, framePixels, 256);
                 PngBitmapEncoder pngBitmapEncoder = new PngBitmapEncoder();
                 pngBitmapEncoder.Frames.Add(BitmapFrame.Create(bitmapSource));
                 captureSet.framePath = Path.Combine(captureSet.Context.assets, "frame.png");

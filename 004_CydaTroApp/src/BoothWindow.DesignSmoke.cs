@@ -24,7 +24,8 @@ public partial class BoothWindow
 
     /// <summary>
     /// A guest design whose assigned welcome screen holds eight blocks: the logo top left, the
-    /// given image top right, headline, subline, steps, filmstrip, hint and clock.
+    /// given image top right, headline, subline, steps, filmstrip, hint and clock; its countdown
+    /// ends on the final word "Cheese".
     /// </summary>
     private static string DesignSmokeGuest(string photo) => JsonSerializer.Serialize(new
     {
@@ -32,6 +33,7 @@ public partial class BoothWindow
         brand = new
         {
             logoUrl = "asset://logo",
+            settings = new { countdownFinalWord = "Cheese" },
             screens = new object[]
             {
                 new

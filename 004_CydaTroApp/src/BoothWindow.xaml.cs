@@ -330,6 +330,7 @@ public partial class BoothWindow
             // === late activation ===
             ApplyCi2KeystrokeConfig(cfg with { KeystrokeEnabled = false });
             await BoothWindow.Pump(1);
+            ApplyCi2KeystrokeConfig(cfg);
             var late2 = await WaitUntilAsync(() =>
                 PagerWire.IsCi2 &&
                 PagerWire.FocusBothOnFixtureWindows().Contains(ownPid), 8000);
