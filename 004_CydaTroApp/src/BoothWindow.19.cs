@@ -203,7 +203,7 @@ namespace CydaTro.App
                         // photo list built next.
                         _nativeCaptureTimes.AddRange(recovered.Session.CaptureTimes ?? Enumerable.Repeat<CaptureTime>(null!, recovered.Session.PhotoCount));
                         _currentSessionPhotos.AddRange(recovered.Items
-                            .Where(i => i.Role == MediaRole.Photo)
+                            .Where(i => i.Role == MediaRole.Original)
                             .OrderBy(i => i.Index)
                             .Select(i => handoff.PathFor(recoverOwner.SessionId, i.Role, i.Index, i.ContentType)));
                         _nativeFilterResults.Clear();

@@ -79,7 +79,7 @@ namespace CydaTro.App
                 else if (path == "/api/public/booth/device/share-reserve")
                 {
                     using JsonDocument doc = JsonDocument.Parse(body);
-                    reply = new { status = "reserved", linkId = doc.RootElement.GetProperty("session_id").GetString() };
+                    reply = new { status = "reserved", linkId = doc.RootElement.GetProperty("session_id").GetString(), code = "synthetic-share" };
                 }
                 else if (req.Method == HttpMethod.Get)
                 {

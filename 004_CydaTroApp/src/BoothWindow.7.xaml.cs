@@ -375,9 +375,9 @@ public partial class BoothWindow : IRemoteCommandExecutor
             throw new OperationCanceledException("native_finish_owner_changed");
         _nativeCommitted = true;
         MotionPlans.Delete(owner.SessionId);
-        _lastCapturePath = handoff.PathFor(owner.SessionId, MediaRole.Capture, null, "image/jpeg");
+        _lastCapturePath = handoff.PathFor(owner.SessionId, MediaRole.Strip, null, "image/jpeg");
         // JPEG is tried first. The PNG path is used even if that file is also missing.
-        if (!File.Exists(_lastCapturePath)) _lastCapturePath = handoff.PathFor(owner.SessionId, MediaRole.Capture, null, "image/png");
+        if (!File.Exists(_lastCapturePath)) _lastCapturePath = handoff.PathFor(owner.SessionId, MediaRole.Strip, null, "image/png");
 
         var prepJson = await NativeSessions.PreparationAsync(owner, _remoteCommandLifetime.Token);
         if (prepJson is not null)
@@ -412,6 +412,7 @@ public partial class BoothWindow : IRemoteCommandExecutor
                         if (epoch != EnrollmentStateStore.CurrentUnpairEpoch || _remoteCommandLifetime.IsCancellationRequested || !ReferenceEquals(owner, _nativeSession)) return;
                         _nativeShare = share;
                         ShowNativeQr(qr);
+                        NativeQrStatusText.Text = "Scan deze QR-code met je telefoon.";
                     });
                 }
                 catch (OperationCanceledException) when (_remoteCommandLifetime.IsCancellationRequested) { }

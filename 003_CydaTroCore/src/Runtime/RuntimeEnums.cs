@@ -18,13 +18,15 @@ public enum DependencyState { Unknown, Present, Missing, NotApplicable, Hardware
 public enum DeviceRefusalKind { Other, Security, AdminUnpaired, EnrollmentRejected, SecurityRefusal = Security }
 
 /// <summary>
-/// What the guest screen shows while the booth starts. DesignMissing is the App's name for
-/// MissingScreen.
+/// What the guest screen shows while the booth starts. The App's names for StartupPresentation's
+/// values: Idle, Ready and ReadyToStart for Hidden (no startup message), Preparing for Starting,
+/// Unavailable for OutOfService and DesignMissing for MissingScreen.
 /// </summary>
 public enum GuestStartupState
 {
-    Idle, Hidden, Starting, Preparing, Updating, WaitingForAgent, Ready, ReadyToStart, Temporary,
-    Degraded, MissingScreen, DesignMissing = MissingScreen, Unavailable, OutOfService
+    Hidden, Idle = Hidden, Ready = Hidden, ReadyToStart = Hidden, Starting, Preparing = Starting,
+    Updating, WaitingForAgent, Temporary, Degraded, MissingScreen, DesignMissing = MissingScreen,
+    OutOfService, Unavailable = OutOfService
 }
 
 /// <summary>The zero value Off does not own the guest.</summary>
