@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using CydaTro.Core.Offline;
+using CydaTro.Core.Runtime;
 using CydaTro.Infrastructure.Networking;
 using CydaTro.Infrastructure.Storage;
 
@@ -72,4 +73,13 @@ public sealed class OfflineSnapshotTests
     [Fact]
     public void The_online_guest_page_is_built_on_the_allowed_host() =>
         Assert.Equal("https://app.kiosk-vendor.example/share-station/", InstallationRole.OnlineUri("share_station").AbsoluteUri);
+
+    /// <summary>The booth hides its startup overlay only on Ready; a loaded, startable welcome screen must give it.</summary>
+    [Fact]
+    public void A_startable_loaded_welcome_screen_hides_the_startup_overlay_and_a_loading_one_shows_preparing()
+    {
+        Assert.Equal(GuestStartupState.Ready, StartupPresentation.Guest(false, true, false, false));
+        Assert.Equal(GuestStartupState.Ready, StartupPresentation.Screen(true, false, false));
+        Assert.Equal(GuestStartupState.Preparing, StartupPresentation.Screen(true, true, false));
+    }
 }
