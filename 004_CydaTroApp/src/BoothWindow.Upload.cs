@@ -498,7 +498,7 @@ public partial class BoothWindow
             sessionId,
             Text(p, "startedAt"),
             Text(p, "completedAt"),
-            Int(p, "photoCount") ?? items.Count(i => i.Role == MediaRole.Photo),
+            Int(p, "photoCount") ?? items.Count(i => i.Role == MediaRole.Original),
             Int(p, "retakes") ?? 0,
             Text(p, "templateId"), Text(p, "templateName"), Int(p, "templateVersion"),
             Text(p, "styleId"), Text(p, "styleName"), Text(p, "styleVersion"), Text(p, "kind"))
