@@ -34,9 +34,6 @@ public sealed class NativeChoiceQuestion
 /// </summary>
 public sealed class NativeChoiceBroker
 {
-    /// <summary>The answer of a "Terug" tap; it is not valid JSON, so it never looks like a submitted value.</summary>
-    public const string BackAnswer = "__native_back__";
-
     private NativeChoiceQuestion? _current;
 
     public NativeChoiceQuestion Begin()
@@ -72,7 +69,8 @@ public sealed class NativeChoiceBroker
     public void Submit(NativeChoiceQuestion question, GuestField field, JsonElement? value)
         => TryComplete(question, value is { } answer ? answer.GetRawText() : "null");
 
-    public void Back(NativeChoiceQuestion question) => TryComplete(question, BackAnswer);
+    /// <summary>A "Terug" tap; its answer is not valid JSON, so it never looks like a submitted value.</summary>
+    public void Back(NativeChoiceQuestion question) => TryComplete(question, "__native_back__");
 
     /// <summary>Cancels the open question; its waiter sees an OperationCanceledException.</summary>
     public void Cancel() => Interlocked.Exchange(ref _current, null)?.TryCancel();
