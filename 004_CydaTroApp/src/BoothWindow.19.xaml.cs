@@ -260,14 +260,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
         double numberSize = Math.Max(1, text.FontSize);
         var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
         DoubleAnimation Lin(double a, double e, int ms) => new(a, e, TimeSpan.FromMilliseconds(ms)) { EasingFunction = ease };
-        // Key frames at (fraction of ms, value), eased between neighbours.
-        DoubleAnimationUsingKeyFrames Kf(int ms, params (double At, double Value)[] frames)
-        {
-            var keyed = new DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromMilliseconds(ms) };
-            foreach (var (at, value) in frames)
-                keyed.KeyFrames.Add(new EasingDoubleKeyFrame(value, KeyTime.FromPercent(at), ease));
-            return keyed;
-        }
+        DoubleAnimationUsingKeyFrames Kf(int ms, params (double At, double Value)[] frames) => EasedKeyFrames(ms, frames);
         void Scale(AnimationTimeline a)
         {
             scale.BeginAnimation(ScaleTransform.ScaleXProperty, a);
