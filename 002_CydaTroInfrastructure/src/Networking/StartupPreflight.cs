@@ -143,7 +143,7 @@ public static class StartupPreflight
             return new StartupPreflightResult(
                 StartupPreflightOutcome.StartLocalFirstServerRefused,
                 null,
-                kind == DeviceRefusalKind.SecurityRefusal
+                kind == CydaTro.Core.Runtime.DeviceRefusalKind.SecurityRefusal
                     ? "security_refusal"
                     : $"server_refusal_{error.StatusCode}");
         }

@@ -17,8 +17,7 @@ public sealed class OutboxStore
 
     /// <summary>An open row as the service views list it; State is the OutboxState name.</summary>
     public sealed record Row(
-        long Id, string Kind, string Key, string State, int Attempts, string? LastError,
-        DateTimeOffset CreatedUtc, string? SessionId, string? Slot);
+        string Kind, string Key, string State, int Attempts, string? LastError, DateTimeOffset CreatedUtc);
 
     private static readonly string Pending = OutboxState.Pending.ToString();
     private static readonly string Parked = OutboxState.Parked.ToString();
@@ -146,7 +145,7 @@ public sealed class OutboxStore
         await using var q = c.CreateCommand();
         q.CommandText =
             """
-            SELECT id, kind, key, state, attempts, last_error, created_utc, session_id, slot
+            SELECT kind, key, state, attempts, last_error, created_utc
             FROM outbox WHERE state NOT IN ($done1, $done2) ORDER BY id LIMIT $limit;
             """;
         q.Parameters.AddWithValue("$done1", Done[0]);
@@ -155,9 +154,8 @@ public sealed class OutboxStore
         var rows = new List<Row>();
         await using var r = await q.ExecuteReaderAsync(ct);
         while (await r.ReadAsync(ct))
-            rows.Add(new Row(r.GetInt64(0), r.GetString(1), r.GetString(2), r.GetString(3), r.GetInt32(4),
-                r.IsDBNull(5) ? null : r.GetString(5), DateTimeOffset.Parse(r.GetString(6)),
-                r.IsDBNull(7) ? null : r.GetString(7), r.IsDBNull(8) ? null : r.GetString(8)));
+            rows.Add(new Row(r.GetString(0), r.GetString(1), r.GetString(2), r.GetInt32(3),
+                r.IsDBNull(4) ? null : r.GetString(4), DateTimeOffset.Parse(r.GetString(5))));
         return rows;
     }
 

@@ -1,4 +1,5 @@
 using System.Printing;
+using System.Text;
 using CydaTro.Core.Printing;
 
 namespace CydaTro.App.Printing;
