@@ -5,8 +5,8 @@ namespace SIPSorceryMedia.Abstractions;
 /// <summary>The video codecs a format can name.</summary>
 public enum VideoCodecsEnum { VP8 }
 
-/// <summary>Pixel layouts of a raw frame handed to an encoder.</summary>
-public enum VideoPixelFormatsEnum { Bgr, Bgra }
+/// <summary>Pixel layout of a raw frame handed to an encoder.</summary>
+public enum VideoPixelFormatsEnum { Bgr }
 
 /// <summary>One video format: codec, RTP payload type and clock rate.</summary>
 public sealed record VideoFormat(VideoCodecsEnum Codec, int FormatID, int ClockRate = 90000);

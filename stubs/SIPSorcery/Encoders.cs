@@ -30,8 +30,7 @@ public sealed class VideoEncoderEndPoint : IDisposable
         VideoPixelFormatsEnum pixelFormat)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
-        var bytesPerPixel = pixelFormat == VideoPixelFormatsEnum.Bgra ? 4 : 3;
-        if (width <= 0 || height <= 0 || sample.Length != (long)width * height * bytesPerPixel)
+        if (width <= 0 || height <= 0 || sample.Length != (long)width * height * 3)
             throw new ArgumentException("Frame size does not match its dimensions.", nameof(sample));
         if (_format is not { } format) return;
         OnVideoSourceEncodedSample?.Invoke(durationMilliseconds * (uint)(format.ClockRate / 1000), sample);

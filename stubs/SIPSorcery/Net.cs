@@ -8,7 +8,7 @@ using SIPSorceryMedia.Abstractions;
 namespace SIPSorcery.Net;
 
 /// <summary>The direction a track is sent in.</summary>
-public enum MediaStreamStatusEnum { SendOnly, RecvOnly, Inactive }
+public enum MediaStreamStatusEnum { SendOnly }
 
 /// <summary>Connection states of a peer.</summary>
 public enum RTCPeerConnectionState { @new, connecting, connected, failed, closed }
@@ -62,13 +62,7 @@ public sealed class RTCPeerConnection
                .Append($"a=mid:{index}\r\n");
             foreach (var format in track.Formats)
                 sdp.Append($"a=rtpmap:{format.FormatID} {format.Codec}/{format.ClockRate}\r\n");
-            sdp.Append(track.StreamStatus switch
-            {
-                MediaStreamStatusEnum.SendOnly => "a=sendonly\r\n",
-                MediaStreamStatusEnum.RecvOnly => "a=recvonly\r\n",
-                MediaStreamStatusEnum.Inactive => "a=inactive\r\n",
-                _ => "a=sendrecv\r\n"
-            });
+            sdp.Append(track.StreamStatus == MediaStreamStatusEnum.SendOnly ? "a=sendonly\r\n" : "a=sendrecv\r\n");
         }
         return new RTCSessionDescriptionInit { type = RTCSdpType.offer, sdp = sdp.ToString() };
     }

@@ -38,12 +38,12 @@ public sealed class MediaUploadTests
             Task.FromResult(new ChunkResponse(200, 0, true, null));
     }
 
-    private static (MediaItemPayload Item, byte[] Bytes) Photo(TempDir dir, int size = 5000)
+    private static (MediaItemPayload Item, byte[] Bytes) Photo(TempDir dir)
     {
-        var bytes = new byte[size];
+        var bytes = new byte[5000];
         new Random(7).NextBytes(bytes);
         File.WriteAllBytes(dir.File("original-1.jpg"), bytes);
-        return (new MediaItemPayload("sess-0001", MediaRole.Original, 0, "image/jpeg", dir.File("original-1.jpg"), size,
+        return (new MediaItemPayload("sess-0001", MediaRole.Original, 0, "image/jpeg", dir.File("original-1.jpg"), bytes.Length,
             MediaHandoffRules.Sha256Hex(bytes), "ABC123"), bytes);
     }
 

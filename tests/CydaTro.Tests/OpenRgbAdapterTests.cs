@@ -2,7 +2,7 @@ using System.Buffers.Binary;
 using System.Text;
 using CydaTro.Core.Lighting;
 
-namespace CydaTro.Core.Tests;
+namespace CydaTro.Tests;
 
 public sealed class OpenRgbAdapterTests
 {

@@ -46,10 +46,9 @@ public sealed class RemoteCommandTests
         public DateTimeOffset ProcessStartedUtc { get; set; } = DateTimeOffset.UtcNow.AddHours(-1);
         public DateTimeOffset OsBootedUtc => DateTimeOffset.UtcNow.AddDays(-1);
 
-        public void Send(string id, string type, string status = "created", bool emergency = false, TimeSpan? ttl = null)
+        public void Send(string id, string type, string status = "created", TimeSpan? ttl = null)
         {
-            var p = emergency ? new Dictionary<string, JsonElement> { ["emergency"] = JsonDocument.Parse("true").RootElement } : [];
-            Server.Add(new RemoteCommandEnvelope(id, type, p, UtcNow.AddMinutes(-1), UtcNow + (ttl ?? TimeSpan.FromHours(1))));
+            Server.Add(new RemoteCommandEnvelope(id, type, new Dictionary<string, JsonElement>(), UtcNow.AddMinutes(-1), UtcNow + (ttl ?? TimeSpan.FromHours(1))));
             Statuses[id] = status;
         }
     }
