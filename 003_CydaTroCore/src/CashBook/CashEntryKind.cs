@@ -14,6 +14,5 @@ public enum CashEntryKind
     Closing,
     Credit,
     PaymentCaptured,
-    RefundOut,
     VoidReceipt,
 }

@@ -12,7 +12,6 @@ namespace CydaTro.Core.Lighting;
 public sealed class WledAdapter(IWledTransport transport, LightProviderKind kind) : ILightAdapter
 {
     public LightProviderKind Kind => kind;
-    public string? Firmware { get; private set; }
 
     /// <summary>Reads <c>/json/info</c>; WLED answers with its version in "ver".</summary>
     public async Task<LightResult> ProbeAsync(CancellationToken ct)
@@ -25,10 +24,9 @@ public sealed class WledAdapter(IWledTransport transport, LightProviderKind kind
             if (doc.RootElement.ValueKind != JsonValueKind.Object
                 || !doc.RootElement.TryGetProperty("ver", out var ver))
                 return new(false, "Geen WLED-antwoord op /json/info.", sw.Elapsed);
-            Firmware = ver.ToString();
             var leds = doc.RootElement.TryGetProperty("leds", out var l) && l.TryGetProperty("count", out var c)
                 ? c.ToString() : "?";
-            return new(true, null, sw.Elapsed) { Evidence = $"wled ver={Firmware} leds={leds}" };
+            return new(true, null, sw.Elapsed) { Evidence = $"wled ver={ver} leds={leds}" };
         }
         catch (Exception ex) when (ex is IOException or HttpRequestException or JsonException or TimeoutException
                                        or InvalidOperationException)

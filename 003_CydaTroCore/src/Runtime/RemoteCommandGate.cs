@@ -23,7 +23,6 @@ public enum RemoteCommandKind
     Wake,
     Force,
     SessionContinue,
-    SessionReset,
     RestartApp,
     RestartWindows,
     Reboot,

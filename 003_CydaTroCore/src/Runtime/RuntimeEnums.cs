@@ -4,7 +4,7 @@ namespace CydaTro.Core.Runtime;
 public enum AssetState { None, LocalPresent, LocalMissing, RemoteUnchecked, Missing = LocalMissing }
 
 /// <summary>Preparation state of a candidate design's assets.</summary>
-public enum CandidateAssetState { Unknown, Empty, Preparing, Ready, Failed }
+public enum CandidateAssetState { Unknown, Preparing, Ready, Failed }
 
 /// <summary>Durable lifecycle of one remote command in the ledger.</summary>
 public enum CommandLedgerState { Claimed, Scheduled, Final }

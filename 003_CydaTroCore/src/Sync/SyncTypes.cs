@@ -6,8 +6,7 @@ namespace CydaTro.Core.Sync;
 /// </summary>
 public enum MediaRole
 {
-    Original, OriginalCapture, Capture, Photo, Filtered, FilterResult, Ai, AiResult, Strip, PrintReady,
-    Gif, SessionGif, Boomerang, Animation, AnimationGif, Video, VideoPoster, ReviewVideo, Standard
+    Original, Filtered, Ai, Strip, Gif, SessionGif, Boomerang, Video, VideoPoster, Standard
 }
 
 /// <summary>Where an outbox item stands.</summary>
