@@ -256,7 +256,5 @@ public enum SpoolerRestartStatus
     Blocked,
     /// <summary>The watchdog's name for Blocked: the restart was refused before it ran.</summary>
     Rejected = Blocked,
-    Succeeded,
-    /// <summary>The App's name for Succeeded.</summary>
-    Restarted = Succeeded
+    Succeeded
 }
