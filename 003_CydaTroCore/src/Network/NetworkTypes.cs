@@ -20,6 +20,8 @@ public enum InternetState
     CaptivePortal,
     CloudUnreachable,
     Reachable,
+    /// <summary>The hardware probe's name for Unreachable.</summary>
+    Blocked = Unreachable,
 }
 
 /// <summary>Eén WiFi-netwerk uit de scan, per interface.</summary>

@@ -23,6 +23,7 @@ public enum RemoteCommandKind
     Wake,
     Force,
     SessionContinue,
+    SessionReset,
     RestartApp,
     RestartWindows,
     Reboot,

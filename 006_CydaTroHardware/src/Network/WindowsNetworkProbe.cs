@@ -105,10 +105,10 @@ public sealed class WindowsNetworkProbe : INetworkProbe
                 ? await res.Content.ReadAsStringAsync(cancellationToken) : "";
             ncsi = ClassifyNcsi((int)res.StatusCode, body);
         }
-        catch (HttpRequestException) { ncsi = InternetState.Unreachable; }
+        catch (HttpRequestException) { ncsi = InternetState.Blocked; }
         catch (OperationCanceledException)
             when (!cancellationToken.IsCancellationRequested)
-        { ncsi = InternetState.Unreachable; }
+        { ncsi = InternetState.Blocked; }
 
         if (ncsi != InternetState.Reachable) return ncsi;
 
@@ -129,9 +129,9 @@ public sealed class WindowsNetworkProbe : INetworkProbe
     {
         // The exact body after trimming means Reachable. A 3xx, a 511, or a 200 with any other
         // body means a portal answered. For example, 302 gives CaptivePortal, while 404 or 500
-        // gives Unreachable.
+        // gives Blocked.
         if (status == 200 && body.Trim() == NcsiBody) return InternetState.Reachable;
-        return status is >= 300 and < 400 or 511 or 200 ? InternetState.CaptivePortal : InternetState.Unreachable;
+        return status is >= 300 and < 400 or 511 or 200 ? InternetState.CaptivePortal : InternetState.Blocked;
     }
 
     // status == OK alone would pass for an HTML captive/error page - require the JSON API body.
