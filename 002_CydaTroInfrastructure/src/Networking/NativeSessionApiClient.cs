@@ -266,7 +266,8 @@ public sealed class NativeSessionApiClient : INativeSessionApi
         using var doc = await Post(ClaimPath, payload, ct);
         var r = doc.RootElement;
         // A missing amount, or one that does not fit Int32, yields null rather than zero.
-        int? amountCents = r.TryGetProperty("amount_cents", out var a) && a.TryGetInt32(out var n)
+        int? amountCents = r.TryGetProperty("amount_cents", out var a) &&
+            a.ValueKind == JsonValueKind.Number && a.TryGetInt32(out var n)
             ? n : null;
         return new NativeClaimReply(Flag(r, "ok"), Str(r, "credit_id"),
                                     Str(r, "start_idempotency"),
