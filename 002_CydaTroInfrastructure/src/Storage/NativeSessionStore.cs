@@ -925,7 +925,7 @@ public sealed class NativeSessionStore
             "AND consumed_at_ms IS NULL AND expires_at_ms>$now AND amount_cents=$price\n" +
             "AND NOT EXISTS(SELECT 1 FROM native_sessions s WHERE s.state='review_required' AND (s.credit_id=nayax_releases.credit_id OR s.intent_id=nayax_releases.intent_key))\n" +
             "AND (($source='payter_psp' AND intent_key LIKE 'payter:%')\n" +
-            "  OR ($source='ci2' AND intent_key LIKE 'ci2:%' AND intent_key NOT LIKE 'ci2:ci2kk:%' AND intent_key NOT LIKE 'ci2:ci2ks:%')\n" +
+            "  OR ($source='ci2' AND intent_key LIKE 'ci2:%' AND intent_key NOT LIKE 'ci2:ci2kk:%' AND intent_key NOT LIKE 'ci2:ci2ks:%' AND intent_key NOT LIKE 'ci2:ci2ks-owner:%')\n" +
             "  OR ($source='hid' AND intent_key IN (SELECT value FROM json_each($keys))))\n" +
             "AND ($keys IS NULL OR intent_key IN (SELECT value FROM json_each($keys))) ORDER BY created_at_ms,credit_id LIMIT 1;";
         q.Parameters.AddWithValue("$tenant", scope.TenantId);
