@@ -36,7 +36,7 @@ public static class StillModePolicy
             .ThenByDescending(m => IsCameraEncoded(m.Subtype))
             .FirstOrDefault();
         var lowFallback = preview is not null && preview.Pixels < maxPreviewPixels &&
-                          !previewModes.Where(m => m.Pixels > preview.Pixels)
+                          previewModes.Where(m => m.Pixels > preview.Pixels)
                               .All(m => m.FrameRate < MinPreviewFps || unstable.Contains((m.Width, m.Height)));
         var reason = preview is null ? "Geen previewmodus met voldoende fps"
             : preview.Pixels < maxPreviewPixels
