@@ -23,8 +23,8 @@ public static class BluetoothDiscoveryPolicy
         {
             // Blank ids are skipped: they can neither be merged nor selected.
             if (string.IsNullOrWhiteSpace(item.Id)) continue;
-            // Duplicates merge even after the cap is reached. The cap only limits new ids, in
-            // arrival order and before sorting.
+            // Duplicates merge even after the cap is reached. The cap only limits new ids other than
+            // the configured one, in arrival order and before sorting.
             if (byId.TryGetValue(item.Id, out var existing))
             {
                 // two backends (classic + LE watcher) reported the same id: keep the richest picture (named paired LE row)
@@ -35,7 +35,8 @@ public static class BluetoothDiscoveryPolicy
                     LowEnergy = existing.LowEnergy || item.LowEnergy,
                 };
             }
-            else if (byId.Count < MaxDevices)
+            else if (byId.Count < MaxDevices
+                || string.Equals(item.Id, configuredBleDeviceId, StringComparison.OrdinalIgnoreCase))
             {
                 byId[item.Id] = item;
             }
