@@ -74,7 +74,7 @@ public static class Ci2ConfigParser
 		var port = o.TryGetProperty("port", out var p) && p.ValueKind == JsonValueKind.String ? p.GetString() : null;
 		// A missing or non-integer value becomes 0. That fails validation, yet CentsPerUnit is
 		// still clamped to 1 below.
-		var perUnit = o.TryGetProperty("cents_per_unit", out var c) && c.TryGetInt32(out var cv) ? cv : 0;
+		var perUnit = o.TryGetProperty("cents_per_unit", out var c) && c.ValueKind == JsonValueKind.Number && c.TryGetInt32(out var cv) ? cv : 0;
 		var expected = new Dictionary<string, int>(StringComparer.Ordinal);
 		if (o.TryGetProperty("expected_values", out var ev) && ev.ValueKind == JsonValueKind.Object)
 		{
@@ -82,7 +82,7 @@ public static class Ci2ConfigParser
 			{
 				// Only the 30 configurable channels are value-bearing.
 				if (Regex.IsMatch(prop.Name, "^(COIN|BILL)([1-9]|1[0-5])$")
-					&& prop.Value is { } v && v.TryGetInt32(out var n) && n >= 0)
+					&& prop.Value is { ValueKind: JsonValueKind.Number } v && v.TryGetInt32(out var n) && n >= 0)
 				{
 					// Negative or non-integer values are dropped without invalidating the config.
 					// If none remain, validation fails.
@@ -114,7 +114,7 @@ public static class Ci2ConfigParser
 				}
 			}
 		}
-		var price = o.TryGetProperty("price_cents", out var pc) && pc.TryGetInt32(out var pv) ? pv : 0;
+		var price = o.TryGetProperty("price_cents", out var pc) && pc.ValueKind == JsonValueKind.Number && pc.TryGetInt32(out var pv) ? pv : 0;
 		var hasCard = channels.Values.Any(Ci2Sources.IsCard);
 		var wantedMode = o.TryGetProperty("mode", out var modeProp) && modeProp.ValueKind == JsonValueKind.String
 			? modeProp.GetString() : "direct";
