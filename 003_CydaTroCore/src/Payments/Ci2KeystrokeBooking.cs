@@ -17,6 +17,6 @@ public static class Ci2KeystrokeBooking
         // An empty list never reaches the cash book, and neither does any mix with a non-cash
         // source. The comparison is case-sensitive.
         var cashOnly = sources.Count > 0 && sources.All(s => s == "cash");
-        return new Booking(true, cashOnly);
+        return new Booking(!cashOnly, cashOnly);
     }
 }
