@@ -35,7 +35,7 @@ public static class PayterConfigParser
 
         string? S(string k) => e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
         // Missing, non-integer or out-of-range values fall back to the default d.
-        int I(string k, int d) => e.TryGetProperty(k, out var v) && v.TryGetInt32(out var n) ? n : d;
+        int I(string k, int d) => e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n) ? n : d;
 
         // Not normalized, so "TCP" fails as transport_unknown.
         var transport = S("transport") ?? "tcp";
