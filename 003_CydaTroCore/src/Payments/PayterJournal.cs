@@ -76,15 +76,23 @@ public sealed class PayterJournal
             // Equal rank also refuses, so a second "approved" for the same session returns false.
             // The terminal treats that as a duplicate.
             if (_sessions.TryGetValue(sid, out var prev)
-                && Rank(prev.State) >= Rank(state) && state != "unresolved")
+                && (Rank(prev.State) > Rank(state)
+                    || (Rank(prev.State) == Rank(state) && state != "unresolved")))
                 return false;
             if (prev is { State: "credited" or "voided" or "rejected" }) return false;
             var entry = new Entry(sid, amount, reference, state, at);
             string? dir = Path.GetDirectoryName(_path);
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            using var fs = new FileStream(_path, FileMode.Append,
-                FileAccess.Write, FileShare.Read);
-            fs.Write(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(entry) + "\n"));
+            using var fs = new FileStream(_path, FileMode.OpenOrCreate,
+                FileAccess.ReadWrite, FileShare.Read);
+            string prefix = "";
+            if (fs.Length > 0)
+            {
+                fs.Seek(-1, SeekOrigin.End);
+                if (fs.ReadByte() != '\n') prefix = "\n";
+            }
+            fs.Seek(0, SeekOrigin.End);
+            fs.Write(Encoding.UTF8.GetBytes(prefix + JsonSerializer.Serialize(entry) + "\n"));
             fs.Flush(flushToDisk: true); // fdatasync: entry survives power loss.
             // Memory changes only after the flush; if the write throws, the previous state stays
             // current.
