@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Runtime.ExceptionServices;
 
 namespace CydaTro.Core.Payments;
 
@@ -94,10 +93,10 @@ public sealed class PayterTerminal : IAsyncDisposable
                 return Fail("setup_rejected");
             State = PayterTerminalState.Disabled;
             LastError = null;
+            // Recovery runs while the gate is held; the commit and hand-over paths never take it.
+            await RecoverAsync(ct);
         }
         finally { _flow.Release(); }
-        // Recovery runs after the gate is released; the commit and hand-over paths never take it.
-        await RecoverAsync(ct);
         // A commit left unresolved during recovery faults the terminal, so initialisation then
         // reports failure.
         return State != PayterTerminalState.Fault;
@@ -258,10 +257,10 @@ public sealed class PayterTerminal : IAsyncDisposable
                     Exception? failure = null;
                     try { await CommitAsync(approvedSid, _config.PriceCents, sid, default); }
                     catch (Exception ex) { failure = ex; }
-                    // The gate is reacquired before any rethrow so that the release in finally
-                    // stays balanced.
+                    // The gate is reacquired before the failure faults the terminal so that the
+                    // release in finally stays balanced.
                     await _flow.WaitAsync();
-                    if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
+                    if (failure is not null) Fail("commit_failed:" + failure.GetType().Name);
                     break;
                 case IdentifyUnsolicited when resp.Payload.Length >= 8:
                     // Only the first four bytes are read, although the payload must carry at least
