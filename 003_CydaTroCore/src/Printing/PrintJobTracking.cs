@@ -49,7 +49,7 @@ public static class PrintJobTracking
         if (jobSeenInQueue)
         {
             // Both of these states block AllowReprint.
-            return new PrintJobReport(status.Contains("printing") ? PrintJobState.Printing : PrintJobState.SpooledToWindowsQueue, "De opdracht staat in de Windows-wachtrij. Controleer de afdruk zelf op de printer.", true, true);
+            return new PrintJobReport(status.Contains("printing") ? PrintJobState.Printing : PrintJobState.SpooledToWindowsQueue, "De opdracht staat in de Windows-wachtrij. Controleer de afdruk zelf op de printer.", true, false);
         }
         if (job is null)
         {
@@ -57,7 +57,7 @@ public static class PrintJobTracking
             return new PrintJobReport(PrintJobState.Completed, "De wachtrij is leeg en de printer meldt geen fout. Controleer de afdruk zelf.", true, true);
         }
         // This is reached only when a job is passed but jobSeenInQueue is false.
-        return new PrintJobReport(PrintJobState.Submitted, "Opdracht verstuurd, maar nog niet zichtbaar in de wachtrij.", true, true);
+        return new PrintJobReport(PrintJobState.Submitted, "Opdracht verstuurd, maar nog niet zichtbaar in de wachtrij.", true, false);
     }
 
     /// Opnieuw afdrukken is niet veilig zolang een opdracht verstuurd, in de wachtrij of bezig met afdrukken is.
