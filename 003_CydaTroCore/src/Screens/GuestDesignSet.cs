@@ -21,7 +21,7 @@ public sealed record GuestDesignSet(
 
     /// <summary>Every asset the bundle must carry, each exactly once.</summary>
     public IEnumerable<string> RequiredAssets =>
-        (Welcome?.RequiredArtwork ?? Enumerable.Empty<string>())
+        (Welcome?.RequiredAssets ?? Enumerable.Empty<string>())
             .Concat(Roles.Values.SelectMany(role => role.RequiredAssets))
             .Concat(Countdown.BackgroundImage is { Length: > 0 } front ? new[] { front } : System.Array.Empty<string>())
             .Distinct(System.StringComparer.Ordinal);
