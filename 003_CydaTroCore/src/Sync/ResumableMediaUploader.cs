@@ -54,7 +54,7 @@ public static class ResumableMediaUploader
 
         // When the seam already reports the file as complete, nothing is sent and only the receipt
         // decides; a receipt mismatch is permanent.
-        if (status.Complete)
+        if (status?.Complete == true)
         {
             var mismatch = UploadReceiptRules.Mismatch(status.Receipt, key, item, role, primary);
             return mismatch is null
@@ -65,7 +65,7 @@ public static class ResumableMediaUploader
         // Math.Max keeps the buffer at least one byte, so a zero or negative chunkBytes still
         // makes progress.
         var buffer = new byte[Math.Max(1, chunkBytes)];
-        var offset = status.Received;
+        var offset = status?.Received ?? 0;
         // The seam holds every byte but has not confirmed the file, so the last chunk is sent
         // again to let it finish. For example, a total of 1,200,000 with a 524,288-byte buffer
         // resumes at 675,712.
