@@ -99,10 +99,10 @@ public sealed class OpenRgbSupervisor
             }
             ct.ThrowIfCancellationRequested();
 
-            var planFacts = facts with { SdkProtocolOnLoopback = sdk };
-            // Our server counts as running only when the process is alive and also answers the SDK
-            // probe.
-            planFacts.OwnServerRunning = alive && sdk.HasValue;
+            var planFacts = facts with { SdkProtocolOnLoopback = sdk,
+                // Our server counts as running only when the process is alive and also answers the SDK
+                // probe.
+                OwnServerRunning = alive && sdk.HasValue };
             var plan = OpenRgbToolPolicy.Plan(planFacts);
 
             // Only crashes within the last RestartWindow count toward backoff and giving up.
