@@ -1,5 +1,6 @@
 namespace CydaTro.Core.Tools.Windows;
 
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Runtime.Versioning;
 
@@ -9,6 +10,9 @@ using System.Runtime.Versioning;
 [SupportedOSPlatform("windows")]
 public sealed class WindowsOpenRgbProcessHost : IOpenRgbProcessHost
 {
+    // Handles of started processes, kept so that the exit code stays readable after exit, until
+    // the exit code is read or the process is stopped.
+    private static readonly ConcurrentDictionary<(int Pid, DateTime StartTimeUtc), Process> Started = new();
     public OwnedProcess Start(string exePath, IReadOnlyList<string> arguments, string workingDirectory)
     {
         var psi = new ProcessStartInfo(exePath)
@@ -22,7 +26,9 @@ public sealed class WindowsOpenRgbProcessHost : IOpenRgbProcessHost
         var p = Process.Start(psi) ?? throw new InvalidOperationException("OpenRGB niet gestart");
         // The full path is stored so that Match can compare it with MainModule.FileName even when
         // exePath was relative.
-        return new OwnedProcess(p.Id, p.StartTime.ToUniversalTime(), Path.GetFullPath(exePath));
+        var owned = new OwnedProcess(p.Id, p.StartTime.ToUniversalTime(), Path.GetFullPath(exePath));
+        Started[(owned.Pid, owned.StartTimeUtc)] = p;
+        return owned;
     }
 
     /// <summary>Identiteitscheck: PID + StartTime + exe-pad; null bij mismatch.</summary>
@@ -47,12 +53,14 @@ public sealed class WindowsOpenRgbProcessHost : IOpenRgbProcessHost
 
     public int? ExitCode(OwnedProcess p)
     {
-        try { using var h = Process.GetProcessById(p.Pid); return h.HasExited ? h.ExitCode : null; }
+        if (!Started.TryRemove((p.Pid, p.StartTimeUtc), out var h)) return null;
+        try { using (h) return h.HasExited ? h.ExitCode : null; }
         catch { return null; }
     }
 
     public bool Stop(OwnedProcess p)
     {
+        if (Started.TryRemove((p.Pid, p.StartTimeUtc), out var started)) started.Dispose();
         using var h = Match(p);
         // Match returns null when it cannot read the process, for example when access is denied or
         // the process has gone.
