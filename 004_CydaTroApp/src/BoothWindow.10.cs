@@ -320,9 +320,10 @@ public partial class BoothWindow
                 // button.
                 if (_guestBackTextBox is null || floatingStart.IsKeyboardFocusWithin) { return; }
                 // The back text box is made non-hit-testable while focus moves to the start
-                // button. It is made hit-testable again only when Focus() succeeds.
+                // button. It is made hit-testable again once the focus attempt is done.
                 _guestBackTextBox.IsHitTestVisible = false;
-                if (floatingStart.Focus() && _guestBackTextBox is not null)
+                floatingStart.Focus();
+                if (_guestBackTextBox is not null)
                 {
                     _guestBackTextBox.IsHitTestVisible = true;
                 }
@@ -351,7 +352,7 @@ public partial class BoothWindow
                     Interval = TimeSpan.FromSeconds(1)
                 };
                 _welcomeClock.Tick += WelcomeClockTick;
-                Closed += (_, _) => { };
+                Closed += (_, _) => { _welcomeClock?.Stop(); };
             }
             // An immediate tick fills the new clock texts without waiting for the first interval.
             WelcomeClockTick(null, EventArgs.Empty);
