@@ -645,10 +645,11 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 NavigateLocalGuestWithReadyGuard(web, navigate: true);
                 return;
             case LocalGuestReadyAction.Wait:
+                var waitGen = _localGuestGeneration;
                 Dispatcher.InvokeAsync(async () =>
                 {
                     await Task.Delay(LocalGuestReadyPolicy.Timeout);
-                    if (_localGuestActive && !_onlineKioskReady)
+                    if (waitGen == _localGuestGeneration && _localGuestActive && !_onlineKioskReady)
                     {
                         OnLocalGuestTimeout(web);
                     }
