@@ -127,6 +127,12 @@ public partial class BoothWindow : IRemoteCommandExecutor
                                 Tag = "guest-survey-option:" + option.Value };
                             void Option_Checked(object s, RoutedEventArgs e)
                             {
+                                if (!field.Type.StartsWith("multi", StringComparison.Ordinal))
+                                {
+                                    selected.Clear();
+                                    foreach (var other in stack.Children.OfType<CheckBox>())
+                                        if (!ReferenceEquals(other, check)) other.IsChecked = false;
+                                }
                                 if (check.IsChecked == true) selected.Add(option.Value);
                                 value = SelectedValue();
                             }
