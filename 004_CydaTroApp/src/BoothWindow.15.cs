@@ -109,6 +109,12 @@ partial class BoothWindow
             {
                 if (await NativeSessions.RestoreOwnedUncommittedAsync(nativeSession, _remoteCommandLifetime.Token))
                 {
+                    // A newer session may have started during the await.
+                    if (!ReferenceEquals(nativeSession, _nativeSession))
+                    {
+                        return;
+                    }
+
                     _nativeSession = null;
                     _session.Reset();
                     RefreshSessionUi();
