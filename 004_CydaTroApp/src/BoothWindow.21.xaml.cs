@@ -40,7 +40,7 @@ namespace CydaTro.App; public partial class BoothWindow : IRemoteCommandExecutor
          content.Children.Add(new TextBlock{Text=chooser.Uppercase?experience.Label.ToUpper(CultureInfo.GetCultureInfo("nl-NL")):experience.Label,FontFamily=font,
              FontSize=chooser.LabelSize*unit,FontWeight=FontWeights.SemiBold,Foreground=textBrush,HorizontalAlignment=System.Windows.HorizontalAlignment.Center,Margin=new(0,unit,0,0)});
          if(chooser.ShowHint&&experience.Hint.Length>0)
-             content.Children.Add(new TextBlock{Text=experience.Hint,FontFamily=font,FontSize=chooser.HintSize*unit,Foreground=textBrush,Opacity=0.8,
+             content.Children.Add(new TextBlock{Text=experience.Hint,FontFamily=font,FontSize=Math.Max(1,chooser.HintSize*unit),Foreground=textBrush,Opacity=0.8,
                  TextAlignment=TextAlignment.Center,TextWrapping=TextWrapping.Wrap});
          var card=new Border{MinWidth=18*unit,MinHeight=18*unit,Margin=new(chooser.Gap*unit/2),Padding=new(2*unit),CornerRadius=new(radius),BorderBrush=borderBrush,
              BorderThickness=new(chooser.CardStyle=="outline"?0.3*unit:0),
