@@ -331,6 +331,10 @@ public partial class BoothWindow
             {
                 return (null, "session_registration_required");
             }
+            catch (InvalidOperationException e) when (e.Message == "session_registration_required")
+            {
+                return (null, "session_registration_required");
+            }
             catch (HttpRequestException)
             {
                 return (null, "offline");
