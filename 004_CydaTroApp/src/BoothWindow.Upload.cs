@@ -429,10 +429,10 @@ public partial class BoothWindow
         {
             return false;
         }
-        // Items whose recorded owner matches the current enrollment return false here; only items
-        // with no owner or a different owner are checked against the server.
-        if (owner is not null && enrollment.TenantId == owner.TenantId &&
-            enrollment.DeviceId == owner.DeviceId && enrollment.EnrollmentId == owner.EnrollmentId)
+        // Items with no recorded owner or a different owner return false here; only items whose
+        // owner matches the current enrollment are checked against the server.
+        if (owner is null || enrollment.TenantId != owner.TenantId ||
+            enrollment.DeviceId != owner.DeviceId || enrollment.EnrollmentId != owner.EnrollmentId)
         {
             return false;
         }
