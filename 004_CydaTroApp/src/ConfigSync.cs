@@ -152,6 +152,8 @@ internal sealed partial class ConfigSync
                 // Math.Max keeps a higher existing count and guarantees Online reports false.
                 _failures = Math.Max(_failures, 1);
                 Update(State with { LastError = "config_sync_error: " + ex.GetType().Name });
+                if (nextFetch <= DateTimeOffset.UtcNow)
+                    nextFetch = DateTimeOffset.UtcNow + ConfigApplyPolicy.NextFetchDelay(_failures);
             }
 
             // While something is held, the short recheck interval drives the idle checks.
