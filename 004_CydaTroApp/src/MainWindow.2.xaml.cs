@@ -459,7 +459,7 @@ public partial class BoothWindow
             // built from whatever facts are present.
             _printerFacts.SignalInitialReadiness();
             BuildPreparedPlan();
-        });
+        }).ContinueWith(_ => Interlocked.Exchange(ref _agentPrepareRunning, 0));
     }
 
     /// <summary>
