@@ -38,6 +38,10 @@ internal static class SpoolerRestartHelper
             AppPaths.EnsureSharedCreated();
             File.WriteAllText(AppPaths.SpoolerRestartResultPath,
                 JsonSerializer.Serialize(result));
+            // A success is also kept beside it, so a later blocked or failed result cannot
+            // hide it from LastRestart.
+            if (result.Status == SpoolerRestartStatus.Succeeded)
+                File.WriteAllText(SucceededPath, JsonSerializer.Serialize(result));
         }
         catch { }
         return result.Status == SpoolerRestartStatus.Succeeded ? 0 : 1;
@@ -109,6 +113,8 @@ internal static class SpoolerRestartHelper
             new WindowsSpoolerServiceControl(), facts, CancellationToken.None);
     }
 
+    private static string SucceededPath => AppPaths.SpoolerRestartResultPath + ".succeeded";
+
     /// <summary>
     /// Only a previous Succeeded result counts, timestamped by the file's write time. An unreadable
     /// file gives null.
@@ -117,7 +123,9 @@ internal static class SpoolerRestartHelper
     {
         try
         {
-            var file = new FileInfo(AppPaths.SpoolerRestartResultPath);
+            var file = new FileInfo(SucceededPath);
+            // Until a success record exists, the result file holds the last success, if any.
+            if (!file.Exists) file = new FileInfo(AppPaths.SpoolerRestartResultPath);
             if (!file.Exists) return null;
             var result = JsonSerializer.Deserialize<SpoolerRestartResult>(
                 File.ReadAllText(file.FullName));
