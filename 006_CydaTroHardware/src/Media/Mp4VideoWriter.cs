@@ -37,6 +37,9 @@ public sealed class Mp4VideoWriter : IDisposable, ITestimonialWriter
     private Exception? _failure;
     private bool _finished;
     private volatile bool _finalized;
+    private volatile bool _finishing;
+    private readonly TaskCompletionSource _finishDone =
+        new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     public int Width { get; }
     public int Height { get; }
@@ -231,14 +234,19 @@ public sealed class Mp4VideoWriter : IDisposable, ITestimonialWriter
     {
         // CloseAsync also sets this flag, in which case this returns without finalizing.
         if (_finished) return;
+        _finishing = true;
         _finished = true;
-        _queue.Writer.TryComplete();
-        await _worker;
-        if (_failure is not null)
-            throw new IOException("mp4_encode_failed: " + _failure.Message, _failure);
-        // Runs only after the worker has written every queued sample without error.
-        _writer.Finalize();
-        _finalized = true;
+        try
+        {
+            _queue.Writer.TryComplete();
+            await _worker;
+            if (_failure is not null)
+                throw new IOException("mp4_encode_failed: " + _failure.Message, _failure);
+            // Runs only after the worker has written every queued sample without error.
+            _writer.Finalize();
+            _finalized = true;
+        }
+        finally { _finishDone.TrySetResult(); }
     }
 
     public async Task CloseAsync()
@@ -247,12 +255,12 @@ public sealed class Mp4VideoWriter : IDisposable, ITestimonialWriter
         // the second close cannot write into a disposed COM writer.
         if (Interlocked.Exchange(ref _closeOnce, 1) == 0)
         {
-            // Without a finalize, the worker drains the queue and writes nothing more.
-            if (!_finalized) _abort = true;
+            // Without a finalize done or in progress, the worker drains the queue and writes nothing more.
+            if (!_finalized && !_finishing) _abort = true;
             _finished = true;
             _queue.Writer.TryComplete();
             // Never block the caller on COM release; detach the disposal once the worker stops.
-            _ = _worker.ContinueWith(_ =>
+            _ = (_finishing ? _finishDone.Task : _worker).ContinueWith(_ =>
             {
                 // Disposal errors are swallowed so Closed still completes.
                 try { _writer.Dispose(); } catch { }
