@@ -38,9 +38,9 @@ public static class WinspoolStatusReader
                 if (!GetPrinterW(handle, 2, buffer, needed, out _)) return PrinterStatusFlags.ReadFailed(queue, Win32(), now);
                 var info = Marshal.PtrToStructure<PRINTER_INFO_2>(buffer);
                 var name = Marshal.PtrToStringUni(info.pPrinterName);
-                // Case-sensitive comparison, unlike the job reader. Asking for "lab" when the
-                // spooler reports "Lab" fails as queue_mismatch.
-                if (!string.Equals(name, queue, StringComparison.Ordinal)) return PrinterStatusFlags.ReadFailed(queue, "queue_mismatch:" + name, now);
+                // Case-insensitive comparison, like the job reader. Asking for "lab" when the
+                // spooler reports "Lab" matches.
+                if (!string.Equals(name, queue, StringComparison.OrdinalIgnoreCase)) return PrinterStatusFlags.ReadFailed(queue, "queue_mismatch:" + name, now);
                 // A count above int.MaxValue is reported as null rather than wrapping to a
                 // negative number.
                 int? jobs = info.cJobs <= int.MaxValue ? (int)info.cJobs : null;
