@@ -59,7 +59,7 @@ internal sealed class RecoveryAgent
             {
                 await PollOnceAsync(ct);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 break;
             }
