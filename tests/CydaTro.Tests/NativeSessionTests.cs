@@ -98,4 +98,18 @@ public sealed class NativeSessionTests
         await enrollment.MarkUnpairedAsync();
         await Assert.ThrowsAsync<InvalidOperationException>(() => controller.ResultAsync(token));
     }
+
+    [Fact]
+    public async Task A_cash2_owner_keystroke_release_is_left_to_the_cash2_start_and_not_taken_by_a_ci2_terminal_start()
+    {
+        using var dir = new TempDir();
+        await BoothAsync(dir);
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var owner = "ci2:ci2ks-owner:" + Guid.NewGuid().ToString("N") + ":0";
+        new NayaxReleaseStore(dir.File("booth.db")).SaveRelease(new StoredNayaxRelease("credit-3", owner, "t1", "d1", 500, now + 600_000, null, "ci2"), now);
+        var sessions = new NativeSessionStore(new LocalDatabase(dir.File("booth.db")));
+
+        Assert.Null(await sessions.FindTerminalReleaseAsync(Scope, 500, "ci2"));
+        Assert.Equal(owner, await sessions.FindCash2ReleaseAsync(Scope, 500));
+    }
 }
