@@ -62,4 +62,14 @@ public sealed class PayterFrameTests
         terminal.Break();
         Assert.Null(await pending.WaitAsync(TimeSpan.FromSeconds(5)));
     }
+
+    [Fact]
+    public void A_record_marked_after_a_torn_final_line_survives_a_restart()
+    {
+        using var dir = new TempDir();
+        var path = dir.File("payter.jsonl");
+        File.WriteAllText(path, "{\"SessionId\":3,\"Amou");
+        Assert.True(new PayterJournal(path).Mark(7, 500, 1, "approved", DateTimeOffset.UtcNow));
+        Assert.Equal("approved", new PayterJournal(path).Get(7)?.State);
+    }
 }
