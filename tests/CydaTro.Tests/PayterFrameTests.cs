@@ -27,10 +27,18 @@ public sealed class PayterFrameTests
         }
 
         public void Break() => Faulted?.Invoke(new IOException("reset"));
+        public void Send(byte[] frame) => Received?.Invoke(frame);
         public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 
+    private sealed class Sink : IPayterPaymentSink
+    {
+        public Task<bool> PaidAsync(PayterPayment payment, CancellationToken ct) => Task.FromResult(true);
+    }
+
     private static byte[] FromTerminal(byte header, params byte[] payload) => PayterFrame.Encode(header, payload, PayterFrame.ApolloToHost);
+    private static readonly byte[] Ok = FromTerminal(0x00, 0x00);
+    private static readonly PayterConfig Enabled = new() { Enabled = true, PriceCents = 500 };
 
     [Fact]
     public async Task Get_status_round_trips_through_framed_bytes_split_across_reads()
@@ -71,5 +79,29 @@ public sealed class PayterFrameTests
         File.WriteAllText(path, "{\"SessionId\":3,\"Amou");
         Assert.True(new PayterJournal(path).Mark(7, 500, 1, "approved", DateTimeOffset.UtcNow));
         Assert.Equal("approved", new PayterJournal(path).Get(7)?.State);
+    }
+
+    [Fact]
+    public async Task A_booth_ready_during_start_up_recovery_arms_no_session_over_the_payment_being_committed()
+    {
+        using var dir = new TempDir();
+        var journal = new PayterJournal(dir.File("payter.jsonl"));
+        journal.Mark(7, 500, journal.NextReference(), "approved", DateTimeOffset.UtcNow);
+        var committing = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var terminal = new Terminal();
+        terminal.Reply = m =>
+        {
+            // The terminal never answers the commit, so recovery retries it until it gives up.
+            if (m.Header == 0x35) { committing.TrySetResult(); return []; }
+            return m.Header == 0x24 ? [FromTerminal(0x24)] : [Ok];
+        };
+        await using var payter = new PayterTerminal(new PayterPspClient(terminal), Enabled, journal, new Sink(),
+            commitTimeout: TimeSpan.FromMilliseconds(200));
+
+        var init = payter.InitializeAsync(default);
+        await committing.Task;
+        var state = await payter.ApplyReadinessAsync(true, default);
+        Assert.DoesNotContain(terminal.Heard, m => m.Header == 0x12);
+        Assert.Equal((false, PayterTerminalState.Fault), (await init, state));
     }
 }
