@@ -104,4 +104,32 @@ public sealed class PayterFrameTests
         Assert.DoesNotContain(terminal.Heard, m => m.Header == 0x12);
         Assert.Equal((false, PayterTerminalState.Fault), (await init, state));
     }
+
+    [Fact]
+    public async Task A_commit_that_fails_to_journal_faults_the_terminal_instead_of_leaving_it_committing()
+    {
+        using var dir = new TempDir();
+        var path = dir.File("payter.jsonl");
+        var terminal = new Terminal();
+        terminal.Reply = m =>
+        {
+            // The journal can no longer be written once the terminal takes the commit.
+            if (m.Header == 0x35) { File.Delete(path); Directory.CreateDirectory(path); }
+            return m.Header switch
+            {
+                0x24 => [FromTerminal(0x24)],
+                0x36 => [FromTerminal(0x31, 0, 0, 0, 7)],
+                _ => [Ok],
+            };
+        };
+        await using var payter = new PayterTerminal(new PayterPspClient(terminal), Enabled, new PayterJournal(path), new Sink());
+        Assert.True(await payter.InitializeAsync(default));
+        Assert.Equal(PayterTerminalState.WaitCard, await payter.ApplyReadinessAsync(true, default));
+
+        terminal.Send(FromTerminal(0x34));
+        for (int i = 0; i < 250 && payter.State is not (PayterTerminalState.Fault or PayterTerminalState.Enabled); i++)
+            await Task.Delay(20);
+        Assert.Equal(PayterTerminalState.Fault, payter.State);
+        Assert.StartsWith("commit_failed:", payter.LastError);
+    }
 }
