@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Json;
 using CydaTro.Core.Payments;
 using CydaTro.Core.Serial;
 
@@ -99,5 +100,14 @@ public sealed class Ci2SerialTests
         Assert.Equal((Ci2State.Fault, "serial_disconnected"), (controller.State, controller.LastError));
         Assert.False(Ci2Client.TryParseIn("IN=+5", out _, out _));
         await controller.DisposeAsync();
+    }
+
+    [Fact]
+    public void A_config_with_amounts_written_as_text_parses_to_a_disabled_config_instead_of_throwing()
+    {
+        using var doc = JsonDocument.Parse("""{"enabled":true,"port":"COM3","cents_per_unit":"1","expected_values":{"COIN1":50,"COIN2":"200"},"price_cents":"500"}""");
+        var config = Ci2ConfigParser.Parse(doc.RootElement);
+        Assert.Equal((false, 1, 0), (config.Enabled, config.CentsPerUnit, config.PriceCents));
+        Assert.Equal(["COIN1"], config.ExpectedValues.Keys);
     }
 }
