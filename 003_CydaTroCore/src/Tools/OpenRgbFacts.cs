@@ -12,7 +12,7 @@ public sealed record OpenRgbFacts
     /// <summary>SDK-protocol dat een loopback-server aanbiedt; null = niets op 6742.</summary>
     public int? SdkProtocolOnLoopback { get; init; }
     /// <summary>TORRINIA zelf hield deze server actief.</summary>
-    public bool OwnServerRunning { get; set; }
+    public bool OwnServerRunning { get; init; }
     /// <summary>Draaiende niet-OpenRGB-app (Razer Chroma/Synapse...) die de RGB-hardware bestuurt — alleen melden, geen killen.</summary>
     public string? ConflictingRgbTool { get; init; }
     /// <summary>
