@@ -1,4 +1,5 @@
 using System.Text;
+using CydaTro.Core.Hardware;
 using CydaTro.Core.Lighting;
 using CydaTro.Core.Serial;
 
@@ -74,5 +75,17 @@ public sealed class LightingTests
         var unset = new LightingController(RelaySettings() with { RelayChannel = -1 }, adapter);
         Assert.Equal(LightHealth.Error, unset.Status.Health);
         Assert.False((await unset.FlashAsync(1, 0, default)).Ok);
+    }
+
+    [Fact]
+    public void The_configured_ble_lamp_is_listed_first_even_when_a_crowded_scan_fills_the_list_before_it_arrives()
+    {
+        var strangers = Enumerable.Range(0, BluetoothDiscoveryPolicy.MaxDevices)
+            .Select(i => new BluetoothSeen($"BluetoothLE#aa:bb:cc:00:00:{i:x2}", $"Phone {i}", false, true));
+        var lamp = new BluetoothSeen("BluetoothLE#aa:bb:cc:dd:ee:ff", "Booth lamp", false, true);
+
+        var list = BluetoothDiscoveryPolicy.Build(strangers.Append(lamp), "BluetoothLE#AA:BB:CC:DD:EE:FF");
+
+        Assert.Equal(("Booth lamp", true), (list[0].Name, list[0].Controllable));
     }
 }
