@@ -1,3 +1,4 @@
+using CydaTro.Core.Screens;
 using CydaTro.Infrastructure.Networking;
 
 namespace CydaTro.Tests;
@@ -19,5 +20,16 @@ public sealed class DesignLibraryTests
         var invalid = Assert.Throws<InvalidOperationException>(() =>
             CydaTroDesignApiClient.ParseLibrary("""{"templates":[{"id":"strip-1"},{"id":" "}],"screens":[]}"""));
         Assert.Equal("design_library_invalid", invalid.Message);
+    }
+
+    [Fact]
+    public void The_welcome_screens_background_video_is_among_the_assets_the_design_needs()
+    {
+        var set = WelcomeDesignParser.ParseSet("""
+            {"brand":{"screens":[{"id":"scr-1","backgroundImage":"a.jpg","backgroundVideo":{"url":"loop.mp4"}}]},
+             "device":{"screenId":"scr-1"}}
+            """, "16:9");
+
+        Assert.Equal(["a.jpg", "loop.mp4"], set.RequiredAssets);
     }
 }
