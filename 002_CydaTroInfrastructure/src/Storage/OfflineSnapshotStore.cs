@@ -5,7 +5,7 @@ using CydaTro.Core.Offline;
 
 namespace CydaTro.Infrastructure.Storage;
 
-/// <summary>MS-85 atomic snapshot: versioned dirs + current.json/previous.json; never overwrite live content.</summary>
+/// <summary>Atomic snapshot: versioned dirs + current.json/previous.json; never overwrite live content.</summary>
 public sealed class OfflineSnapshotStore
 {
     private readonly string _root;
@@ -16,10 +16,10 @@ public sealed class OfflineSnapshotStore
     /// </summary>
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = false };
     private static readonly Regex DirName = new("^[A-Za-z0-9][A-Za-z0-9_-]{0,63}~[0-9a-f]{16}(-r[0-9a-f]{8})?$", RegexOptions.CultureInvariant);
-    // MS-167 SC-456 corruption: lease-based GC protection. A leased version directory is never pruned.
+    // Lease-based GC protection. A leased version directory is never pruned.
     private readonly object _leaseLock = new();
     private readonly Dictionary<string, int> _leases = new(StringComparer.Ordinal);
-    // MS-167 SC-456 root cause §3.4: crash-injection seam. The producer awaits this at each phase. Null in production.
+    // Crash-injection seam. The producer awaits this at each phase. Null in production.
     public Func<string, Task>? FaultHook { get; set; }
     public OfflineSnapshotStore(string root) => _root = Path.GetFullPath(root);
 
@@ -30,7 +30,7 @@ public sealed class OfflineSnapshotStore
 
     private Task Fault(string phase) => FaultHook?.Invoke(phase) ?? Task.CompletedTask;
 
-    // MS-167 SC-456 corruption: safely locate a pointer-cycle version dir.
+    // Safely locate a pointer-cycle version dir.
     private string? SafeVersionDir(string name)
     {
         // DirName allows no separators or dots, and the check below requires a direct child of
@@ -45,7 +45,7 @@ public sealed class OfflineSnapshotStore
             return null;
         return resolved;
     }
-    /// <summary>D3: directory name self-describes version AND content. Two manifests with the same
+    /// <summary>Directory name self-describes version AND content. Two manifests with the same
     /// version but different files/hashes can never share a directory or a pointer content claim.</summary>
     private static string BaseName(OfflineManifest m, string contentId) => m.Version + "~" + contentId[..16];
 
@@ -64,7 +64,7 @@ public sealed class OfflineSnapshotStore
         }
     }
 
-    /// <summary>MS-167 SC-456 corruption: lease-based GC protection. A snapshot directory is
+    /// <summary>Lease-based GC protection. A snapshot directory is
     /// held for the duration of a concrete file use; prune skips it while it is leased.</summary>
     public IDisposable Lease(string directory)
     {
@@ -78,10 +78,10 @@ public sealed class OfflineSnapshotStore
     public async Task<SnapshotStageResult> StageAndActivateAsync(OfflineManifest manifest,
         Func<OfflineFile, CancellationToken, Task<Stream>> fetch, CancellationToken ct = default, Action<int>? reportVerified = null)
     {
-        // R2 hardening: serialize the mutating MS-85 sequence so two stage calls don't race each other.
+        // Serialize the mutating snapshot sequence so two stage calls don't race each other.
         var invalid = OfflineManifestRules.Validate(manifest);
         if (invalid != null) return new SnapshotStageResult(SnapshotStageOutcome.Invalid, invalid, manifest.Version);
-        var contentId = OfflineManifestRules.ContentId(manifest);   // D3
+        var contentId = OfflineManifestRules.ContentId(manifest);
         var baseName = BaseName(manifest, contentId);
         // The wait sits outside the try, so a wait cancelled by ct never reaches the Release in
         // finally.
@@ -129,7 +129,7 @@ public sealed class OfflineSnapshotStore
                 // ReadStoredManifestAsync needs it, so a directory without it is never loaded or
                 // recovered.
                 await File.WriteAllTextAsync(Path.Combine(staging, "_torrinia-manifest.json"), JsonSerializer.Serialize(manifest, Json), ct);
-                await Fault("after_files");                          // SC-456: before target selection
+                await Fault("after_files");                          // before target selection
                 // A version directory that exists here did not pass VerifyStoredAsync, so it may
                 // be damaged or hold other content. The new copy gets a unique "-r" plus eight hex
                 // suffix, which the optional group in DirName accepts, instead of replacing a
@@ -142,7 +142,7 @@ public sealed class OfflineSnapshotStore
                 Directory.Move(staging, target);
                 // Cleared so the finally block no longer treats the moved directory as staging.
                 staging = null;
-                await Fault("after_move");                           // SC-456: before pointer publication
+                await Fault("after_move");                           // before pointer publication
             }
             // Pointers are switched before Prune, so Prune pins the new current and the
             // now-previous directory.
@@ -164,7 +164,7 @@ public sealed class OfflineSnapshotStore
         }
     }
 
-    // R2 M4: extracted — returns error string or null (stream lifetime scoped here).
+    // Returns error string or null (stream lifetime scoped here).
     private static async Task<string?> DownloadAsync(string staging, OfflineFile f,
         Func<OfflineFile, CancellationToken, Task<Stream>> fetch, CancellationToken ct)
     {
@@ -198,7 +198,7 @@ public sealed class OfflineSnapshotStore
         return null;
     }
 
-    // R2 hardening: previous is only rewritten when the content id actually changes.
+    // Previous is only rewritten when the content id actually changes.
     private async Task SwitchPointersAsync(string dir, string contentId, string version, LoadedSnapshot? old, CancellationToken ct)
     {
         if (old != null && old.ContentId != contentId)
@@ -209,14 +209,14 @@ public sealed class OfflineSnapshotStore
             // current.
             await WritePointerAtomicAsync(PreviousPointer,
                 new Pointer(Path.GetFileName(old.Directory), old.ContentId, old.Manifest.Version, DateTimeOffset.UtcNow.ToString("O")), ct);
-            await Fault("after_previous");                            // SC-456 corruption: after previous publish
+            await Fault("after_previous");                            // after previous publish
         }
         await WritePointerAtomicAsync(CurrentPointer,
             new Pointer(dir, contentId, version, DateTimeOffset.UtcNow.ToString("O")), ct);
-        await Fault("after_current");                                // SC-456 corruption: after current publish
+        await Fault("after_current");                                // after current publish
     }
 
-    // DK-16: temp+atomic-rename pointer write.
+    // Temp+atomic-rename pointer write.
     private async Task WritePointerAtomicAsync(string path, Pointer p, CancellationToken ct)
     {
         // FileMode.Create truncates a .tmp file left behind by a crash.
@@ -235,14 +235,14 @@ public sealed class OfflineSnapshotStore
 
     public async Task<LoadedSnapshot?> LoadCurrentAsync(CancellationToken ct = default)
     {
-        // SC-405: current-first read that may fall back to previous.
+        // Current-first read that may fall back to previous.
         foreach (var (ptr, source) in new[] { (CurrentPointer, "current"), (PreviousPointer, "previous") })
         {
             try
             {
                 // Any failure reading current, such as bad JSON or an IO error, falls through to
                 // previous. Cancellation is rethrown only when it came from ct.
-                var loaded = await LoadPointerAsync(ptr, source, ct);   // DK-18: current fallback to previous
+                var loaded = await LoadPointerAsync(ptr, source, ct);   // current fallback to previous
                 if (loaded != null) return loaded;
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
@@ -267,7 +267,7 @@ public sealed class OfflineSnapshotStore
         if (!pointer.Dir.Contains("~" + cid[..16], StringComparison.Ordinal)) return null;
         var manifest = await ReadStoredManifestAsync(dir, ct);
         if (manifest == null || manifest.Version != pointer.Version
-            || OfflineManifestRules.ContentId(manifest) != cid) return null;   // DK-16: manifest identity = directory identity
+            || OfflineManifestRules.ContentId(manifest) != cid) return null;   // manifest identity = directory identity
         if (!pointer.Dir.StartsWith(manifest.Version + "~", StringComparison.Ordinal)) return null;
         return new LoadedSnapshot(manifest, dir, cid, source);
     }
@@ -284,7 +284,7 @@ public sealed class OfflineSnapshotStore
     {
         try
         {
-            // D3: reject a same-version different-content directory (manifest content id is the truth).
+            // Reject a same-version different-content directory (manifest content id is the truth).
             var m = await ReadStoredManifestAsync(dir, ct);
             if (m is null || OfflineManifestRules.ContentId(m) != contentId) return "manifest_mismatch";
             return await VerifyAsync(m, dir, ct);
@@ -326,7 +326,7 @@ public sealed class OfflineSnapshotStore
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex) { reason = "unreadable:" + ex.GetType().Name; }
         }
-        // DK-18: last-resort scan for a complete stored artifact.
+        // Last-resort scan for a complete stored artifact.
         var fallback = await RecoverFromVersionsAsync(ct, expectedFingerprint);
         if (fallback is not null) return (fallback, null);
         return (null, reason);
@@ -345,7 +345,7 @@ public sealed class OfflineSnapshotStore
                 var m = await ReadStoredManifestAsync(info.FullName, ct);
                 if (m is null) continue;
                 if (expectedFingerprint != null && m.ConfigFingerprint != expectedFingerprint) continue;
-                // DK-18 vg: directory identity = version + content id from its own manifest.
+                // Directory identity = version + content id from its own manifest.
                 var cid = OfflineManifestRules.ContentId(m);
                 // A directory whose name does not match its own manifest's version and content id
                 // prefix is skipped, even if its files verify.
@@ -374,7 +374,7 @@ public sealed class OfflineSnapshotStore
     public string AppliedSetPath => Path.Combine(_root, "applied-set.json");
     public string OfflineReadyPath => Path.Combine(_root, "offline-ready.json");
 
-    /// <summary>DM-4/DK-9/DK-16: the stored file with exactly this identity (path+sha+size),
+    /// <summary>The stored file with exactly this identity (path+sha+size),
     /// for applied-set reuse across snapshot versions. Returns null if no retained snapshot has it.</summary>
     public string? FindLocalFile(OfflineFile file)
     {
@@ -398,7 +398,7 @@ public sealed class OfflineSnapshotStore
 
     private static async Task<string?> VerifyAsync(OfflineManifest m, string dir, CancellationToken ct)
     {
-        // MS-166 L4: cancellable full hash-on-use — fail closed, never serve an unverified mutable file.
+        // Cancellable full hash-on-use — fail closed, never serve an unverified mutable file.
         foreach (var f in m.Files)
         {
             // Every file is fully hashed on each call, so cost grows with snapshot size. The size
@@ -416,7 +416,7 @@ public sealed class OfflineSnapshotStore
 
     private void Prune()
     {
-        // R2: directories named by a pointer or held by a lease are kept; everything else in versions/ goes.
+        // Directories named by a pointer or held by a lease are kept; everything else in versions/ goes.
         var pinned = new HashSet<string>(StringComparer.Ordinal);
         foreach (var ptr in new[] { CurrentPointer, PreviousPointer })
         {
@@ -428,7 +428,7 @@ public sealed class OfflineSnapshotStore
             }
             catch { return; }                         // unreadable pointer ⇒ delete nothing
         }
-        lock (_leaseLock) pinned.UnionWith(_leases.Keys);   // RAII-leased dirs are never deleted (GAP-MS167-060919 SC-410 F1)
+        lock (_leaseLock) pinned.UnionWith(_leases.Keys);   // RAII-leased dirs are never deleted
         if (!Directory.Exists(VersionsDir)) return;
         foreach (var pathDir in Directory.GetDirectories(VersionsDir))
         {
@@ -440,12 +440,12 @@ public sealed class OfflineSnapshotStore
 
     public void CleanupStaging()
     {
-        // SC-457: leftover staging dirs from crashed installs are removed.
+        // Leftover staging dirs from crashed installs are removed.
         if (!Directory.Exists(StagingDir)) return;
         foreach (var d in Directory.GetDirectories(StagingDir)) TryDelete(d);
     }
 
-    // MZ-9: defense-in-depth containment at the file write/read boundary (no "..", no rooted paths).
+    // Defense-in-depth containment at the file write/read boundary (no "..", no rooted paths).
     private static string SafeCombine(string root, string relative)
     {
         if (!OfflineManifestRules.IsSafePath(relative)) throw new InvalidDataException("unsafe_path");
