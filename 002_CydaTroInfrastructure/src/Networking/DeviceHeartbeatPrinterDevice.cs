@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace CydaTro.Infrastructure.Networking;
 
 /// <summary>
-/// One non-DUMMY printer queue as observed this tick (EDGE-NET-001).
+/// One non-DUMMY printer queue as observed this tick.
 /// Conditions serialize camelCase (the server parses them
 /// with Zod z.enum, not the lenient dropUnknown path) and Serialized\*
 /// conditions are never emitted.

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace CydaTro.Infrastructure.Networking;
 
 /// <summary>
-/// Response body of POST /api/v1/device-heartbeat (EDGE-NET-001): the
+/// Response body of POST /api/v1/device-heartbeat: the
 /// server's advisory state. Only Ok is guaranteed; an older control
 /// server that has not shipped the endpoint answers without it
 /// (treated as ok, isBlocked false).
