@@ -1,14 +1,14 @@
 namespace CydaTro.Core.Cameras;
 
 /// <summary>Bounded backend-neutral readiness — DCC and the UVC webcam fallback share
-/// one contract and one vocabulary, so a status page built before Step 2 needs no
+/// one contract and one vocabulary, so the status page needs no
 /// redesign. Over the telemetry snapshot only: never a system probe, doorway I/O,
 /// MTP enumeration or camera-file read.</summary>
 public static class CameraReadiness
 {
     /// <summary>The status page's tokens — ONE vocabulary, UVC and DCC alike, so
     /// the operator page needs no second switch. Values equal the historical ready_state
-    /// strings for the DCC path; UVC adds not_reported/webcam (Step 2c).</summary>
+    /// strings for the DCC path; UVC adds not_reported/webcam.</summary>
     public static string Evaluate(CameraTelemetrySnapshot? s)
     {
         if (s is null) return "not_reported";
