@@ -15,7 +15,7 @@ public sealed record DesktopPauseInput(
 /// </summary>
 public sealed record DesktopPauseDecision(bool Allowed, string Reason);
 
-/// Pure authorization/order rules for WHITE-208. Process/display I/O lives
+/// Pure authorization/order rules for the desktop pause. Process/display I/O lives
 /// in the native launch-session owner and is verified by its live probe.
 public static class DesktopPausePolicy
 {

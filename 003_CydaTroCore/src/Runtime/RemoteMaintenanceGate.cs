@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace CydaTro.Core.Runtime;
 
 /// <summary>
-/// RMW-1 — the remote A/V maintenance gate, brain side (HW_OVERVIEW §9.1/§9.5/§A7). Pure and
+/// The remote A/V maintenance gate, brain side (HW_OVERVIEW §9.1/§9.5/§A7). Pure and
 /// hermetic: the signed watchdog→app named-pipe verbs (<c>enter</c>/<c>release</c>, HMAC'd by
 /// the caller with the same key material as the file triggers and verified OUTSIDE this package,
 /// never here — this type owns the WIRE SHAPE and the deny decision, mirroring
@@ -30,7 +30,7 @@ public static class RemoteMaintenanceGate
     public const string PipeName = "CydaTro.RemoteMaintenance.v1";
 
     /// <summary>The one purpose this lease serves — its sole caller is the verified remote
-    /// spooler restart (RMJ-1). The wire field stays for signed-flow compatibility with a
+    /// spooler restart. The wire field stays for signed-flow compatibility with a
     /// watchdog that predates the rename.</summary>
     public const string PurposeSpoolerRestart = "spooler_restart";
 

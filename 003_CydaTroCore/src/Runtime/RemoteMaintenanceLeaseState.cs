@@ -1,8 +1,8 @@
 namespace CydaTro.Core.Runtime;
 
 /// <summary>
-/// The remote-maintenance pipe lease bookkeeping, extracted from the WPF handler shell
-/// (RMW-1 final review): the slot-grant decision is otherwise an inline
+/// The remote-maintenance pipe lease bookkeeping, extracted from the WPF handler shell:
+/// the slot-grant decision is otherwise an inline
 /// <c>Dispatcher.Invoke</c> lambda the hermetic suite can only re-prove as a built artifact,
 /// and these are exactly the edges that need many real-time timers and a second connection
 /// (grant, busy refusal, release, expiry, identity foreign-release, drop-release) — the

@@ -25,8 +25,8 @@ public sealed record WatchdogObservation
 }
 
 /// <summary>
-/// Собирает <see cref="WatchdogFacts"/> из наблюдения и утверждения бута
-/// (S-09). Устаревшее/невалидное утверждение -> fail-open (nulls).
+/// Собирает <see cref="WatchdogFacts"/> из наблюдения и утверждения бута.
+/// Устаревшее/невалидное утверждение -> fail-open (nulls).
 /// </summary>
 public static class WatchdogFactsBuilder
 {
@@ -37,7 +37,7 @@ public static class WatchdogFactsBuilder
     public static readonly TimeSpan AppStatusLease = TimeSpan.FromSeconds(60);
 
     /// <summary>
-    /// Shutdown-facts из <c>app-status.json</c> (S-09) — в ТОМ ЖЕ lease, что и
+    /// Shutdown-facts из <c>app-status.json</c> — в ТОМ ЖЕ lease, что и
     /// watchdog-таргет. Устаревший лист даёт fail-open (всё активно), как в
     /// <see cref="Build"/>: иначе спокойный после долгого игнора киоск мог бы
     /// счесть себя идлом в момент истечения и погасить breadcrumbed сессию.
@@ -110,7 +110,7 @@ public static class WatchdogFactsBuilder
 }
 
 /// <summary>
-/// Контракт <c>%ProgramData%\CydaTro\state\app-status.json</c> (§17.4, S-09).
+/// Контракт <c>%ProgramData%\CydaTro\state\app-status.json</c> (§17.4).
 /// Пишет только CydaTro.exe (из адаптеров состояния), читает наблюдатель.
 /// </summary>
 public sealed record AppStatusReport
@@ -150,8 +150,8 @@ public sealed record AppStatusReport
     /// Чисто производное (= pending_capture+pending_print>0): устарело уже давно,
     /// но раньше пересчёт меняв PrimaryActivity, а из него локальную протечку,
     /// должен был взять на себя КАЖДЫЙ потребитель. Значит, забытый приносил
-    /// ложь статуса, ложный hard-lock на рестарт киоска и спот поверх очереди
-    /// (review спот-фикса, M2). Поступает теперь из одного места.
+    /// ложь статуса, ложный hard-lock на рестарт киоска и спот поверх очереди.
+    /// Поступает теперь из одного места.
     /// </summary>
     [JsonPropertyName("activity_busy")] public bool ActivityBusy { get; init; }
 
