@@ -1,7 +1,7 @@
 namespace CydaTro.Core.Tools;
 
 /// <summary>
-/// Statische, alleen-lezen telemetriepool voor externe apparaten (FASE-100). Zolang de poel nergens
+/// Statische, alleen-lezen telemetriepool voor externe apparaten. Zolang de poel nergens
 /// gevuld is, is het integratiebewijs <c>not_performed</c> en wordt er geen kunstmatig TORRINIA-bewijs
 /// geproduceerd.
 /// </summary>

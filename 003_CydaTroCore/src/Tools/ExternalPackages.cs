@@ -1,7 +1,7 @@
 namespace CydaTro.Core.Tools;
 
 /// <summary>
-/// Status van een externe/optionele pakketregel in de packagingmatrix (FASE-099). Niets hier wordt
+/// Status van een externe/optionele pakketregel in de packagingmatrix. Niets hier wordt
 /// tijdens installatie of verificatie gedownload; dat gebeurt uitsluitend na operatoractivatie.
 /// </summary>
 public sealed record ExternalPackageStatus(

@@ -1,7 +1,7 @@
 namespace CydaTro.Core.Tools;
 
 /// <summary>
-/// Verifieert een gestaged OpenRGB-pakket tegen de vaste bestandsdigest-tabel (FASE-099). Een
+/// Verifieert een gestaged OpenRGB-pakket tegen de vaste bestandsdigest-tabel. Een
 /// ontbrekend bestand of een afwijkende SHA-256 laat de verificatie falen.
 /// </summary>
 public static class OpenRgbPackageVerifier

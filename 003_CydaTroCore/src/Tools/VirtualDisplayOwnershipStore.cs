@@ -1,7 +1,7 @@
 namespace CydaTro.Core.Tools;
 
 /// <summary>
-/// Veilige standaard (FASE-135). Er worden geen eigen instance-id's onthouden, dus er wordt ook
+/// Veilige standaard. Er worden geen eigen instance-id's onthouden, dus er wordt ook
 /// <em>niets</em> als eigendom teruggevonden of verwijderd.
 /// </summary>
 public sealed class NoOwnershipStore : IVirtualDisplayOwnershipStore
@@ -18,7 +18,7 @@ public sealed class NoOwnershipStore : IVirtualDisplayOwnershipStore
 }
 
 /// <summary>
-/// Persistente registry van <em>eigen</em> instance-id's (FASE-135), als JSON-lijst in één bestand.
+/// Persistente registry van <em>eigen</em> instance-id's, als JSON-lijst in één bestand.
 /// Ontbrekend, niet-vertrouwd of beschadigd bestand betekent leeg (geen val door host-IO-fout).
 /// </summary>
 public sealed class JsonFileOwnershipStore : IVirtualDisplayOwnershipStore
