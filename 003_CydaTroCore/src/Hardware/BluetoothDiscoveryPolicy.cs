@@ -3,10 +3,10 @@ namespace CydaTro.Core.Hardware;
 /// <summary>
 /// Windows discovery as <b>evidence</b> for the BLE light selectors (docs/HARDWARE.md): a found name/id proves only that the
 /// address exists and that a BLE endpoint may be close — never the service/characteristic/identify/frame that the
-/// BLE light protocol writes. No existing selector/protocol is changed here (OV-02): picking a row yields an id string the
+/// BLE light protocol writes. No existing selector/protocol is changed here: picking a row yields an id string the
 /// existing "Lampprofiel > Selector gebruiken" buttons consume; <see cref="Build"/>'s safety net is UI presentation only
 /// (non-controllable rows, hint texts) — driver-level enforcement lives in the light driver. Ordering is
-/// deterministic: profiled focus target first, then previously paired devices, then a bounded name order (C15-08).
+/// deterministic: profiled focus target first, then previously paired devices, then a bounded name order.
 /// </summary>
 public static class BluetoothDiscoveryPolicy
 {
@@ -63,7 +63,7 @@ public static class BluetoothDiscoveryPolicy
                     status);
             })
             // controllable profiled focus target FIRST (a visible device under the capped page must still show as usable),
-            // then paired, then a bounded name order (C15-08) — the configured id is passed explicitly, never inferred from the UI
+            // then paired, then a bounded name order — the configured id is passed explicitly, never inferred from the UI
             .OrderByDescending(e => e.Controllable)
             .ThenByDescending(e => e.Paired)
             .ThenBy(e => e.Name, StringComparer.OrdinalIgnoreCase)

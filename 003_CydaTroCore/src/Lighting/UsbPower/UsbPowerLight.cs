@@ -32,7 +32,7 @@ public sealed class UsbPowerLight : IAsyncDisposable
     private const byte PowerOffCommand = 0x01;
     private const byte GetStatusCommand = 0x21;
 
-    // Single explicit lifecycle flag (C15-06): set while the service-menu test owns the light — including last HID probe, exchange and
+    // Single explicit lifecycle flag: set while the service-menu test owns the light — including last HID probe, exchange and
     // final read — consumers stand down on seeing it (the only code that checks it outside the lock). A service test must never be able
     // to lose to a concurrent sign-in/session prepare.
     private int _serviceTestOwned;
@@ -193,7 +193,7 @@ public sealed class UsbPowerLight : IAsyncDisposable
     /// </summary>
     public async Task<bool> RunServiceTestAsync(bool on, TimeSpan hold, CancellationToken ct)
     {
-        // Exclusive ownership for the WHOLE test (C15-06): CAS before the first exchange, released only after the final
+        // Exclusive ownership for the WHOLE test: CAS before the first exchange, released only after the final
         // read, independent of how the ON leg or gateway continuation ends. A concurrent prepare/heartbeat stands down.
         if (Interlocked.CompareExchange(ref _serviceTestOwned, 1, 0) != 0)
         {
@@ -278,7 +278,7 @@ public sealed class UsbPowerLight : IAsyncDisposable
 
     public long NextObservation() => Interlocked.Increment(ref _observationSeq);
 
-    /// <summary>Within one lease only the LATEST observation may end it (prompt/print/due overlap: newer asks cancel older, C14-12).
+    /// <summary>Within one lease only the LATEST observation may end it (prompt/print/due overlap: newer asks cancel older).
     ///  CAS loop: maxSeq test and write are one atomic step — a newer prepare must never be lost to an older one racing it.</summary>
     private void MarkPrepared(long stamp)
     {
@@ -295,7 +295,7 @@ public sealed class UsbPowerLight : IAsyncDisposable
         while (Interlocked.CompareExchange(ref _prepareObservation, stamp, seen) != seen);
     }
 
-    /// <summary>Bounded latest winner (C16-04/I1): a sign-in right before capture may still claim the run token within the
+    /// <summary>Bounded latest winner: a sign-in right before capture may still claim the run token within the
     /// bounded wait; a sign-in that does not land stays a normal no_guest_session refusal. The refusal is re-checked every step,
     /// so any other refusal that appears during the wait still aborts.</summary>
     /// <param name="refusal">current prepare refusal (PrepareRefusal with the CURRENT run/session snapshot).</param>
@@ -319,7 +319,7 @@ public sealed class UsbPowerLight : IAsyncDisposable
         }
     }
 
-    /// <summary>REQUIRED pre-first-capture precondition (C13-01; C14-09: "fresh desired run state" — stop/sign-out/phase
+    /// <summary>REQUIRED pre-first-capture precondition ("fresh desired run state" — stop/sign-out/phase
     /// transition/maintenance means no NEW light state): returns null when ready, else a machine-readable refusal —
     /// enabled, not shutting down, no maintenance, service menu closed, fresh guest lease. A faulty transport left by a
     /// previous failure is rebuilt INSIDE SwitchLockedAsync, so a switch that returns after a replug is verified by the
@@ -333,7 +333,7 @@ public sealed class UsbPowerLight : IAsyncDisposable
         }
         if (shuttingDown)
         {
-            return "shutting_down"; // C15 B1: the last own USB pull/OFF before natural app shutdown
+            return "shutting_down"; // the last own USB pull/OFF before natural app shutdown
         }
         if (maintenance)
         {
@@ -343,7 +343,7 @@ public sealed class UsbPowerLight : IAsyncDisposable
         {
             return "service_menu_open";
         }
-        // A lease-loss abort of THIS sign-in leaves serverUnpaired true in the same pass (C15-03): must still be no_guest_session,
+        // A lease-loss abort of THIS sign-in leaves serverUnpaired true in the same pass: must still be no_guest_session,
         // or the ring's bounded settle would stop waiting instead of retrying with a fresh observation.
         if (!guestLeaseFresh)
         {
@@ -416,7 +416,7 @@ public sealed class UsbPowerLight : IAsyncDisposable
     }
 
     /// <summary>App shutdown: last own USB pull (OFF). Bounded acquisition (a wedged in-flight transfer must not eat the
-    /// native shutdown watchdog); if acquisition times out the light is left to the watchdog (C13-11).</summary>
+    /// native shutdown watchdog); if acquisition times out the light is left to the watchdog.</summary>
     public async ValueTask DisposeAsync()
     {
         // A timed-out acquisition returns without the OFF and without disposing the transport.
