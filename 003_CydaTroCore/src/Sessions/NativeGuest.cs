@@ -5,7 +5,7 @@ namespace CydaTro.Core.Sessions;
 
 /// <summary>The deterministic per-session plan across the three-device lifecycle: guest →
 /// ready-gate → operator start acknowledgement → execution. Every gate evaluates only this
-/// exact value, so selection/acknowledgement/server truth cannot drift apart (E42/S-6/S-16).
+/// exact value, so selection/acknowledgement/server truth cannot drift apart.
 /// The photo count is frozen at an accepted server offer; before that it is an explicit
 /// 0 ("pending"), never a value smuggled out of the price.</summary>
 public sealed record NativeGuestPlan(
@@ -28,14 +28,14 @@ public sealed record NativeGuestPlan(
     int? ServerPriceCents = null,
     string? OfferHash = null);
 
-/// <summary>Survey predicate/validation truth per visibility + required semantics (C3): hidden
+/// <summary>Survey predicate/validation truth per visibility + required semantics: hidden
 /// fields never span conditions, answer types are enforced, and canonical answer bytes hash for
 /// the attribution envelope.</summary>
 public static class NativeGuestValidation
 {
     /// <summary>Close visibility under conditions to a fixpoint: a field whose condition
     /// references a hidden question is hidden, transitively. Answers for fields that are never
-    /// visible are removed — nothing from a hidden subtree may cross (C3).</summary>
+    /// visible are removed — nothing from a hidden subtree may cross.</summary>
     public static Dictionary<string, JsonElement> VisibleAnswers(GuestSurvey survey,
         IReadOnlyDictionary<string, JsonElement> answers)
     {
@@ -171,7 +171,7 @@ public static class NativeGuestValidation
             ? answer.ToString().ToLowerInvariant() : answer.ToString()) == field.Condition.Expected;
     }
 
-    /// <summary>Null = valid. Validates one answer against its field's type + options (C3).
+    /// <summary>Null = valid. Validates one answer against its field's type + options.
     /// Headings/richtext are display-only and carry no answer; the returned strings match the
     /// web validator's output.</summary>
     public static string? AnswerRefusal(GuestField field, JsonElement? answer)
@@ -209,8 +209,7 @@ public static class NativeGuestValidation
 
     /// <summary>Validate a full answer set against the plan's assigned survey: unknown fields,
     /// invisible fields with answers, and (when `complete`) missing required visible answers all
-    /// refuse, so no trusted-envelope path can carry a hidden subtree or an incomplete survey
-    /// (C3, CRITICAL-3).</summary>
+    /// refuse, so no trusted-envelope path can carry a hidden subtree or an incomplete survey.</summary>
     public static void ValidateSurvey(GuestSurvey? survey, Dictionary<string, JsonElement> answers, bool complete)
     {
         if (survey is null)

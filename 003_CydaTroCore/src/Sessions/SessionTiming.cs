@@ -1,7 +1,7 @@
 namespace CydaTro.Core.Sessions;
 
 /// <summary>
-/// Next-photo pacing and testimonial clamps (C1/C2). One path, lockstep with the web:
+/// Next-photo pacing and testimonial clamps. One path, lockstep with the web:
 /// preparation clamps 0–60 quietly, review clamps 3–120, each with an explicit default on a
 /// non-finite seconds field. **Waits are not paused:** <see cref="WaitOwnedAsync"/>
 /// runs the FULL configured preparation or reveal time whatever the customer is doing — there
@@ -11,7 +11,7 @@ namespace CydaTro.Core.Sessions;
 public static class SessionTiming
 {
     /// <summary>Clamped preparation (between-photo countdown) duration: 0–60 s, quiet clamp,
-    /// default 0 (no extra countdown) for a non-finite field (C1/SC-4b).</summary>
+    /// default 0 (no extra countdown) for a non-finite field.</summary>
     public static TimeSpan Preparation(double seconds) =>
         TimeSpan.FromSeconds(double.IsFinite(seconds) ? Math.Clamp(seconds, 0, 60) : 0);
 

@@ -1,7 +1,7 @@
 namespace CydaTro.Core.Sessions;
 
 /// <summary>
-/// Testimonial video policy (C1/SC-4a): the configured duration clamps to 5–60 s (default 12),
+/// Testimonial video policy: the configured duration clamps to 5–60 s (default 12),
 /// retake is allowed unless an explicit setting says otherwise (absent remains allowed), and
 /// the free-space requirement follows from the duration.
 /// </summary>
@@ -35,7 +35,7 @@ public static class TestimonialPolicy
     public static long RequiredFreeBytes(int seconds) =>
         seconds * BytesPerSecondEstimate + DiskMarginBytes;
 
-    /// <summary>Refusal reason for the operator (C1/C21): the spiegelreflexcamera rule is
+    /// <summary>Refusal reason for the operator: the spiegelreflexcamera rule is
     /// explicit, missing stream camera and missing microphone are distinct findings, and
     /// unknown or too little free space refuses.</summary>
     public static string? Refusal(
