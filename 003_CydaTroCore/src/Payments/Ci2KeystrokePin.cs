@@ -44,8 +44,8 @@ public static class Ci2KeystrokePin
     }
 }
 
-/// <summary>Detects the installer framework WITHOUT executing the file
-/// (C1/D7): /VERYSILENT is Inno Setup's unattended switch.</summary>
+/// <summary>Detects the installer framework WITHOUT executing the file.
+/// /VERYSILENT is Inno Setup's unattended switch.</summary>
 public static class Ci2InstallerKindDetection
 {
     /// <summary>

@@ -1,8 +1,8 @@
 namespace CydaTro.Core.Payments;
 
 /// <summary>Keystroke-intake window identity and classification (spec §4.4/§4.5);
-/// pure functions so the delicate rules are unit-testable off-machine
-/// (C-FIND-39/40). The tablet-collision classification is the Kiosk's job —
+/// pure functions so the delicate rules are unit-testable off-machine.
+/// The tablet-collision classification is the Kiosk's job —
 /// this only decides whether a foreign known window NAME may ever count.</summary>
 public static class Ci2KeystrokeReceiver
 {
@@ -66,7 +66,7 @@ public static class Ci2KeystrokeReceiver
 
     /// <summary>Observed kiosk conditions; ServiceMenuOpen also covers the
     /// manual (per-keypress) test screen and a missing owner-cash count.
-    /// PaymentAllowed is the effective pricing overlay (C-H6).</summary>
+    /// PaymentAllowed is the effective pricing overlay.</summary>
     public sealed record State(
         bool KeystrokeKeyMode,
         string Trigger,

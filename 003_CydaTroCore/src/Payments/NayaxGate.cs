@@ -54,7 +54,7 @@ public static class NayaxGate
         @"^[\x20-\x7e]{0,64}$",
         RegexOptions.Compiled);
 
-    // ---- H1: outcome classification -------------------------------------
+    // ---- outcome classification -----------------------------------------
 
     public static NayaxOutcome Outcome(string? status)
     {
@@ -83,7 +83,7 @@ public static class NayaxGate
         _ => NayaxState.Error,
     };
 
-    // ---- H4: re-validation before a wallet credit may be released -------
+    // ---- re-validation before a wallet credit may be released -----------
 
     /// <summary>
     /// Decide whether an authenticated Platform release may be served locally.
@@ -159,7 +159,7 @@ public static class NayaxGate
         return $"nayax:pulse:{terminalId}:{session}:{seq}";
     }
 
-    // ---- H2: bridge configuration ---------------------------------------
+    // ---- bridge configuration -------------------------------------------
 
     public static NayaxConfigResult ValidateBridgeConfig(NayaxBridgeConfig config)
     {
@@ -205,7 +205,7 @@ public static class NayaxGate
         return new NayaxConfigResult(true, NayaxConfigRefusal.None, config);
     }
 
-    // ---- H3: pulse admission (bench H-NYX-01) ---------------------------
+    // ---- pulse admission ------------------------------------------------
 
     /// <summary>
     /// Decide whether an observed credit pulse is credible. The pulse is the one
@@ -280,7 +280,7 @@ public static class NayaxGate
         return state with { LastAcceptedAtMs = observation.AtMs, LastAcceptedSequence = observation.Sequence, ProcessedKeys = keys };
     }
 
-    // ---- H4: booth capture eligibility ----------------------------------
+    // ---- booth capture eligibility --------------------------------------
 
     public static NayaxGateDecision BoothMayCapture(NayaxRelease? release, string tenantId, string deviceId, long nowMs)
     {
