@@ -58,7 +58,7 @@ public static class LightingConfig
                 LedCount = Int(el, "led_count") ?? 0,
                 FlashMs = Int(el, "flash_ms") ?? 300,
                 OffsetMs = Int(el, "offset_ms") ?? 0,
-                // --- phase 3: BLE profile + USB relay ---
+                // --- BLE profile + USB relay ---
                 Ble = kind == LightProviderKind.BleGatt ? ParseBle(el) : null,
                 RelayModel = Str(el, "relay_model"),
                 RelayChannel = Int(el, "relay_channel") ?? -1,

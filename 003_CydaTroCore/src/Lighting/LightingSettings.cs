@@ -28,7 +28,7 @@ public sealed record LightingSettings
     public int LedCount { get; init; }                   // 0 = all LEDs
     public int FlashMs { get; init; }                    // productie-flitsduur: hoe lang de LED's op capture-helderheid blijven (20–2000 ms)
     public int OffsetMs { get; init; }                   // nudge capture flash relative to shutter (-500..500)
-    // --- phase 3: BLE profile + USB relay ---
+    // --- BLE profile + USB relay ---
     public BleLightProfile? Ble { get; init; }           // wledMode=ble_gatt only
     public string? RelayModel { get; init; }             // wledMode=usb_relay only ("numato_usb_relay_8")
     public int RelayChannel { get; init; }               // wledMode=usb_relay only, -1 if unset

@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace CydaTro.Core.Printing;
 
-/// Levende bewaking (Fase 2) van één Windows-spooleropdracht.
+/// Levende bewaking van één Windows-spooleropdracht.
 /// Van wachtrij → levering/fout; nooit een vermoede automatische her-print.
 public sealed record MonitoredPrintJob(
     int JobId,
