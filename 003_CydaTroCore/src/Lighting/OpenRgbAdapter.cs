@@ -228,7 +228,7 @@ public sealed class OpenRgbAdapter : ILightAdapter
     {
         // Schrijven vereist SDK-protocol 6; bij een lager protocol melden we het eerlijk
         // in plaats van te raden.
-        if (s.Protocol < 6)
+        if (s.Protocol < ClientProtocolVersion)
         {
             return (null, $"OpenRGB-server spreekt SDK-protocol {s.Protocol} zonder bevestiging; gebruik OpenRGB 1.0 of nieuwer.");
         }
