@@ -67,11 +67,11 @@ public static class OpenRgbControllerDataParser
         int type = r.I32();
         var name=r.Str(); var vendor=r.Str(); var description=r.Str(); var version=r.Str(); var serial=r.Str(); var location=r.Str();
         // Checked before the list is created, so its capacity is at most 512.
-        ushort modeCount=r.U16(); if((int)modeCount>MaxModes) throw new InvalidDataException("te veel modes");
+        ushort modeCount=r.U16(); if(modeCount>MaxModes) throw new InvalidDataException("te veel modes");
         // actieve modus-index
         int activeMode=r.I32();
         var modes=new List<OpenRgbMode>(modeCount); for(int i=0;i<modeCount;i++) modes.Add(ReadMode(ref r));
-        ushort zoneCount=r.U16(); if((int)zoneCount>MaxZones) throw new InvalidDataException("te veel zones");
+        ushort zoneCount=r.U16(); if(zoneCount>MaxZones) throw new InvalidDataException("te veel zones");
         // Summed as a long because up to 512 u32 counts can exceed int; the total is clamped to
         // int.MaxValue later.
         long zoneLedTotal=0; for(int i=0;i<zoneCount;i++) zoneLedTotal+=ReadZone(ref r);
