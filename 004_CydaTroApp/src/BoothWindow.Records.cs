@@ -14,18 +14,18 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
     internal readonly partial record struct Ci2WinObservation
     {
         // Backing fields of the explicit properties, filled from the positional parameters.
-        private readonly int bxw = Pid;
-        private readonly string bxx = ClassName;
-        private readonly bool bxy = Visible;
-        private readonly Ci2WindowKind bxz = Kind;
-        private readonly int bya = Width;
-        private readonly int byb = Height;
-        public int Pid { get => bxw; init => bxw = value; }
-        public string ClassName { get => bxx; init => bxx = value; }
-        public bool Visible { get => bxy; init => bxy = value; }
-        public Ci2WindowKind Kind { get => bxz; init => bxz = value; }
-        public int Width { get => bya; init => bya = value; }
-        public int Height { get => byb; init => byb = value; }
+        private readonly int _pid = Pid;
+        private readonly string _className = ClassName;
+        private readonly bool _visible = Visible;
+        private readonly Ci2WindowKind _kind = Kind;
+        private readonly int _width = Width;
+        private readonly int _height = Height;
+        public int Pid { get => _pid; init => _pid = value; }
+        public string ClassName { get => _className; init => _className = value; }
+        public bool Visible { get => _visible; init => _visible = value; }
+        public Ci2WindowKind Kind { get => _kind; init => _kind = value; }
+        public int Width { get => _width; init => _width = value; }
+        public int Height { get => _height; init => _height = value; }
     }
 
     private sealed record WebUiState(
