@@ -80,7 +80,7 @@ public sealed class YkushHidTransport : IUsbPowerTransport, IAsyncDisposable
         byte[] b=new byte[256];
         if(!HidD_GetSerialNumberString(h,b,b.Length))return null;
         string s=Encoding.Unicode.GetString(b).TrimEnd('\0');
-        int doos=s.IndexOf('\0');return doos<0?s:s[..doos];
+        int nul=s.IndexOf('\0');return nul<0?s:s[..nul];
     }
     static IEnumerable<string> Enumerate(){
         HidD_GetHidGuid(out Guid guid);nint set;
