@@ -364,9 +364,9 @@ public partial class BoothWindow
             _lastConfigPaymentHold = reason;
             if (reason is not null) AppendRuntimeLog("Nieuwe instellingen wachten op betaling: " + reason);
         }
-        bool webPayting = _session.State is BoothSessionState.CreditSelected or BoothSessionState.Paying or BoothSessionState.PayComplete or BoothSessionState.ShareReady;
+        bool webPaying = _session.State is BoothSessionState.CreditSelected or BoothSessionState.Paying or BoothSessionState.PayComplete or BoothSessionState.ShareReady;
         return new ConfigApplyGate(
-            _nativeStarting || _nativeQrOffering || _nativeFinalizing || _nativeSession is not null || webPayting || (web?.GuestSessionActive == true),
+            _nativeStarting || _nativeQrOffering || _nativeFinalizing || _nativeSession is not null || webPaying || (web?.GuestSessionActive == true),
             ActivitySnapshot().Busy,
             reason is not null) { PaymentReason = reason };
     }
