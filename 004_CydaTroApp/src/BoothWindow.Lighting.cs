@@ -400,14 +400,14 @@ public partial class BoothWindow : IRemoteCommandExecutor
             LightHealth.Ready => $"{light.Provider}: antwoordt ({light.LastCommandMs:0} ms).",
             _ => $"{light.Provider}: storing — {light.LastError ?? "onbekende fout"}",
         }) + "\n" + light.SyncClaim;
-        var uw = _usbLight.Status;
-        ServiceUsbLightStatusText.Text = uw.Health switch
+        var usb = _usbLight.Status;
+        ServiceUsbLightStatusText.Text = usb.Health switch
         {
             CydaTro.Core.Lighting.UsbPower.UsbPowerHealth.Disabled => "Extra USB-lamp: staat uit (Beheer → Booth → Camera & printer).",
             CydaTro.Core.Lighting.UsbPower.UsbPowerHealth.Unknown => "Extra USB-lamp: ingesteld, nog niet bevestigd door de schakelaar.",
             CydaTro.Core.Lighting.UsbPower.UsbPowerHealth.On => "Extra USB-lamp: aan (bevestigd door YKUSH XS).",
             CydaTro.Core.Lighting.UsbPower.UsbPowerHealth.Off => "Extra USB-lamp: uit (bevestigd door YKUSH XS).",
-            _ => "Extra USB-lamp: storing — " + uw.LastError,
+            _ => "Extra USB-lamp: storing — " + usb.LastError,
         };
         lock (_captureTimings)
             ServiceCaptureTimingsText.Text = _captureTimings.Count == 0
