@@ -112,12 +112,12 @@ public sealed class WindowsLocalDeviceInventory
 
     static bool HasUniqueId(string id)
     {
-        const uint propUniqueDeviceId = 16u;
+        const uint propCapabilities = 16u;
         const uint uniqueDeviceIdFlag = 0x10u;
         // Passed as the buffer length: 4 bytes for one uint.
-        uint status = 4;
+        uint length = 4;
         return CM_Locate_DevNodeW(out uint node, id, 0u) == 0u &&
-               CM_Get_DevNode_Registry_PropertyW(node, propUniqueDeviceId, out _, out uint capabilities, ref status, 0u) == 0u &&
+               CM_Get_DevNode_Registry_PropertyW(node, propCapabilities, out _, out uint capabilities, ref length, 0u) == 0u &&
                (capabilities & uniqueDeviceIdFlag) != 0u;
     }
 
