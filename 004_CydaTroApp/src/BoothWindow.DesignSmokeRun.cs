@@ -112,7 +112,7 @@ namespace CydaTro.App
                     // design_compositor_slots_012 and design_compositor_slots_201.
                     check("design_compositor_slots_" + string.Join("", sequence), sequence.Select(composite.SlotMatches).All((bool ok) => ok), sequence);
                 }
-                WpfColor actual = WpfColor.FromRgb((byte)WmInput, 140, 25);
+                WpfColor actual = WpfColor.FromRgb(255, 140, 25);
                 string fourthCapture = WriteSolidPng(Path.Combine(captureSet.Context.assets, "capture-4.png"), actual, 160, 90);
                 // The buffer holds 64 × 192 pixels × 4 bytes = 49152: the strip's 1:3 shape, so the
                 // fitted frame covers the whole strip. Only the leftmost 5 columns of each row get
@@ -126,9 +126,9 @@ namespace CydaTro.App
                         // Row-major Bgra32 offset: (y × 64 + x) × 4. Byte +1 (green) is left at
                         // zero.
                         int offset = (y * 64 + x) * 4;
-                        framePixels[offset] = (byte)WmInput;
-                        framePixels[offset + 2] = (byte)WmInput;
-                        framePixels[offset + 3] = (byte)WmInput;
+                        framePixels[offset] = 255;
+                        framePixels[offset + 2] = 255;
+                        framePixels[offset + 3] = 255;
                     }
                 }
                 // The stride is 256 = 64 px × 4 bytes, and it must match the buffer layout above.
