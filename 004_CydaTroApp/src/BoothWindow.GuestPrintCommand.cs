@@ -28,10 +28,10 @@ public partial class BoothWindow
         byte[] bytes;
         try { bytes = Convert.FromBase64String(imageBase64); }
         catch { return new { success = false, state = "rejected", error = "print_invalid_request" }; }
-        // The value is truncated, then clamped: 0 becomes 1 and 25 becomes 10.
-        var copies = Math.Clamp((int)Number(parameters, "copies", 1), 1, 10);
-        var w = (int)Number(parameters, "widthMm", 0);
-        var h = (int)Number(parameters, "heightMm", 0);
+        // The value is clamped: 0 becomes 1 and 25 becomes 10.
+        var copies = Math.Clamp(Number(parameters, "copies", 1), 1, 10);
+        var w = Number(parameters, "widthMm", 0);
+        var h = Number(parameters, "heightMm", 0);
         PrerenderedFinishing? finishing = null;
         if (parameters.TryGetProperty("finishing", out var finishingElement)
             && finishingElement.ValueKind == JsonValueKind.Object)
