@@ -202,7 +202,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 // reported to the caller as success.
                 if (refused is null && ServicePanel.Visibility != Visibility.Visible)
                     OpenServiceMenuAuthorized(grant);
-                return (string?)refused;
+                return refused;
             });
             if (openResult is null)
             {
