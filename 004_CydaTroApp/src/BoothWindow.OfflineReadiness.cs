@@ -451,7 +451,7 @@ public partial class BoothWindow
 
     internal DateTimeOffset? LastOnlineGuestReadyUtc { get; private set; }
     internal string? LastOnlineGuestBuild { get; private set; }
-    // true = online editie houdt de browser-webcam; false = lokale plug-in houdt de eigen camera (#46).
+    // true = online editie houdt de browser-webcam; false = lokale plug-in houdt de eigen camera.
     private bool OnlineEditionOwnsWebcam { get; set; } = true;
     /// <summary>
     /// Browser camera readiness needs fresh camera proof and no DSLR. _cameraReady below accepts
