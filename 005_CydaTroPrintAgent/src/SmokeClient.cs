@@ -66,7 +66,7 @@ internal static class SmokeClient
                 if (result.Outcome != SpoolerSubmitOutcome.Submitted || observedStart == 0 || result.JobId != observedStart) { Step("warm_submit_" + i, false, result); break; }
                 started = observedStart;
                 // Reads the static timing right after Submit. A submit with no IpcMs is not
-                // counted, so step 69 fails.
+                // counted, so the warm_submits_started_before_result step fails.
                 var timing = PrintAgentClient.LastTiming;
                 if (timing is { IpcMs: { } ipc })
                 {
