@@ -61,7 +61,7 @@ public partial class BoothWindow
                 // A single BGRA pixel is passed through the "bw" filter and compared with fixed
                 // bytes. Any change to the filter's weighting or rounding fails here. Alpha must
                 // stay 255 and the size must stay 1x1.
-                var filteredGray = FilterBitmap(BitmapSource.Create(1, 1, 96, 96, PixelFormats.Bgra32, null, new byte[] { TestimonialFps, 50, 100, 255 }, 4), "bw");
+                var filteredGray = FilterBitmap(BitmapSource.Create(1, 1, 96, 96, PixelFormats.Bgra32, null, new byte[] { 30, 50, 100, 255 }, 4), "bw");
                 var filteredGrayPixel = new byte[4];
                 filteredGray.CopyPixels(filteredGrayPixel, 4, 0);
                 check("filter_wpf_preview_canonical_pixels", filteredGrayPixel.SequenceEqual(new byte[] { 51, 51, 51, 255 }) && filteredGray.PixelWidth == 1 && filteredGray.PixelHeight == 1, null);
