@@ -179,7 +179,7 @@ public partial class BoothWindow
     {
         // The attempts run from largest and best to smallest. The first one whose decoded size
         // stays under 200,000 bytes wins, and null means none fit.
-        foreach (var (maxSide, quality) in new[] { (TestimonialMaxWidth, 72), (1024, 65), (800, 55), (640, 45) })
+        foreach (var (maxSide, quality) in new[] { (1280, 72), (1024, 65), (800, 55), (640, 45) })
         {
             var preview = PreviewBase64(jpeg, maxSide, quality);
             if (preview is not null && Convert.FromBase64String(preview).Length < 200_000) return preview;
