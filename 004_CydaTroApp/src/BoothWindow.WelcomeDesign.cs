@@ -5,7 +5,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Wpf = System.Windows.Controls.TextBlock;
+using WpfTextBlock = System.Windows.Controls.TextBlock;
 
 namespace CydaTro.App; public partial class BoothWindow : IRemoteCommandExecutor
 {
@@ -265,7 +265,7 @@ namespace CydaTro.App; public partial class BoothWindow : IRemoteCommandExecutor
      {
          // Matching uses the exact current text. An element already translated changes again only
          // if its translated text is also a key.
-         if(child is Wpf text&&translations.TryGetValue(text.Text,out var translated))text.Text=translated;
+         if(child is WpfTextBlock text&&translations.TryGetValue(text.Text,out var translated))text.Text=translated;
          else if(child is System.Windows.Controls.Button button&&button.Content is string label
              &&translations.TryGetValue(label,out var translatedButton))button.Content=translatedButton;
          TranslateTree(child,translations);
