@@ -93,7 +93,7 @@ public partial class BoothWindow : Window, CydaTro.Core.Runtime.IRemoteCommandEx
 
     internal static readonly PendingCutOverrideStore CutOverrideStore = new(null);
 
-    /// <summary>TEST-ONLY (SWINS.BoothSmoke): how long a screenshot hold keeps the
+    /// <summary>TEST-ONLY (set by App.StartBoothSmoke): how long a screenshot hold keeps the
     /// menu open — screenshot automation shoots a live window.</summary>
     internal static int ServicePanelSmokeHoldSeconds { get; set; } = 65;
 
