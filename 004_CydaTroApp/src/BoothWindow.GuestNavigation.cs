@@ -494,7 +494,7 @@ public partial class BoothWindow : Window, IRemoteCommandExecutor
                 return;
             }
             // A ready timeout no longer applies once the page has reported that it is booting
-            // (phase OnlineBooting). From then on only the app-ready deadline can force a
+            // (phase OnlineBootstrapping). From then on only the app-ready deadline can force a
             // fallback.
             if (reason == "ready_timeout" && _guestView.Phase == GuestViewPhase.OnlineBootstrapping)
             {
