@@ -13,6 +13,7 @@ public sealed class WindowsOpenRgbProcessHost : IOpenRgbProcessHost
     // Handles of started processes, kept so that the exit code stays readable after exit, until
     // the exit code is read or the process is stopped.
     private static readonly ConcurrentDictionary<(int Pid, DateTime StartTimeUtc), Process> Started = new();
+
     public OwnedProcess Start(string exePath, IReadOnlyList<string> arguments, string workingDirectory)
     {
         var psi = new ProcessStartInfo(exePath)
