@@ -132,4 +132,18 @@ public sealed class PayterFrameTests
         Assert.Equal(PayterTerminalState.Fault, payter.State);
         Assert.StartsWith("commit_failed:", payter.LastError);
     }
+
+    [Fact]
+    public async Task Start_up_recovery_retries_an_unconfirmed_partial_void_instead_of_committing_it()
+    {
+        using var dir = new TempDir();
+        var journal = new PayterJournal(dir.File("payter.jsonl"));
+        journal.Mark(9, 0, journal.NextReference(), "unresolved", DateTimeOffset.UtcNow);
+        var terminal = new Terminal { Reply = m => m.Header == 0x24 ? [FromTerminal(0x24)] : [Ok] };
+        await using var payter = new PayterTerminal(new PayterPspClient(terminal), Enabled, journal, new Sink());
+
+        Assert.True(await payter.InitializeAsync(default));
+        Assert.DoesNotContain(terminal.Heard, m => m.Header == 0x35);
+        Assert.Equal("voided", journal.Get(9)?.State);
+    }
 }

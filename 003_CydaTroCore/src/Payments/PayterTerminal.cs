@@ -105,9 +105,17 @@ public sealed class PayterTerminal : IAsyncDisposable
     private async Task RecoverAsync(CancellationToken ct)
     {
         // A session approved before the crash may still commit; one committed before it
-        // may not have been handed over. Neither may be lost.
-        foreach (var entry in _journal.OpenApprovals.Concat(_journal.Unresolved))
+        // may not have been handed over. Neither may be lost. An unconfirmed partial void is
+        // journalled with amount 0 (prices are at least 1 cent), and its void is retried instead.
+        foreach (var entry in _journal.OpenApprovals.Concat(_journal.Unresolved.Where(e => e.AmountCents > 0)))
             await CommitAsync(entry.SessionId, entry.AmountCents, entry.Reference, ct);
+        foreach (var entry in _journal.Unresolved.Where(e => e.AmountCents == 0))
+        {
+            var req = new byte[4];
+            BinaryPrimitives.WriteUInt32BigEndian(req, entry.SessionId);
+            if (PayterPspClient.ResultOk(await _client.SimpleAsync(VoidRequest, req, _commitTimeout, ct)))
+                _journal.Mark(entry.SessionId, 0, entry.Reference, "voided", _now());
+        }
         foreach (var entry in _journal.CommittedNotCredited)
             await HandOverAsync(entry.SessionId, entry.AmountCents, entry.Reference, ct);
     }
