@@ -1,4 +1,6 @@
+using System.ComponentModel;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using Microsoft.Win32;
 
 namespace CydaTro.Setup;
@@ -14,7 +16,10 @@ internal static class WindowsLogon
         key.SetValue("DefaultUserName", userName, RegistryValueKind.String);
         // The machine name as domain makes the account resolve as a local account.
         key.SetValue("DefaultDomainName", Environment.MachineName, RegistryValueKind.String);
-        key.SetValue("DefaultPassword", password, RegistryValueKind.String);
+        // Winlogon also reads the password from the LSA secret DefaultPassword, which local users
+        // cannot read, unlike this key; a plain value left by an earlier install is removed.
+        StoreLsaSecret("DefaultPassword", password);
+        key.DeleteValue("DefaultPassword", throwOnMissingValue: false);
         // Winlogon counts AutoLogonCount down on each automatic sign-in and turns auto logon off
         // at zero, so removing it keeps auto sign-in unlimited.
         key.DeleteValue("AutoLogonCount", throwOnMissingValue: false);
@@ -29,6 +34,7 @@ internal static class WindowsLogon
         key.SetValue("AutoAdminLogon", "0", RegistryValueKind.String);
         // Only the stored password is dropped; DefaultUserName stays in place.
         key.DeleteValue("DefaultPassword", throwOnMissingValue: false);
+        StoreLsaSecret("DefaultPassword", null);
     }
 
     public static void ApplyKioskShell(string userName)
@@ -117,6 +123,77 @@ internal static class WindowsLogon
             return null;
         }
     }
+
+    /// <summary>Writes an LSA private-data secret; null deletes it.</summary>
+    private static void StoreLsaSecret(string name, string? value)
+    {
+        var attributes = new LsaObjectAttributes { Length = Marshal.SizeOf<LsaObjectAttributes>() };
+        var status = LsaOpenPolicy(IntPtr.Zero, ref attributes, PolicyCreateSecret, out var policy);
+        if (status != 0)
+            throw new Win32Exception(LsaNtStatusToWinError(status));
+        var key = new LsaUnicodeString(name);
+        var data = value is null ? (LsaUnicodeString?)null : new LsaUnicodeString(value);
+        try
+        {
+            status = data is { } secret
+                ? LsaStorePrivateData(policy, ref key, ref secret)
+                : LsaStorePrivateData(policy, ref key, IntPtr.Zero);
+            // Deleting a secret that was never stored is not an error.
+            if (status != 0 && !(value is null && status == StatusObjectNameNotFound))
+                throw new Win32Exception(LsaNtStatusToWinError(status));
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(key.Buffer);
+            if (data is { } secret)
+                Marshal.FreeHGlobal(secret.Buffer);
+            LsaClose(policy);
+        }
+    }
+
+    const int PolicyCreateSecret = 0x20;
+    const uint StatusObjectNameNotFound = 0xC0000034;
+
+    [StructLayout(LayoutKind.Sequential)]
+    struct LsaObjectAttributes
+    {
+        public int Length;
+        public IntPtr RootDirectory;
+        public IntPtr ObjectName;
+        public int Attributes;
+        public IntPtr SecurityDescriptor;
+        public IntPtr SecurityQualityOfService;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    struct LsaUnicodeString
+    {
+        public ushort Length;
+        public ushort MaximumLength;
+        public IntPtr Buffer;
+
+        public LsaUnicodeString(string text)
+        {
+            Length = (ushort)(text.Length * 2);
+            MaximumLength = (ushort)(Length + 2);
+            Buffer = Marshal.StringToHGlobalUni(text);
+        }
+    }
+
+    [DllImport("advapi32.dll")]
+    static extern uint LsaOpenPolicy(IntPtr systemName, ref LsaObjectAttributes attributes, int access, out IntPtr policy);
+
+    [DllImport("advapi32.dll")]
+    static extern uint LsaStorePrivateData(IntPtr policy, ref LsaUnicodeString keyName, ref LsaUnicodeString privateData);
+
+    [DllImport("advapi32.dll")]
+    static extern uint LsaStorePrivateData(IntPtr policy, ref LsaUnicodeString keyName, IntPtr privateData);
+
+    [DllImport("advapi32.dll")]
+    static extern int LsaNtStatusToWinError(uint status);
+
+    [DllImport("advapi32.dll")]
+    static extern uint LsaClose(IntPtr policy);
 
     private static bool RunReg(params string[] arguments)
     {
