@@ -52,7 +52,7 @@ public sealed class WatchdogTests
 
         var stale = WatchdogFactsBuilder.Build(Seen(statusAgeSeconds: 61), AppStatusReport.TryParse(HealthyStatus));
         var foreign = WatchdogFactsBuilder.Build(Seen() with { ExpectedAppVersion = "1.5.0" }, AppStatusReport.TryParse(HealthyStatus));
-        Assert.Equal((false, null, true), (stale.ConfigValid, stale.CameraAdapterAvailable, stale.PrinterRequired));
+        Assert.Equal((false, null, true, true, true), (stale.ConfigValid, stale.CameraAdapterAvailable, stale.PrinterRequired, stale.ActivePaidSession, stale.ActivePrintJob));
         Assert.True(new BoothWatchdog().Evaluate(now, foreign).BlockPayments);
         Assert.Null(AppStatusReport.TryParse("{\"at_utc\":"));
 

@@ -69,8 +69,9 @@ public static class WatchdogFactsBuilder
             && (string.IsNullOrWhiteSpace(observation.ExpectedAppVersion)
                 || string.Equals(VersionCore(report.AppVersion), VersionCore(observation.ExpectedAppVersion),
                     StringComparison.OrdinalIgnoreCase));
-        // With no usable report, config facts read false, printer requirement reads true, and
-        // camera and printer availability stay null, meaning unknown rather than absent.
+        // With no usable report, config facts read false; printer requirement, paid session and
+        // print job read true, as in Shutdown; camera and printer availability stay null, meaning
+        // unknown rather than absent.
         var status = fresh ? report : null;
         return new WatchdogFacts
         {
@@ -93,8 +94,8 @@ public static class WatchdogFactsBuilder
             AppStartTaskValid = observation.AppStartTaskValid,
             InStartupGrace = observation.InStartupGrace,
             AppStatusAge = observation.AppStatusAge,
-            ActivePaidSession = status?.ActivePaidSession ?? false,
-            ActivePrintJob = status?.ActivePrintJob ?? false,
+            ActivePaidSession = status?.ActivePaidSession ?? true,
+            ActivePrintJob = status?.ActivePrintJob ?? true,
         };
     }
 
