@@ -20,4 +20,12 @@ public sealed class PrintSettingsTests
         Assert.Equal(CutCapabilityResolver.ReasonCutPaperMissing, CutCapabilityResolver.Resolve(model, ["(6x4)"], "split", false, "2x6 cut", true).BlockReason);
         Assert.Equal(CutCapabilityResolver.ReasonUnknownPrinter, CutCapabilityResolver.Resolve(null, ["A4"], "split", false, null, true).BlockReason);
     }
+
+    [Fact]
+    public void A_paused_queue_is_not_shown_to_the_operator_as_ready()
+    {
+        var paused = PrinterStatusFlags.FromRaw("DS620", 0x00000001, false, 0, null, null, DateTimeOffset.UtcNow);
+        Assert.Equal("attention", paused.State);
+        Assert.DoesNotContain("gereed", PrinterStatusFlags.OperatorText(paused, paused.ReadAtUtc));
+    }
 }

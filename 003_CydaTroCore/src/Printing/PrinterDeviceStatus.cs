@@ -114,6 +114,7 @@ public static class PrinterStatusFlags
         s.State == "offline" ? "Printer offline: controleer stroom en kabel.":
         s.State == "error" ? "Printerfout (" + string.Join(", ", s.Conditions) + ").":
         s.Conditions.Contains("toner_low") ? ServiceStatusText.Get("cond_toner_low"):
+        s.State == "attention" ? "Printer vraagt aandacht (" + string.Join(", ", s.Conditions) + ").":
         s.State == "printing" ? "Printer is bezig.":
         "Printer gereed volgens Windows-spooler (geen mediaresterend gemeld).";
 }
