@@ -349,7 +349,7 @@ public static class CameraDerived
             }));
             return new Result(outcome, path, width, height);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or InvalidOperationException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or InvalidOperationException or ArgumentException or FormatException)
         {
             try { File.Delete(path); } catch { }
             return new Result("derived_failed", null, 0, 0);
