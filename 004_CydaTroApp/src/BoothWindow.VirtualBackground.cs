@@ -211,10 +211,12 @@ public partial class BoothWindow
 
     /// <summary>Bereidt de virtuele achtergrond voor: beleid, persoonsmodel (hash-gecontroleerd)
     /// en alle achtergronden lokaal ingelezen. Pas als alles klopt staat de toestand op gereed.</summary>
-    private async Task<GreenscreenPilotStatus> RefreshVirtualBackgroundAsync(string activeMode, CancellationToken ct)
+    private async Task<GreenscreenPilotStatus> RefreshVirtualBackgroundAsync(string activeMode, CancellationToken ct, bool restoring = false)
     {
         var facts = _config.Experience?.Looks?.ToVirtualFacts();
-        if (!VirtualBackgroundPolicy.Applies(facts))
+        // A session restoring its stored choice still needs the backgrounds after the booth
+        // switched the feature off.
+        if (!VirtualBackgroundPolicy.Applies(facts) && !(restoring && facts is not null))
         {
             // Switching off also drops the snapshot, so a later session must refresh first.
             SetVb("off", null);
@@ -375,7 +377,7 @@ public partial class BoothWindow
         // fails the session is stopped with an exception.
         if (_vbReady is null || _vbReady.ConfigFingerprint != _config.ConfigFingerprint)
         {
-            var refreshed = await RefreshVirtualBackgroundAsync(_activeMode, ct);
+            var refreshed = await RefreshVirtualBackgroundAsync(_activeMode, ct, restoring: storedJson is not null);
             if (!refreshed.Active)
                 throw new InvalidOperationException(
                     "Virtuele achtergrond niet gereed: " + refreshed.Reason
